@@ -1,0 +1,131 @@
+using AngleSharp.Dom;
+using HotChocolate.Authorization;
+using Microsoft.AspNetCore.Http.HttpResults;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.SignalR;
+using Microsoft.EntityFrameworkCore;
+using TormeVan.Data;
+using TormeVan.Enums;
+using TormeVan.Extensions;
+using TormeVan.Models;
+using TormeVan.RealTimeHub;
+using TormeVan.Migrations;
+using TormeVan.ViewModels;
+using System.Globalization;
+using System.Diagnostics.Contracts;
+
+
+namespace TormeVan.Controllers
+{
+    public partial class AnalyticsController : Controller
+    {
+        private class OnboardingDataDTO
+        {
+            public int NumberOfOpenedOrClosedOnboardings { get; set; }
+            public List<WeekCountDTO> OpenedPerWeek { get; set; }
+        }
+
+        private class TempUserDTO
+        {
+            public string Id { get; set; }
+            public string UserName { get; set; }
+            public string Email { get; set; }
+            public string FirstName { get; set; }
+            public string LastName { get; set; }
+        }
+
+        public class HeatMapFilters
+        {
+            public int[]? OnboardingIds { get; set; }
+            public int[]? SpaceIds { get; set; }
+            public List<string>? RoleIds { get; set; }
+            public int? Days { get; set; } = 0;
+        }
+
+        private class WeekCountDTO
+        {
+            public int WeekNumber { get; set; }
+            public int Count { get; set; }
+        }
+
+        [Authorize]
+        [HttpGet("api/analytics/GetDocumentationRequestStats")]
+        public async Task<IActionResult> GetDocumentationRequestStats([FromQuery] int days = 30)
+        {
+            try
+            {
+                // A missing "id" claim returns 403.
+                string? loggedUserId = User.FindFirst("id")?.Value;
+
+                if (loggedUserId == null)
+                    return Forbid();
+
+                if (!ModelState.IsValid)
+                    return BadRequest(ModelState);
+
+                DateTime endDate = DateTime.Now.Date;
+                // The range includes today. With days = 3 and today the 10th, the start is the
+                // 8th.
+                DateTime startDate = endDate.AddDays(-days + 1);
+
+                // Date comparison includes the time of day, so the end is moved to 23:59 so that
+                // requests made earlier today pass the <= bound.
+                endDate = endDate.AddHours(23);
+                endDate = endDate.AddMinutes(59);
+
+                var cultureInfo = CultureInfo.CurrentCulture;
+                var calendar = cultureInfo.Calendar;
+
+                int startWeek = calendar.GetWeekOfYear(
+                    startDate,
+                    cultureInfo.DateTimeFormat.CalendarWeekRule,
+                    cultureInfo.DateTimeFormat.FirstDayOfWeek);
+
+                int endWeek = calendar.GetWeekOfYear(
+                    endDate,
+                    cultureInfo.DateTimeFormat.CalendarWeekRule,
+                    cultureInfo.DateTimeFormat.FirstDayOfWeek);
+
+
+                // One entry per week number from startWeek to endWeek inclusive. For example,
+                // weeks 10 to 14 give 5 entries.
+                List<int> allWeeks = Enumerable.Range(startWeek, endWeek - startWeek + 1).ToList();
+
+
+
+                // Rows are loaded into memory because GetWeekOfYear runs in .NET, not in the
+                // database query.
+                var tmpList = await _context.DocumentationRequests.Where(x => x.Date >= startDate && x.Date <= endDate).ToListAsync();
+
+                // Grouping uses the same culture calendar, week rule and first day as startWeek
+                // and endWeek, so the group keys match the entries in allWeeks.
+                var tasksByWeek = tmpList
+                    .GroupBy(t => calendar.GetWeekOfYear(
+                                    t.Date,
+                                    cultureInfo.DateTimeFormat.CalendarWeekRule,
+                                    cultureInfo.DateTimeFormat.FirstDayOfWeek))
+                    .OrderBy(g => g.Key)
+                    .Select(g => new WeekCountDTO { WeekNumber = g.Key, Count = g.Count() })
+                    .ToList();
+
+                // Weeks with no requests get a Count of 0.
+                var completeResult = allWeeks
+                    .Select(week => new WeekCountDTO
+                    {
+                        WeekNumber = week,
+                        Count = tasksByWeek.Any(w => w.WeekNumber == week) ? tasksByWeek.FirstOrDefault(w => w.WeekNumber == week).Count : 0
+                    }).ToList();
+
+                return Ok(new
+                {
+                    NumberOfDoneTasks = tasksByWeek.Sum(t => t.Count),
+                    AvgCompletedPerWeek = completeResult
+                });
+            }
+            catch (Exception ex)
+            {
+                return BadRequest(ex);
+            }
+        }
+    }
+}

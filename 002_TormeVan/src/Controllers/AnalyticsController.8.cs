@@ -1,0 +1,89 @@
+using HotChocolate;
+using HotChocolate.Authorization;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using TormeVan.Interfaces;
+using TormeVan.Models;
+using TormeVan.Services;
+using static TormeVan.Controllers.AnalyticsController;
+
+namespace TormeVan.Controllers {
+    public partial class AnalyticsController : Controller {
+
+        public record HeatMapFilters(int[] SpaceIds, int[] OnboardingIds);
+
+        [HttpPost]
+        public async Task<IActionResult> HeatMapStats([FromBody] HeatMapFilters filters, int? type, int? skip = 0, int? take = 20) {
+
+            var allOnboardingIds = _context.OnboardingsInSpaces.Where(x => filters.SpaceIds.Contains(x.SpaceId)).Select(y => y.OnboardingId).ToList();
+
+            allOnboardingIds.AddRange(filters.OnboardingIds);
+
+            try {
+                skip ??= 0;
+                take ??= 20;
+
+                if(User.FindFirst("id")?.Value is not string userId) return Forbid();
+
+                if(!ModelState.IsValid) return BadRequest(ModelState);
+
+                var anyOnboardings = allOnboardingIds.Any();
+
+                var stepAnalytics = _context.OnboardingStepAnalytics
+                     .Where(os => (type.HasValue && (int)os.Type == type) || !type.HasValue)
+                     .Where(os => os.Resolved == null || os.Resolved == false)
+                     .Where(os => !anyOnboardings || allOnboardingIds.Contains(os.OnboardingId));
+
+                var heatMapStepStats = stepAnalytics
+                    .Join(_context.Onboardings, req1 => req1.OnboardingId, req2 => req2.Id, (req1, req2) => new { req1, req2 })
+                    .Join(_context.Users, combined => combined.req1.UserId, user => user.Email, (combined, user) => new {
+                        OnboardingName = combined.req2.Name,
+                        Id = combined.req1.Id,
+                        OnboardingId = combined.req1.OnboardingId,
+                        Timestamp = combined.req1.Timestamp,
+                        User = combined.req1.UserId,
+                        avatarUrl = user.AvatarUrl,
+                        UserName = user.UserName,
+                        FirstName = user.FirstName,
+                        LastName = user.LastName,
+                        StepId = combined.req1.StepId,
+                        Status = combined.req1.Type.ToString(),
+                        Reason = combined.req1.Reason != null ? combined.req1.Reason : ""
+                    })
+                    .OrderByDescending(e => e.Timestamp)
+                    .Skip(skip.Value)
+                    .Take(take.Value)
+                    .GroupBy(x => x.OnboardingId)
+                    .Select(group => new {
+                        OnboardingId = group.Key,
+                        OnboardingName = group.First().OnboardingName,
+                        UniqueUsers = group.Select(item => item.User).Distinct().Count(),
+                        Items = group.Select(item => new {
+                            item.Timestamp,
+                            item.User,
+                            item.Id,
+                            AvatarUrl = item.avatarUrl,
+                            item.UserName,
+                            item.FirstName,
+                            item.LastName,
+                            item.StepId,
+                            item.Status,
+                            item.Reason
+                        }).ToList()
+                    })
+                    .ToList();
+
+                return Ok(heatMapStepStats);
+            }
+            catch(Exception err) {
+                return BadRequest(err);
+            }
+        }
+    }
+}

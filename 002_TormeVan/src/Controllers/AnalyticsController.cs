@@ -1,0 +1,983 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Runtime.Versioning;
+using System.Security.Claims;
+using System.Threading.Tasks;
+using Syridor.GarsaVex.Email;
+using HotChocolate;
+using HotChocolate.Authorization;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ViewFeatures;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Query;
+using Microsoft.FeatureManagement;
+using Newtonsoft.Json.Linq;
+using Serilog;
+using TormeVan.Common;
+using TormeVan.Contracts.Requests;
+using TormeVan.Contracts.Responses;
+using TormeVan.Data;
+using TormeVan.Enums;
+using TormeVan.LDAP;
+using TormeVan.Migrations;
+using TormeVan.Models;
+using TormeVan.Utils;
+using TormeVan.Webhooks;
+using Task = System.Threading.Tasks.Task;
+
+
+namespace TormeVan.Controllers
+{   
+    public partial class AnalyticsController : Controller
+    {
+        private readonly UserManager<AspNetUser> _userManager;
+
+        private ApplicationDbContext _context;
+
+        private WebHookManager _webHookManager;
+
+        public AnalyticsController(UserManager<AspNetUser> userManager, ApplicationDbContext context, WebHookManager webHookManager)
+        {
+            _userManager = userManager;
+            _context = context;
+            _webHookManager = webHookManager;
+        }
+
+        [HttpPost]
+        [Route("api/analytics/OpenedOnboarding")]  
+        public async Task<IActionResult> OpenedOnboarding(
+    [FromQuery] int OnboardingId,
+    int OnboardingType,
+    string? UserEmail = null)
+        {
+            try
+            {
+                // Pick userId from param or header
+                string? userId = UserEmail;
+                if (string.IsNullOrEmpty(userId))
+                {
+                    var anonIdHeader = Request.Headers["X-Anonymous-Id"].FirstOrDefault();
+                    if (!string.IsNullOrEmpty(anonIdHeader))
+                        userId = anonIdHeader;
+                }
+
+                if (string.IsNullOrEmpty(userId))
+                    return Forbid();
+
+                if (!ModelState.IsValid) return BadRequest(ModelState);
+
+                var onboarding = _context.Onboardings.Find(OnboardingId);
+                if (onboarding == null)
+                    return BadRequest("No such onboarding.");
+
+                var opened = new OnboardingAnalytics()
+                {
+                    UserID = userId,
+                    OnboardingId = OnboardingId,
+                    Type = (Enums.OnboardingType.OnboardingTypeEnum)OnboardingType,
+                    TimeStamp = DateTime.Now
+                };
+
+                _context.OnboardingAnalytics.Add(opened);
+
+                // Only for type=1, process webhook and check certificate
+                if (OnboardingType == 1)
+                {
+
+                        // Call webhook with userId (email or anon id)
+                    try
+                    {
+                        var webhookData = new { OnboardingId, UserId = userId };
+
+                        _webHookManager.CallRelatedWebhooks(WebhookEventType.EventType.SOP_COMPLETED, webhookData);
+
+                        await CheckAndIssueCertificate(OnboardingId, userId);
+                    }
+                    catch (Exception webhookEx)
+                    {
+                        Console.WriteLine("Error in webhook or certificate check: " + webhookEx.Message);
+                    }
+                }
+
+                var result = _context.SaveChanges();
+                return Ok(result);
+            }
+            catch (Exception ex)
+            {
+                return BadRequest(ex);
+            }
+        }
+        
+        private async Task CheckAndIssueCertificate(int onboardingId, string userId)
+        {
+            var onboardingName = _context.Onboardings
+                .Where(o => o.Id == onboardingId && o.SoftDelete == 0)
+                .Select(o => o.Name)
+                .FirstOrDefault() ?? "Unknown";
+
+            var totalSteps = _context.OnboardingSteps
+                .Count(s => s.OnboardingId == onboardingId && s.SoftDelete == 0);
+
+            var userInfo = _context.Users
+                .Where(u => u.Id == userId)
+                .Select(u => new { u.FirstName, u.LastName, u.DisplayName, u.Email })
+                .FirstOrDefault();
+
+            string fullName = string.IsNullOrWhiteSpace(userInfo?.FirstName) || string.IsNullOrWhiteSpace(userInfo?.LastName)
+                ? (string.IsNullOrWhiteSpace(userInfo?.DisplayName) ? userInfo?.Email ?? "Unknown User" : userInfo.DisplayName)
+                : userInfo.FirstName + " " + userInfo.LastName;
+
+            int stepCount = _context.OnboardingStepAnalytics
+                .Where(a => a.OnboardingId == onboardingId && a.UserId == userId && a.Type == FeedbackType.Type.COMPLETED)
+                .Select(a => a.StepId)
+                .GroupBy(stepId => stepId)
+                .Count();
+
+            if (stepCount >= totalSteps)
+            {
+                var existingCertificate = await _context.OnboardingCertificates
+                    .AnyAsync(c => c.OnboardingId == onboardingId && c.UserId == userId);
+
+                if (!existingCertificate)
+                {
+                    var certificate = new OnboardingCertificate
+                    {
+                        OnboardingId = onboardingId,
+                        UserId = userId,
+                        FullName = fullName,
+                        OnboardingTitle = onboardingName,
+                        IssuedAt = DateTime.Now,
+                        CertificateHash = CertificateUtils.GenerateCertificateHash(fullName, onboardingName)
+                    };
+
+                    _context.OnboardingCertificates.Add(certificate);
+                    await _context.SaveChangesAsync();
+
+                    var webhookData = new WebhookSopCompCertificateCheck(onboardingId, certificate.Id, userInfo?.FirstName, userInfo?.LastName);
+                    _webHookManager.CallRelatedWebhooks(WebhookEventType.EventType.SOP_COMPLETED_CERTIFCATE, webhookData);
+
+                    Console.WriteLine($"Certificate issued for user {userId} on onboarding {onboardingId}.");
+                }
+            }
+        }
+
+
+        [Authorize]
+        [HttpGet("api/analytics/GetSortedOnboardings")]
+        public async Task<IActionResult> SortedOnboarding([FromQuery] int OnboardingId, int OnboardingType, string? UserEmail = null)
+        {
+            try
+            {
+                if (!ModelState.IsValid) return BadRequest(ModelState);
+
+                var onboarding = _context.Onboardings.Find(OnboardingId);
+                if (onboarding == null)
+                    return BadRequest("No such onboarding.");
+
+                var onboardings = _context.Onboardings
+                    .Where(o => !_context.OnboardingAnalytics
+                        .Any(oa => oa.OnboardingId == o.Id))
+                    .ToList();
+
+                return Ok(onboardings);
+            }
+            catch (Exception ex)
+            {
+                return BadRequest(ex);
+            }
+        }
+
+        [Authorize]
+        [HttpPost("api/analytics/OnboardingStep")]
+        public async Task<IActionResult> OnboardingStep(
+            [FromQuery] int OnboardingId, 
+            string StepId, 
+            int FeedbackType,
+            string? Reason = null,
+            string? UserEmail = null)
+        {
+            try
+            {
+                if (HttpContext.User == null && UserEmail == null)
+                    return Forbid();
+
+                string UserId = User.FindFirst("id")?.Value;
+
+                if (UserEmail != null)
+                {
+                    UserId = UserEmail;
+                }
+
+                if (UserId == null)
+                    return Forbid();
+
+                if (!ModelState.IsValid) return BadRequest(ModelState);
+
+                var onboarding = _context.Onboardings.Find(OnboardingId);
+                if (onboarding == null)
+                    return BadRequest("No such onboarding.");
+
+                if (_context.OnboardingStepAnalytics.Any(x => x.StepId == StepId && FeedbackType == 0))
+                {
+                    await _context.OnboardingStepAnalytics
+                    .Where(x => x.StepId == StepId && x.Type == Enums.FeedbackType.Type.COMPLETED)
+                    .ExecuteDeleteAsync();
+
+                    return Ok();
+                }
+
+                var step = new OnboardingStepAnalytics()
+                {
+                    UserId = UserId,
+                    OnboardingId = OnboardingId,
+                    StepId = StepId,
+                    Type = (Enums.FeedbackType.Type)FeedbackType,
+                    Timestamp = DateTime.Now,
+                    Reason = Reason,
+
+                };
+
+                _context.OnboardingStepAnalytics.Add(step);
+
+                // Check Webhooks
+                try
+                {
+                    var onboardingEntity = _context.Onboardings.FirstOrDefault(Onboarding => Onboarding.Id == OnboardingId);
+                    var data = new { Step = step, Onboarding = new { onboardingEntity.Id, onboardingEntity.Name, step.Reason } };
+
+                    if (Reason == null)
+                    {
+                        // Completion webhook
+                        _webHookManager.CallRelatedWebhooks(WebhookEventType.EventType.STEP_COMPLETED, data);
+
+                        var stepCount = _context.OnboardingSteps.Count(s => s.OnboardingId == OnboardingId);
+                        var completionAnalyticsCount = _context.OnboardingStepAnalytics.Count(s => s.OnboardingId == OnboardingId && s.UserId == UserId && s.Type == Enums.FeedbackType.Type.COMPLETED);
+
+                        if (stepCount == completionAnalyticsCount)
+                        {
+                            // Add analytics record for onboarding completion
+                            var onboardingAnalytics = new OnboardingAnalytics()
+                            {
+                                UserID = UserId,
+                                OnboardingId = OnboardingId,
+                                Type = Enums.OnboardingType.OnboardingTypeEnum.COMPLETED,
+                                TimeStamp = DateTime.Now
+                            };
+                            _context.OnboardingAnalytics.Add(onboardingAnalytics);
+
+                            // Call the webhook for completed onboarding
+                            var webhookData = new { OnboardingId, UserId };
+                            _webHookManager.CallRelatedWebhooks(WebhookEventType.EventType.SOP_COMPLETED, webhookData);
+                        }
+                    }
+                    else
+                    {
+                        
+                        #region Send out body parameters to trigger Email
+                        var config = AdminActionsController.GetSystemSettingsConfig();
+                        try
+                        {
+                            var requestDocutmentionEmails = config.FeatureManagement.RequestDocumentionEmails;
+
+                            var propagatingData = new JObject();
+                            propagatingData["STEP_URL"] = $"{HttpContext.Request.Scheme}://{HttpContext.Request.Host}/pages/pdf-view?oid={OnboardingId}&stepId={StepId}";
+                            propagatingData["EMAIL"] = UserId;
+                            propagatingData["COMMENT"] = Reason ?? string.Empty;
+
+
+                            var notifyEmailResponse = EmailManager.SendEmailWithTemplate(requestDocutmentionEmails, "[MelvoVel] A step has been flagged.", "StepFlagged", propagatingData);
+                        }
+                        catch (Exception ex)
+                        {
+                            Log.Error("[EMAIL] Error sending webhook email.");
+                        }
+                        #endregion
+
+                        // Flag webhook
+                        _webHookManager.CallRelatedWebhooks(WebhookEventType.EventType.STEP_FLAGGED, data);
+
+                    }
+                }
+                catch (Exception webhookEx)
+                {
+                    // Log webhook errors but don't fail the main operation
+                    Console.WriteLine("Error in OnboardingStep webhook: " + webhookEx.Message);
+                }
+
+                await _context.SaveChangesAsync();
+                return Ok();
+            }
+            catch (Exception ex)
+            {
+                return BadRequest(ex);
+            }
+        }
+
+
+        [Authorize]
+        [HttpPost("api/analytics/ResolveFlaggedStep")]
+        public async Task<IActionResult> ResolveFlaggedStep(string resolveComment, int stepId, bool notify_reporter)
+        {
+            try
+            {
+                string userEmail = (User.FindFirst(ClaimTypes.Email)?.Value);
+                if (userEmail == null)
+                {
+                    return Forbid();
+                }
+
+                var step = await _context.OnboardingStepAnalytics.FirstOrDefaultAsync(osp=> osp.Id == stepId);
+                step.ResolvedBy = userEmail;
+                step.Resolved = true;
+                step.ResolvedComment = resolveComment;
+
+                await _context.SaveChangesAsync();
+                if (notify_reporter)
+                {
+                    JObject requestObject = JObject.FromObject(new
+                    {
+                        Body = $@"
+                            <p style='font-size:14px; color:#333;'>
+                                A step you reported recently was resolved with the following comment:
+                            </p>
+                            <div style='border:1px solid #ccc; padding:15px; border-radius:5px; background-color:#f9f9f9; font-size:14px; color:#000;'>
+                                <div style='margin-bottom:15px;'>{resolveComment}</div>
+                                <a href='{HttpContext.Request.Scheme}://{HttpContext.Request.Host}/pages/pdf-view?oid={step.OnboardingId}&stepId={step.StepId}'
+                                   style='font-size:14px; color:#633c92; text-decoration:underline; display:inline-block;'>
+                                    View Step
+                                </a>
+                            </div>
+                        ",
+                        Host = HttpContext.Request.Host,
+                        DisplayedAction = "Cool | Not cool"
+                    });
+
+
+                    _ = Task.Run(() =>
+                    {
+                    try
+                    {
+                        var sendEmail = EmailManager.SendEmailWithTemplate(
+                            new List<string> { step.UserId },
+                            "[MelvoVel] A step you reported has been recently resolved",
+                            "StepResolved",
+                            requestObject
+                        );
+                    }
+                    catch
+                    {
+                        }
+                    });
+                }
+
+                return Ok();
+            }
+            catch (Exception ex)
+            {
+                return BadRequest(ex);
+            }
+        }
+
+        [Authorize]
+        [HttpGet("api/analytics/GetOnboardingData")]
+        public async Task<IActionResult> GetOnboardingData([FromQuery]int OnboardingType, int SelectedMonth)
+        {
+
+            var userId = User.FindFirst("id")?.Value;
+
+            if (userId == null)
+                return Forbid();
+
+            if (!ModelState.IsValid) return BadRequest(ModelState);
+
+            var startDate = new DateTime(DateTime.Now.Year, SelectedMonth, 1);
+            var endDate = startDate.AddMonths(1).AddDays(-1);
+
+            // Designated cluture
+            var culture = CultureInfo.CurrentCulture;
+            var calendar = culture.Calendar;
+
+            var week = calendar.GetWeekOfYear(startDate, culture.DateTimeFormat.CalendarWeekRule, culture.DateTimeFormat.FirstDayOfWeek);
+            var weekEnd = calendar.GetWeekOfYear(endDate, culture.DateTimeFormat.CalendarWeekRule, culture.DateTimeFormat.FirstDayOfWeek);
+            var weekList = Enumerable.Range(week, weekEnd - week + 1).ToList();
+
+            var opened = _context.OnboardingStepAnalytics
+                .Where(s => s.Type == Enums.FeedbackType.Type.BLOCKED && (s.Timestamp >= startDate && s.Timestamp <= endDate))
+                .ToList();
+
+            var tasksByWeek = opened
+                .GroupBy(t => calendar.GetWeekOfYear(t.Timestamp, culture.DateTimeFormat.CalendarWeekRule, culture.DateTimeFormat.FirstDayOfWeek))
+                .OrderBy(g => g.Key)
+                .Select(g => new WeekCountDTO{WeekNumber = g.Key, Count = g.Count()})
+                .ToList();
+
+            var openedPerWeek = weekList.Select(week => new WeekCountDTO {WeekNumber = week, Count = tasksByWeek.Any(w => w.WeekNumber == week) ? tasksByWeek.FirstOrDefault(w => w.WeekNumber == week).Count : 0}).ToList();
+
+            var data = new OnboardingDataDTO
+            {
+                NumberOfOpenedOrClosedOnboardings = tasksByWeek.Sum(t => t.Count),
+                OpenedPerWeek = openedPerWeek
+            };
+
+            return Ok(data);
+        }
+
+        [Authorize]
+        [HttpGet("api/analytics/GetFlaggedData")]
+        public async Task<IActionResult> GetFlaggedData( int SelectedMonth)
+        {
+            var userId = User.FindFirst("id")?.Value;
+
+            if (userId == null)
+                return Forbid();
+
+            if (!ModelState.IsValid) return BadRequest(ModelState);
+
+            var startDate = new DateTime(DateTime.Now.Year, SelectedMonth , 1);
+            var endDate = startDate.AddMonths(1).AddDays(-1);
+
+            // Designated cluture
+            var culture = CultureInfo.CurrentCulture;
+            var calendar = culture.Calendar;
+
+            var week = calendar.GetWeekOfYear(startDate, culture.DateTimeFormat.CalendarWeekRule, culture.DateTimeFormat.FirstDayOfWeek);
+            var weekEnd = calendar.GetWeekOfYear(endDate, culture.DateTimeFormat.CalendarWeekRule, culture.DateTimeFormat.FirstDayOfWeek);
+            var weekList = Enumerable.Range(week, weekEnd - week + 1).ToList();
+
+            var flagged = _context.OnboardingStepAnalytics
+                .Where(s =>  s.Type == FeedbackType.Type.BLOCKED && (s.Timestamp >= startDate && s.Timestamp <= endDate))
+                .ToList();
+
+            var flagsByWeek = flagged
+               .GroupBy(t => calendar.GetWeekOfYear(t.Timestamp, culture.DateTimeFormat.CalendarWeekRule, culture.DateTimeFormat.FirstDayOfWeek))
+               .OrderBy(g => g.Key)
+               .Select(g => new WeekCountDTO { WeekNumber = g.Key, Count = g.Count() })
+               .ToList();
+
+            var flaggedPerWeek = weekList.Select(week => new WeekCountDTO { WeekNumber = week, Count = flagsByWeek.Any(w => w.WeekNumber == week) ? flagsByWeek.FirstOrDefault(w => w.WeekNumber == week).Count : 0 }).ToList();
+
+            var data = new OnboardingDataDTO
+            {
+                NumberOfOpenedOrClosedOnboardings = flagsByWeek.Sum(t => t.Count),
+                OpenedPerWeek = flaggedPerWeek
+            };
+             
+            return Ok(data);
+        }
+
+        [Authorize]
+        [HttpGet("api/analytics/GetEngagedUsers")]
+        public async Task<IActionResult> GetEngagedUsers(int SelectedMonth)
+        {
+            var userId = User.FindFirst("id")?.Value;
+
+            if (userId == null)
+                return Forbid();
+
+            if (!ModelState.IsValid) return BadRequest(ModelState);
+
+            var startDate = new DateTime(DateTime.Now.Year, SelectedMonth, 1);
+            var endDate = startDate.AddMonths(1).AddDays(-1);
+
+            // Designated cluture
+            var culture = CultureInfo.CurrentCulture;
+            var calendar = culture.Calendar;
+
+            var week = calendar.GetWeekOfYear(startDate, culture.DateTimeFormat.CalendarWeekRule, culture.DateTimeFormat.FirstDayOfWeek);
+            var weekEnd = calendar.GetWeekOfYear(endDate, culture.DateTimeFormat.CalendarWeekRule, culture.DateTimeFormat.FirstDayOfWeek);
+            var weekList = Enumerable.Range(week, weekEnd - week + 1).ToList();
+
+            var opened = _context.OnboardingStepAnalytics
+                .Where(s => s.Type == FeedbackType.Type.COMPLETED && (s.Timestamp >= startDate && s.Timestamp <= endDate))
+                .ToList();
+
+            var tasksByWeekAll = opened
+                .GroupBy(t => calendar.GetWeekOfYear(t.Timestamp, culture.DateTimeFormat.CalendarWeekRule, culture.DateTimeFormat.FirstDayOfWeek))
+                .OrderBy(g => g.Key)
+                .Select(g => new WeekCountDTO { WeekNumber = g.Key, Count = g.Count() })
+                .ToList();
+
+            var openedPerWeekAll = weekList.Select(week => new WeekCountDTO { WeekNumber = week, Count = tasksByWeekAll.Any(w => w.WeekNumber == week) ? tasksByWeekAll.FirstOrDefault(w => w.WeekNumber == week).Count : 0 }).ToList();
+
+
+            // Unique
+
+            var userIdGroups = opened.GroupBy(x => x.UserId).ToList();
+
+            // adding unique weeks
+            var scaffold = userIdGroups.ToDictionary(
+                u => u.Key,
+                u => weekList.ToDictionary(w => w, w => 0)
+            );
+
+            foreach (var group in userIdGroups)
+            {
+                foreach (var onboarding in group)
+                {
+                    int weekOfYear = calendar.GetWeekOfYear(
+                        onboarding.Timestamp,
+                        culture.DateTimeFormat.CalendarWeekRule,
+                        culture.DateTimeFormat.FirstDayOfWeek
+                    );
+
+                    if (scaffold[group.Key].ContainsKey(weekOfYear))
+                    {
+                        scaffold[group.Key][weekOfYear]++;
+                    }
+                 }
+            }
+
+            var tasksByWeekUnique = scaffold
+                .Values
+                .SelectMany(weeks => weeks.Where(w => w.Value > 0).Select(w => w.Key))
+                .GroupBy(weekNumber => weekNumber)
+                .Select(group => new WeekCountDTO { WeekNumber = group.Key, Count = group.Count() })
+                .ToList();
+
+            var openedPerWeekUnique = weekList.Select(week => new WeekCountDTO { WeekNumber = week, Count = tasksByWeekUnique.Any(w => w.WeekNumber == week) ? tasksByWeekUnique.FirstOrDefault(w => w.WeekNumber == week).Count : 0 }).ToList();
+
+            var dataAll = new OnboardingDataDTO
+            {
+                NumberOfOpenedOrClosedOnboardings = tasksByWeekAll.Sum(t => t.Count),
+                OpenedPerWeek = openedPerWeekAll
+            };
+
+            var dataUnique = new OnboardingDataDTO
+            {
+                NumberOfOpenedOrClosedOnboardings = tasksByWeekUnique.Sum(t => t.Count),
+                OpenedPerWeek = openedPerWeekUnique
+            };
+
+            return Ok(new { allCompletedOnboardings = dataAll, uniqueCompletedOnboardings = dataUnique});
+        }
+
+        [Authorize]
+        [HttpGet("api/analytics/GetLatestOnboardings")]
+        public async Task<IActionResult> GetLatestOnboardings(int type = 1)
+        {
+            try
+            {
+                var onboardingsWithAnalytics = await (
+                    from analytics in _context.OnboardingAnalytics
+                    join onboarding in _context.Onboardings on analytics.OnboardingId equals onboarding.Id
+                    join owner in _context.Users on onboarding.Owner equals owner.Id into ownerGroup
+                    from owner in ownerGroup.DefaultIfEmpty()
+                    join role in _context.Roles on onboarding.Role equals role.Id into roleGroup
+                    from role in roleGroup.DefaultIfEmpty()
+                    where
+                        analytics.TimeStamp >= new DateTime(DateTime.Now.Year, 1, 1) &&
+                        analytics.TimeStamp <= new DateTime(DateTime.Now.Year, 12, 31, 23, 59, 59) &&
+                        analytics.Type == (Enums.OnboardingType.OnboardingTypeEnum)type
+                    group new { analytics, owner, role } by onboarding.Id into g
+                    select new LatestOnboardingDTO
+                    {
+                        name = g.First().role.Name,
+                        startDate = g.First().analytics.TimeStamp.Date,
+                        numberOfSteps = g.Count()
+                    })
+                    .ToListAsync();
+
+                var onboardingsWithoutAnalytics = (
+                        from onboarding in _context.Onboardings
+                        where !(
+                            (from analytics in _context.OnboardingAnalytics
+                             where
+                                 analytics.TimeStamp >= new DateTime(DateTime.Now.Year, 1, 1) &&
+                                 analytics.TimeStamp <= new DateTime(DateTime.Now.Year, 12, 31, 23, 59, 59)
+                             select analytics.OnboardingId)
+                             .Contains(onboarding.Id)
+                        )
+                        group onboarding by onboarding.Id
+                        into g
+                        select new LatestOnboardingDTO
+                        {
+                            name = g.Max(x => x.Name),
+                            startDate = g.Max(x => x.UpdatedDate).Date,
+                            numberOfSteps = 0
+                        })
+                    .ToList();
+
+                var result = onboardingsWithAnalytics.Concat(onboardingsWithoutAnalytics).ToList();
+
+                return Ok(result);
+            }
+            catch (Exception ex)
+            {
+                return BadRequest(ex);
+            }
+        }
+
+        [Authorize]
+        [HttpGet("api/analytics/GetOnboardingsByRole")]
+        public async Task<IActionResult> GetOnboardingsByRole(string? roleId = null)
+        {
+            try
+            {
+                var onboardingsWithAnalytics = await (from analytics in _context.OnboardingAnalytics
+                                                      where analytics.TimeStamp >= new DateTime(DateTime.Now.Year, 1, 1) &&
+                                                      analytics.TimeStamp <= new DateTime(DateTime.Now.Year, 12, 31, 23, 59, 59)
+                                                      join onboarding in _context.Onboardings on analytics.OnboardingId equals onboarding.Id into onboardingGroup
+                                                      from onboarding in onboardingGroup.DefaultIfEmpty()
+                                                      where !string.IsNullOrEmpty(roleId) ? onboarding.Role == roleId : true
+                                                      join owner in _context.Users on onboarding.Owner equals owner.Id into ownerGroup
+                                                      from owner in ownerGroup.DefaultIfEmpty()
+                                                      join role in _context.Roles on onboarding.Role equals role.Id into roleGroup
+                                                      from role in roleGroup.DefaultIfEmpty()
+                                                      group new { analytics, onboarding, owner, role } by analytics.OnboardingId into g
+                                                      select new OnboardingsByRoleDTO
+                                                      {
+                                                          Name = g.First().owner != null 
+                                                              ? (string.IsNullOrWhiteSpace(g.First().owner.DisplayName)
+                                                              ? ((string.IsNullOrWhiteSpace(g.First().owner.FirstName) && string.IsNullOrWhiteSpace(g.First().owner.LastName)) 
+                                                                  ? $"{g.First().owner.Email}"
+                                                                  : $"{g.First().owner.FirstName} {g.First().owner.LastName}")
+                                                              : g.First().owner.DisplayName) : $"User id {g.First().analytics.UserID}",
+                                                          Role = g.First().role.Name,
+                                                          Created = g.Min(x => x.analytics.TimeStamp).Date,
+                                                          NumberOfSteps = _context.OnboardingAnalytics
+                                                          .Count(x => x.OnboardingId == g.First().analytics.OnboardingId && x.UserID == g.First().analytics.UserID)
+                                                      })
+                                          .ToListAsync();
+
+
+                var onboardingsWithoutAnalytics = await (from onboarding in _context.Onboardings
+                                                         where !((
+                                                             from analytics in _context.OnboardingAnalytics
+                                                             where analytics.TimeStamp >= new DateTime(DateTime.Now.Year, 1, 1) &&
+                                                             analytics.TimeStamp <= new DateTime(DateTime.Now.Year, 12, 31, 23, 59, 59)
+                                                             select analytics.OnboardingId
+                                                         ).Contains(onboarding.Id))
+                                                         join owner in _context.Users on onboarding.Owner equals owner.Id into ownerGroup
+                                                         from owner in ownerGroup.DefaultIfEmpty()
+                                                         join role in _context.Roles on onboarding.Role equals role.Id into roleGroup
+                                                         from role in roleGroup.DefaultIfEmpty()
+                                                         where !string.IsNullOrEmpty(roleId) ? onboarding.Role == roleId : true
+                                                         select new OnboardingsByRoleDTO
+                                                         {
+                                                             Name = owner != null
+                                                              ? (string.IsNullOrWhiteSpace(owner.DisplayName)
+                                                              ? ((string.IsNullOrWhiteSpace(owner.FirstName) && string.IsNullOrWhiteSpace(owner.LastName))
+                                                                  ? $"{owner.Email}"
+                                                                  : $"{owner.FirstName} {owner.LastName}")
+                                                              : owner.DisplayName) : $"User id {onboarding.Owner}",
+                                                             Role = role.Name,
+                                                             Created = onboarding.UpdatedDate.Date,
+                                                             NumberOfSteps = 0
+                                                         }).ToListAsync();
+
+                var result = onboardingsWithAnalytics.Concat(onboardingsWithoutAnalytics);
+
+                return Ok(result);
+            }
+            catch (Exception ex)
+            {
+                return BadRequest(ex);
+            }
+        }
+
+        [Authorize]
+        [HttpPost("api/analytics/GetUserWithMostaCompletedOnboardings")]
+        public async Task<IActionResult> GetUserWithMostaCompletedOnboardings([FromBody] HeatMapFilters filters)
+        {
+            try
+            {
+                // pre-filter good users
+                var allAnalytics = await _context.OnboardingAnalytics.Where(x => filters.RoleId == null ? true : _context.Onboardings.Any(onb => onb.Id == x.OnboardingId && onb.Role == filters.RoleId)).ToListAsync();
+                var validUserIdsByCount = allAnalytics.Where(x => x.Type == Enums.OnboardingType.OnboardingTypeEnum.COMPLETED).GroupBy(x => x.UserID).Select(x => new { key = x.Key, count = x.Count() }).OrderByDescending(x => x.count).Select(x => x.key).Take(30).ToHashSet();
+                var validUserIdsByLogin = (await _context.Users.Where(x => validUserIdsByCount.Contains(x.Id) && x.LastLoginDate >= filters.StartDate && x.LastLoginDate <= filters.EndDate).ToListAsync()).Select(x => x.Id).ToHashSet();
+
+
+                var e = await _context.OnboardingAnalytics
+                .Where(x => x.TimeStamp >= filters.StartDate && x.TimeStamp <= filters.EndDate && validUserIdsByLogin.Contains(x.UserID))
+                .ToListAsync();
+
+                var taskIds = e.Select(t=>t.OnboardingId).ToHashSet();
+                var ali = await _context.Onboardings.Where(x=> taskIds.Contains(x.Id)).ToListAsync();
+                var tslt = new List<TempUserDTO>();
+                
+                var ew = e
+                    .GroupBy(x => x.UserID)
+                    .Select(g => new
+                    {
+                        UserId = g.Key,
+                        CompletedOnboardings = g.Count(x => x.Type == Enums.OnboardingType.OnboardingTypeEnum.COMPLETED)
+                    })
+                    .OrderByDescending(x => x.CompletedOnboardings)
+                    .Take(30)
+                    .ToList().Select(x => { 
+                        var user = _context.Users.FirstOrDefault(u => u.Id == x.UserId); 
+                        
+                        tslt.Add(new TempUserDTO() 
+                        {
+                            UserName = user.UserName,
+                            FirstName = user.FirstName,
+                            LastName = user.LastName,
+                            Email = user.Email,
+                            DisplayName = user.DisplayName
+                        });
+
+                        return new UserWithMostaCompletedOnboardingsDTO { 
+                        
+                            Name = GetFriendlyUserName(tslt.FirstOrDefault(u => u.Email == user.Email) ) ?? "", 
+                            completedOnboardings = x.CompletedOnboardings, 
+                            achievments = x.CompletedOnboardings / ali.Count, 
+                            noOfAchievments = ali.Count - x.CompletedOnboardings, 
+                            userActibvityLevel = 10 };
+                    })
+                    .ToList();
+
+                return Ok(ew);
+            }
+            catch (Exception ex)
+            {
+                return BadRequest(ex);
+            }
+        }
+
+        [Authorize]
+        [HttpPost("api/analytics/GetHeatMapAndMetricsData")]
+        public async Task<IActionResult> GetHeatMapAndMetricsData([FromBody] HeatMapFilters heatMapFilters)
+        {
+
+            try
+            {
+                List<int> scopeOnboardings = new();
+                if(heatMapFilters.RoleId == null)
+                {
+                    scopeOnboardings = await _context.Onboardings.Where(x => x.SoftDelete == 0).Select(x => x.Id).ToListAsync();
+                }
+                else
+                {
+                    scopeOnboardings = await _context.Onboardings.Where(x => x.Role == heatMapFilters.RoleId && x.SoftDelete == 0).Select(x => x.Id).ToListAsync();
+                }
+
+                var allAnalytics = await _context.OnboardingAnalytics
+                    .Where(x => scopeOnboardings.Contains(x.OnboardingId) && x.TimeStamp >= heatMapFilters.StartDate && x.TimeStamp <= heatMapFilters.EndDate)
+                    .ToListAsync();
+
+                var userIds = allAnalytics.Select(x => x.UserID).ToHashSet();
+
+                var userIdsInTime = (await _context.Users.Where(x => userIds.Contains(x.Id) && x.LastLoginDate >= heatMapFilters.StartDate && x.LastLoginDate <= heatMapFilters.EndDate).Select(x => x.Id).ToListAsync()).ToHashSet();
+
+                var inTimeAnalytics = allAnalytics.Where(x => userIdsInTime.Contains(x.UserID)).ToList();
+
+                var userIdsByRole = await _context.Users.Where(x => userIdsInTime.Contains(x.Id) &&
+                                                (!heatMapFilters.LastLoginDays.HasValue ||
+                                                x.LastLoginDate >= DateTime.Now.AddDays((double)heatMapFilters.LastLoginDays)))
+                                                .Select(x => x.Id)
+                                                .ToListAsync();
+
+                var finalAnalytics = inTimeAnalytics.Where(x => userIdsByRole.Contains(x.UserID)).ToList();
+
+                var users = new Dictionary<string, List<OnboardingStatus>>();
+                var onboardingIds = finalAnalytics.Select(x => x.OnboardingId).ToHashSet().Order();
+                
+                var usersByOnboardings = finalAnalytics.GroupBy( x=> x.UserID).Select( y => new {k = y.Key, v = y.Select(z=>z.OnboardingId) }).ToDictionary( q => q.k, q => q.v);
+
+                foreach (var userIdAndTask in usersByOnboardings)
+                {
+                    var userStatuses = new List<OnboardingStatus>();
+
+                    foreach(var o_id in onboardingIds)
+                    {
+                        if(userIdAndTask.Value.Contains(o_id))
+                        {
+                            userStatuses.Add(new OnboardingStatus() { UserId = userIdAndTask.Key, OnbardingId = o_id });
+                        }
+                        else
+                        {
+                            userStatuses.Add(new OnboardingStatus() { UserId = userIdAndTask.Key, OnbardingId = o_id, IsFinished = true });
+                        }
+                    }
+
+                    users.Add(userIdAndTask.Key, userStatuses);
+                }
+
+                var heatTable = new List<HeatMapTable>();
+
+                foreach (var userIdTasks in users)
+                {
+                    var heatMapRow = new HeatMapTable();
+
+                    var userName = await _context.Users.Where(x => x.Id == userIdTasks.Key).FirstOrDefaultAsync();
+
+                    heatMapRow.UserName = GetFriendlyUserName(new TempUserDTO() {UserName = userName.UserName, FirstName = userName.FirstName, LastName = userName.LastName, Email = userName.Email, DisplayName = userName.DisplayName });
+
+                    foreach (var value in userIdTasks.Value)
+                    {
+                        var allAnalyticsForOnboardingAndUser = finalAnalytics
+                            .Where(x => x.OnboardingId == value.OnbardingId && x.UserID == value.UserId)
+                            .OrderByDescending(x => x.Type)
+                            .ToList();
+                        if (value.IsFinished == true)
+                        {
+                            heatMapRow.TaskStatuses.Add(new HeatMapCell()
+                            {
+                                Value = 4,
+                                HoverInfo = $"{heatMapRow.UserName}'s task status was never recorded."
+                            });
+                        } 
+                        else if (allAnalyticsForOnboardingAndUser.Any(x => x.Type == Enums.OnboardingType.OnboardingTypeEnum.COMPLETED))
+                        {
+                            heatMapRow.TaskStatuses.Add(new HeatMapCell()
+                            {
+                                Value = 5,
+                                HoverInfo = $"{heatMapRow.UserName} has completed this Onboarding."
+                            });
+                        }
+                        else
+                        {
+                            heatMapRow.TaskStatuses.Add(new HeatMapCell()
+                            {
+                                Value = 1,
+                                HoverInfo = $"{heatMapRow.UserName} has opened this Onboarding but hasn't completed."
+                            });
+                        }
+                    }
+
+                    heatTable.Add(heatMapRow);
+                }
+
+                return Ok(new { heatMapData = heatTable, metricsData = await GetFeedbackStatisticsData(heatMapFilters, userIdsByRole) });
+            }
+            catch (Exception ex)
+            {
+                return BadRequest(ex);
+            }
+        }
+
+        private object GetFriendlyUserName(TempUserDTO u)
+        {
+            if (string.IsNullOrWhiteSpace(u.FirstName) && string.IsNullOrWhiteSpace(u.LastName))
+            {
+                return u.UserName;
+            }
+
+            return u.FirstName + " " + u.LastName;
+
+        }
+
+        private int MapStatusToValue(Enums.OnboardingType.OnboardingTypeEnum status)
+        {
+            if (status == Enums.OnboardingType.OnboardingTypeEnum.OPENED)
+            {
+                return 1;
+            }
+            else if (status == Enums.OnboardingType.OnboardingTypeEnum.COMPLETED)
+            {
+                return 5;
+            }
+            else
+            {
+                return 0;
+            }
+        }
+
+        [HttpPost("api/analytics/GetLatestSteps")]
+        public async Task<IActionResult> GetLatestSteps([FromBody] HeatMapFilters filters, [FromQuery] int? type = null, int? skip = null, int? take = null)
+        {
+            try
+            {
+                var query =
+                        from step in _context.OnboardingStepAnalytics
+                        join onboarding in _context.Onboardings on step.OnboardingId equals onboarding.Id
+                        join owner in _context.Users on onboarding.Owner equals owner.Id into ownerGroup
+                        from owner in ownerGroup.DefaultIfEmpty()
+                        join role in _context.Roles on onboarding.Role equals role.Id into roleGroup
+                        from role in roleGroup.DefaultIfEmpty()
+                        join resolver in _context.Users on step.ResolvedBy equals resolver.Id into resolverGroup
+                        from resolver in resolverGroup.DefaultIfEmpty()
+                        let ingame_reporter = _context.Users
+                            .Where(u => u.UserName == step.UserId)
+                            .FirstOrDefault()
+                        where step.Timestamp >= filters.StartDate &&
+                              step.Timestamp <= filters.EndDate &&
+                              step.Type != FeedbackType.Type.COMPLETED &&
+                              step.Type != FeedbackType.Type.VIEW &&
+                              (type == null || step.Type == (FeedbackType.Type)type)
+                                    && (filters.RoleId == null || onboarding.Role == filters.RoleId) 
+                        select new
+                        {
+                            stepName = onboarding.Name,
+                            stepFlag = (int)step.Type,
+                            FileName = onboarding.FileName,
+                            timestamp = step.Timestamp,
+                            resolved = step.Resolved,
+                            sender = owner ?? ingame_reporter,
+                            stepComment = step.Reason,
+                            stepIndex = filters.StepStatuses.StepId,
+                            resolvedComment = (step.ResolvedComment != null) ? step.ResolvedComment : "",
+                            resolver = (step.ResolvedBy != null && step.ResolvedBy.Contains("@")) ? step.ResolvedBy : resolver.Email,
+                            id = step.Id,
+                            onboardingId = step.OnboardingId,
+                            stepId = step.StepId,
+                            stepReport = step,
+                            role
+                        };
+
+                if (filters.StepStatuses.Value != 4 && filters.StepStatuses.Value != null && filters.StepStatuses.UserId != null && filters.StepStatuses.OnboardingId != null)
+                {
+                    query = query.Where(x => x.stepId == filters.StepStatuses.StepId);
+                }
+
+                var totalCount = await query.CountAsync();
+                var hasMoreData = totalCount > (skip + take);
+
+                var step_analytics = await query
+                    .OrderByDescending(x => x.timestamp)
+                    .Skip(skip ?? 0)
+                    .Take(take ?? 5)
+                    .ToListAsync();
+
+                var result = new List<Dictionary<string, object>>();
+                foreach (var step in step_analytics)
+                {   
+                    result.Add(new Dictionary<string, object>
+                    {
+                        { "taskName", step.stepName },
+                        { "flag", step.stepFlag },
+                        { "time", step.timestamp.ToString("dd.MM.yyyy HH:mm") },
+                        { "reportedBy", GetFriendlyUserName(new TempUserDTO() { UserName = step.sender.UserName, FirstName = step.sender.FirstName, LastName = step.sender.LastName, Email = step.sender.Email, DisplayName = step.sender.DisplayName }) },
+                        { "fileName", step.FileName },
+                        { "stepNo", step.stepIndex },
+                        { "id", step.id },
+                        { "stepComment", step.stepComment },
+                        { "resolved", step.resolved ? 1 : 0 },
+                        { "resolvedComment", step.resolvedComment },
+                        { "resolver", step.resolver },
+                        { "svod", step.role.Name },
+                        { "stepUrl", $"/pages/pdf-view?oid={step.onboardingId}&stepId={step.stepId}" },
+                        { "hasMoreData", hasMoreData }
+                    });
+                }
+                return Ok(result);
+            }
+            catch (Exception ex)
+            {
+                return BadRequest(ex);
+            }
+        }
+
+        [HttpPost("api/analytics/GetFeedbackStatisticsData")]
+        public async Task<IActionResult> GetFeedbackStatisticsData([FromBody] HeatMapFilters filters)
+        {
+            FeedbackStatisticsData data;
+
+            try
+            {
+                data = await GetFeedbackStatisticsData(filters, null);
+            }
+            catch(Exception ex)
+            {
+                return BadRequest(ex);
+            }
+            
+            return Ok(data);
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace TormeVan.Migrations
+{
+    public partial class RawOnboardingColumn : Migration
+    {
+    }
+}

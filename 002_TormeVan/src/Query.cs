@@ -1,0 +1,486 @@
+#nullable enable
+
+using System;
+using System.Collections.Generic;
+using HotChocolate;
+using System.Linq;
+
+using System.Linq.Expressions;
+using System.Security.Claims;
+using System.Text;
+using System.Threading.Tasks;
+using HotChocolate.Data;
+using HotChocolate.Resolvers;
+using HotChocolate.Types;
+
+using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Caching.Memory;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Primitives;
+using Serilog;
+
+using TormeVan.Data;
+using TormeVan.Enums;
+using TormeVan.Enums.OnboardingType;
+using TormeVan.Enums.ShareObjectType;
+using TormeVan.Models;
+using TormeVan.Secuirty;
+using TormeVan.Services;
+using TormeVan.Secuirty.LDAP;
+
+namespace TormeVan
+{
+    public class Query
+    {
+        private IConfiguration _config;
+
+        public Query(IConfiguration config)
+        {
+            _config = config;
+        }
+
+        [UseFiltering]
+        [UseSorting]
+
+        public List<Onboarding> Onboardings([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext, [Service] IMemoryCache memoryCache, HttpContext context)
+        {
+            var result = CacheManager.GraphQLWithMemCache<Onboarding>(() =>
+                    dbContext.Onboardings.Include("OnboardingSteps").ToList(), "Onboardings")
+                .ApplyCurrentUserPermissions(dbContext, memoryCache);
+            GetStatsForUserAndOnboarding(result, dbContext, context);
+            return result;
+        }
+
+        [UseFiltering]
+        [UseSorting]
+
+        public List<OnboardingVersion> OnboardingsVersion([Service(ServiceKind.Resolver)] VersionHistoryDbContext versionContext, [Service] IMemoryCache memoryCache, HttpContext context, IResolverContext resolverContext)
+        {
+            var result = CacheManager.GraphQLWithMemCache<OnboardingVersion>(() => 
+                    versionContext.OnboardingVersions
+                        .OrderByDescending(x => x.MajorVersion)
+                        .ThenByDescending(x => x.MinorVersion).ToList(), "OnboardingsVersion");
+            return result;
+        }
+        
+        [UseFiltering]
+        [UseSorting]
+
+        public List<Onboarding> OnboardingsAndDrafts([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext, [Service(ServiceKind.Resolver)] VersionHistoryDbContext versionContext, [Service] IMemoryCache memoryCache, HttpContext context)
+        {
+            var result = CacheManager.GraphQLWithMemCache<Onboarding>(() =>
+            {
+                var onboardings = dbContext.Onboardings.Include("OnboardingSteps").ToList();
+                    
+                 var onboardingVersions = versionContext.OnboardingVersions
+                     .GroupBy(x => x.UniqueVersionId)
+                     .Select(g => g.OrderByDescending(x => x.MajorVersion)
+                         .ThenByDescending(x => x.MinorVersion)
+                         .First()) // Get the most recent version
+                     .ToList();
+
+                 // Convert OnboardingVersion to Onboarding and combine results
+                 var combinedResult = new List<Onboarding>();
+                 
+                 var combined = onboardings.Concat(onboardingVersions.Select(v => new Onboarding
+                     {
+                         Id = -1,
+                         Name = v.Name,
+                         Description = v.Description,
+                         RawContent = v.RawContent ?? "",
+                         MajorVersion = v.MajorVersion,
+                         MinorVersion = v.MinorVersion,
+                         Properties = v.Properties,
+                         UniqueVersionId = v.UniqueVersionId,
+                         LastModified = v.LastModified
+                     }))
+                     .GroupBy(x => x.UniqueVersionId ?? Guid.Empty).ToList();
+                 
+                 foreach (var o in combined)
+                 {
+                     if(o.Key == Guid.Empty)
+                         combinedResult.AddRange(o);
+                     else
+                     {
+                         var first = o.OrderByDescending(x=>x.MajorVersion).ThenByDescending(x=>x.MinorVersion).First();
+                         combinedResult.Add(first);
+                     }
+                        
+                 }
+
+                return combinedResult;
+            }, "OnboardingsAndDrafts")
+                .ApplyCurrentUserPermissions(dbContext,  memoryCache);
+            
+            return result;
+        }
+        
+        [UseFiltering]
+        [UseSorting]
+
+        public IQueryable<OnboardingStep> OnboardingStep([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext)
+        {
+            var result = dbContext.OnboardingSteps.Include("Onboarding");
+            return result;
+        }
+
+        [UseFiltering]
+        [UseSorting]
+
+        public IQueryable<Space> Subspaces([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext)
+        {
+            return dbContext.Spaces.OrderBy(x=>x.OrdinalPosition);
+        }
+        
+        [UseFiltering]
+        [UseSorting]
+
+        public List<UserPref> UserPrefs([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext)
+        {
+            return dbContext.UserPrefs.ToList();
+        }
+        
+        [UseFiltering]
+        [UseSorting]
+
+        public IQueryable<OnboardingStepCriteria> OnboardingStepCriteria([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext)
+        {
+            return dbContext.OnboardingStepCriteria.Include("OnboardingStep").Include("OnboardingStep.Onboarding");
+        }
+        
+        [UseFiltering]
+        [UseSorting]
+
+        public IQueryable<OnboardingAnalytics> OnboardingAnalytics([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext)
+        {
+            return dbContext.OnboardingAnalytics;
+        }
+        
+        [UseFiltering]
+        [UseSorting]
+
+        public IQueryable<SavedAnalyticsQuery> SavedAnalyticsQuery([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext)
+        {
+            return dbContext.SavedAnalyticsQueries;
+        }
+        
+        [UseFiltering]
+        [UseSorting]
+
+        public IQueryable<Workflow> Workflows([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext)
+        {
+            return dbContext.Workflows;
+        }
+        
+        [UseFiltering]
+        [UseSorting]
+
+        public IQueryable<WorkflowStep> WorkflowSteps([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext)
+        {
+            return dbContext.WorkflowSteps;
+        }
+        
+        [UseFiltering]
+        [UseSorting]
+
+        public IQueryable<Space> Spaces([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext, [Service] IMemoryCache cache)
+        {
+            return dbContext.Spaces.ApplyCurrentUserPermissions(dbContext, cache);
+        }
+        
+        [UseFiltering]
+        [UseSorting]
+
+        public List<OnboardingsInSpace> OnboardingsInSpace([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext, [Service] IMemoryCache memoryCache, HttpContext httpContext)
+        {
+           var result = CacheManager.GraphQLWithMemCache(() => dbContext.OnboardingsInSpaces.Include("Onboarding").Include("Space")
+               .OrderBy(x=>x.OrdinalPosition).ToList(), "OnboardingsInSpace");
+           GetStatsForUserAndOnboarding(result, dbContext, httpContext);
+            return result;
+        }
+        
+        [UseFiltering]
+        [UseSorting]
+
+        public List<ApplicationSettings> ApplicationSettings([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext, [Service] IMemoryCache memoryCache, HttpContext httpContext)
+        {
+            var result = CacheManager.GraphQLWithMemCache(() => dbContext.ApplicationSettings.ToList(), "SpacePermissions");
+            return result;
+        }
+        
+        [UseFiltering]
+        [UseSorting]
+
+        public List<OnboardingsInSpace> OnboardingsInSpaceMinimalSteps([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext, [Service] IMemoryCache memoryCache, HttpContext httpContext)
+        {
+            var result = CacheManager.GraphQLWithMemCache(() =>
+            {
+                var result = dbContext.OnboardingsInSpaces.Include("Onboarding").Include("Space")
+                    .OrderBy(x => x.OrdinalPosition).ToList();
+                foreach (var onboardingInSpace in result)
+                {
+                    if (onboardingInSpace.Onboarding != null && string.IsNullOrWhiteSpace(onboardingInSpace.Onboarding.MinimalRawContent))
+                    {
+                        onboardingInSpace.Onboarding.CalculateRawContent();
+                    }
+                }
+
+                return result;
+            }, "OnboardingsInSpaceMinimalSteps");
+            GetStatsForUserAndOnboarding(result, dbContext, httpContext);
+            return result;
+        }
+
+        private void GetStatsForUserAndOnboarding(List<OnboardingsInSpace> result, ApplicationDbContext context, HttpContext httpContext)
+        {
+            var userId = httpContext.User.FindFirst(ClaimTypes.Email)?.Value?.ToLower();
+            var analytics = context.OnboardingAnalytics.Where(x => x.UserID != null && x.UserID.ToLower() == userId && x.Type == OnboardingTypeEnum.COMPLETED).Select(x => new OnboardingAnalytics
+            {
+                OnboardingId = x.OnboardingId,
+                UserID = x.UserID,
+                Type = x.Type
+            }).ToList();
+            result.ForEach(os =>
+            {
+              
+              os.CurrentUserStats = analytics.Where(x => os.OnboardingId == x.OnboardingId)
+                  .Select(x => x.Type).FirstOrDefault().ToString();
+            });
+            
+          
+        }
+         
+        
+        private void GetStatsForUserAndOnboarding(List<Onboarding> result, ApplicationDbContext context, HttpContext httpContext)
+        {
+            var userId = httpContext.User.FindFirst(ClaimTypes.Email)?.Value;
+            var analytics = context.OnboardingAnalytics.Where(x => x.UserID == userId && x.Type == OnboardingTypeEnum.COMPLETED).Select(x => new OnboardingAnalytics
+            {
+                OnboardingId = x.OnboardingId,
+                UserID = x.UserID,
+                Type = x.Type
+            }).ToList();
+            result.ForEach(os =>
+            {
+              
+              os.CurrentUserStats = analytics.Where(x => os.Id == x.OnboardingId)
+                  .Select(x => x.Type).FirstOrDefault().ToString();
+            });
+            
+          
+        }
+        
+        public IQueryable<AspNetRole> RolesWithUsers([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext)
+        {
+            return dbContext.AspNetRoles.Include("Users");
+        }
+        
+        [UseFiltering]
+        [UseSorting]
+
+        public IQueryable<AssignedItemsByRole> AssignedToRoleItems([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext)
+        {
+            return dbContext.AssignedItemsByRoles.Include("UserRole");
+        }
+        
+        
+        
+        [UseFiltering]
+        [UseSorting]
+
+        public GenericGQLResult<AspNetUser> Users(
+            [Service(ServiceKind.Resolver)] ApplicationDbContext dbContext,  
+            HttpContext context,
+            int? skip = 0, 
+            int? take = 10,
+            string? search = "",
+            string sortOrder = "",
+            string sortType = ""
+        )
+        {
+            var users = CacheManager.GraphQLWithMemCache<AspNetUser>(() =>
+            {
+                var ldap = new LdapAuthentication(_config);
+                var internalUsers = ldap.GetUsers();
+                var result = dbContext.Users.Include("Roles").ToList().Union(internalUsers).ToList();
+                return result;
+            }, "UsersWithRoles").OrderBy(u => u.UserName).ToList();
+            if (!string.IsNullOrWhiteSpace(search))
+            {
+                users = users.Where(u => u.FirstName?.ToLower().Contains(search.ToLower()) == true || 
+                                         u.LastName?.ToLower().Contains(search.ToLower()) == true ||
+                                         u.UserName?.ToLower().Contains(search.ToLower()) == true  ||
+                                         u.Email?.ToLower().Contains(search.ToLower()) == true ).ToList();
+                
+                if (users.Count == 0)
+                {
+                        var escapedSearch = EscapeLdapFilterValue(search);
+                        string ldapFilter = $@"
+                    (|  // OR condition
+                        (sAMAccountName=*{escapedSearch}*)  // Username contains
+                        (mail=*{escapedSearch}*)           // Email contains
+                        (givenName=*{escapedSearch}*)      // First name contains
+                        (sn=*{escapedSearch}*)             // Last name contains
+                    )";
+                
+                     
+                        var ldap = new LdapAuthentication(_config);
+                        var internalUsers = ldap.GetUsers(ldapFilter);
+                        internalUsers = internalUsers.Where(fu => users.Any(u => u.Email.ToLower() == fu.Email.ToLower()) == false).ToList();
+                        users.AddRange(internalUsers);
+                }
+            }
+            
+            switch (sortType)
+            {
+                case "lld":
+                    switch (sortOrder)
+                    {
+                        case "asc":
+                            users = users.OrderBy(x => x.LastLoginDate).ToList();
+                            break;
+                        case "desc":
+                            users = users.OrderByDescending(x => x.LastLoginDate).ToList();
+                            break;
+                    }
+                    break;
+                case "ctd":
+                    switch (sortOrder)
+                    {
+                        case "desc":
+                            users = users.OrderByDescending(x => x.Created).ToList();
+                            break;
+                        case "asc":
+                            users = users.OrderBy(x => x.Created).ToList();
+                            break;
+                    }
+                    break;
+            }
+            var result = new GenericGQLResult<AspNetUser>()
+            {
+                Result = users.Skip(skip ?? 0).Take(take!.Value).ToList(),
+                TotalCount = users.Count
+            };
+            
+            return result;
+        }
+
+        private static string EscapeLdapFilterValue(string value)
+        {
+            var builder = new StringBuilder();
+            foreach (var c in value)
+            {
+                switch (c)
+                {
+                    case '\\':
+                        builder.Append("\\5c");
+                        break;
+                    case '*':
+                        builder.Append("\\2a");
+                        break;
+                    case '(':
+                        builder.Append("\\28");
+                        break;
+                    case ')':
+                        builder.Append("\\29");
+                        break;
+                    case '\0':
+                        builder.Append("\\00");
+                        break;
+                    default:
+                        builder.Append(c);
+                        break;
+                }
+            }
+            return builder.ToString();
+        }
+        
+        public GenericGQLResult<SharedLinks> SpacePermissions(
+            [Service(ServiceKind.Resolver)] ApplicationDbContext dbContext,  
+            HttpContext context,
+            int? skip = 0, 
+            int? take = 10,
+            int? spaceId = -1,
+            string search = ""
+        )
+        {
+            var result = CacheManager.GraphQLWithMemCache<SharedLinks>(() =>
+                {
+                    var items = dbContext.SharedLinks.Where(s => s.TargetObjectId == spaceId && s.ShareObjectType == ShareObjectTypeEnum.SPACE).ToList();
+                    foreach (var item in items)
+                    {
+                        item.User = Users(dbContext, context, skip, int.MaxValue, item.TargetAudience?.ToLower(), "", "" )?.Result?.FirstOrDefault();
+                    }
+                    
+                    return items;
+                }, "SpacePermissions").ToList();
+            return new GenericGQLResult<SharedLinks>()
+            {
+                Result = result,
+                TotalCount = result.Count
+            };
+        }
+        
+        [UseFiltering]
+        [UseSorting]
+        
+        public async Task<List<Space>> LoadSpaces(int OnboardingId, [Service(ServiceKind.Resolver)] ApplicationDbContext context) 
+        {
+            try
+            {
+                var spacesQuery = await context.Spaces
+                    .OrderBy(s => s.Title)
+                    .Select(s => new Space {
+                        Id = s.Id,
+                        Title = s.Title,
+                        Description = s.Description,
+                        Icon = s.Icon,
+                        UrlName = s.UrlName,
+                        ParentId = s.ParentId,
+                        RootId = s.RootId,
+                        OrdinalPosition = s.OrdinalPosition,
+                        HideFromSidebar = s.HideFromSidebar,
+                        SubscriptionId = s.SubscriptionId,
+                        PaymentLink = s.PaymentLink,
+                        CertificateTitle = s.CertificateTitle,
+                        CertificateIcon = s.CertificateIcon,
+                        CertificateDescription = s.CertificateDescription,
+                        Subspaces = new List<Space>()
+                    })
+                    .ToListAsync();
+
+ 
+                var result = spacesQuery;
+                Log.Information($"Loaded {result.Count} spaces total");
+                return result;
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "QUERY");
+                throw;
+            }
+        }
+        
+        [UseFiltering]
+        public IQueryable<OnboardingDomain> OnboardingDomains([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext)
+        {
+            return dbContext.OnboardingDomains;
+        }
+        
+        [UseFiltering]
+        [UseSorting]
+
+        public IQueryable<OnboardingSchedule> OnboardingSchedulesEndpoint([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext)
+        {
+            return dbContext.OnboardingSchedules;
+        }
+        
+        public class GenericGQLResult<T>
+        {
+            public int TotalCount { get; set; }
+            
+            public List<T> Result { get; set; }
+        }
+    }
+}

@@ -22,11 +22,10 @@ using Serilog;
 
 using TormeVan.Data;
 using TormeVan.Enums;
-using TormeVan.Enums.OnboardingType;
-using TormeVan.Enums.ShareObjectType;
+using static TormeVan.Enums.OnboardingType;
+using static TormeVan.Enums.ShareObjectType;
 using TormeVan.Models;
 using TormeVan.Secuirty;
-using TormeVan.Services;
 using TormeVan.Secuirty.LDAP;
 
 namespace TormeVan
@@ -43,7 +42,7 @@ namespace TormeVan
         [UseFiltering]
         [UseSorting]
 
-        public List<Onboarding> Onboardings([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext, [Service] IMemoryCache memoryCache, HttpContext context)
+        public List<Onboarding> Onboardings([Service] ApplicationDbContext dbContext, [Service] IMemoryCache memoryCache, HttpContext context)
         {
             var result = CacheManager.GraphQLWithMemCache<Onboarding>(() =>
                     dbContext.Onboardings.Include("OnboardingSteps").ToList(), "Onboardings")
@@ -55,7 +54,7 @@ namespace TormeVan
         [UseFiltering]
         [UseSorting]
 
-        public List<OnboardingVersion> OnboardingsVersion([Service(ServiceKind.Resolver)] VersionHistoryDbContext versionContext, [Service] IMemoryCache memoryCache, HttpContext context, IResolverContext resolverContext)
+        public List<OnboardingVersion> OnboardingsVersion([Service] VersionHistoryDbContext versionContext, [Service] IMemoryCache memoryCache, HttpContext context, IResolverContext resolverContext)
         {
             var result = CacheManager.GraphQLWithMemCache<OnboardingVersion>(() => 
                     versionContext.OnboardingVersions
@@ -67,7 +66,7 @@ namespace TormeVan
         [UseFiltering]
         [UseSorting]
 
-        public List<Onboarding> OnboardingsAndDrafts([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext, [Service(ServiceKind.Resolver)] VersionHistoryDbContext versionContext, [Service] IMemoryCache memoryCache, HttpContext context)
+        public List<Onboarding> OnboardingsAndDrafts([Service] ApplicationDbContext dbContext, [Service] VersionHistoryDbContext versionContext, [Service] IMemoryCache memoryCache, HttpContext context)
         {
             var result = CacheManager.GraphQLWithMemCache<Onboarding>(() =>
             {
@@ -119,7 +118,7 @@ namespace TormeVan
         [UseFiltering]
         [UseSorting]
 
-        public IQueryable<OnboardingStep> OnboardingStep([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext)
+        public IQueryable<OnboardingStep> OnboardingStep([Service] ApplicationDbContext dbContext)
         {
             var result = dbContext.OnboardingSteps.Include("Onboarding");
             return result;
@@ -128,7 +127,7 @@ namespace TormeVan
         [UseFiltering]
         [UseSorting]
 
-        public IQueryable<Space> Subspaces([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext)
+        public IQueryable<Space> Subspaces([Service] ApplicationDbContext dbContext)
         {
             return dbContext.Spaces.OrderBy(x=>x.OrdinalPosition);
         }
@@ -136,7 +135,7 @@ namespace TormeVan
         [UseFiltering]
         [UseSorting]
 
-        public List<UserPref> UserPrefs([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext)
+        public List<UserPref> UserPrefs([Service] ApplicationDbContext dbContext)
         {
             return dbContext.UserPrefs.ToList();
         }
@@ -144,7 +143,7 @@ namespace TormeVan
         [UseFiltering]
         [UseSorting]
 
-        public IQueryable<OnboardingStepCriteria> OnboardingStepCriteria([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext)
+        public IQueryable<OnboardingStepCriteria> OnboardingStepCriteria([Service] ApplicationDbContext dbContext)
         {
             return dbContext.OnboardingStepCriteria.Include("OnboardingStep").Include("OnboardingStep.Onboarding");
         }
@@ -152,7 +151,7 @@ namespace TormeVan
         [UseFiltering]
         [UseSorting]
 
-        public IQueryable<OnboardingAnalytics> OnboardingAnalytics([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext)
+        public IQueryable<OnboardingAnalytics> OnboardingAnalytics([Service] ApplicationDbContext dbContext)
         {
             return dbContext.OnboardingAnalytics;
         }
@@ -160,7 +159,7 @@ namespace TormeVan
         [UseFiltering]
         [UseSorting]
 
-        public IQueryable<SavedAnalyticsQuery> SavedAnalyticsQuery([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext)
+        public IQueryable<SavedAnalyticsQuery> SavedAnalyticsQuery([Service] ApplicationDbContext dbContext)
         {
             return dbContext.SavedAnalyticsQueries;
         }
@@ -168,7 +167,7 @@ namespace TormeVan
         [UseFiltering]
         [UseSorting]
 
-        public IQueryable<Workflow> Workflows([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext)
+        public IQueryable<Workflow> Workflows([Service] ApplicationDbContext dbContext)
         {
             return dbContext.Workflows;
         }
@@ -176,7 +175,7 @@ namespace TormeVan
         [UseFiltering]
         [UseSorting]
 
-        public IQueryable<WorkflowStep> WorkflowSteps([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext)
+        public IQueryable<WorkflowStep> WorkflowSteps([Service] ApplicationDbContext dbContext)
         {
             return dbContext.WorkflowSteps;
         }
@@ -184,7 +183,7 @@ namespace TormeVan
         [UseFiltering]
         [UseSorting]
 
-        public IQueryable<Space> Spaces([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext, [Service] IMemoryCache cache)
+        public IQueryable<Space> Spaces([Service] ApplicationDbContext dbContext, [Service] IMemoryCache cache)
         {
             return dbContext.Spaces.ApplyCurrentUserPermissions(dbContext, cache);
         }
@@ -192,7 +191,7 @@ namespace TormeVan
         [UseFiltering]
         [UseSorting]
 
-        public List<OnboardingsInSpace> OnboardingsInSpace([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext, [Service] IMemoryCache memoryCache, HttpContext httpContext)
+        public List<OnboardingsInSpace> OnboardingsInSpace([Service] ApplicationDbContext dbContext, [Service] IMemoryCache memoryCache, HttpContext httpContext)
         {
            var result = CacheManager.GraphQLWithMemCache(() => dbContext.OnboardingsInSpaces.Include("Onboarding").Include("Space")
                .OrderBy(x=>x.OrdinalPosition).ToList(), "OnboardingsInSpace");
@@ -203,7 +202,7 @@ namespace TormeVan
         [UseFiltering]
         [UseSorting]
 
-        public List<ApplicationSettings> ApplicationSettings([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext, [Service] IMemoryCache memoryCache, HttpContext httpContext)
+        public List<ApplicationSettings> ApplicationSettings([Service] ApplicationDbContext dbContext, [Service] IMemoryCache memoryCache, HttpContext httpContext)
         {
             var result = CacheManager.GraphQLWithMemCache(() => dbContext.ApplicationSettings.ToList(), "SpacePermissions");
             return result;
@@ -212,7 +211,7 @@ namespace TormeVan
         [UseFiltering]
         [UseSorting]
 
-        public List<OnboardingsInSpace> OnboardingsInSpaceMinimalSteps([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext, [Service] IMemoryCache memoryCache, HttpContext httpContext)
+        public List<OnboardingsInSpace> OnboardingsInSpaceMinimalSteps([Service] ApplicationDbContext dbContext, [Service] IMemoryCache memoryCache, HttpContext httpContext)
         {
             var result = CacheManager.GraphQLWithMemCache(() =>
             {
@@ -271,7 +270,7 @@ namespace TormeVan
           
         }
         
-        public IQueryable<AspNetRole> RolesWithUsers([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext)
+        public IQueryable<AspNetRole> RolesWithUsers([Service] ApplicationDbContext dbContext)
         {
             return dbContext.AspNetRoles.Include("Users");
         }
@@ -279,7 +278,7 @@ namespace TormeVan
         [UseFiltering]
         [UseSorting]
 
-        public IQueryable<AssignedItemsByRole> AssignedToRoleItems([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext)
+        public IQueryable<AssignedItemsByRole> AssignedToRoleItems([Service] ApplicationDbContext dbContext)
         {
             return dbContext.AssignedItemsByRoles.Include("UserRole");
         }
@@ -290,7 +289,7 @@ namespace TormeVan
         [UseSorting]
 
         public GenericGQLResult<AspNetUser> Users(
-            [Service(ServiceKind.Resolver)] ApplicationDbContext dbContext,  
+            [Service] ApplicationDbContext dbContext,  
             HttpContext context,
             int? skip = 0, 
             int? take = 10,
@@ -397,7 +396,7 @@ namespace TormeVan
         }
         
         public GenericGQLResult<SharedLinks> SpacePermissions(
-            [Service(ServiceKind.Resolver)] ApplicationDbContext dbContext,  
+            [Service] ApplicationDbContext dbContext,  
             HttpContext context,
             int? skip = 0, 
             int? take = 10,
@@ -425,7 +424,7 @@ namespace TormeVan
         [UseFiltering]
         [UseSorting]
         
-        public async Task<List<Space>> LoadSpaces(int OnboardingId, [Service(ServiceKind.Resolver)] ApplicationDbContext context) 
+        public async Task<List<Space>> LoadSpaces(int OnboardingId, [Service] ApplicationDbContext context) 
         {
             try
             {
@@ -463,7 +462,7 @@ namespace TormeVan
         }
         
         [UseFiltering]
-        public IQueryable<OnboardingDomain> OnboardingDomains([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext)
+        public IQueryable<OnboardingDomain> OnboardingDomains([Service] ApplicationDbContext dbContext)
         {
             return dbContext.OnboardingDomains;
         }
@@ -471,7 +470,7 @@ namespace TormeVan
         [UseFiltering]
         [UseSorting]
 
-        public IQueryable<OnboardingSchedule> OnboardingSchedulesEndpoint([Service(ServiceKind.Resolver)] ApplicationDbContext dbContext)
+        public IQueryable<OnboardingSchedule> OnboardingSchedulesEndpoint([Service] ApplicationDbContext dbContext)
         {
             return dbContext.OnboardingSchedules;
         }

@@ -5,7 +5,6 @@ using TormeVan.Enums;
 using AngleSharp;
 using Microsoft.AspNetCore.Authorization;
 using System.Security.Claims;
-using TormeVan.ApiModels;
 
 namespace TormeVan.Controllers;
 

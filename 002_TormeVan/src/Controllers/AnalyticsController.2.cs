@@ -6,11 +6,8 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 using TormeVan.Data;
 using TormeVan.Enums;
-using TormeVan.Extensions;
 using TormeVan.Models;
-using TormeVan.RealTimeHub;
 using TormeVan.Migrations;
-using TormeVan.ViewModels;
 using System.Globalization;
 using System.Diagnostics.Contracts;
 

@@ -1,8 +1,6 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using TormeVan.Controllers.DTOs;
 using TormeVan.Data;
-using TormeVan.DTOs.OnboardingType;
 using TormeVan.Enums;
 using TormeVan.Models;
 

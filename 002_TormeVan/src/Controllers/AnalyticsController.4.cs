@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using TormeVan.Enums.OnboardingType;
+using static TormeVan.Enums.OnboardingType;
 using TormeVan.Models;
 using Task = System.Threading.Tasks.Task;
 

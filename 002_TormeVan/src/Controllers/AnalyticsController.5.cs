@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using TormeVan.Models;
-using TormeVan.Services;
 using Microsoft.EntityFrameworkCore;
 using System.Linq;
 

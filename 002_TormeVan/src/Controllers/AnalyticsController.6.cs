@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using TormeVan.Data;
 using TormeVan.Enums;
 using TormeVan.Models;
-using TormeVan.Services;
 using static System.Net.Mime.MediaTypeNames;
 using Microsoft.Net.Http.Headers;
 

@@ -2,8 +2,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using System.ComponentModel.DataAnnotations;
-using TormeVan.BL.DTO;
-using TormeVan.Hubs;
 using TormeVan.Models;
 
 namespace TormeVan.Controllers

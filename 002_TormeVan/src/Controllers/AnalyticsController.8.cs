@@ -10,7 +10,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using TormeVan.Interfaces;
 using TormeVan.Models;
-using TormeVan.Services;
 using static TormeVan.Controllers.AnalyticsController;
 
 namespace TormeVan.Controllers {

@@ -1,30 +1,15 @@
-using Syridor.CodeKnight.AspNetCore.Attributes;
-using Syridor.CodeKnight.AspNetCore.Models.Utilities.Objects;
-using Syridor.CodeKnight.AspNetCore.Extensions;
-using Syridor.CodeKnight.Core.Attributes;
-using Syridor.CodeKnight.Core.Objects;
-using Syridor.CodeKnight.Utilities.Files;
 using iTextSharp.text.pdf;
-using iTextSharp.tool.xml;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.EntityFrameworkCore;
-using TormeVan.Configuration;
 using TormeVan.Data;
-using TormeVan.Discord;
-using TormeVan.ElasticSearch.Queries;
 using TormeVan.Enums;
 using TormeVan.Settings;
-using TormeVan.Services.Azure;
 using TormeVan.TextExports;
-using Microsoft.SemanticKernel;
-using Syridor.CodeKnight.AspNetCore.Collections;
 using HotChocolate.Authorization;
 using HotChocolate.Types;
-using Syridor.CodeKnight.AspNetCore.Models.ViewModels;
-using Syridor.CodeKnight.Data;
 
 namespace TormeVan.Controllers
 {

@@ -2,7 +2,6 @@ using HotChocolate.AspNetCore.Serialization;
 using HotChocolate.AspNetCore.Warmup;
 using HotChocolate.Execution;
 using HotChocolate.Execution.Serialization;
-using HotChocolate.Transport.Http;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;
@@ -13,7 +12,6 @@ using Newtonsoft.Json.Linq;
 using System.Buffers;
 using Microsoft.IdentityModel.Tokens;
 using OpenAI.Chat;
-using TormeVan.AspNetCore.Controllers;
 using TormeVan.OpenAI.Services;
 using TormeVan.OpenAI;
 

@@ -9,7 +9,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Novell.Directory.Ldap;
 using Serilog;
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
@@ -17,7 +16,6 @@ using TormeVan.Data;
 using TormeVan.Enums;
 using TormeVan.Models;
 using TormeVan.Secuirty;
-using TormeVan.Secuirty.Responses;
 using TormeVan.Secuirty.TokenGeneration;
 using static TormeVan.Controllers.ShareController;
 

@@ -1,5 +1,5 @@
 using System;
-using TormeVan.Enums.ShareObjectType;
+using static TormeVan.Enums.ShareObjectType;
 
 namespace TormeVan.CustomAttributes
 {

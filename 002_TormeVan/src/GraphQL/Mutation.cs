@@ -13,7 +13,6 @@ using Microsoft.Extensions.Primitives;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Novell.Directory.Ldap;
 using Serilog;
 using TormeVan.Controllers;
 using TormeVan.Data;
@@ -45,7 +44,7 @@ namespace TormeVan.GraphQL
         }
 
 
-        public async Task<bool> SaveDraft(OnboardingVersion entity, bool newDraft, [Service(ServiceKind.Synchronized)] VersionHistoryDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
+        public async Task<bool> SaveDraft(OnboardingVersion entity, bool newDraft, [Service] VersionHistoryDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
         {
             DateTime new_date = DateTime.Now;
 
@@ -89,7 +88,7 @@ namespace TormeVan.GraphQL
         }
 
 
-        public async Task<Onboarding> AddOnboarding(Onboarding entity, [Service(ServiceKind.Synchronized)] ApplicationDbContext context, [Service(ServiceKind.Synchronized)] VersionHistoryDbContext context_vh, [Service(ServiceKind.Synchronized)] WebHookManager webHookManager, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
+        public async Task<Onboarding> AddOnboarding(Onboarding entity, [Service] ApplicationDbContext context, [Service] VersionHistoryDbContext context_vh, [Service] WebHookManager webHookManager, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
         {
             try
             {
@@ -275,7 +274,7 @@ namespace TormeVan.GraphQL
             }
         }
 
-        public async Task<OnboardingsInSpace> AddToSpace(int OnboardingId, int SpaceId, [Service(ServiceKind.Synchronized)] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
+        public async Task<OnboardingsInSpace> AddToSpace(int OnboardingId, int SpaceId, [Service] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
         {
             try
             {
@@ -326,7 +325,7 @@ namespace TormeVan.GraphQL
             os.CalculatedBreadCrumb = bcList;
         }
 
-        public async Task<bool> AddOrEditAppSettings(string value, string key, [Service(ServiceKind.Synchronized)] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
+        public async Task<bool> AddOrEditAppSettings(string value, string key, [Service] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
         {
             if (value == null || key == null)
             {
@@ -353,7 +352,7 @@ namespace TormeVan.GraphQL
             return true;
         }
 
-        public async Task<bool> RemoveFromSpace(int OnboardingId, int SpaceId, [Service(ServiceKind.Synchronized)] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
+        public async Task<bool> RemoveFromSpace(int OnboardingId, int SpaceId, [Service] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
         {
             try
             {
@@ -382,7 +381,7 @@ namespace TormeVan.GraphQL
             }
         }
 
-        public async Task<bool> DeleteSpace(int SpaceId, [Service(ServiceKind.Synchronized)] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
+        public async Task<bool> DeleteSpace(int SpaceId, [Service] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
         {
             try
             {
@@ -417,7 +416,7 @@ namespace TormeVan.GraphQL
             }
         }
 
-        public async Task<AspNetRole> AddRole(string roleName, string roleId, [Service(ServiceKind.Synchronized)] ApplicationDbContext context)
+        public async Task<AspNetRole> AddRole(string roleName, string roleId, [Service] ApplicationDbContext context)
         {
             if (context.AspNetRoles.FirstOrDefault(x => x.Name == roleName.ToUpper()) != null)
             {
@@ -447,14 +446,14 @@ namespace TormeVan.GraphQL
             return ret;
         }
 
-        public async Task<SavedAnalyticsQuery> SaveAnalyticsQuery(SavedAnalyticsQuery entity, [Service(ServiceKind.Synchronized)] ApplicationDbContext context)
+        public async Task<SavedAnalyticsQuery> SaveAnalyticsQuery(SavedAnalyticsQuery entity, [Service] ApplicationDbContext context)
         {
             context.SavedAnalyticsQueries.Add(entity);
             context.SaveChanges();
             return entity;
         }
 
-        public async Task<bool> SaveFeedback(Models.OnboardingFeedback feedback, [Service(ServiceKind.Synchronized)] ApplicationDbContext context, HttpContext httpContext)
+        public async Task<bool> SaveFeedback(Models.OnboardingFeedback feedback, [Service] ApplicationDbContext context, HttpContext httpContext)
         {
             try
             {
@@ -484,7 +483,7 @@ namespace TormeVan.GraphQL
             }
         }
 
-        public async Task<bool> EditAnalyticsSeachQuery(string url, string name, string newUrl, [Service(ServiceKind.Synchronized)] ApplicationDbContext context)
+        public async Task<bool> EditAnalyticsSeachQuery(string url, string name, string newUrl, [Service] ApplicationDbContext context)
         {
             try
             {
@@ -504,7 +503,7 @@ namespace TormeVan.GraphQL
             }
         }
 
-        public async Task<bool> EditAnalyticsSeachQueryFilters(string url, List<string> RoleIds, List<int> OnboardingIds, List<int> SpaceIds, int? DateRange, [Service(ServiceKind.Synchronized)] ApplicationDbContext context)
+        public async Task<bool> EditAnalyticsSeachQueryFilters(string url, List<string> RoleIds, List<int> OnboardingIds, List<int> SpaceIds, int? DateRange, [Service] ApplicationDbContext context)
         {
             try
             {
@@ -526,7 +525,7 @@ namespace TormeVan.GraphQL
             }
         }
 
-        public async Task<bool> DeleteAnalyticsSeachQuery(string url, [Service(ServiceKind.Synchronized)] ApplicationDbContext context)
+        public async Task<bool> DeleteAnalyticsSeachQuery(string url, [Service] ApplicationDbContext context)
         {
             try
             {
@@ -541,7 +540,7 @@ namespace TormeVan.GraphQL
             }
         }
 
-        public async Task<bool> UpdateUserPreference(string key, string value, [Service(ServiceKind.Synchronized)] ApplicationDbContext dbContext, HttpContext context)
+        public async Task<bool> UpdateUserPreference(string key, string value, [Service] ApplicationDbContext dbContext, HttpContext context)
         {
             string userId = context.User.FindFirst("id").Value.ToString();
             if (userId == null)
@@ -584,7 +583,7 @@ namespace TormeVan.GraphQL
             return true;
         }
 
-        public async Task<AspNetRole> AddUserToRole(string roleId, string UserId, [Service(ServiceKind.Synchronized)] ApplicationDbContext context, [Service(ServiceKind.Synchronized)] WebHookManager webHookManager)
+        public async Task<AspNetRole> AddUserToRole(string roleId, string UserId, [Service] ApplicationDbContext context, [Service] WebHookManager webHookManager)
         {
             var user = await context.AspNetUsers.FirstOrDefaultAsync(x => x.Id == UserId);
             var role = context.AspNetRoles.FirstOrDefault(x => x.Id == roleId);
@@ -620,7 +619,7 @@ namespace TormeVan.GraphQL
             return userRo;
         }
 
-        public async Task<AspNetRole> RemoveUserFromRole(string roleId, string UserId, [Service(ServiceKind.Synchronized)] ApplicationDbContext context, [Service(ServiceKind.Synchronized)] WebHookManager webHookManager)
+        public async Task<AspNetRole> RemoveUserFromRole(string roleId, string UserId, [Service] ApplicationDbContext context, [Service] WebHookManager webHookManager)
         {
             var user = await context.AspNetUsers.FirstOrDefaultAsync(x => x.Id == UserId);
             if (user == null)
@@ -662,7 +661,7 @@ namespace TormeVan.GraphQL
             public string? Username { get; set; }
             public string? Email { get; set; }
         }
-        public async Task<AspNetUser> EditUser(EditUserDTO editUserDTO, [Service(ServiceKind.Synchronized)] ApplicationDbContext context, [Service(ServiceKind.Synchronized)] WebHookManager webHookManager)
+        public async Task<AspNetUser> EditUser(EditUserDTO editUserDTO, [Service] ApplicationDbContext context, [Service] WebHookManager webHookManager)
         {
             var cacheManager = new CacheManager();
 
@@ -700,7 +699,7 @@ namespace TormeVan.GraphQL
             return apnUser;
         }
 
-        public async Task<List<Space>> LoadSpaces(int OnboardingId, [Service(ServiceKind.Synchronized)] ApplicationDbContext context)
+        public async Task<List<Space>> LoadSpaces(int OnboardingId, [Service] ApplicationDbContext context)
         {
             try
             {
@@ -726,7 +725,7 @@ namespace TormeVan.GraphQL
             }
         }
 
-        public async Task<List<Space>> LoadSubspaces(int ParentSpaceId, [Service(ServiceKind.Synchronized)] ApplicationDbContext context)
+        public async Task<List<Space>> LoadSubspaces(int ParentSpaceId, [Service] ApplicationDbContext context)
         {
             try
             {
@@ -763,7 +762,7 @@ namespace TormeVan.GraphQL
             public int Position { get; set; }
         }
 
-        public async Task<bool> ReorderOnboardings(List<ReorderItemDTO> items, [Service(ServiceKind.Synchronized)] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
+        public async Task<bool> ReorderOnboardings(List<ReorderItemDTO> items, [Service] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
         {
             try
             {
@@ -797,7 +796,7 @@ namespace TormeVan.GraphQL
             public int Position { get; set; }
         }
 
-        public async Task<bool> ReorderSubspaces(List<ReorderSubspaceDTO> items, [Service(ServiceKind.Synchronized)] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
+        public async Task<bool> ReorderSubspaces(List<ReorderSubspaceDTO> items, [Service] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
         {
             try
             {
@@ -824,7 +823,7 @@ namespace TormeVan.GraphQL
             }
         }
 
-        public async Task<Space> AddSpace(Space entity, [Service(ServiceKind.Synchronized)] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
+        public async Task<Space> AddSpace(Space entity, [Service] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
         {
             try
             {
@@ -872,7 +871,7 @@ namespace TormeVan.GraphQL
             }
         }
 
-        public async Task<Space> AddSubspace(Space entity, [Service(ServiceKind.Synchronized)] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
+        public async Task<Space> AddSubspace(Space entity, [Service] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
         {
             try
             {
@@ -919,7 +918,7 @@ namespace TormeVan.GraphQL
             }
         }
 
-        public async Task<bool> DeleteOnboarding(int id, [Service(ServiceKind.Synchronized)] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
+        public async Task<bool> DeleteOnboarding(int id, [Service] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
         {
             try
             {
@@ -953,7 +952,7 @@ namespace TormeVan.GraphQL
             return false;
         }
 
-        public async Task<bool> DeleteDraft(Guid uvi, [Service(ServiceKind.Synchronized)] VersionHistoryDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
+        public async Task<bool> DeleteDraft(Guid uvi, [Service] VersionHistoryDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
         {
             try
             {
@@ -977,7 +976,7 @@ namespace TormeVan.GraphQL
             return false;
         }
 
-        public async Task<Onboarding> UpdateMainFields(Onboarding entity, [Service(ServiceKind.Synchronized)] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
+        public async Task<Onboarding> UpdateMainFields(Onboarding entity, [Service] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
         {
             // Process the raw content to handle embedded base64 images.
             ProcessOnboardingRawText(entity);
@@ -1061,7 +1060,7 @@ namespace TormeVan.GraphQL
             onboarding.RawContent = content;
         }
 
-        public async Task<OnboardingStep> AddOnboardingStep(OnboardingStep entity, int ParentID, [Service(ServiceKind.Synchronized)] ApplicationDbContext context)
+        public async Task<OnboardingStep> AddOnboardingStep(OnboardingStep entity, int ParentID, [Service] ApplicationDbContext context)
         {
             if (ParentID <= 0)
             {
@@ -1087,7 +1086,7 @@ namespace TormeVan.GraphQL
             return entity;
         }
 
-        public async Task<bool> SendDocumentationRequest(string url, string userEmail, string comments, string? screenshot, [Service(ServiceKind.Synchronized)] ApplicationDbContext context, [Service(ServiceKind.Synchronized)] WebHookManager webHookManager)
+        public async Task<bool> SendDocumentationRequest(string url, string userEmail, string comments, string? screenshot, [Service] ApplicationDbContext context, [Service] WebHookManager webHookManager)
         {
             try
             {
@@ -1213,7 +1212,7 @@ namespace TormeVan.GraphQL
 
         }
 
-        public async Task<OnboardingDomain> AddOrUpdateOnboardingDomain(OnboardingDomain input, [Service(ServiceKind.Synchronized)] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
+        public async Task<OnboardingDomain> AddOrUpdateOnboardingDomain(OnboardingDomain input, [Service] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
         {
             // Validate format or lowercase
             input.Domain = input.Domain?.ToLowerInvariant();
@@ -1240,7 +1239,7 @@ namespace TormeVan.GraphQL
             return input;
         }
 
-        public async Task<bool> DeleteOnboardingDomain(int id, [Service(ServiceKind.Synchronized)] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
+        public async Task<bool> DeleteOnboardingDomain(int id, [Service] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
         {
             var ret = await context.OnboardingDomains.FindAsync(id);
             if(ret == null) return false;
@@ -1259,7 +1258,7 @@ namespace TormeVan.GraphQL
             public int Cadence { get; set; }
             public int Type { get; set; }
         }
-        public async Task<bool> AssignSchedule(AssignScheduleDTO assignScheduleDTO,  [Service(ServiceKind.Synchronized)] ApplicationDbContext context)
+        public async Task<bool> AssignSchedule(AssignScheduleDTO assignScheduleDTO,  [Service] ApplicationDbContext context)
         {
 
             if (!context.AspNetUsers.Any(x => x.Id == assignScheduleDTO.UserId))
@@ -1309,7 +1308,7 @@ namespace TormeVan.GraphQL
                 return false;
             }
         }
-        public async Task<bool> UnassignSchedule(string userId, int onboardingId, int type, [Service(ServiceKind.Synchronized)] ApplicationDbContext context)
+        public async Task<bool> UnassignSchedule(string userId, int onboardingId, int type, [Service] ApplicationDbContext context)
         {
             try
             {

@@ -6,8 +6,8 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Reflection.Metadata.Ecma335;
 using TormeVan.CustomAttributes;
-using TormeVan.Enums.ShareObjectType;
-using TormeVan.Enums.ShareType;
+using static TormeVan.Enums.ShareObjectType;
+using static TormeVan.Enums.ShareType;
 using TormeVan.Models;
 
 

@@ -1,0 +1,88 @@
+using System.Text;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.FeatureManagement;
+using Microsoft.IdentityModel.Tokens;
+using Serilog;
+using Syridor.CodeKnight.Email;
+using TormeVan.BusinessLayer.Identities;
+using TormeVan.CustomMiddleware;
+using TormeVan.Data;
+using TormeVan.Models;
+using TormeVan.Secuirty;
+using TormeVan.Secuirty.TokenGeneration;
+using TormeVan.ServiceProvider;
+using TormeVan.Settings;
+using TormeVan.Webhooks;
+
+var builder = WebApplication.CreateBuilder(args);
+builder.Configuration.AddJsonFile(Path.Combine(Directory.GetCurrentDirectory(), "systemsettings.json"), optional: true, reloadOnChange: true);
+
+Log.Logger = new LoggerConfiguration().ReadFrom.Configuration(builder.Configuration).WriteTo.Console().CreateLogger();
+builder.Host.UseSerilog();
+
+var workingFolder = Directory.GetCurrentDirectory();
+builder.Services.AddDbContext<ApplicationDbContext>(o => o.UseSqlite($"Data Source={Path.Combine(workingFolder, "BraneVia")}"));
+builder.Services.AddDbContext<VersionHistoryDbContext>(o => o.UseSqlite($"Data Source={Path.Combine(workingFolder, "VersionHistory")}"));
+
+builder.Services.AddIdentity<AspNetUser, AspNetRole>()
+    .AddEntityFrameworkStores<ApplicationDbContext>()
+    .AddUserValidator<CustomUserValidator<AspNetUser>>()
+    .AddDefaultTokenProviders();
+builder.Services.AddAuthentication(o =>
+{
+    o.DefaultScheme = JwtBearerDefaults.AuthenticationScheme;
+    o.DefaultAuthenticateScheme = JwtBearerDefaults.AuthenticationScheme;
+    o.DefaultChallengeScheme = JwtBearerDefaults.AuthenticationScheme;
+}).AddJwtBearer(o => o.TokenValidationParameters = new TokenValidationParameters
+{
+    ValidateIssuer = false,
+    ValidateAudience = false,
+    IssuerSigningKey = JWTTokenGeneration.SigningKey(builder.Configuration),
+});
+builder.Services.AddAuthorization();
+
+builder.Services.AddMemoryCache();
+builder.Services.AddHttpContextAccessor();
+builder.Services.AddFeatureManagement();
+builder.Services.AddScoped<WebHookManager>();
+builder.Services.AddControllers().AddNewtonsoftJson();
+
+SmtpConfiguration.Settings = builder.Configuration.GetSection("SmtpConfiguration").Get<SmtpSettings>() ?? new SmtpSettings();
+
+var app = builder.Build();
+ServiceLocator.Instance = app.Services;
+StaticHosticEnvironment.WebHostEnvironment = app.Environment;
+
+using (var scope = app.Services.CreateScope())
+{
+    var context = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+    context.Database.EnsureCreated();
+    scope.ServiceProvider.GetRequiredService<VersionHistoryDbContext>().Database.EnsureCreated();
+    foreach (var (id, name) in new[] {
+        (SecurityConstants.AdministrationRoleId, SecurityConstants.AdministrationRoleName),
+        (SecurityConstants.EditorRoleId, SecurityConstants.EditorRoleName),
+        (SecurityConstants.GuestRoleId, SecurityConstants.GuestRoleName) })
+    {
+        if (!context.AspNetRoles.Any(r => r.Id == id))
+            context.AspNetRoles.Add(new AspNetRole { Id = id, Name = name, NormalizedName = name.ToUpperInvariant() });
+    }
+    context.SaveChanges();
+}
+
+app.UseMiddleware<PreflightRequestMiddleware>();
+app.UseMiddleware<RestrictGetRequestsMiddleware>();
+app.UseStaticFiles();
+app.UseSerilogRequestLogging();
+app.UseRouting();
+app.UseMiddleware<CheckForApiKey>();
+app.UseAuthentication();
+app.UseAuthorization();
+app.UseMiddleware<AllowIframeMiddleware>();
+app.MapControllers();
+app.MapControllerRoute("default", "{controller}/{action}/{id?}");
+
+app.Run();
+
+public partial class Program { }

@@ -1,0 +1,44 @@
+using System.Net.Http;
+using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Serilog;
+using TormeVan.Data;
+using TormeVan.Enums;
+
+namespace TormeVan.Webhooks
+{
+    /// <summary>
+    /// Posts an event's payload as JSON to every stored webhook of that event, with the row's headers
+    /// (a JSON object of header names and values). A JSON string is sent as it is, an object serialized.
+    /// </summary>
+    public class WebHookManager
+    {
+        private static readonly HttpClient Client = new();
+        private readonly ApplicationDbContext _context;
+
+        public WebHookManager(ApplicationDbContext context)
+        {
+            _context = context;
+        }
+
+        public void CallRelatedWebhooks(WebhookEventType.EventType eventType, object data = null, object extended = null)
+        {
+            var payload = data ?? extended;
+            var json = payload as string ?? JsonConvert.SerializeObject(payload);
+            var hooks = _context.Webhooks.Where(w => w.EventType == (int)eventType).ToList();
+            foreach (var hook in hooks)
+            {
+                var request = new HttpRequestMessage(HttpMethod.Post, hook.URL)
+                {
+                    Content = new StringContent(json, Encoding.UTF8, "application/json")
+                };
+                if (!string.IsNullOrWhiteSpace(hook.Headers))
+                    foreach (var header in JObject.Parse(hook.Headers).Properties())
+                        request.Headers.TryAddWithoutValidation(header.Name, header.Value.ToString());
+                _ = Client.SendAsync(request).ContinueWith(t =>
+                    Log.Error(t.Exception, "WEBHOOK {Url}", hook.URL), TaskContinuationOptions.OnlyOnFaulted);
+            }
+        }
+    }
+}

@@ -1,0 +1,47 @@
+using System.Net;
+using System.Net.Http.Json;
+using Microsoft.Data.Sqlite;
+using TormeVan.Secuirty;
+
+namespace TormeVan.Tests;
+
+public class DataLayerTests
+{
+    [Fact]
+    public async Task StartCreatesBothDatabasesWithTablesAndRoles()
+    {
+        using var factory = new TormeVanFactory();
+        factory.CreateClient();
+
+        using var main = new SqliteConnection($"Data Source={Path.Combine(factory.Folder, "BraneVia")}");
+        main.Open();
+        var roles = new SqliteCommand("SELECT Id FROM AspNetRoles", main).ExecuteReader();
+        var ids = new List<string>();
+        while (roles.Read()) ids.Add(roles.GetString(0));
+        Assert.Equal(new[] { SecurityConstants.AdministrationRoleId, SecurityConstants.EditorRoleId, SecurityConstants.GuestRoleId }.Order(), ids.Order());
+        Assert.Equal(0L, new SqliteCommand("SELECT COUNT(*) FROM Onboardings", main).ExecuteScalar());
+
+        using var history = new SqliteConnection($"Data Source={Path.Combine(factory.Folder, "VersionHistory")}");
+        history.Open();
+        Assert.Equal(0L, new SqliteCommand("SELECT COUNT(*) FROM OnboardingVersions", history).ExecuteScalar());
+    }
+
+    [Fact]
+    public async Task ApiKeyHeaderPassesAuthorizeAndAWrongKeyIsRefused()
+    {
+        using var factory = new TormeVanFactory();
+        var client = factory.CreateClient();
+        await factory.AddUser("learner@example.com", "key-123");
+        var image = new { ImageUrl = "http://localhost/img", Base64 = "data:image/png;base64," + Convert.ToBase64String(new byte[] { 1, 2, 3 }) };
+
+        client.DefaultRequestHeaders.Add("ApiKey", "wrong-key");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsJsonAsync("/api/download/SaveImage", image)).StatusCode);
+
+        client.DefaultRequestHeaders.Remove("ApiKey");
+        client.DefaultRequestHeaders.Add("ApiKey", "key-123");
+        var saved = await client.PostAsJsonAsync("/api/download/SaveImage", image);
+        Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
+        var path = (await saved.Content.ReadFromJsonAsync<Dictionary<string, object>>())["noveId"].ToString();
+        Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(path));
+    }
+}

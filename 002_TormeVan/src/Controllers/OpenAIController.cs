@@ -206,7 +206,7 @@ public class VELRAVELChatMessage
         var ret = new VELRAVELChatMessage()
         {
             ToolCalls = ToolCallsFromCompletion(completion),
-            Content = Newtonsoft.Json.JsonConvert.SerializeObject(completion.Content),
+            Content = string.Concat(completion.Content.Select(part => part.Text)),
             Role = completion.Role.ToString(),
         };
 
@@ -236,7 +236,7 @@ public class VELRAVELChatToolCall
         return new VELRAVELChatToolCall()
         {
             FunctionName = call?.FunctionName,
-            FunctionArguments = call?.FunctionArguments
+            FunctionArguments = call?.FunctionArguments?.ToString()
         };
     }
 

@@ -56,7 +56,15 @@ namespace IxneVel
                 };
                 // UseShellExecute is needed to open a URL in the default browser; .NET 8 defaults
                 // it to false.
-                Process.Start(psi);
+                try
+                {
+                    Process.Start(psi);
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                    // Mono hands a URL to no browser itself, so it goes to xdg-open, the desktop's opener.
+                    Process.Start("xdg-open", $"\"{loginUrl}\"");
+                }
 
                 // Wait for token with timeout
                 using var tokenCancellationToken = new System.Threading.CancellationTokenSource(TimeSpan.FromMinutes(5));

@@ -1,9 +1,6 @@
 using System;
 using System.IO;
 using System.Diagnostics;
-using System.Net.Http;
-using System.Net.WebSockets;
-using System.Text.Json;
 using System.Windows.Forms;
 using System.Threading;
 using IxneVel.Browsers;
@@ -146,7 +143,7 @@ namespace IxneVel
                 CreateNoWindow = true,
                 WorkingDirectory = new FileInfo(nanoServerPath).Directory.FullName,
                 FileName = nanoServerPath,
-                Arguments = $"--urls {PersonalUrl}{Program.AllocatedPort}",
+                Arguments = $"--urls {PersonalUrl}{_allocatedPort}",
                 UseShellExecute = true,
                 WindowStyle = ProcessWindowStyle.Hidden
             };

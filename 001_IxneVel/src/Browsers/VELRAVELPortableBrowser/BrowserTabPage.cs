@@ -6,7 +6,6 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.IO;
-using System.Text.Json;
 using System.Windows.Forms;
 namespace IxneVel.Browsers.VELRAVELPortableBrowser;
 /// <summary>

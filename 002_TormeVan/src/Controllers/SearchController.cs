@@ -1,6 +1,4 @@
 using TormeVan.BL.Search;
-using TormeVan.Models.Account;
-using TormeVan.Models.Search;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;

@@ -1,6 +1,6 @@
 // Stand-in for the maker's e-mail library (not served by any registry): only the members this
 // program calls. It renders EmailTemplates/<template>/index.html from the content root, putting each
-// (::KEY::) of the data in place, and sends it over SMTP with SmtpConfiguration.Settings.
+// (::KEY::) of the data in place (unfilled keys empty), and sends it over SMTP with SmtpConfiguration.Settings.
 using System.Net;
 using System.Net.Mail;
 using Newtonsoft.Json.Linq;
@@ -31,6 +31,8 @@ namespace Syridor.CodeKnight.Email
                 "EmailTemplates", template, "index.html"));
             foreach (var property in data.Properties())
                 body = body.Replace("(::" + property.Name + "::)", property.Value.ToString());
+            // One template serves callers with different keys: the keys a caller leaves out render empty.
+            body = System.Text.RegularExpressions.Regex.Replace(body, @"\(::\w+::\)", "");
 
             var settings = SmtpConfiguration.Settings;
             using var client = new SmtpClient(settings.Host, settings.smtpPort) { EnableSsl = settings.useSSL };

@@ -11,22 +11,24 @@ namespace TormeVan.Webhooks
     /// <summary>
     /// Posts an event's payload as JSON to every stored webhook of that event, with the row's headers
     /// (a JSON object of header names and values). A JSON string is sent as it is, an object serialized.
+    /// Callers also call it from Task.Run after their request: the webhooks are read in a scope of its own.
     /// </summary>
     public class WebHookManager
     {
         private static readonly HttpClient Client = new();
-        private readonly ApplicationDbContext _context;
+        private readonly IServiceScopeFactory _scopes;
 
-        public WebHookManager(ApplicationDbContext context)
+        public WebHookManager(IServiceScopeFactory scopes)
         {
-            _context = context;
+            _scopes = scopes;
         }
 
         public void CallRelatedWebhooks(WebhookEventType.EventType eventType, object data = null, object extended = null)
         {
             var payload = data ?? extended;
             var json = payload as string ?? JsonConvert.SerializeObject(payload);
-            var hooks = _context.Webhooks.Where(w => w.EventType == (int)eventType).ToList();
+            using var scope = _scopes.CreateScope();
+            var hooks = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().Webhooks.Where(w => w.EventType == (int)eventType).ToList();
             foreach (var hook in hooks)
             {
                 var request = new HttpRequestMessage(HttpMethod.Post, hook.URL)

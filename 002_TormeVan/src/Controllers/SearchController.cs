@@ -90,20 +90,20 @@ namespace TormeVan.Controllers
         }
 
         [HttpPost("api/SearchWithIntent")]
-        public IActionResult SearchWithIntent([FromBody] System.Text.Json.JsonElement request)
+        public IActionResult SearchWithIntent([FromBody] JObject request)
         {
             var response = string.Empty;
 
 
             // Add debugging
-            Console.WriteLine($"Raw request type: {request.GetType()}");
-            Console.WriteLine($"Raw request ValueKind: {request.ValueKind}");
+            Console.WriteLine($"Raw request type: {request?.GetType()}");
+            Console.WriteLine($"Raw request Type: {request?.Type}");
 
             // Parse the JSON request manually
             JObject requestData;
             try
             {
-                requestData = JObject.Parse(request.GetRawText());
+                requestData = request ?? throw new JsonException("empty body");
                 Console.WriteLine($"Parsed request: {requestData}");
             }
             catch (Exception ex)

@@ -10,6 +10,7 @@ using System.Security.Cryptography;
 using TormeVan.Data;
 using TormeVan.Enums;
 using TormeVan.Models;
+using TormeVan.Secuirty;
 using TormeVan.Webhooks;
 using static Microsoft.EntityFrameworkCore.DbLoggerCategory;
 
@@ -127,11 +128,11 @@ namespace TormeVan.Controllers
             if (user == null)
                 return Forbid(); //403
 
-            var role = await _context.AspNetRoles.FirstOrDefaultAsync(x => x.Id == user.RoleId);
+            var role = await _context.AspNetRoles.FirstOrDefaultAsync(x => _context.AspNetUserRoles.Any(ur => ur.UserId == user.Id && ur.RoleId == x.Id));
             if (role == null)
                 return Forbid(); //403
 
-            if (role.Name == "Admin")
+            if (role.Name == SecurityConstants.AdministrationRoleName)
                 user.ApiKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
             else
                 user.ApiKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(7));
@@ -149,9 +150,9 @@ namespace TormeVan.Controllers
             if (userId == null)
                 return Forbid(); //403
 
-            var user = await _userManager.FindByEmailAsync(userId);
+            var user = await _userManager.FindByIdAsync(userId);
             if (user == null)
-                return Forbid(new string[] { "User not found." }); //403
+                return StatusCode(StatusCodes.Status403Forbidden, "User not found."); //403
 
             var role = await _context.AspNetRoles.FirstOrDefaultAsync(x => x.Id.ToLower() == roleId.ToLower());
 
@@ -187,11 +188,12 @@ namespace TormeVan.Controllers
             if (user == null)
                 return Forbid(); //403
 
-            var role = await _context.AspNetRoles.FirstOrDefaultAsync(x => x.Id == user.RoleId);
+            var role = await _context.AspNetRoles.FirstOrDefaultAsync(x => _context.AspNetUserRoles.Any(ur => ur.UserId == user.Id && ur.RoleId == x.Id));
             if (role == null)
                 return Forbid(); //403
 
-            if (role.Name == "Admin")
+            _memoryCache.Remove(user.ApiKey + "_API_KEY"); // the old key stops signing in
+            if (role.Name == SecurityConstants.AdministrationRoleName)
                 user.ApiKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
             else
                 user.ApiKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(7));

@@ -1,0 +1,75 @@
+using System.Net;
+using System.Net.Http.Json;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.Extensions.DependencyInjection;
+using TormeVan.Data;
+using TormeVan.Models;
+using TormeVan.Secuirty;
+
+namespace TormeVan.Tests;
+
+public class AdminTests
+{
+    static object Image => new { ImageUrl = "http://localhost/img", Base64 = Convert.ToBase64String(new byte[] { 1 }) };
+
+    static string StoredKey(TormeVanFactory factory) =>
+        factory.Services.CreateScope().ServiceProvider.GetRequiredService<ApplicationDbContext>().AspNetUsers.Single().ApiKey;
+
+    [Fact]
+    public async Task ApiKeyIsGeneratedForAUserWithARoleUsedAndResetWhichRevokesTheOldKey()
+    {
+        using var factory = new TormeVanFactory();
+        var client = factory.CreateClient();
+        await factory.AddUser("boss@example.com");
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync("/api/admin/GenerateAPIKey?userId=boss@example.com", null)).StatusCode);
+        using (var scope = factory.Services.CreateScope())
+        {
+            var users = scope.ServiceProvider.GetRequiredService<UserManager<AspNetUser>>();
+            await users.AddToRoleAsync(await users.FindByEmailAsync("boss@example.com"), SecurityConstants.AdministrationRoleName);
+        }
+
+        var generated = await client.PostAsync("/api/admin/GenerateAPIKey?userId=boss@example.com", null);
+        var key = (await generated.Content.ReadFromJsonAsync<Dictionary<string, string>>())["api_key"];
+        Assert.Equal(32, key.Length); // administrators get the long key
+        client.DefaultRequestHeaders.Add("ApiKey", key);
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/download/SaveImage", Image)).StatusCode);
+
+        (await client.PostAsync("/api/admin/ResetAPIKey?userId=boss@example.com", null)).EnsureSuccessStatusCode();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsJsonAsync("/api/download/SaveImage", Image)).StatusCode);
+        client.DefaultRequestHeaders.Remove("ApiKey");
+        client.DefaultRequestHeaders.Add("ApiKey", StoredKey(factory));
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/download/SaveImage", Image)).StatusCode);
+    }
+
+    [Fact]
+    public async Task MagicLinkIsStoredForTheSignedInUserAndRefusedWithoutOne()
+    {
+        using var factory = new TormeVanFactory();
+        var client = factory.CreateClient();
+        var user = await factory.AddUser("boss@example.com", "key-1");
+        var url = $"/api/admin/GenerateMagicLink?link=http://x/join&roleId={SecurityConstants.GuestRoleId}&campaignName=spring";
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync(url, null)).StatusCode);
+
+        client.DefaultRequestHeaders.Add("ApiKey", "key-1");
+        (await client.PostAsync(url, null)).EnsureSuccessStatusCode();
+        var link = factory.Services.CreateScope().ServiceProvider.GetRequiredService<ApplicationDbContext>().SharedLinks.Single();
+        Assert.Equal((user.Id, SecurityConstants.GuestRoleId, "http://x/join", "spring"), (link.FromUserId, link.Token, link.TargetAudience, link.Metadata));
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync(url.Replace(SecurityConstants.GuestRoleId, "no-role"), null)).StatusCode);
+    }
+
+    [Fact]
+    public async Task SystemSettingsInjectScriptAndDatabasesComeBack()
+    {
+        using var factory = new TormeVanFactory();
+        var client = factory.CreateClient();
+        Assert.Equal(HttpStatusCode.NoContent, (await client.GetAsync("/api/admin/GetInjectScriptCode")).StatusCode);
+
+        (await client.PostAsJsonAsync("/api/admin/UpdateSystemSettings", "{\"AllowRegistration\":true}")).EnsureSuccessStatusCode();
+        Assert.Equal("{\"FeatureManagement\":{\"AllowRegistration\":true}}", await client.GetStringAsync("/api/admin/GetSystemSettings"));
+        (await client.PostAsJsonAsync("/api/admin/EditInjectScript", "console.log(1);")).EnsureSuccessStatusCode();
+        Assert.Equal("console.log(1);", await client.GetStringAsync("/api/admin/GetInjectScriptCode"));
+
+        foreach (var name in new[] { "DownloadDatabase", "DownloadVersionHistoryDatabase" })
+            Assert.StartsWith("SQLite format 3", System.Text.Encoding.ASCII.GetString(await client.GetByteArrayAsync("/api/admin/" + name)));
+    }
+}

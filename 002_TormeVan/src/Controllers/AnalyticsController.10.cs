@@ -8,7 +8,7 @@ using System.Security.Claims;
 
 namespace TormeVan.Controllers;
 
-public partial class AnalyticsController(TormeVanContext _context) : Controller
+public partial class AnalyticsController : Controller
 {
     /// <summary>
     /// Returns the signed-in user's activity for the last `days` days, newest first. With the

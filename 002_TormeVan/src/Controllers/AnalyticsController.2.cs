@@ -22,27 +22,108 @@ namespace TormeVan.Controllers
             public List<WeekCountDTO> OpenedPerWeek { get; set; }
         }
 
-        private class TempUserDTO
-        {
-            public string Id { get; set; }
-            public string UserName { get; set; }
-            public string Email { get; set; }
-            public string FirstName { get; set; }
-            public string LastName { get; set; }
-        }
-
-        public class HeatMapFilters
-        {
-            public int[]? OnboardingIds { get; set; }
-            public int[]? SpaceIds { get; set; }
-            public List<string>? RoleIds { get; set; }
-            public int? Days { get; set; } = 0;
-        }
-
         private class WeekCountDTO
         {
             public int WeekNumber { get; set; }
             public int Count { get; set; }
+        }
+
+        private class LatestOnboardingDTO
+        {
+            public string name { get; set; }
+            public DateTime startDate { get; set; }
+            public int numberOfSteps { get; set; }
+        }
+
+        private class OnboardingsByRoleDTO
+        {
+            public string Name { get; set; }
+            public string Role { get; set; }
+            public DateTime Created { get; set; }
+            public int NumberOfSteps { get; set; }
+        }
+
+        private class UserWithMostaCompletedOnboardingsDTO
+        {
+            public string Name { get; set; }
+            public int completedOnboardings { get; set; }
+            public int achievments { get; set; }
+            public int noOfAchievments { get; set; }
+            public int userActibvityLevel { get; set; }
+        }
+
+        private class OnboardingStatus
+        {
+            public string UserId { get; set; }
+            public int OnbardingId { get; set; }
+            public bool? IsFinished { get; set; }
+        }
+
+        private class HeatMapTable
+        {
+            public string UserName { get; set; }
+            public List<HeatMapCell> TaskStatuses { get; set; } = new();
+        }
+
+        private class HeatMapCell
+        {
+            public int Value { get; set; }
+            public string HoverInfo { get; set; }
+        }
+
+        private class ProgramRatingAnalyticsDTO
+        {
+            public List<ProgramRatingCountDTO> GoodRatings { get; set; }
+            public List<ProgramRatingCountDTO> BadRatings { get; set; }
+            public decimal OverallAverageRating { get; set; }
+            public decimal? OverallTimeEstimateAccuracyPercentage { get; set; }
+            public List<TagSuggestionCompletionDTO> Tags { get; set; }
+        }
+
+        private class ProgramRatingCountDTO
+        {
+            public int OnboardingId { get; set; }
+            public string OnboardingName { get; set; }
+            public int Count { get; set; }
+        }
+
+        private class TagSuggestionCompletionDTO
+        {
+            public string FirstName { get; set; }
+            public string LastName { get; set; }
+            public string userName { get; set; }
+            public string warningSuggestion { get; set; }
+        }
+
+        private class FeedbackStatisticsData
+        {
+            public int FeedbackCount { get; set; }
+            public decimal AverageRating { get; set; }
+            public int TotalTimeSaved { get; set; }
+            public int HelpfulCount { get; set; }
+            public int AlreadyKnownCount { get; set; }
+        }
+
+        /// <summary>
+        /// Feedback given between the filters' StartDate and EndDate on onboardings of the filters'
+        /// role (any role when RoleId is null), by the given users (anyone when userIds is null).
+        /// </summary>
+        private async Task<FeedbackStatisticsData> GetFeedbackStatisticsData(HeatMapFilters filters, List<string> userIds)
+        {
+            var feedbacks = await _context.OnboardingFeedbacks
+                .Where(f => f.Timestamp >= filters.StartDate && f.Timestamp <= filters.EndDate
+                    && (userIds == null || userIds.Contains(f.UserId))
+                    && (filters.RoleId == null || _context.Onboardings.Any(o => o.Id == f.OnboardingId && o.Role == filters.RoleId)))
+                .ToListAsync();
+
+            return new FeedbackStatisticsData
+            {
+                FeedbackCount = feedbacks.Count,
+                AverageRating = feedbacks.Count > 0 ? (decimal)feedbacks.Average(f => f.Rating) : 0,
+                TotalTimeSaved = feedbacks.Sum(f => f.TimeSaved ?? 0),
+                HelpfulCount = feedbacks.Count(f => f.WasArticleHelpful == true),
+                AlreadyKnownCount = feedbacks.Count(f => f.WasAlreadyKnown == true)
+            };
         }
 
         [Authorize]

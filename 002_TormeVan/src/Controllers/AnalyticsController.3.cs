@@ -59,8 +59,8 @@ public partial class AnalyticsController : Controller
                 .Where(oa => oa.User != null)
                 .Where(oa => oa.Type == OnboardingType.OnboardingTypeEnum.COMPLETED)
                 .ToListAsync())
-            .GroupBy(oa => new { oa.OnboardingId, oa.UserId })
-            .Select(g => g.OrderByDescending(oa => oa.StatusUpdated).First())
+            .GroupBy(oa => new { oa.OnboardingId, oa.UserID })
+            .Select(g => g.OrderByDescending(oa => oa.TimeStamp).First())
             .ToList();
 
         // 4) Pull the most recent non‐completion analytics
@@ -69,8 +69,8 @@ public partial class AnalyticsController : Controller
                 .Where(oa => oa.User != null)
                 .Where(oa => oa.Type != OnboardingType.OnboardingTypeEnum.COMPLETED)
                 .ToListAsync())
-            .GroupBy(oa => new { oa.OnboardingId, oa.UserId })
-            .Select(g => g.OrderByDescending(oa => oa.StatusUpdated).First())
+            .GroupBy(oa => new { oa.OnboardingId, oa.UserID })
+            .Select(g => g.OrderByDescending(oa => oa.TimeStamp).First())
             .ToList();
 
         // 5) Merge overrides: completions always win; then any other analytics (Assigned/Open) override expected;
@@ -88,15 +88,15 @@ public partial class AnalyticsController : Controller
                 ? new
                 {
                     chosen.OnboardingId,
-                    chosen.OnboardingName,
-                    UserId = chosen.UserId,
+                    OnboardingName = chosen.Onboarding?.Name,
+                    UserId = chosen.UserID,
                     UserFirstName = chosen.User.FirstName,
                     UserLastName = chosen.User.LastName,
                     UserEmail = chosen.User.Email,
                     UserAssigned = exp.UserAssigned,
                     RoleType = exp.RoleType,
-                    Status = chosen.Type,
-                    StatusUpdated = chosen.StatusUpdated
+                    Status = chosen.Type.Value,
+                    StatusUpdated = chosen.TimeStamp
                 }
                 : exp;
 
@@ -127,7 +127,7 @@ public partial class AnalyticsController : Controller
                 oa.Onboarding.RequestedCompletionTime,
                 oa.Onboarding.CompletionTime,
                 oa.Rating,
-                oa.UserId,
+                oa.UserID,
                 oa.User.Id,
                 oa.User.FirstName,
                 oa.User.LastName,
@@ -208,7 +208,7 @@ public partial class AnalyticsController : Controller
 
         // Pull raw weekly averages
         var rawTasks = await _context.OnboardingAnalytics
-            .Where(x => x.Type == TormeVan.Enums.OnboardingType.OnboardingTypeEnum.COMPLETED && x.Onboarding.Type == OnboardingType)
+            .Where(x => x.Type == TormeVan.Enums.OnboardingType.OnboardingTypeEnum.COMPLETED && x.Onboarding.type == OnboardingType.ToString())
             .GroupBy(x => new { x.OnboardingId, x.Onboarding.Name, x.Timestamp_year, x.Timestamp_week })
             .Select(g => new
             {
@@ -267,7 +267,7 @@ public partial class AnalyticsController : Controller
         // all programs and weeks together, keeping the earliest weeks, so later weeks can end up
         // with no tags.
         var weeklyFeedbackTagsByProgram = await _context.OnboardingAnalytics
-            .Where(x => x.Type == TormeVan.Enums.OnboardingType.OnboardingTypeEnum.COMPLETED && x.Onboarding.Type == OnboardingType)
+            .Where(x => x.Type == TormeVan.Enums.OnboardingType.OnboardingTypeEnum.COMPLETED && x.Onboarding.type == OnboardingType.ToString())
             .Where(x => x.Rating < 3)
             .Where(x => !string.IsNullOrWhiteSpace(x.Comment))
 
@@ -351,11 +351,11 @@ public partial class AnalyticsController : Controller
                     .Select(o =>
                         new
                         {
-                            Type = o.Onboarding.Type.ToString(),
+                            Type = o.Onboarding.type.ToString(),
                             Timestamp = o.TimeStamp,
-                            o.UserId,
+                            o.UserID,
                             o.Id,
-                            o.Name,
+                            o.Onboarding.Name,
                             o.OnboardingId
                         })
                     .FirstOrDefault(),
@@ -426,7 +426,7 @@ public partial class AnalyticsController : Controller
     {
         // Pull all program analytics events
         var data = await _context.OnboardingAnalytics
-            .Where(x => x.Onboarding.Type == OnboardingType.OnboardingTypeEnum.PROGRAM)
+            .Where(x => x.Onboarding.type == "PROGRAM")
             .Where(oa => oa.User != null)
             .ToListAsync();
 
@@ -639,6 +639,26 @@ public partial class AnalyticsController : Controller
         public bool OPPm { get; set; }
         public bool INFm { get; set; }
         public List<string> roles { get; set; } = new();
+        public int[]? OnboardingIds { get; set; }
+        public int[]? SpaceIds { get; set; }
+        public List<string>? RoleIds { get; set; }
+        public int? Days { get; set; } = 0;
+        public string? RoleId { get; set; }
+        public DateTime StartDate { get; set; }
+        public DateTime EndDate { get; set; }
+        public int? LastLoginDays { get; set; }
+        public HeatMapCellFilter? StepStatuses { get; set; }
+    }
+
+    /// <summary>
+    /// The heat map cell a reader picked: its step, user, onboarding and cell value.
+    /// </summary>
+    public class HeatMapCellFilter
+    {
+        public string? StepId { get; set; }
+        public int? Value { get; set; }
+        public string? UserId { get; set; }
+        public int? OnboardingId { get; set; }
     }
 
     /// <summary>
@@ -673,8 +693,8 @@ public partial class AnalyticsController : Controller
                     (filters.Program && oa.Onboarding.type == "PROGRAM") ||
                     (filters.OPPm && oa.Onboarding.category == "OPPm") ||
                     (filters.INFm && oa.Onboarding.category == "INFm"))
-                && oa.StatusUpdated >= startDate
-                && oa.StatusUpdated < today.AddDays(1))
+                && oa.TimeStamp >= startDate
+                && oa.TimeStamp < today.AddDays(1))
             .AsQueryable();
 
         // 3) apply Role filter by joining to active assignment (SOP or Program)
@@ -690,13 +710,13 @@ public partial class AnalyticsController : Controller
                 (oa.Onboarding.type == "SOP"
                  && _context.UserRoleOnboardings.Any(uro =>
                      uro.OnboardingId == oa.OnboardingId
-                     && uro.UserId == oa.UserId
+                     && uro.UserId == oa.UserID
                      && lowered.Contains(uro.Role.Name.ToLower())))
                 // or for Programs assigned…
                 || (oa.Onboarding.type == "PROGRAM"
                     && _context.UserRoleOnboardings.Any(uro =>
                         uro.OnboardingId == oa.OnboardingId
-                        && uro.UserId == oa.UserId
+                        && uro.UserId == oa.UserID
                         && lowered.Contains(uro.Role.Name.ToLower())))
                 // and Regular onboardings aren’t role-gated
                 || oa.Onboarding.type == "REGULAR"
@@ -708,9 +728,9 @@ public partial class AnalyticsController : Controller
             .Select(oa => new
             {
                 oa.OnboardingId,
-                oa.UserId,
+                UserId = oa.UserID,
                 Type = (OnboardingType.OnboardingTypeEnum?)oa.Type,
-                oa.StatusUpdated
+                StatusUpdated = oa.TimeStamp
             })
             .ToListAsync();
 
@@ -771,6 +791,7 @@ public partial class AnalyticsController : Controller
         public string Email { get; set; }
         public string FirstName { get; set; }
         public string LastName { get; set; }
+        public string DisplayName { get; set; }
     }
 
     /// <summary>
@@ -811,8 +832,8 @@ public partial class AnalyticsController : Controller
 
         // 3) Which userIds have any onboarding in that window?
         var userIds = await _context.OnboardingAnalytics
-            .Where(oa => oa.StatusUpdated >= startDateFeedback && oa.StatusUpdated < tomorrow)
-            .Select(oa => oa.UserId)
+            .Where(oa => oa.TimeStamp >= startDateFeedback && oa.TimeStamp < tomorrow)
+            .Select(oa => oa.UserID)
             .Distinct()
             .ToListAsync();
 
@@ -856,16 +877,16 @@ public partial class AnalyticsController : Controller
 
         // 8) Build a status-lookup: (onboardingId,userEmailLower) → latest status
         var statusDictionary = await _context.OnboardingAnalytics
-            .Where(oa => oa.StatusUpdated >= startDateFeedback && oa.StatusUpdated < tomorrow)
+            .Where(oa => oa.TimeStamp >= startDateFeedback && oa.TimeStamp < tomorrow)
             .GroupBy(oa => new { oa.OnboardingId, email = oa.User.Email.ToLower() })
-            .Select(g => g.OrderByDescending(oa => oa.StatusUpdated).First())
+            .Select(g => g.OrderByDescending(oa => oa.TimeStamp).First())
             .ToDictionaryAsync(
                 oa => (oa.OnboardingId, oa.User.Email.ToLower()),
                 oa => (OnboardingType.OnboardingTypeEnum?)oa.Type
             );
 
         // 9) Compute the ordering
-        var spaceOrder = _context.Spaces.OrderBy(x => x.OrderNum).Select(x => x.Id).ToArray();
+        var spaceOrder = _context.Spaces.OrderBy(x => x.OrdinalPosition).Select(x => x.Id).ToArray();
         var onboardingIdsToProcess = onboardings.Select(x => x.Id).ToList();
 
         // A cell is 0 when the user has no analytics for that onboarding in the window. Otherwise
@@ -930,7 +951,7 @@ public partial class AnalyticsController : Controller
                 .Where(oa => oa.User != null && oa.Onboarding != null)
                 .GroupBy(oa => new { UserId = oa.User!.Id, oa.OnboardingId, oa.Type })
                 .Select(g => g
-                    .OrderByDescending(oa => oa.StatusUpdated)
+                    .OrderByDescending(oa => oa.TimeStamp)
                     .First()
                 )
                 .ToListAsync();
@@ -941,29 +962,29 @@ public partial class AnalyticsController : Controller
         // weekly buckets
         DateTime startDateWeek = today.AddDays(-6);
         var analyticsAllWeek = latestPerUser
-            .Where(oa => oa.StatusUpdated.Date >= startDateWeek)
+            .Where(oa => oa.TimeStamp.Date >= startDateWeek)
             .ToList();
         Dictionary<DateTime, int> completionsLookupWeek = analyticsAllWeek
             .Where(oa => oa.Type == OnboardingType.OnboardingTypeEnum.COMPLETED)
-            .GroupBy(oa => oa.StatusUpdated.Date)
+            .GroupBy(oa => oa.TimeStamp.Date)
             .ToDictionary(g => g.Key, g => g.Count());
         Dictionary<DateTime, int> startedLookupWeek = analyticsAllWeek
             .Where(oa => oa.Type == OnboardingType.OnboardingTypeEnum.OPEN)
-            .GroupBy(oa => oa.StatusUpdated.Date)
+            .GroupBy(oa => oa.TimeStamp.Date)
             .ToDictionary(g => g.Key, g => g.Count());
 
         // monthly buckets
         DateTime startDateMonth = today.AddDays(-29);
         var analyticsAllMonth = latestPerUser
-            .Where(oa => oa.StatusUpdated.Date >= startDateMonth)
+            .Where(oa => oa.TimeStamp.Date >= startDateMonth)
             .ToList();
         Dictionary<DateTime, int> completionsLookupMonth = analyticsAllMonth
             .Where(oa => oa.Type == OnboardingType.OnboardingTypeEnum.COMPLETED)
-            .GroupBy(oa => oa.StatusUpdated.Date)
+            .GroupBy(oa => oa.TimeStamp.Date)
             .ToDictionary(g => g.Key, g => g.Count());
         Dictionary<DateTime, int> startedLookupMonth = analyticsAllMonth
             .Where(oa => oa.Type == OnboardingType.OnboardingTypeEnum.OPEN)
-            .GroupBy(oa => oa.StatusUpdated.Date)
+            .GroupBy(oa => oa.TimeStamp.Date)
             .ToDictionary(g => g.Key, g => g.Count());
 
         // Seven buckets run from today minus 6 through today. If today is the 10th, they cover the
@@ -997,17 +1018,17 @@ public partial class AnalyticsController : Controller
 
         // only analytics in [startDateYear, today]
         var analyticsYear = latestPerUser
-            .Where(oa => oa.StatusUpdated.Date >= startDateYear && oa.StatusUpdated.Date <= today)
+            .Where(oa => oa.TimeStamp.Date >= startDateYear && oa.TimeStamp.Date <= today)
             .ToList();
 
         // yearly aggregations by month
         var completionsLookupYear = analyticsYear
             .Where(oa => oa.Type == OnboardingType.OnboardingTypeEnum.COMPLETED)
-            .GroupBy(oa => new DateTime(oa.StatusUpdated.Year, oa.StatusUpdated.Month, 1))
+            .GroupBy(oa => new DateTime(oa.TimeStamp.Year, oa.TimeStamp.Month, 1))
             .ToDictionary(g => g.Key, g => g.Count());
         var startedLookupYear = analyticsYear
             .Where(oa => oa.Type == OnboardingType.OnboardingTypeEnum.OPEN)
-            .GroupBy(oa => new DateTime(oa.StatusUpdated.Year, oa.StatusUpdated.Month, 1))
+            .GroupBy(oa => new DateTime(oa.TimeStamp.Year, oa.TimeStamp.Month, 1))
             .ToDictionary(g => g.Key, g => g.Count());
 
         // build only those months from January → current month
@@ -1035,18 +1056,18 @@ public partial class AnalyticsController : Controller
 
         // only look at analytics from Jan 1 → end of selected period
         var analyticsAllYear = latestPerUser
-            .Where(oa => oa.StatusUpdated.Date >= startDateYear && oa.StatusUpdated.Date <= today)
+            .Where(oa => oa.TimeStamp.Date >= startDateYear && oa.TimeStamp.Date <= today)
             .ToList();
 
         // group by YYYY-MM (first of month) →  count / started
         Dictionary<DateTime, int> completionsLookupYear_year = analyticsAllYear
             .Where(oa => oa.Type == OnboardingType.OnboardingTypeEnum.COMPLETED)
-            .GroupBy(oa => new DateTime(oa.StatusUpdated.Year, oa.StatusUpdated.Month, 1))
+            .GroupBy(oa => new DateTime(oa.TimeStamp.Year, oa.TimeStamp.Month, 1))
             .ToDictionary(g => g.Key, g => g.Count());
 
         Dictionary<DateTime, int> startedLookupYear_year = analyticsAllYear
             .Where(oa => oa.Type == OnboardingType.OnboardingTypeEnum.OPEN)
-            .GroupBy(oa => new DateTime(oa.StatusUpdated.Year, oa.StatusUpdated.Month, 1))
+            .GroupBy(oa => new DateTime(oa.TimeStamp.Year, oa.TimeStamp.Month, 1))
             .ToDictionary(g => g.Key, g => g.Count());
 
         // build the 12-element chart, defaulting missing months to zero
@@ -1105,7 +1126,6 @@ public partial class AnalyticsController : Controller
     {
         var range = await _context.Onboardings
             .Where(o => o.IsAvailable == true)
-            .Include(o => o.analytics)
             .ToListAsync();
 
         var today = DateTime.UtcNow.Date;
@@ -1113,13 +1133,13 @@ public partial class AnalyticsController : Controller
 
         // Build one summary per space, in space order
         var result = _context.Spaces
-            .OrderBy(x => x.OrderNum)
+            .OrderBy(x => x.OrdinalPosition)
             .ToList()
             .Select(x =>
             {
                 // the SOPs belonging to this space
                 var spaceSops = range
-                    .Where(o => o.SpaceId == x.Id)
+                    .Where(o => _context.OnboardingsInSpaces.Any(s => s.OnboardingId == o.Id && s.SpaceId == x.Id))
                     .Select(o => o.Id)
                     .ToList();
 
@@ -1154,8 +1174,8 @@ public partial class AnalyticsController : Controller
                 return new
                 {
                     Id = x.Id,
-                    name = x.Name,
-                    totalCompletions = range.Count(s => s.SpaceId == x.Id),
+                    name = x.Title,
+                    totalCompletions = range.Count(o => _context.OnboardingsInSpaces.Any(s => s.OnboardingId == o.Id && s.SpaceId == x.Id)),
                     uniqueUsers = _context.UserRoleOnboardings
                         .Where(uro => spaceSops.Contains(uro.OnboardingId))
                         .Select(uro => uro.UserId)

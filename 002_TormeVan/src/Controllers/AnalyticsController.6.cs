@@ -17,6 +17,7 @@ namespace TormeVan.Controllers
     public partial class AnalyticsController : Controller
     {
         [Route("api/[controller]/[action]")]
+        [Route("[controller]/[action]")]
         public async Task<IActionResult> GetHeatMapData([FromForm] HeatMapFilters heatMapFilters)
         {
             try
@@ -97,8 +98,8 @@ namespace TormeVan.Controllers
                     .Where(oa => userIds.Contains(oa.UserID.ToLower()) && onboardingIdsToProcess.Contains(oa.OnboardingId))
                     .AsEnumerable() // Move to client for grouping
                     .GroupBy(oa => new { oa.OnboardingId, oa.UserID })
-                    .Select(g => g.OrderByDescending(oa => oa.Timestamp)
-                        .Select(oa => new { oa.OnboardingId, oa.UserID, Status = (OnboardingType.OnboardingTypeEnum?)oa.Status, oa.Timestamp })
+                    .Select(g => g.OrderByDescending(oa => oa.TimeStamp)
+                        .Select(oa => new { oa.OnboardingId, oa.UserID, Status = (OnboardingType.OnboardingTypeEnum?)oa.Type, Timestamp = oa.TimeStamp })
                         .First())
                     .ToList();
 
@@ -123,7 +124,7 @@ namespace TormeVan.Controllers
                             lastName = user.LastName,
                             status = statusDictionary.TryGetValue(
                                 (o.Id, user.Id),
-                                out var status) ? (int)status : (int)OnboardingType.OnboardingTypeEnum.Planned
+                                out var status) ? (int)status : (int)OnboardingType.OnboardingTypeEnum.ASSIGNED
                         }).ToList()
                     })
                     .ToList()
@@ -137,6 +138,64 @@ namespace TormeVan.Controllers
                 var today = DateTime.Today;
                 var tomorrow = DateTime.Now.AddDays(1);
                 var startDateFeedback = tomorrow.AddDays(-(heatMapFilters.Days + 1).Value);
+                var filters = heatMapFilters;
+                var allOnboardingIds = _context.OnboardingsInSpaces
+                    .Where(x => filters.SpaceIds.Contains(x.SpaceId))
+                    .Select(y => y.OnboardingId).ToList();
+                allOnboardingIds.AddRange(filters.OnboardingIds);
+
+            
+                var userOnboardingsFeedbackQuery = _context.OnboardingFeedbacks
+                    .Where(x => x.Timestamp >= startDateFeedback && x.Timestamp < tomorrow &&
+                                (!allOnboardingIds.Any() || allOnboardingIds.Contains(x.OnboardingId)))
+                    .Join(_context.Onboardings,
+                        feedback => feedback.OnboardingId,
+                        onboarding => onboarding.Id,
+                        (feedback, onboarding) => new
+                        {
+                            onboarding.Name,
+                            feedback.OnboardingId,
+                            OnboardingName = onboarding.Name,
+                            feedback.Comment,
+                            feedback.Rating,
+                            feedback.TimeSaved,
+                            feedback.UserId
+                        })
+                    .Join(_context.Users,
+                        combined => combined.UserId,
+                        user => user.Id,
+                        (combined, user) => new
+                        {
+                            user.UserName,
+                            user.FirstName,
+                            user.LastName,
+                            combined.OnboardingId,
+                            OnboardingName = combined.Name,
+                            combined.Comment,
+                            combined.TimeSaved,
+                            combined.Rating
+                        })
+                    .GroupBy(x => x.OnboardingId);
+
+                var results = userOnboardingsFeedbackQuery
+                    .ToList()
+                    .Select(y => new
+                    {
+                        Id = y.Key,
+                        OnboardingName = y.First().OnboardingName,
+                        Count = y.Select(x => x.Rating).Count(),
+                        Avg = y.Select(x => x.Rating).Sum() / (decimal)y.Count(),
+                        AvgMinutesSaved = (decimal)y.Select(x => (double)x.TimeSaved!.Value).Sum(),
+                        Comments = y.Where(x => !string.IsNullOrWhiteSpace(x.Comment))
+                            .Select(x => new
+                            {
+                                x.LastName,
+                                x.FirstName,
+                                x.UserName,
+                                x.Comment
+                            })
+                    });
+
                 var feedbacks = _context.OnboardingFeedbacks.Where(x => x.Timestamp >= startDateFeedback && x.Timestamp <= tomorrow && onboardingIdsToProcess.Contains(x.OnboardingId));
 
 
@@ -147,12 +206,12 @@ namespace TormeVan.Controllers
                 {
                     totalOnboardings = onboardingIdsToProcess.Count(),
                     completionRateAvg = result.Any() ? Math.Round(
-                        ((double)result.SelectMany(x => x.data).Where(x => x.status != null && x.status == (int)OnboardingType.OnboardingTypeEnum.Completed).Count() /
+                        ((double)result.SelectMany(x => x.data).Where(x => x.status != null && x.status == (int)OnboardingType.OnboardingTypeEnum.COMPLETED).Count() /
                         (result.Count() * totalOnboardingsPerUser)) * 100,
                         2) : 0,
-                    plannedCount = result.SelectMany(x => x.data).Where(x => x.status != null && x.status == (int)OnboardingType.OnboardingTypeEnum.Planned).Count(),
-                    startedTotal = result.SelectMany(x => x.data).Where(x => x.status != null && x.status == (int)OnboardingType.OnboardingTypeEnum.Started).Count(),
-                    adoptedTotal = result.SelectMany(x => x.data).Where(x => x.status != null && x.status == (int)OnboardingType.OnboardingTypeEnum.Completed).Count(),
+                    plannedCount = result.SelectMany(x => x.data).Where(x => x.status != null && x.status == (int)OnboardingType.OnboardingTypeEnum.ASSIGNED).Count(),
+                    startedTotal = result.SelectMany(x => x.data).Where(x => x.status != null && x.status == (int)OnboardingType.OnboardingTypeEnum.OPEN).Count(),
+                    adoptedTotal = result.SelectMany(x => x.data).Where(x => x.status != null && x.status == (int)OnboardingType.OnboardingTypeEnum.COMPLETED).Count(),
                     totalUsersCount = totalOnboardingsPerUser,
                     totalSavedTime = totalSavedTime,
                 };
@@ -170,12 +229,12 @@ namespace TormeVan.Controllers
                         var allDates = Enumerable.Range(0, (today - startDate).Days + 1).Select(i => startDate.AddDays(i)).ToList();
 
                         var completionsLookup_year = latestAnalytics
-                        .Where(item => item.Status == OnboardingType.OnboardingTypeEnum.Completed)
+                        .Where(item => item.Status == OnboardingType.OnboardingTypeEnum.COMPLETED)
                         .GroupBy(a => a.Timestamp.Date)
                         .ToDictionary(g => g.Key, g => g.Count());
 
                         var startedLookup_year = latestAnalytics
-                                .Where(item => item.Status == OnboardingType.OnboardingTypeEnum.Started)
+                                .Where(item => item.Status == OnboardingType.OnboardingTypeEnum.OPEN)
                                 .GroupBy(a => a.Timestamp.Date)
                                 .ToDictionary(g => g.Key, g => g.Count());
 
@@ -198,12 +257,12 @@ namespace TormeVan.Controllers
                         allDates = Enumerable.Range(0, heatMapFilters.Days.Value + 1).Select(i => startDate.AddDays(i)).ToList();
 
                         var completionsLookup = latestAnalytics
-                        .Where(item => item.Status == OnboardingType.OnboardingTypeEnum.Completed)
+                        .Where(item => item.Status == OnboardingType.OnboardingTypeEnum.COMPLETED)
                         .GroupBy(a => a.Timestamp.Date)
                         .ToDictionary(g => g.Key, g => g.Count());
 
                         var startedLookup = latestAnalytics
-                                .Where(item => item.Status == OnboardingType.OnboardingTypeEnum.Started)
+                                .Where(item => item.Status == OnboardingType.OnboardingTypeEnum.OPEN)
                                 .GroupBy(a => a.Timestamp.Date)
                                 .ToDictionary(g => g.Key, g => g.Count());
 
@@ -229,12 +288,12 @@ namespace TormeVan.Controllers
                             .ToList();
 
                         var completionsLookup90 = latestAnalytics
-                        .Where(item => item.Status == OnboardingType.OnboardingTypeEnum.Completed)
+                        .Where(item => item.Status == OnboardingType.OnboardingTypeEnum.COMPLETED)
                         .GroupBy(a => new DateTime(a.Timestamp.Year, a.Timestamp.Month, 1))
                         .ToDictionary(g => g.Key, g => g.Count());
 
                         var startedLookup90 = latestAnalytics
-                                .Where(item => item.Status == OnboardingType.OnboardingTypeEnum.Started)
+                                .Where(item => item.Status == OnboardingType.OnboardingTypeEnum.OPEN)
                                 .GroupBy(a => new DateTime(a.Timestamp.Year, a.Timestamp.Month, 1))
                                 .ToDictionary(g => g.Key, g => g.Count());
 
@@ -287,6 +346,7 @@ namespace TormeVan.Controllers
                     hmData,
                     completionRateByDate,
                     spaceData = spaceInfo,
+                    Result = results
                 });
             }
             catch (Exception ex)

@@ -15,8 +15,6 @@ using static TormeVan.Controllers.AnalyticsController;
 namespace TormeVan.Controllers {
     public partial class AnalyticsController : Controller {
 
-        public record HeatMapFilters(int[] SpaceIds, int[] OnboardingIds);
-
         [HttpPost]
         public async Task<IActionResult> HeatMapStats([FromBody] HeatMapFilters filters, int? type, int? skip = 0, int? take = 20) {
 

@@ -108,60 +108,6 @@ namespace TormeVan.Controllers
             }
         }
         
-        private async Task CheckAndIssueCertificate(int onboardingId, string userId)
-        {
-            var onboardingName = _context.Onboardings
-                .Where(o => o.Id == onboardingId && o.SoftDelete == 0)
-                .Select(o => o.Name)
-                .FirstOrDefault() ?? "Unknown";
-
-            var totalSteps = _context.OnboardingSteps
-                .Count(s => s.OnboardingId == onboardingId && s.SoftDelete == 0);
-
-            var userInfo = _context.Users
-                .Where(u => u.Id == userId)
-                .Select(u => new { u.FirstName, u.LastName, u.DisplayName, u.Email })
-                .FirstOrDefault();
-
-            string fullName = string.IsNullOrWhiteSpace(userInfo?.FirstName) || string.IsNullOrWhiteSpace(userInfo?.LastName)
-                ? (string.IsNullOrWhiteSpace(userInfo?.DisplayName) ? userInfo?.Email ?? "Unknown User" : userInfo.DisplayName)
-                : userInfo.FirstName + " " + userInfo.LastName;
-
-            int stepCount = _context.OnboardingStepAnalytics
-                .Where(a => a.OnboardingId == onboardingId && a.UserId == userId && a.Type == FeedbackType.Type.COMPLETED)
-                .Select(a => a.StepId)
-                .GroupBy(stepId => stepId)
-                .Count();
-
-            if (stepCount >= totalSteps)
-            {
-                var existingCertificate = await _context.OnboardingCertificates
-                    .AnyAsync(c => c.OnboardingId == onboardingId && c.UserId == userId);
-
-                if (!existingCertificate)
-                {
-                    var certificate = new OnboardingCertificate
-                    {
-                        OnboardingId = onboardingId,
-                        UserId = userId,
-                        FullName = fullName,
-                        OnboardingTitle = onboardingName,
-                        IssuedAt = DateTime.Now,
-                        CertificateHash = CertificateUtils.GenerateCertificateHash(fullName, onboardingName)
-                    };
-
-                    _context.OnboardingCertificates.Add(certificate);
-                    await _context.SaveChangesAsync();
-
-                    var webhookData = new WebhookSopCompCertificateCheck(onboardingId, certificate.Id, userInfo?.FirstName, userInfo?.LastName);
-                    _webHookManager.CallRelatedWebhooks(WebhookEventType.EventType.SOP_COMPLETED_CERTIFCATE, webhookData);
-
-                    Console.WriteLine($"Certificate issued for user {userId} on onboarding {onboardingId}.");
-                }
-            }
-        }
-
-
         [Authorize]
         [HttpGet("api/analytics/GetSortedOnboardings")]
         public async Task<IActionResult> SortedOnboarding([FromQuery] int OnboardingId, int OnboardingType, string? UserEmail = null)
@@ -592,7 +538,7 @@ namespace TormeVan.Controllers
                         select new LatestOnboardingDTO
                         {
                             name = g.Max(x => x.Name),
-                            startDate = g.Max(x => x.UpdatedDate).Date,
+                            startDate = g.Max(x => x.LastModified).Date,
                             numberOfSteps = 0
                         })
                     .ToList();
@@ -661,7 +607,7 @@ namespace TormeVan.Controllers
                                                                   : $"{owner.FirstName} {owner.LastName}")
                                                               : owner.DisplayName) : $"User id {onboarding.Owner}",
                                                              Role = role.Name,
-                                                             Created = onboarding.UpdatedDate.Date,
+                                                             Created = onboarding.LastModified.Date,
                                                              NumberOfSteps = 0
                                                          }).ToListAsync();
 
@@ -843,33 +789,6 @@ namespace TormeVan.Controllers
             catch (Exception ex)
             {
                 return BadRequest(ex);
-            }
-        }
-
-        private object GetFriendlyUserName(TempUserDTO u)
-        {
-            if (string.IsNullOrWhiteSpace(u.FirstName) && string.IsNullOrWhiteSpace(u.LastName))
-            {
-                return u.UserName;
-            }
-
-            return u.FirstName + " " + u.LastName;
-
-        }
-
-        private int MapStatusToValue(Enums.OnboardingType.OnboardingTypeEnum status)
-        {
-            if (status == Enums.OnboardingType.OnboardingTypeEnum.OPENED)
-            {
-                return 1;
-            }
-            else if (status == Enums.OnboardingType.OnboardingTypeEnum.COMPLETED)
-            {
-                return 5;
-            }
-            else
-            {
-                return 0;
             }
         }
 

@@ -39,6 +39,7 @@ namespace TormeVan.Data
         public DbSet<OnboardingDomain> OnboardingDomains { get; set; }
         public DbSet<OnboardingSchedule> OnboardingSchedules { get; set; }
         public DbSet<Webhook> Webhooks { get; set; }
+        public DbSet<UserRoleOnboarding> UserRoleOnboardings { get; set; }
 
         protected override void OnModelCreating(ModelBuilder builder)
         {
@@ -47,6 +48,9 @@ namespace TormeVan.Data
                 .UsingEntity<AspNetUserRole>(
                     j => j.HasOne<AspNetRole>().WithMany().HasForeignKey(ur => ur.RoleId),
                     j => j.HasOne<AspNetUser>().WithMany().HasForeignKey(ur => ur.UserId));
+            builder.Entity<OnboardingAnalytics>().Property(a => a.Timestamp_year).HasComputedColumnSql("CAST(strftime('%Y', TimeStamp) AS INTEGER)");
+            builder.Entity<OnboardingAnalytics>().Property(a => a.Timestamp_month).HasComputedColumnSql("CAST(strftime('%m', TimeStamp) AS INTEGER)");
+            builder.Entity<OnboardingAnalytics>().Property(a => a.Timestamp_week).HasComputedColumnSql("CAST(strftime('%W', TimeStamp) AS INTEGER)");
         }
     }
 }

@@ -10,6 +10,7 @@ public class FeedbackType
     public enum Type
     {
         COMPLETED,
-        BLOCKED
+        BLOCKED,
+        VIEW
     }
 }

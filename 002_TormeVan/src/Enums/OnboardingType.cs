@@ -9,6 +9,7 @@ public class OnboardingType
     {
         OPEN,
         COMPLETED,
-        CERTIFICATE_ISSUED
+        CERTIFICATE_ISSUED,
+        ASSIGNED
     }
 }

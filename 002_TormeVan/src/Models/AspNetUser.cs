@@ -13,6 +13,8 @@ namespace TormeVan.Models
         public string RoleId { get; set; }
         public DateTime? LastLoginDate { get; set; }
         public DateTime? Created { get; set; }
+        public string TenantId { get; set; }
+        public string CompanyId { get; set; }
         public virtual ICollection<AspNetRole> Roles { get; set; } = new List<AspNetRole>();
     }
 

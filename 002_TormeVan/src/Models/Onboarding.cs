@@ -22,6 +22,16 @@ namespace TormeVan.Models
         public Guid? UniqueVersionId { get; set; }
         public DateTime Created { get; set; }
         public DateTime LastModified { get; set; }
+        public string Owner { get; set; }
+        public string Role { get; set; }
+        public string FileName { get; set; }
+        public int SoftDelete { get; set; }
+        public bool? IsAvailable { get; set; }
+        public string type { get; set; }
+        public string category { get; set; }
+        public double? RequestedCompletionTime { get; set; }
+        public double? CompletionTime { get; set; }
+        public int? TimeSaved { get; set; }
         [NotMapped]
         public string CurrentUserStats { get; set; }
         public virtual ICollection<OnboardingStep> OnboardingSteps { get; set; } = new List<OnboardingStep>();

@@ -71,7 +71,7 @@ namespace TormeVan.Controllers
 
 
             ShareDetails shareDetails = new ShareDetails();
-            if (shareObjectType == (int)ShareObjectType.ShareObjectTypeEnum.Onboarding)
+            if (shareObjectType == (int)ShareObjectType.ShareObjectTypeEnum.ONBOARDING)
             {
                 var onboarding = _context.Onboardings.Find(targetObjectId);
                 if (onboarding == null)
@@ -133,11 +133,11 @@ namespace TormeVan.Controllers
             this._context.SaveChanges();
 
             string url = "";
-            if (shareObjectType == (int)ShareObjectType.ShareObjectTypeEnum.Onboarding)
+            if (shareObjectType == (int)ShareObjectType.ShareObjectTypeEnum.ONBOARDING)
             {
                 url = this.HttpContext.Request.Scheme + "://" + HttpContext.Request.Host.ToString() + "/pages/pdf-view?oid=" + targetObjectId.ToString() + "&token=" + token;
             }
-            else if (shareObjectType == (int)ShareObjectType.ShareObjectTypeEnum.Space)
+            else if (shareObjectType == (int)ShareObjectType.ShareObjectTypeEnum.SPACE)
             {
                 url = this.HttpContext.Request.Scheme + "://" + HttpContext.Request.Host.ToString() + "/pages/space/" + targetObjectId.ToString() + "?spaceToken=" + token;
             }
@@ -538,7 +538,7 @@ namespace TormeVan.Controllers
             
             if (string.IsNullOrEmpty(userEmail))
             {
-                return Forbid("No valid user found.");
+                return StatusCode(StatusCodes.Status403Forbidden, "No valid user found.");
             }
             
             // Check if user has appropriate role
@@ -669,7 +669,7 @@ namespace TormeVan.Controllers
         {
             var sharedLinks = await _context.SharedLinks
             .Where(x => x.TargetObjectId == id && (int)x.ShareObjectType == shareObjectType && x.ShareType!=ShareType.Type.Link)
-            .Select(x=> new{x.Id,x.Date,x.Token,x.TargetObjectId,x.ShareObjectType,OnboardingId = x.OnboardingId, x.TargetAudience,x.FromUserId,x.SpaceId,x.ShareType,x.AddedAt,x.WasUpdated, FromUser = new {x.FromUser.UserName,x.FromUser.Id, x.FromUser.Image},TargetUser=new {x.TargetUser.UserName,x.TargetUser.Id, x.TargetUser.Image}, assignedRoles = _context.AssignedItemsByRoles.Where(y=>y.ItemId == x.TargetObjectId).Select(y=> new{y.Id,y.RoleId,y.AssignedAt,roleName = _context.AspNetRoles.FirstOrDefault(r=> r.Id == y.RoleId).Name}).ToList(), verifiedEmails = _context.SharedLinksTokens.Where(v=>v.TokenId == x.Token && v.Email != x.TargetAudience).Select(v=> new{v.Email}).ToList()})
+            .Select(x=> new{x.Id,x.Date,x.Token,x.TargetObjectId,x.ShareObjectType,OnboardingId = x.OnboardingId, x.TargetAudience,x.FromUserId,x.SpaceId,x.ShareType,x.AddedAt,x.WasUpdated, FromUser = _context.AspNetUsers.Where(u => u.Id == x.FromUserId).Select(u => new {u.UserName,u.Id, u.Image}).FirstOrDefault(),TargetUser=_context.AspNetUsers.Where(u => u.Email == x.TargetAudience).Select(u => new {u.UserName,u.Id, u.Image}).FirstOrDefault(), assignedRoles = _context.AssignedItemsByRoles.Where(y=>y.ItemId == x.TargetObjectId).Select(y=> new{y.Id,y.RoleId,y.AssignedAt,roleName = _context.AspNetRoles.FirstOrDefault(r=> r.Id == y.RoleId).Name}).ToList(), verifiedEmails = _context.SharedLinksTokens.Where(v=>v.TokenId == x.Token && v.Email != x.TargetAudience).Select(v=> new{v.Email}).ToList()})
             .ToListAsync();
 
             var roleAssignments = await _context.AssignedItemsByRoles

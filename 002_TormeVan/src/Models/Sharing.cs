@@ -15,6 +15,9 @@ namespace TormeVan.Models
         public string Token { get; set; }
         public string Metadata { get; set; }
         public DateTime Date { get; set; }
+        public int? SpaceId { get; set; }
+        public DateTime? AddedAt { get; set; }
+        public bool WasUpdated { get; set; }
         [NotMapped]
         public AspNetUser User { get; set; }
     }
@@ -24,6 +27,8 @@ namespace TormeVan.Models
         public int Id { get; set; }
         public string TokenId { get; set; }
         public string Email { get; set; }
+        public string PIN { get; set; }
+        public DateTime PIN_Timestamp { get; set; }
     }
 
     public class AssignedItemsByRole
@@ -32,6 +37,9 @@ namespace TormeVan.Models
         public int ItemId { get; set; }
         public string RoleId { get; set; }
         public ShareObjectTypeEnum ShareObjectType { get; set; }
+        public DateTime? AssignedAt { get; set; }
+        public string AssignedByUserId { get; set; }
+        public string AspNetUserId { get; set; }
         [ForeignKey(nameof(RoleId))]
         public virtual AspNetRole UserRole { get; set; }
     }

@@ -19,7 +19,7 @@ public class TormeVanFactory : WebApplicationFactory<Program>
     public TormeVanFactory(Dictionary<string, string> settings = null)
     {
         foreach (var file in Directory.GetFiles(ProjectFolder, "*", SearchOption.AllDirectories)
-                     .Where(f => !Path.GetRelativePath(ProjectFolder, f).Split('/')[0].Is("bin", "obj", "tests", "src")))
+                     .Where(f => Path.GetRelativePath(ProjectFolder, f).Split('/')[0].Is("appsettings.json", "EmailTemplates", "CertificateTemplates", "protected", "wwwroot")))
         {
             var target = Path.Combine(Folder, Path.GetRelativePath(ProjectFolder, file));
             Directory.CreateDirectory(Path.GetDirectoryName(target));

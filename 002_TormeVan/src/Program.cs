@@ -1,4 +1,5 @@
 using System.Text;
+using HotChocolate.Types;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
@@ -6,9 +7,11 @@ using Microsoft.FeatureManagement;
 using Microsoft.IdentityModel.Tokens;
 using Serilog;
 using Syridor.CodeKnight.Email;
+using TormeVan;
 using TormeVan.BusinessLayer.Identities;
 using TormeVan.CustomMiddleware;
 using TormeVan.Data;
+using TormeVan.GraphQL;
 using TormeVan.Models;
 using TormeVan.Secuirty;
 using TormeVan.Secuirty.TokenGeneration;
@@ -48,6 +51,15 @@ builder.Services.AddHttpContextAccessor();
 builder.Services.AddFeatureManagement();
 builder.Services.AddScoped<WebHookManager>();
 builder.Services.AddControllers().AddNewtonsoftJson();
+// Each query resolver gets its own service scope (its own DbContext); mutations run one after another in the request scope.
+builder.Services.AddGraphQLServer()
+    .AddQueryType<Query>()
+    .AddMutationType<Mutation>()
+    .ModifyOptions(o =>
+    {
+        o.DefaultQueryDependencyInjectionScope = DependencyInjectionScope.Resolver;
+        o.DefaultMutationDependencyInjectionScope = DependencyInjectionScope.Request;
+    });
 
 SmtpConfiguration.Settings = builder.Configuration.GetSection("SmtpConfiguration").Get<SmtpSettings>() ?? new SmtpSettings();
 
@@ -82,6 +94,7 @@ app.UseAuthorization();
 app.UseMiddleware<AllowIframeMiddleware>();
 app.MapControllers();
 app.MapControllerRoute("default", "{controller}/{action}/{id?}");
+app.MapGraphQL();
 
 app.Run();
 

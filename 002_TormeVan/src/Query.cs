@@ -413,7 +413,7 @@ namespace TormeVan
                     }
                     
                     return items;
-                }, "SpacePermissions").ToList();
+                }, "SpacePermissions_" + spaceId).ToList();
             return new GenericGQLResult<SharedLinks>()
             {
                 Result = result,

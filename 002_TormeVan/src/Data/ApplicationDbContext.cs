@@ -47,6 +47,9 @@ namespace TormeVan.Data
                 .UsingEntity<AspNetUserRole>(
                     j => j.HasOne<AspNetRole>().WithMany().HasForeignKey(ur => ur.RoleId),
                     j => j.HasOne<AspNetUser>().WithMany().HasForeignKey(ur => ur.UserId));
+            // deleteOnboarding removes the onboarding alone: its steps and their criteria go with it
+            builder.Entity<OnboardingStep>().HasOne(s => s.Onboarding).WithMany(o => o.OnboardingSteps).OnDelete(DeleteBehavior.Cascade);
+            builder.Entity<OnboardingStepCriteria>().HasOne(c => c.OnboardingStep).WithMany().OnDelete(DeleteBehavior.Cascade);
         }
     }
 }

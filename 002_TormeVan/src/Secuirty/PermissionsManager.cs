@@ -7,7 +7,7 @@ using System.Reflection;
 using System.Reflection.Metadata.Ecma335;
 using TormeVan.CustomAttributes;
 using static TormeVan.Enums.ShareObjectType;
-using static TormeVan.Enums.ShareType;
+using Type = TormeVan.Enums.ShareType.Type;
 using TormeVan.Models;
 
 
@@ -109,7 +109,7 @@ namespace TormeVan.Secuirty
                     var email_permissions = CacheManager.GetOrSetCache(userEmail + "_EmailBasedPermissions", () =>
                    {
                        return context.SharedLinks
-               .Where(sharedLink => sharedLink.ShareType == Type.User && sharedLink.TargetObjectId != null)
+               .Where(sharedLink => sharedLink.ShareType == Type.Email && sharedLink.TargetAudience == userEmail && sharedLink.TargetObjectId != null)
                .Select(sharedLink => new { Id = sharedLink.TargetObjectId, Type = sharedLink.ShareObjectType }).ToList();
                    }, TimeSpan.FromMinutes(10), TimeSpan.FromMinutes(3));
 
@@ -148,7 +148,7 @@ namespace TormeVan.Secuirty
                     var email_permissions = CacheManager.GetOrSetCache(userEmail + "_EmailBasedPermissions", () =>
                     {
                         return context.SharedLinks
-                            .Where(sharedLink => sharedLink.ShareType == Type.User && sharedLink.TargetObjectId != null)
+                            .Where(sharedLink => sharedLink.ShareType == Type.Email && sharedLink.TargetAudience == userEmail && sharedLink.TargetObjectId != null)
                             .Select(sharedLink => new { Id = sharedLink.TargetObjectId, Type = sharedLink.ShareObjectType }).ToList();
                     }, TimeSpan.FromMinutes(10), TimeSpan.FromMinutes(3));
 
@@ -245,7 +245,7 @@ namespace TormeVan.Secuirty
                     var email_permissions = CacheManager.GetOrSetCache(userEmail + "_EmailBasedPermissions", () =>
                     {
                         return context.SharedLinks
-                .Where(sharedLink => sharedLink.ShareType == Type.User && sharedLink.TargetObjectId != null)
+                .Where(sharedLink => sharedLink.ShareType == Type.Email && sharedLink.TargetAudience == userEmail && sharedLink.TargetObjectId != null)
                 .Select(sharedLink => new { Id = sharedLink.TargetObjectId, Type = sharedLink.ShareObjectType }).ToList();
                     }, TimeSpan.FromMinutes(10), TimeSpan.FromMinutes(3));
 
@@ -283,7 +283,7 @@ namespace TormeVan.Secuirty
                     var email_permissions = CacheManager.GetOrSetCache(userEmail + "_EmailBasedPermissions", () =>
                     {
                         return context.SharedLinks
-                            .Where(sharedLink => sharedLink.ShareType == Type.User && sharedLink.TargetObjectId != null)
+                            .Where(sharedLink => sharedLink.ShareType == Type.Email && sharedLink.TargetAudience == userEmail && sharedLink.TargetObjectId != null)
                             .Select(sharedLink => new { Id = sharedLink.TargetObjectId, Type = sharedLink.ShareObjectType }).ToList();
                     }, TimeSpan.FromMinutes(10), TimeSpan.FromMinutes(3));
 

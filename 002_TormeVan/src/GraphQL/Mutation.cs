@@ -1124,7 +1124,7 @@ namespace TormeVan.GraphQL
                     // store screenshot in protected folder
                     try
                     {
-                        await System.IO.File.WriteAllBytesAsync(StaticHosticEnvironment.WebHostEnvironment.ContentRootPath + "/Protected/" + guid, imageBytes);
+                        await System.IO.File.WriteAllBytesAsync(StaticHosticEnvironment.WebHostEnvironment.ContentRootPath + "/protected/" + guid, imageBytes);
                     }
                     catch (Exception ex)
                     {

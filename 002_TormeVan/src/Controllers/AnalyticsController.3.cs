@@ -340,9 +340,10 @@ public partial class AnalyticsController : Controller
         var year = endDateTimestamp.Year;
         var startDateTimestamp = new DateTime(year, 1, 1);
 
-        var thingsGrouped = await _context.OnboardingAnalytics
+        var thingsGrouped = (await _context.OnboardingAnalytics.Include(x => x.Onboarding)
             .Where(x => x.Type == OnboardingType.OnboardingTypeEnum.COMPLETED)
             .Where(x => x.TimeStamp >= startDateTimestamp && x.TimeStamp <= endDateTimestamp)
+            .ToListAsync())
             .GroupBy(x => new { x.OnboardingId, x.Onboarding.Name })
             .OrderBy(x => x.Key.Name)
             .Select(grouped => new
@@ -351,7 +352,7 @@ public partial class AnalyticsController : Controller
                     .Select(o =>
                         new
                         {
-                            Type = o.Onboarding.type.ToString(),
+                            Type = o.Onboarding.type,
                             Timestamp = o.TimeStamp,
                             o.UserID,
                             o.Id,
@@ -361,7 +362,7 @@ public partial class AnalyticsController : Controller
                     .FirstOrDefault(),
                 Id = grouped.Key.OnboardingId,
                 Name = grouped.Key.Name,
-                CountTimeSaved = grouped.Sum(y => decimal.Parse(y.TimeSaved.ToString())),
+                CountTimeSaved = grouped.Sum(y => (y.TimeSaved ?? 0)),
                 DistinctTimeSaved = grouped.Where(y => y.TimeSaved.HasValue).Select(y =>
                         new { TimestampYearMonth = $"{y.Timestamp_year}/{y.Timestamp_month}", y.TimeSaved })
                     .Distinct()
@@ -374,7 +375,7 @@ public partial class AnalyticsController : Controller
             })
             .Where(x => x.CountTimeSaved > 0)
             .OrderBy(x => x.Name)
-            .ToListAsync();
+            .ToList();
 
         // Each month group holds rows of a single onboarding, so grouping it again by OnboardingId
         // always yields exactly one Stats entry. Its count is the number of completed rows in that
@@ -876,12 +877,13 @@ public partial class AnalyticsController : Controller
             .ToListAsync();
 
         // 8) Build a status-lookup: (onboardingId,userEmailLower) → latest status
-        var statusDictionary = await _context.OnboardingAnalytics
+        var statusDictionary = (await _context.OnboardingAnalytics.Include(oa => oa.User)
             .Where(oa => oa.TimeStamp >= startDateFeedback && oa.TimeStamp < tomorrow)
-            .GroupBy(oa => new { oa.OnboardingId, email = oa.User.Email.ToLower() })
+            .ToListAsync())
+            .GroupBy(oa => new { oa.OnboardingId, email = oa.User?.Email.ToLower() })
             .Select(g => g.OrderByDescending(oa => oa.TimeStamp).First())
-            .ToDictionaryAsync(
-                oa => (oa.OnboardingId, oa.User.Email.ToLower()),
+            .ToDictionary(
+                oa => (oa.OnboardingId, oa.User?.Email.ToLower()),
                 oa => (OnboardingType.OnboardingTypeEnum?)oa.Type
             );
 

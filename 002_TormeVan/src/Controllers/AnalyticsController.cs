@@ -199,7 +199,7 @@ namespace TormeVan.Controllers
                         var stepCount = _context.OnboardingSteps.Count(s => s.OnboardingId == OnboardingId);
                         var completionAnalyticsCount = _context.OnboardingStepAnalytics.Count(s => s.OnboardingId == OnboardingId && s.UserId == UserId && s.Type == Enums.FeedbackType.Type.COMPLETED);
 
-                        if (stepCount == completionAnalyticsCount)
+                        if (stepCount == completionAnalyticsCount + 1)
                         {
                             // Add analytics record for onboarding completion
                             var onboardingAnalytics = new OnboardingAnalytics()
@@ -503,8 +503,8 @@ namespace TormeVan.Controllers
         {
             try
             {
-                var onboardingsWithAnalytics = await (
-                    from analytics in _context.OnboardingAnalytics
+                var onboardingsWithAnalytics = (
+                    from analytics in _context.OnboardingAnalytics.AsEnumerable()
                     join onboarding in _context.Onboardings on analytics.OnboardingId equals onboarding.Id
                     join owner in _context.Users on onboarding.Owner equals owner.Id into ownerGroup
                     from owner in ownerGroup.DefaultIfEmpty()
@@ -517,16 +517,16 @@ namespace TormeVan.Controllers
                     group new { analytics, owner, role } by onboarding.Id into g
                     select new LatestOnboardingDTO
                     {
-                        name = g.First().role.Name,
+                        name = g.First().role?.Name,
                         startDate = g.First().analytics.TimeStamp.Date,
                         numberOfSteps = g.Count()
                     })
-                    .ToListAsync();
+                    .ToList();
 
                 var onboardingsWithoutAnalytics = (
-                        from onboarding in _context.Onboardings
+                        from onboarding in _context.Onboardings.AsEnumerable()
                         where !(
-                            (from analytics in _context.OnboardingAnalytics
+                            (from analytics in _context.OnboardingAnalytics.AsEnumerable()
                              where
                                  analytics.TimeStamp >= new DateTime(DateTime.Now.Year, 1, 1) &&
                                  analytics.TimeStamp <= new DateTime(DateTime.Now.Year, 12, 31, 23, 59, 59)
@@ -559,7 +559,7 @@ namespace TormeVan.Controllers
         {
             try
             {
-                var onboardingsWithAnalytics = await (from analytics in _context.OnboardingAnalytics
+                var onboardingsWithAnalytics = (from analytics in _context.OnboardingAnalytics.AsEnumerable()
                                                       where analytics.TimeStamp >= new DateTime(DateTime.Now.Year, 1, 1) &&
                                                       analytics.TimeStamp <= new DateTime(DateTime.Now.Year, 12, 31, 23, 59, 59)
                                                       join onboarding in _context.Onboardings on analytics.OnboardingId equals onboarding.Id into onboardingGroup
@@ -578,17 +578,17 @@ namespace TormeVan.Controllers
                                                                   ? $"{g.First().owner.Email}"
                                                                   : $"{g.First().owner.FirstName} {g.First().owner.LastName}")
                                                               : g.First().owner.DisplayName) : $"User id {g.First().analytics.UserID}",
-                                                          Role = g.First().role.Name,
+                                                          Role = g.First().role?.Name,
                                                           Created = g.Min(x => x.analytics.TimeStamp).Date,
                                                           NumberOfSteps = _context.OnboardingAnalytics
                                                           .Count(x => x.OnboardingId == g.First().analytics.OnboardingId && x.UserID == g.First().analytics.UserID)
                                                       })
-                                          .ToListAsync();
+                                          .ToList();
 
 
-                var onboardingsWithoutAnalytics = await (from onboarding in _context.Onboardings
+                var onboardingsWithoutAnalytics = (from onboarding in _context.Onboardings.AsEnumerable()
                                                          where !((
-                                                             from analytics in _context.OnboardingAnalytics
+                                                             from analytics in _context.OnboardingAnalytics.AsEnumerable()
                                                              where analytics.TimeStamp >= new DateTime(DateTime.Now.Year, 1, 1) &&
                                                              analytics.TimeStamp <= new DateTime(DateTime.Now.Year, 12, 31, 23, 59, 59)
                                                              select analytics.OnboardingId
@@ -606,10 +606,10 @@ namespace TormeVan.Controllers
                                                                   ? $"{owner.Email}"
                                                                   : $"{owner.FirstName} {owner.LastName}")
                                                               : owner.DisplayName) : $"User id {onboarding.Owner}",
-                                                             Role = role.Name,
+                                                             Role = role?.Name,
                                                              Created = onboarding.LastModified.Date,
                                                              NumberOfSteps = 0
-                                                         }).ToListAsync();
+                                                         }).ToList();
 
                 var result = onboardingsWithAnalytics.Concat(onboardingsWithoutAnalytics);
 

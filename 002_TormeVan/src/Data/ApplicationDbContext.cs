@@ -41,6 +41,9 @@ namespace TormeVan.Data
         public DbSet<Webhook> Webhooks { get; set; }
         public DbSet<UserRoleOnboarding> UserRoleOnboardings { get; set; }
 
+        protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
+            => optionsBuilder.ReplaceService<Microsoft.EntityFrameworkCore.Migrations.IMigrationsSqlGenerator, SqliteSchemaGenerator>();
+
         protected override void OnModelCreating(ModelBuilder builder)
         {
             base.OnModelCreating(builder);

@@ -18,8 +18,8 @@ namespace TormeVan.Models
         public int Timestamp_month { get; private set; }
         public int Timestamp_week { get; private set; }
         public virtual Onboarding Onboarding { get; set; }
-        [NotMapped]
-        public AspNetUser User { get; set; }
+        [ForeignKey(nameof(UserID))]
+        public virtual AspNetUser User { get; set; }
     }
 
     public class OnboardingStepAnalytics

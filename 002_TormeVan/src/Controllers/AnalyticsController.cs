@@ -79,6 +79,7 @@ namespace TormeVan.Controllers
                 };
 
                 _context.OnboardingAnalytics.Add(opened);
+                var result = _context.SaveChanges();
 
                 // Only for type=1, process webhook and check certificate
                 if (OnboardingType == 1)
@@ -99,7 +100,6 @@ namespace TormeVan.Controllers
                     }
                 }
 
-                var result = _context.SaveChanges();
                 return Ok(result);
             }
             catch (Exception ex)

@@ -1,0 +1,236 @@
+using System.Net;
+using System.Net.Http.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using TormeVan.Data;
+using TormeVan.Enums;
+using TormeVan.Models;
+using TormeVan.Secuirty;
+
+namespace TormeVan.Tests;
+
+/// <summary>Records analytics through api/analytics/* and reads them back through every analytics endpoint.</summary>
+public class AnalyticsTests
+{
+    const string Ann = "ann@example.com";
+
+    class Site : IDisposable
+    {
+        public TormeVanFactory Factory;
+        public HttpClient Client;
+        public AspNetUser User;
+        public int Intro, Safety, Space;
+        public void Dispose() => Factory.Dispose();
+
+        public void Db(Action<ApplicationDbContext> change)
+        {
+            using var scope = Factory.Services.CreateScope();
+            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            change(db);
+            db.SaveChanges();
+        }
+
+        public async Task<HttpStatusCode> Post(string url, object body = null) => (await Client.PostAsJsonAsync(url, body ?? new { })).StatusCode;
+        public async Task<JToken> Get(string url) => await Read(await Client.GetAsync(url));
+        public async Task<JToken> PostRead(string url, object body) => await Read(await Client.PostAsJsonAsync(url, body));
+        public async Task<JToken> Form(string url, Dictionary<string, string> form) => await Read(await Client.PostAsync(url, new FormUrlEncodedContent(form)));
+
+        static async Task<JToken> Read(HttpResponseMessage response)
+        {
+            var text = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, text);
+            return JToken.Parse(text);
+        }
+    }
+
+    /// <summary>Ann (Guest, api key "key-1"); onboarding Intro (2 steps, SOP, Guest) in space Basics with a certificate, and Safety outside it.</summary>
+    static async Task<Site> Start(Dictionary<string, string> settings = null)
+    {
+        var site = new Site { Factory = new TormeVanFactory(settings) };
+        site.Client = site.Factory.CreateClient();
+        site.User = await site.Factory.AddUser(Ann, "key-1");
+        site.Db(db =>
+        {
+            var intro = new Onboarding { Name = "Intro", Role = SecurityConstants.GuestRoleId, Owner = site.User.Id, type = "SOP", IsAvailable = true };
+            var safety = new Onboarding { Name = "Safety", type = "SOP", IsAvailable = true };
+            var space = new Space { Title = "Basics", CertificateTitle = "Basics done", CertificateIcon = "award" };
+            db.AddRange(intro, safety, space);
+            db.SaveChanges();
+            db.OnboardingSteps.AddRange(new OnboardingStep { OnboardingId = intro.Id }, new OnboardingStep { OnboardingId = intro.Id });
+            db.OnboardingsInSpaces.Add(new OnboardingsInSpace { OnboardingId = intro.Id, SpaceId = space.Id });
+            db.UserRoles.Add(new AspNetUserRole { UserId = site.User.Id, RoleId = SecurityConstants.GuestRoleId });
+            db.UserRoleOnboardings.Add(new UserRoleOnboarding { OnboardingId = intro.Id, UserId = site.User.Id, RoleId = SecurityConstants.GuestRoleId, InvitedAt = DateTime.Now });
+            db.Users.Find(site.User.Id).LastLoginDate = DateTime.Now;
+            (site.Intro, site.Safety, site.Space) = (intro.Id, safety.Id, space.Id);
+        });
+        site.Client.DefaultRequestHeaders.Add("ApiKey", "key-1");
+        return site;
+    }
+
+    [Fact]
+    public async Task RecordingKnowsTheUserRefusesMissingOnboardingsAndTheLastStepClosesTheOnboarding()
+    {
+        using var hook = new HttpCapture();
+        using var site = await Start();
+        Assert.Equal(HttpStatusCode.OK, await site.Post("/api/admin/CreateWebhook", new { Title = "done", URL = hook.Url, EventType = (int)WebhookEventType.EventType.SOP_COMPLETED, Headers = "{}" }));
+
+        using var anonymous = site.Factory.CreateClient();
+        Assert.Equal(HttpStatusCode.Forbidden, (await anonymous.PostAsync($"/api/analytics/OpenedOnboarding?OnboardingId={site.Intro}&OnboardingType=0", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PostAsync($"/api/analytics/new?OnboardingId={site.Intro}&OnboardingType=0", null)).StatusCode);
+        anonymous.DefaultRequestHeaders.Add("X-Anonymous-Id", "anon-7");
+        Assert.Equal(HttpStatusCode.OK, (await anonymous.PostAsync($"/api/analytics/OpenedOnboarding?OnboardingId={site.Intro}&OnboardingType=0", null)).StatusCode);
+        foreach (var url in new[] { "OpenedOnboarding?OnboardingType=0&UserEmail=" + Ann, "new?OnboardingType=0", "OnboardingStep?StepId=s1&FeedbackType=0" })
+            Assert.Equal(HttpStatusCode.BadRequest, await site.Post($"/api/analytics/{url}&OnboardingId=999"));
+        // Without UserEmail the signed-in user's id is recorded; with it, the e-mail.
+        Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/new?OnboardingId={site.Safety}&OnboardingType=0"));
+        Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/new?OnboardingId={site.Intro}&OnboardingType=0&UserEmail={Ann}"));
+
+        Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/OnboardingStep?OnboardingId={site.Intro}&StepId=s1&FeedbackType=0&UserEmail={Ann}"));
+        var activity = await site.Get("/Analytics/GetUserActivity");
+        Assert.DoesNotContain("sop_completed", activity["items"].Select(i => (string)i["activityType"]));
+        Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/OnboardingStep?OnboardingId={site.Intro}&StepId=s2&FeedbackType=0&UserEmail={Ann}"));
+        var webhook = JObject.Parse((await hook.Next()).Body);
+        Assert.Equal(Ann, (string)webhook["UserId"]);
+        activity = await site.Get("/Analytics/GetUserActivity");
+        Assert.Equal(new[] { "sop_completed", "step_completed", "step_completed", "sop_opened" }, activity["items"].Select(i => (string)i["activityType"]));
+
+        var opened = await site.Get("/Analytics/LastOnboardings");
+        Assert.Equal(new[] { "COMPLETED", "OPEN" }, opened.Select(o => (string)o["status"]));
+        // Opens this month: anon-7, Ann's e-mail and Ann's id are three distinct users.
+        Assert.Equal(3, (int)(await site.Get($"/Analytics/GetOnboardingData?SelectedMonth={DateTime.Now.Month}"))["numberOfOpenedOrClosedOnboardings"]);
+        Assert.Equal(3, (int)(await site.Get($"/Select-Month?OnboardingType=0&SelectedMonth={DateTime.Now.Month}"))["numberOfOpenedOrClosedOnboardings"]);
+        Assert.Equal(1, (int)(await site.Get($"/Select-Month?OnboardingType=1&SelectedMonth={DateTime.Now.Month}"))["numberOfOpenedOrClosedOnboardings"]);
+    }
+
+    [Fact]
+    public async Task OpensAndCompletionsAreCountedPerOnboardingUserAndPeriod()
+    {
+        using var site = await Start();
+        foreach (var (onboarding, type) in new[] { (site.Intro, 0), (site.Safety, 0), (site.Intro, 1) })
+            Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/new?OnboardingId={onboarding}&OnboardingType={type}"));
+        var month = DateTime.Now.Month;
+
+        Assert.Empty(await site.Get($"/api/analytics/GetSortedOnboardings?OnboardingId={site.Intro}"));
+        var latest = await site.Get("/api/analytics/GetLatestOnboardings?type=0");
+        Assert.Equal(2, latest.Count());
+        var byRole = await site.Get($"/api/analytics/GetOnboardingsByRole?roleId={SecurityConstants.GuestRoleId}");
+        Assert.Equal(Ann, (string)byRole.Single()["name"]);
+        Assert.Equal(2, (int)byRole.Single()["numberOfSteps"]);
+        var filters = new { StartDate = DateTime.Now.AddDays(-1), EndDate = DateTime.Now.AddDays(1), StepStatuses = new { } };
+        var most = (await site.PostRead("/api/analytics/GetUserWithMostaCompletedOnboardings", filters)).Single();
+        Assert.Equal(1, (int)most["completedOnboardings"]);
+        Assert.Equal(Ann, (string)most["name"]);
+
+        var program = (await site.Get($"/Analytics/PopulateOnboardingAnalyticsTotalForProgram?programId={site.Intro}")).Single();
+        Assert.Equal("COMPLETED", ((OnboardingType.OnboardingTypeEnum)(int)program["status"]).ToString());
+        Assert.Equal("Guest", (string)program["roleType"]);
+        Assert.Equal(1, (int)(await site.Get("/Analytics/OnboardingsOverview")).Single()["ratingCount"]);
+        Assert.Equal(1, (int)(await site.Get("/Analytics/Programs_Overall_Feedback"))["badRatings"].Single()["count"]);
+        Assert.Empty(await site.Get("/Analytics/ProgramAddonAnalyticsData?OnboardingType=1"));
+        Assert.Empty(await site.Get("/Analytics/OnboardingAnalyticsInProgress"));
+        var started = await site.Get("/Analytics/Programs_Overall_StartedCompleted");
+        Assert.Equal(12, started["pov"].Count());
+        var summary = await site.Get("/Analytics/OnboardingCompletions_summary");
+        Assert.Equal(1, summary["week"]["pov"].Last()["completionCount"].Value<int>());
+        Assert.Equal(2, summary["week"]["pov"].Last()["startCount"].Value<int>());
+        var spaces = (await site.Get("/Analytics/OnboardingAddOnCompletionSummary")).Single();
+        Assert.Equal(1, (int)spaces["uniqueUsers"]);
+        Assert.Equal(1, (int)spaces["daily"][0]["value"]);
+    }
+
+    [Fact]
+    public async Task FlaggedStepsMailTheDocumentationTeamAndResolvingMailsTheReporter()
+    {
+        using var smtp = new SmtpCapture();
+        using var site = await Start(new() { ["SmtpConfiguration:Host"] = "127.0.0.1", ["SmtpConfiguration:smtpPort"] = smtp.Port.ToString() });
+        Assert.Equal(HttpStatusCode.OK, await site.Post("/api/admin/UpdateSystemSettings", "{\"RequestDocumentionEmails\":[\"docs@example.com\"]}"));
+
+        Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/OnboardingStep?OnboardingId={site.Intro}&StepId=s2&FeedbackType=1&Reason=Blurry%20photo&UserEmail={Ann}"));
+        var flagged = await smtp.Next();
+        Assert.Equal(new[] { "docs@example.com" }, flagged.To);
+        Assert.Contains("Blurry photo", flagged.Data);
+        Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/OnboardingStep?OnboardingId={site.Intro}&StepId=s1&FeedbackType=0&UserEmail={Ann}"));
+
+        var month = DateTime.Now.Month;
+        Assert.Equal(1, (int)(await site.Get($"/api/analytics/GetFlaggedData?SelectedMonth={month}"))["numberOfOpenedOrClosedOnboardings"]);
+        Assert.Equal(1, (int)(await site.Get($"/api/analytics/GetOnboardingData?OnboardingType=0&SelectedMonth={month}"))["numberOfOpenedOrClosedOnboardings"]);
+        Assert.Equal(1, (int)(await site.Get($"/api/analytics/GetEngagedUsers?SelectedMonth={month}"))["allCompletedOnboardings"]["numberOfOpenedOrClosedOnboardings"]);
+        var open = (await site.PostRead("/Analytics/HeatMapStats", new { SpaceIds = new int[0], OnboardingIds = new int[0] })).Single();
+        Assert.Equal(new[] { "BLOCKED", "COMPLETED" }, open["items"].Select(i => (string)i["status"]).Order());
+
+        var filters = new { StartDate = DateTime.Now.AddDays(-1), EndDate = DateTime.Now.AddDays(1), StepStatuses = new { } };
+        var step = (await site.PostRead("/api/analytics/GetLatestSteps", filters)).Single();
+        Assert.Equal("Blurry photo", (string)step["stepComment"]);
+        Assert.Equal(0, (int)step["resolved"]);
+
+        Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/ResolveFlaggedStep?resolveComment=Retaken&stepId={(int)step["id"]}&notify_reporter=true"));
+        var resolved = await smtp.Next();
+        Assert.Equal(new[] { Ann }, resolved.To);
+        Assert.Contains("Retaken", resolved.Data);
+        step = (await site.PostRead("/api/analytics/GetLatestSteps", filters)).Single();
+        Assert.Equal((1, "Retaken", Ann), ((int)step["resolved"], (string)step["resolvedComment"], (string)step["resolver"]));
+        Assert.Single(await site.PostRead("/Analytics/HeatMapStats", new { SpaceIds = new int[0], OnboardingIds = new int[0] }));
+    }
+
+    [Fact]
+    public async Task FeedbackAndDocumentationRequestsAreSummed()
+    {
+        using var site = await Start();
+        site.Db(db =>
+        {
+            db.OnboardingFeedbacks.Add(new OnboardingFeedback { OnboardingId = site.Intro, UserId = site.User.Id, Timestamp = DateTime.Now, Rating = 4, TimeSaved = 10, Comment = "Handy", WasArticleHelpful = true });
+            db.OnboardingFeedbacks.Add(new OnboardingFeedback { OnboardingId = site.Intro, UserId = site.User.Id, Timestamp = DateTime.Now, Rating = 2, TimeSaved = 5 });
+            db.DocumentationRequests.Add(new DocumentationRequest { From = Ann, Comment = "Kettle?", Date = DateTime.Now });
+        });
+        var filters = new { StartDate = DateTime.Now.AddDays(-1), EndDate = DateTime.Now.AddDays(1), RoleId = SecurityConstants.GuestRoleId, StepStatuses = new { } };
+        var stats = await site.PostRead("/api/analytics/GetFeedbackStatisticsData", filters);
+        Assert.Equal((2, 3m, 15, 1), ((int)stats["feedbackCount"], (decimal)stats["averageRating"], (int)stats["totalTimeSaved"], (int)stats["helpfulCount"]));
+        Assert.Equal(1, (int)(await site.Get("/api/analytics/GetDocumentationRequestStats?days=7"))["numberOfDoneTasks"]);
+        var feedback = (await site.Get("/Analytics/GetUserActivity"))["items"].Where(i => (string)i["type"] == "feedback");
+        Assert.Equal(new[] { "green", "red" }, feedback.Select(i => (string)i["color"]).Order());
+        var result = (await site.Form("/api/Analytics/GetHeatMapData", new() { ["SpaceIds"] = site.Space.ToString(), ["Days"] = "7", ["RoleIds"] = SecurityConstants.GuestRoleId }))["result"].Single();
+        Assert.Equal((2, 3m, 15m), ((int)result["count"], (decimal)result["avg"], (decimal)result["avgMinutesSaved"]));
+        Assert.Equal("Handy", (string)result["comments"].Single()["comment"]);
+    }
+
+    [Fact]
+    public async Task HeatMapsShowEachUsersLatestStatus()
+    {
+        using var site = await Start();
+        Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/new?OnboardingId={site.Intro}&OnboardingType=0"));
+        Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/OpenedOnboarding?OnboardingId={site.Intro}&OnboardingType=1&UserEmail={Ann}"));
+
+        var form = new Dictionary<string, string> { ["SpaceIds"] = site.Space.ToString(), ["Days"] = "7", ["RoleIds"] = SecurityConstants.GuestRoleId };
+        foreach (var route in new[] { "/api/Analytics/GetHeatMapData", "/Analytics/GetHeatMapData" })
+        {
+            var map = await site.Form(route, form);
+            Assert.Equal((int)OnboardingType.OnboardingTypeEnum.OPEN, (int)map["heatMapData"].Single()["data"].Single()["status"]);
+            Assert.Equal(1, (int)map["hmData"]["startedTotal"]);
+        }
+        var top = (await site.Get($"/api/analytics/heat-map?SpaceIds={site.Space}&RoleIds={SecurityConstants.GuestRoleId}&Days=7")).Single();
+        Assert.Equal((Ann, 1), ((string)top["user"]["userName"], (int)top["count"]));
+        var metrics = await site.PostRead("/api/analytics/GetHeatMapAndMetricsData", new { StartDate = DateTime.Now.AddDays(-1), EndDate = DateTime.Now.AddDays(1), StepStatuses = new { } });
+        Assert.Equal(1, (int)metrics["heatMapData"].Single()["taskStatuses"].Single()["value"]);
+        var all = (await site.Get("/Analytics/AllOnboardingsHeatMapData?SOP=true&roles=Guest")).First(o => (int)o["id"] == site.Intro);
+        Assert.Equal((Ann, 2), ((string)all["userArray"].Single()["name"], (int)all["userArray"].Single()["status"]));
+        var days = await site.Get("/Analytics/OnboardingsHeatMapData?SOP=true");
+        Assert.Equal(new[] { 0, 1, 0, 1 }, days.Last()["values"].Select(v => (int)v));
+    }
+
+    [Fact]
+    public async Task CompletingEveryOnboardingOfACertificateSpaceIssuesOneCertificate()
+    {
+        using var hook = new HttpCapture();
+        using var site = await Start();
+        Assert.Equal(HttpStatusCode.OK, await site.Post("/api/admin/CreateWebhook", new { Title = "cert", URL = hook.Url, EventType = (int)WebhookEventType.EventType.CERTIFICATE_ISSUED, Headers = "{}" }));
+        site.Db(db => db.OnboardingsInSpaces.Add(new OnboardingsInSpace { OnboardingId = site.Safety, SpaceId = site.Space }));
+
+        Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/OpenedOnboarding?OnboardingId={site.Intro}&OnboardingType=1&UserEmail={Ann}"));
+        Assert.DoesNotContain("certificate_issued", (await site.Get("/Analytics/GetUserActivity"))["items"].Select(i => (string)i["activityType"]));
+        Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/OpenedOnboarding?OnboardingId={site.Safety}&OnboardingType=1&UserEmail={Ann}"));
+        var certificate = JObject.Parse((await hook.Next()).Body);
+        Assert.Equal((site.Safety, site.Space, "Basics done"), ((int)certificate["onboardingId"], (int)certificate["spaceId"], (string)certificate["spaceTitle"]));
+        Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/OpenedOnboarding?OnboardingId={site.Safety}&OnboardingType=1&UserEmail={Ann}"));
+        Assert.Single((await site.Get("/Analytics/GetUserActivity"))["items"], i => (string)i["activityType"] == "certificate_issued");
+    }
+}

@@ -65,7 +65,7 @@ public class GraphQLTests
         Assert.Equal((-1, "Draft 2", 2), ((int)drafts["id"], (string)drafts["name"], (int)drafts["minorVersion"]));
 
         var raw = "<div data-type='draggable-item'><p>zebrafish steps</p><img src='data:image/png;base64,AQID'></div>".Replace("'", "\\\"");
-        var added = (await Gql(client, $"mutation {{ addOnboarding(entity:{{id:0, name:\"Zebrafish\", rawContent:\"{raw}\", {Dates}}}) {{ id uid rawContent firstImage uniqueVersionId }} }}"))["addOnboarding"];
+        var added = (await Gql(client, $"mutation {{ addOnboarding(entity:{{id:0, name:\"Zebrafish\", rawContent:\"{raw}\", {Dates}, softDelete:0}}) {{ id uid rawContent firstImage uniqueVersionId }} }}"))["addOnboarding"];
         var id = (int)added["id"];
         var file = ((string)added["firstImage"]).Split("id=")[1];
         Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(factory.Folder, "protected", file)));
@@ -80,7 +80,7 @@ public class GraphQLTests
             Assert.Equal((string)added["uniqueVersionId"], history.OnboardingVersions.Single(v => v.ExternalId == id).UniqueVersionId.ToString());
         }
 
-        await Gql(client, $"mutation {{ updateMainFields(entity:{{id:{id}, name:\"Renamed\", description:\"d\", {Dates}}}) {{ name }} addOnboardingStep(parentID:{id}, entity:{{id:0}}) {{ id }} }}");
+        await Gql(client, $"mutation {{ updateMainFields(entity:{{id:{id}, name:\"Renamed\", description:\"d\", {Dates}, softDelete:0}}) {{ name }} addOnboardingStep(parentID:{id}, entity:{{id:0}}) {{ id }} }}");
         Db(factory, db => db.OnboardingStepCriteria.Add(new OnboardingStepCriteria { OnboardingStepId = db.OnboardingSteps.Single().Id }));
         var read = await Gql(client, "{ onboardings { name onboardingSteps { id } } onboardingStep { onboarding { name } } onboardingStepCriteria { onboardingStep { onboarding { name } } } }");
         Assert.Equal("Renamed", (string)read.SelectToken("onboardings[0].name"));
@@ -100,7 +100,7 @@ public class GraphQLTests
     {
         var (factory, client, admin) = await StartAsAdmin();
         using var _f = factory;
-        var made = await Gql(client, $"mutation {{ root: addSpace(entity:{{id:0, title:\"Root\", hideFromSidebar:false, childrenCount:0}}) {{ id }} o: addOnboarding(entity:{{id:0, name:\"Guide\", rawContent:\"<p>a</p><img src='x.png'>\", {Dates}}}) {{ id }} }}");
+        var made = await Gql(client, $"mutation {{ root: addSpace(entity:{{id:0, title:\"Root\", hideFromSidebar:false, childrenCount:0}}) {{ id }} o: addOnboarding(entity:{{id:0, name:\"Guide\", rawContent:\"<p>a</p><img src='x.png'>\", {Dates}, softDelete:0}}) {{ id }} }}");
         var (root, onb) = ((int)made.SelectToken("root.id"), (int)made.SelectToken("o.id"));
         var child = (await Gql(client, $"mutation {{ addSubspace(entity:{{id:0, title:\"Child\", parentId:{root}, hideFromSidebar:false, childrenCount:0}}) {{ id rootId hideFromSidebar }} }}"))["addSubspace"];
         Assert.Equal((root, true), ((int)child["rootId"], (bool)child["hideFromSidebar"]));
@@ -160,7 +160,7 @@ public class GraphQLTests
         Assert.Equal("ann@example.com", (string)read.SelectToken("rolesWithUsers[?(@.name=='TEAM')].users").Single()["email"]);
         Assert.Equal("Ann", (string)read.SelectToken("users.result[0].firstName"));
 
-        await Gql(client, "mutation { a: updateUserPreference(key:\"theme\", value:\"light\") b: updateUserPreference(key:\"theme\", value:\"dark\") saveFeedback(feedback:{id:0, onboardingId:4, userId:\"\", timestamp:\"2024-01-01T00:00:00Z\"}) }");
+        await Gql(client, "mutation { a: updateUserPreference(key:\"theme\", value:\"light\") b: updateUserPreference(key:\"theme\", value:\"dark\") saveFeedback(feedback:{id:0, onboardingId:4, userId:\"\", rating:5, timestamp:\"2024-01-01T00:00:00Z\"}) }");
         Assert.Equal($"{admin.Id}:theme=dark", string.Join(";", (await Gql(client, "{ userPrefs { userId key value } }"))["userPrefs"].Select(p => $"{p["userId"]}:{p["key"]}={p["value"]}")));
         using var scope = factory.Services.CreateScope();
         Assert.Equal((4, admin.Id), scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().OnboardingFeedbacks.Select(f => ValueTuple.Create(f.OnboardingId, f.UserId)).Single());
@@ -173,6 +173,7 @@ public class GraphQLTests
         using var _f = factory;
         Db(factory, db =>
         {
+            db.Onboardings.Add(new Onboarding { Id = 3, Name = "Read" });
             db.OnboardingAnalytics.Add(new OnboardingAnalytics { OnboardingId = 3, UserID = "u", Type = OnboardingType.OnboardingTypeEnum.COMPLETED });
             db.Workflows.Add(new Workflow { Name = "Flow" });
             db.WorkflowSteps.Add(new WorkflowStep { WorkflowId = 9 });
@@ -197,7 +198,7 @@ public class GraphQLTests
     {
         var (factory, client, admin) = await StartAsAdmin();
         using var _f = factory;
-        var onb = (int)(await Gql(client, $"mutation {{ addOnboarding(entity:{{id:0, name:\"Safety\", rawContent:\"<p>s</p>\", {Dates}}}) {{ id }} }}")).SelectToken("addOnboarding.id");
+        var onb = (int)(await Gql(client, $"mutation {{ addOnboarding(entity:{{id:0, name:\"Safety\", rawContent:\"<p>s</p>\", {Dates}, softDelete:0}}) {{ id }} }}")).SelectToken("addOnboarding.id");
         string Assign(string user, int onboarding, int cadence, int type) => $"assignSchedule(assignScheduleDTO:{{onboardingId:{onboarding}, userId:\"{user}\", dateDue:\"2030-05-01T00:00:00Z\", cadence:{cadence}, type:{type}}})";
         var assigned = await Gql(client, $"mutation {{ a: {Assign(admin.Id, onb, -1, 0)} b: {Assign(admin.Id, onb, 7, 1)} c: {Assign("nobody", onb, -1, 0)} d: {Assign(admin.Id, 99, -1, 0)} }}");
         Assert.Equal("True,False,False,False", string.Join(",", assigned.Properties().Select(p => p.Value)));

@@ -10,7 +10,6 @@ using System.Security.Cryptography;
 using TormeVan.Data;
 using TormeVan.Enums;
 using TormeVan.Models;
-using TormeVan.Secuirty;
 using TormeVan.Webhooks;
 using static Microsoft.EntityFrameworkCore.DbLoggerCategory;
 
@@ -132,7 +131,7 @@ namespace TormeVan.Controllers
             if (role == null)
                 return Forbid(); //403
 
-            if (role.Name == SecurityConstants.AdministrationRoleName)
+            if (role.Name == "Admin")
                 user.ApiKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
             else
                 user.ApiKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(7));
@@ -193,7 +192,7 @@ namespace TormeVan.Controllers
                 return Forbid(); //403
 
             _memoryCache.Remove(user.ApiKey + "_API_KEY"); // the old key stops signing in
-            if (role.Name == SecurityConstants.AdministrationRoleName)
+            if (role.Name == "Admin")
                 user.ApiKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
             else
                 user.ApiKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(7));

@@ -10,7 +10,6 @@ namespace TormeVan.Models
         public string AvatarUrl { get; set; }
         public string Image { get; set; }
         public string ApiKey { get; set; }
-        public string RoleId { get; set; }
         public DateTime? LastLoginDate { get; set; }
         public DateTime? Created { get; set; }
         public string TenantId { get; set; }

@@ -22,13 +22,7 @@ public class AnalyticsTests
         public int Intro, Safety, Space;
         public void Dispose() => Factory.Dispose();
 
-        public void Db(Action<ApplicationDbContext> change)
-        {
-            using var scope = Factory.Services.CreateScope();
-            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-            change(db);
-            db.SaveChanges();
-        }
+        public void Db(Action<ApplicationDbContext> change) => Factory.Db(change);
 
         public async Task<HttpStatusCode> Post(string url, object body = null) => (await Client.PostAsJsonAsync(url, body ?? new { })).StatusCode;
         public async Task<JToken> Get(string url) => await Read(await Client.GetAsync(url));

@@ -16,10 +16,7 @@ public class FileTests
 {
     static T Add<T>(TormeVanFactory factory, T row) where T : class
     {
-        using var scope = factory.Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-        db.Add(row);
-        db.SaveChanges();
+        factory.Db(db => db.Add(row));
         return row;
     }
 

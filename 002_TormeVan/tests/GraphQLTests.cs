@@ -31,19 +31,11 @@ public class GraphQLTests
         return client;
     }
 
-    static void Db(TormeVanFactory factory, Action<ApplicationDbContext> change)
-    {
-        using var scope = factory.Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-        change(db);
-        db.SaveChanges();
-    }
-
     static async Task<(TormeVanFactory, HttpClient, AspNetUser)> StartAsAdmin(Dictionary<string, string> settings = null)
     {
         var factory = new TormeVanFactory(settings);
         var admin = await factory.AddUser("admin@example.com");
-        Db(factory, db => db.AspNetUserRoles.Add(new AspNetUserRole { UserId = admin.Id, RoleId = SecurityConstants.AdministrationRoleId }));
+        factory.Db(db => db.AspNetUserRoles.Add(new AspNetUserRole { UserId = admin.Id, RoleId = SecurityConstants.AdministrationRoleId }));
         return (factory, As(factory, admin), admin);
     }
 
@@ -55,7 +47,7 @@ public class GraphQLTests
         var (factory, client, _) = await StartAsAdmin();
         using var _f = factory;
         using var hook = new HttpCapture();
-        Db(factory, db => db.Webhooks.Add(new Webhook { Title = "saved", URL = hook.Url, EventType = (int)WebhookEventType.EventType.SOP_SAVED }));
+        factory.Db(db => db.Webhooks.Add(new Webhook { Title = "saved", URL = hook.Url, EventType = (int)WebhookEventType.EventType.SOP_SAVED }));
 
         await Gql(client, $"mutation {{ saveDraft(newDraft:true, entity:{{id:0, name:\"Draft\", rawContent:\"<p>d</p>\", minorVersion:0, {Dates}}}) }}");
         var draft = (await Gql(client, "{ onboardingsVersion { name minorVersion majorVersion uniqueVersionId } }"))["onboardingsVersion"].Single();
@@ -81,7 +73,7 @@ public class GraphQLTests
         }
 
         await Gql(client, $"mutation {{ updateMainFields(entity:{{id:{id}, name:\"Renamed\", description:\"d\", {Dates}, softDelete:0}}) {{ name }} addOnboardingStep(parentID:{id}, entity:{{id:0}}) {{ id }} }}");
-        Db(factory, db => db.OnboardingStepCriteria.Add(new OnboardingStepCriteria { OnboardingStepId = db.OnboardingSteps.Single().Id }));
+        factory.Db(db => db.OnboardingStepCriteria.Add(new OnboardingStepCriteria { OnboardingStepId = db.OnboardingSteps.Single().Id }));
         var read = await Gql(client, "{ onboardings { name onboardingSteps { id } } onboardingStep { onboarding { name } } onboardingStepCriteria { onboardingStep { onboarding { name } } } }");
         Assert.Equal("Renamed", (string)read.SelectToken("onboardings[0].name"));
         Assert.Single(read.SelectToken("onboardings[0].onboardingSteps"));
@@ -119,7 +111,7 @@ public class GraphQLTests
         var loaded = await Gql(client, $"mutation {{ loadSpaces(onboardingId:{onb}) {{ title }} loadSubspaces(parentSpaceId:{root}) {{ title childrenCount }} }}");
         Assert.Equal(("Child,Root", "Child"), (Names(loaded["loadSpaces"]), Names(loaded["loadSubspaces"])));
 
-        Db(factory, db => db.SharedLinks.Add(new SharedLinks { TargetObjectId = root, ShareObjectType = ShareObjectTypeEnum.SPACE, ShareType = ShareType.Type.Email, TargetAudience = "Admin@example.com", Date = DateTime.Now }));
+        factory.Db(db => db.SharedLinks.Add(new SharedLinks { TargetObjectId = root, ShareObjectType = ShareObjectTypeEnum.SPACE, ShareType = ShareType.Type.Email, TargetAudience = "Admin@example.com", Date = DateTime.Now }));
         var permissions = (await Gql(client, $"{{ spacePermissions(spaceId:{root}) {{ totalCount result {{ user {{ id }} }} }} }}"))["spacePermissions"];
         Assert.Equal((1, admin.Id), ((int)permissions["totalCount"], (string)permissions.SelectToken("result[0].user.id")));
 
@@ -137,7 +129,7 @@ public class GraphQLTests
         using var _f = factory;
         var ann = await factory.AddUser("ann@example.com");
         var bob = await factory.AddUser("bob@example.com");
-        Db(factory, db =>
+        factory.Db(db =>
         {
             foreach (var (user, day) in new[] { (admin, 1), (ann, 3), (bob, 2) }) db.AspNetUsers.Find(user.Id).Created = new DateTime(2024, 1, day);
         });
@@ -146,7 +138,7 @@ public class GraphQLTests
         Assert.Equal("TEAM", (string)role["name"]);
         Assert.Contains("EXISTS", (await Gql(client, "mutation { addRole(roleName:\"team\", roleId:null) { id } }", errors: true)).ToString());
         await Gql(client, $"mutation {{ a: addUserToRole(roleId:\"{role["id"]}\", userId:\"{ann.Id}\") {{ name }} b: addUserToRole(roleId:\"{role["id"]}\", userId:\"{bob.Id}\") {{ name }} }}");
-        Db(factory, db => db.AssignedItemsByRoles.Add(new AssignedItemsByRole { ItemId = 7, RoleId = (string)role["id"], ShareObjectType = ShareObjectTypeEnum.SPACE }));
+        factory.Db(db => db.AssignedItemsByRoles.Add(new AssignedItemsByRole { ItemId = 7, RoleId = (string)role["id"], ShareObjectType = ShareObjectTypeEnum.SPACE }));
 
         var read = await Gql(client, "{ rolesWithUsers { name users { email } } assignedToRoleItems { itemId userRole { name } }"
             + " page: users(skip:1, take:1, sortType:\"ctd\", sortOrder:\"desc\") { totalCount result { email roles { name } } } found: users(search:\"BO\") { result { email } } }");
@@ -171,7 +163,7 @@ public class GraphQLTests
     {
         var (factory, client, _) = await StartAsAdmin();
         using var _f = factory;
-        Db(factory, db =>
+        factory.Db(db =>
         {
             db.Onboardings.Add(new Onboarding { Id = 3, Name = "Read" });
             db.OnboardingAnalytics.Add(new OnboardingAnalytics { OnboardingId = 3, UserID = "u", Type = OnboardingType.OnboardingTypeEnum.COMPLETED });
@@ -235,7 +227,7 @@ public class GraphQLTests
         var (factory, client, _) = await StartAsAdmin(new() { ["SmtpConfiguration:Host"] = "127.0.0.1", ["SmtpConfiguration:smtpPort"] = smtp.Port.ToString() });
         using var _f = factory;
         File.WriteAllText(Path.Combine(factory.Folder, "systemsettings.json"), """{"FeatureManagement":{"RequestDocumentionEmails":["docs@example.com"]}}""");
-        Db(factory, db => db.Webhooks.Add(new Webhook { URL = hook.Url, EventType = (int)WebhookEventType.EventType.REQUEST_FOR_DOCUMENTATION_RECEIVED }));
+        factory.Db(db => db.Webhooks.Add(new Webhook { URL = hook.Url, EventType = (int)WebhookEventType.EventType.REQUEST_FOR_DOCUMENTATION_RECEIVED }));
 
         Assert.True((bool)(await Gql(client, "mutation { sendDocumentationRequest(url:\"https://wiki.example.com/p?q=1\", userEmail:\"ann@example.com\", comments:\"Please explain invoices\", screenshot:null) }"))["sendDocumentationRequest"]);
         var mail = await smtp.Next();
@@ -265,7 +257,7 @@ public class GraphQLTests
         using var _f = factory;
         var sam = await factory.AddUser("sam@example.com");
         var nobody = await factory.AddUser("nobody@example.com");
-        Db(factory, db =>
+        factory.Db(db =>
         {
             var (root, other) = (new Space { Title = "Root" }, new Space { Title = "Other" });
             db.Spaces.AddRange(root, other);

@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using TormeVan.Data;
 using TormeVan.Models;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -32,6 +33,15 @@ public class TormeVanFactory : WebApplicationFactory<Program>
     }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseContentRoot(Folder);
+
+    /// <summary>Changes the database as the program's own context sees it, and saves.</summary>
+    public void Db(Action<ApplicationDbContext> change)
+    {
+        using var scope = Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        change(db);
+        db.SaveChanges();
+    }
 
     public async Task<AspNetUser> AddUser(string email, string apiKey = null)
     {

@@ -22,17 +22,25 @@ namespace TormeVan
                 return load();
             });
 
-        public static void Invalidate(string key) => Cache.Remove(key);
+        /// <summary>
+        /// Removes what is cached under the name, together with its per-role and per-space keys (name_...).
+        /// </summary>
+        public static void Invalidate(string key)
+        {
+            Cache.Remove(key);
+            foreach (var derived in ((MemoryCache)Cache).Keys.OfType<string>().Where(k => k.StartsWith(key + "_")).ToList())
+                Cache.Remove(derived);
+        }
 
         /// <summary>
-        /// Puts the edited user in place of its stale copy in the cached user list.
+        /// Puts the edited names on the user's copy in the cached user list, which keeps its roles.
         /// </summary>
         public void UpdateUsers(AspNetUser user)
         {
             if (Cache.TryGetValue("UsersWithRoles", out List<AspNetUser> users))
             {
                 var index = users.FindIndex(u => u.Id == user.Id);
-                if (index >= 0) users[index] = user;
+                if (index >= 0) (users[index].FirstName, users[index].LastName) = (user.FirstName, user.LastName);
             }
         }
     }

@@ -50,6 +50,8 @@ builder.Services.AddMemoryCache();
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddFeatureManagement();
 builder.Services.AddScoped<WebHookManager>();
+// HotChocolate takes a root type registered here from the request's services, so Mutation holds that request's UserManager and provider.
+builder.Services.AddScoped<Mutation>();
 builder.Services.AddControllers().AddNewtonsoftJson();
 // Each query resolver gets its own service scope (its own DbContext); mutations run one after another in the request scope.
 builder.Services.AddGraphQLServer()

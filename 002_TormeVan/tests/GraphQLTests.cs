@@ -17,14 +17,14 @@ public class GraphQLTests
 {
     const string Dates = "created:\"2024-01-01T00:00:00Z\", lastModified:\"2024-01-01T00:00:00Z\"";
 
-    static async Task<JObject> Gql(HttpClient client, string query, bool errors = false)
+    internal static async Task<JObject> Gql(HttpClient client, string query, bool errors = false)
     {
         var body = JObject.Parse(await (await client.PostAsJsonAsync("/graphql", new { query })).Content.ReadAsStringAsync());
         Assert.True(errors == body["errors"] is not null, body.ToString());
         return errors ? body : (JObject)body["data"];
     }
 
-    static HttpClient As(TormeVanFactory factory, AspNetUser user)
+    internal static HttpClient As(TormeVanFactory factory, AspNetUser user)
     {
         var client = factory.CreateClient();
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", JWTTokenGeneration.GenerateJwtToken(user, "localhost"));
@@ -120,6 +120,8 @@ public class GraphQLTests
         read = await Gql(client, "{ onboardingsInSpace { id } spaces { title } }");
         Assert.Empty(read["onboardingsInSpace"]);
         Assert.Equal("Root", Names(read["spaces"]));
+        var added = await Gql(client, $"mutation {{ a: addSubspace(entity:{{id:0, title:\"Loading dock\", parentId:{root}, hideFromSidebar:false, childrenCount:0}}) {{ title }} b: addSubspace(entity:{{id:0, title:\"Cold store\", parentId:{root}, hideFromSidebar:false, childrenCount:0}}) {{ title }} }}");
+        Assert.Equal(("Loading dock", "Cold store"), ((string)added.SelectToken("a.title"), (string)added.SelectToken("b.title")));
     }
 
     [Fact]
@@ -147,10 +149,12 @@ public class GraphQLTests
         Assert.Equal((3, "bob@example.com", "TEAM"), ((int)read.SelectToken("page.totalCount"), (string)read.SelectToken("page.result[0].email"), (string)read.SelectToken("page.result[0].roles[0].name")));
         Assert.Equal("bob@example.com", (string)read.SelectToken("found.result").Single()["email"]);
 
-        await Gql(client, $"mutation {{ removeUserFromRole(roleId:\"{role["id"]}\", userId:\"{bob.Id}\") {{ name }} editUser(editUserDTO:{{id:\"{ann.Id}\", firstName:\"Ann\", lastName:\"Lee\"}}) {{ firstName }} }}");
-        read = await Gql(client, "{ rolesWithUsers { name users { email } } users(search:\"lee\") { result { email firstName } } }");
+        await Gql(client, $"mutation {{ removeUserFromRole(roleId:\"{role["id"]}\", userId:\"{bob.Id}\") {{ name }} }}");
+        await Gql(client, "{ users { totalCount } }"); // the user list is cached again before the edit
+        await Gql(client, $"mutation {{ editUser(editUserDTO:{{id:\"{ann.Id}\", firstName:\"Ann\", lastName:\"Lee\"}}) {{ firstName }} }}");
+        read = await Gql(client, "{ rolesWithUsers { name users { email } } users(search:\"lee\") { result { email firstName roles { name } } } }");
         Assert.Equal("ann@example.com", (string)read.SelectToken("rolesWithUsers[?(@.name=='TEAM')].users").Single()["email"]);
-        Assert.Equal("Ann", (string)read.SelectToken("users.result[0].firstName"));
+        Assert.Equal(("Ann", "TEAM"), ((string)read.SelectToken("users.result[0].firstName"), (string)read.SelectToken("users.result[0].roles[0].name")));
 
         await Gql(client, "mutation { a: updateUserPreference(key:\"theme\", value:\"light\") b: updateUserPreference(key:\"theme\", value:\"dark\") saveFeedback(feedback:{id:0, onboardingId:4, userId:\"\", rating:5, timestamp:\"2024-01-01T00:00:00Z\"}) }");
         Assert.Equal($"{admin.Id}:theme=dark", string.Join(";", (await Gql(client, "{ userPrefs { userId key value } }"))["userPrefs"].Select(p => $"{p["userId"]}:{p["key"]}={p["value"]}")));
@@ -257,18 +261,20 @@ public class GraphQLTests
         using var _f = factory;
         var sam = await factory.AddUser("sam@example.com");
         var nobody = await factory.AddUser("nobody@example.com");
+        var otherId = 0;
         factory.Db(db =>
         {
             var (root, other) = (new Space { Title = "Root" }, new Space { Title = "Other" });
             db.Spaces.AddRange(root, other);
             db.SaveChanges();
+            otherId = other.Id;
             var child = new Space { Title = "Child", ParentId = root.Id, RootId = root.Id };
             db.Spaces.Add(child);
             var o = "Shared,InChild,InOther,ForSomeoneElse,Linked,LinkExpired".Split(',').ToDictionary(n => n, n => new Onboarding { Name = n });
             db.Onboardings.AddRange(o.Values);
             db.AspNetRoles.Add(new AspNetRole { Id = "team", Name = "TEAM" });
             db.SaveChanges();
-            db.AspNetUserRoles.Add(new AspNetUserRole { UserId = sam.Id, RoleId = "team" });
+            db.AspNetUserRoles.AddRange(new AspNetUserRole { UserId = sam.Id, RoleId = "team" }, new AspNetUserRole { UserId = nobody.Id, RoleId = SecurityConstants.GuestRoleId });
             db.AssignedItemsByRoles.Add(new AssignedItemsByRole { RoleId = "team", ItemId = child.Id, ShareObjectType = ShareObjectTypeEnum.SPACE });
             db.OnboardingsInSpaces.AddRange(new OnboardingsInSpace { Onboarding = o["InChild"], Space = child }, new OnboardingsInSpace { Onboarding = o["InOther"], Space = other });
             SharedLinks Share(string name, ShareType.Type type, string to, int daysAgo = 0) => new() { TargetObjectId = o[name].Id, ShareObjectType = ShareObjectTypeEnum.ONBOARDING, ShareType = type, TargetAudience = to, Date = DateTime.Now.AddDays(-daysAgo) };
@@ -287,5 +293,14 @@ public class GraphQLTests
 
         var none = await Gql(As(factory, nobody), query);
         Assert.Equal(("Linked", "Linked", ""), (Names(none["onboardings"]), Names(none["onboardingsAndDrafts"]), Names(none["spaces"])));
+
+        // A role given or taken a space through the share API takes effect at once.
+        var item = new { itemId = otherId, roleId = SecurityConstants.GuestRoleId, shareObjectType = 1 };
+        (await admin.PostAsJsonAsync("/api/share/AssignRoleToItem", item)).EnsureSuccessStatusCode();
+        var guest = await Gql(As(factory, nobody), query);
+        Assert.Equal(("InOther,Linked", "Other"), (Names(guest["onboardings"]), Names(guest["spaces"])));
+        (await admin.PostAsJsonAsync("/api/share/UnassignRoleToItem", item)).EnsureSuccessStatusCode();
+        guest = await Gql(As(factory, nobody), query);
+        Assert.Equal(("Linked", ""), (Names(guest["onboardings"]), Names(guest["spaces"])));
     }
 }

@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Identity;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using TormeVan.Data;
@@ -40,5 +41,12 @@ public class LdapTests
         ldap.EnsureUserInDB(bob.UserName, ldap.GetUserByEmail("bob@example.org"), userManager, context);
         var stored = Assert.Single(context.AspNetUsers.Where(u => u.Email == "bob@example.org"));
         Assert.Equal((bob.Id, "bob@example.org", "Stone"), (stored.Id, stored.UserName, stored.LastName));
+
+        // editUser with provider LDAP stores the directory user, on every request.
+        var client = GraphQLTests.As(factory, stored);
+        var ann = ldap.GetUserByEmail("ann@example.org");
+        foreach (var name in new[] { "Annie", "Anna" })
+            await GraphQLTests.Gql(client, $"mutation {{ editUser(editUserDTO:{{id:\"{ann.Id}\", provider:\"LDAP\", username:\"ann\", email:\"ann@example.org\", firstName:\"{name}\", lastName:\"Lee\"}}) {{ firstName }} }}");
+        Assert.Equal("Anna", context.AspNetUsers.AsNoTracking().Single(u => u.Id == ann.Id).FirstName);
     }
 }

@@ -902,7 +902,7 @@ namespace TormeVan.GraphQL
                     _globalCache.Remove("OnboardingsInSpace");
                     _globalCache.Remove("OnboardingsInSpaceMinimalSteps");
 
-                    var re =  await context.Spaces.FirstOrDefaultAsync(x => x.ParentId == parentEntity.Id);
+                    var re =  await context.Spaces.FirstOrDefaultAsync(x => x.Id == entity.Id);
                     return re;
                 }
                 else

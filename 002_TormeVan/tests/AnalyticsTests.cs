@@ -100,6 +100,7 @@ public class AnalyticsTests
     public async Task OpensAndCompletionsAreCountedPerOnboardingUserAndPeriod()
     {
         using var site = await Start();
+        site.Db(db => db.Onboardings.Find(site.Intro).type = "PROGRAM");
         foreach (var (onboarding, type) in new[] { (site.Intro, 0), (site.Safety, 0), (site.Intro, 1) })
             Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/new?OnboardingId={onboarding}&OnboardingType={type}"));
         var month = DateTime.Now.Month;
@@ -117,13 +118,14 @@ public class AnalyticsTests
 
         var program = (await site.Get($"/Analytics/PopulateOnboardingAnalyticsTotalForProgram?programId={site.Intro}")).Single();
         Assert.Equal("COMPLETED", ((OnboardingType.OnboardingTypeEnum)(int)program["status"]).ToString());
-        Assert.Equal("Guest", (string)program["roleType"]);
+        Assert.Equal(("Guest", "Intro"), ((string)program["roleType"], (string)program["onboardingName"]));
         Assert.Equal(1, (int)(await site.Get("/Analytics/OnboardingsOverview")).Single()["ratingCount"]);
         Assert.Equal(1, (int)(await site.Get("/Analytics/Programs_Overall_Feedback"))["badRatings"].Single()["count"]);
         Assert.Empty(await site.Get("/Analytics/ProgramAddonAnalyticsData?OnboardingType=1"));
         Assert.Empty(await site.Get("/Analytics/OnboardingAnalyticsInProgress"));
         var started = await site.Get("/Analytics/Programs_Overall_StartedCompleted");
         Assert.Equal(12, started["pov"].Count());
+        Assert.Equal((1, 1), ((int)started["pov"][month - 1]["completionCount"], (int)started["pov"][month - 1]["startCount"]));
         var summary = await site.Get("/Analytics/OnboardingCompletions_summary");
         Assert.Equal(1, summary["week"]["pov"].Last()["completionCount"].Value<int>());
         Assert.Equal(2, summary["week"]["pov"].Last()["startCount"].Value<int>());
@@ -164,6 +166,26 @@ public class AnalyticsTests
         step = (await site.PostRead("/api/analytics/GetLatestSteps", filters)).Single();
         Assert.Equal((1, "Retaken", Ann), ((int)step["resolved"], (string)step["resolvedComment"], (string)step["resolver"]));
         Assert.Single(await site.PostRead("/Analytics/HeatMapStats", new { SpaceIds = new int[0], OnboardingIds = new int[0] }));
+
+        // Events at 15:00 on the month's last day count in that month.
+        var lastDay = new DateTime(DateTime.Now.Year, month, 1).AddMonths(1).AddDays(-1).AddHours(15);
+        site.Db(db =>
+        {
+            db.OnboardingStepAnalytics.AddRange(new[] { FeedbackType.Type.BLOCKED, FeedbackType.Type.COMPLETED }.Select(type => new OnboardingStepAnalytics { OnboardingId = site.Intro, StepId = "late", UserId = "late@example.com", Type = type, Timestamp = lastDay }));
+            db.OnboardingAnalytics.Add(new OnboardingAnalytics { OnboardingId = site.Intro, UserID = "late@example.com", Type = OnboardingType.OnboardingTypeEnum.OPEN, TimeStamp = lastDay });
+        });
+        Task<int> Count(string url) => site.Get(url).ContinueWith(t => (int)(t.Result["allCompletedOnboardings"] ?? t.Result)["numberOfOpenedOrClosedOnboardings"]);
+        Assert.Equal(2, await Count($"/api/analytics/GetFlaggedData?SelectedMonth={month}"));
+        Assert.Equal(2, await Count($"/api/analytics/GetOnboardingData?OnboardingType=0&SelectedMonth={month}"));
+        Assert.Equal(1, await Count($"/Select-Month?OnboardingType=0&SelectedMonth={month}"));
+        var engaged = $"/api/analytics/GetEngagedUsers?SelectedMonth={month}";
+        Assert.Equal(2, await Count(engaged));
+
+        // A second user's completion of s1 is kept beside Ann's; Ann completing s1 again un-ticks hers alone.
+        Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/OnboardingStep?OnboardingId={site.Intro}&StepId=s1&FeedbackType=0&UserEmail=bob@example.com"));
+        Assert.Equal(3, await Count(engaged));
+        Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/OnboardingStep?OnboardingId={site.Intro}&StepId=s1&FeedbackType=0&UserEmail={Ann}"));
+        Assert.Equal(2, await Count(engaged));
     }
 
     [Fact]

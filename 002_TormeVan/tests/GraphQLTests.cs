@@ -182,9 +182,9 @@ public class GraphQLTests
 
         await Gql(client, "mutation { saveAnalyticsQuery(entity:{id:0, name:\"Weekly\", url:\"/a?x=1\", roleIds:[], onboardingIds:[], spaceIds:[]}) { id } }");
         await Gql(client, "mutation { editAnalyticsSeachQuery(url:\"/A?X=1\", name:\"Monthly\", newUrl:\"/b\") editAnalyticsSeachQueryFilters(url:\"/b\", roleIds:[\"r\"], onboardingIds:[1,2], spaceIds:[3], dateRange:30) }");
-        var read = await Gql(client, "{ savedAnalyticsQuery { name url roleIds onboardingIds spaceIds dateRange } onboardingAnalytics { onboardingId type } workflows { name } workflowSteps { workflowId } }");
+        var read = await Gql(client, "{ savedAnalyticsQuery { name url roleIds onboardingIds spaceIds dateRange } onboardingAnalytics { onboardingId type onboarding { name } } workflows { name } workflowSteps { workflowId } }");
         Assert.Equal("""{"name":"Monthly","url":"/b","roleIds":["r"],"onboardingIds":[1,2],"spaceIds":[3],"dateRange":30}""", read["savedAnalyticsQuery"].Single().ToString(Newtonsoft.Json.Formatting.None));
-        Assert.Equal((3, "COMPLETED", "Flow", 9), ((int)read.SelectToken("onboardingAnalytics[0].onboardingId"), (string)read.SelectToken("onboardingAnalytics[0].type"), (string)read.SelectToken("workflows[0].name"), (int)read.SelectToken("workflowSteps[0].workflowId")));
+        Assert.Equal((3, "COMPLETED", "Read", "Flow", 9), ((int)read.SelectToken("onboardingAnalytics[0].onboardingId"), (string)read.SelectToken("onboardingAnalytics[0].type"), (string)read.SelectToken("onboardingAnalytics[0].onboarding.name"), (string)read.SelectToken("workflows[0].name"), (int)read.SelectToken("workflowSteps[0].workflowId")));
         await Gql(client, "mutation { deleteAnalyticsSeachQuery(url:\"/B\") }");
         Assert.Empty((await Gql(client, "{ savedAnalyticsQuery { id } }"))["savedAnalyticsQuery"]);
     }

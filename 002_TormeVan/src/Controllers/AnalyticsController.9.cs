@@ -40,7 +40,7 @@ public partial class AnalyticsController : Controller
 
             List<OnboardingAnalytics> tasksByWeek = await _context.OnboardingAnalytics
                 .Where(x => x.Type == (TormeVan.Enums.OnboardingType.OnboardingTypeEnum)OnboardingType &&
-                            x.TimeStamp >= startDate && x.TimeStamp <= endDate)
+                            x.TimeStamp >= startDate && x.TimeStamp < endDate.AddDays(1))
                 .ToListAsync();
 
             List<WeekCountDTO> numberOfTasks = tasksByWeek

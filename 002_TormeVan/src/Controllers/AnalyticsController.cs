@@ -163,10 +163,10 @@ namespace TormeVan.Controllers
                 if (onboarding == null)
                     return BadRequest("No such onboarding.");
 
-                if (_context.OnboardingStepAnalytics.Any(x => x.StepId == StepId && FeedbackType == 0))
+                if (_context.OnboardingStepAnalytics.Any(x => x.StepId == StepId && x.UserId == UserId && x.Type == Enums.FeedbackType.Type.COMPLETED && FeedbackType == 0))
                 {
                     await _context.OnboardingStepAnalytics
-                    .Where(x => x.StepId == StepId && x.Type == Enums.FeedbackType.Type.COMPLETED)
+                    .Where(x => x.StepId == StepId && x.UserId == UserId && x.Type == Enums.FeedbackType.Type.COMPLETED)
                     .ExecuteDeleteAsync();
 
                     return Ok();
@@ -348,7 +348,7 @@ namespace TormeVan.Controllers
             var weekList = Enumerable.Range(week, weekEnd - week + 1).ToList();
 
             var opened = _context.OnboardingStepAnalytics
-                .Where(s => s.Type == Enums.FeedbackType.Type.BLOCKED && (s.Timestamp >= startDate && s.Timestamp <= endDate))
+                .Where(s => s.Type == Enums.FeedbackType.Type.BLOCKED && (s.Timestamp >= startDate && s.Timestamp < endDate.AddDays(1)))
                 .ToList();
 
             var tasksByWeek = opened
@@ -391,7 +391,7 @@ namespace TormeVan.Controllers
             var weekList = Enumerable.Range(week, weekEnd - week + 1).ToList();
 
             var flagged = _context.OnboardingStepAnalytics
-                .Where(s =>  s.Type == FeedbackType.Type.BLOCKED && (s.Timestamp >= startDate && s.Timestamp <= endDate))
+                .Where(s =>  s.Type == FeedbackType.Type.BLOCKED && (s.Timestamp >= startDate && s.Timestamp < endDate.AddDays(1)))
                 .ToList();
 
             var flagsByWeek = flagged
@@ -434,7 +434,7 @@ namespace TormeVan.Controllers
             var weekList = Enumerable.Range(week, weekEnd - week + 1).ToList();
 
             var opened = _context.OnboardingStepAnalytics
-                .Where(s => s.Type == FeedbackType.Type.COMPLETED && (s.Timestamp >= startDate && s.Timestamp <= endDate))
+                .Where(s => s.Type == FeedbackType.Type.COMPLETED && (s.Timestamp >= startDate && s.Timestamp < endDate.AddDays(1)))
                 .ToList();
 
             var tasksByWeekAll = opened

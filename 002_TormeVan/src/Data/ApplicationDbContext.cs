@@ -54,6 +54,9 @@ namespace TormeVan.Data
             builder.Entity<OnboardingAnalytics>().Property(a => a.Timestamp_year).HasComputedColumnSql("CAST(strftime('%Y', TimeStamp) AS INTEGER)");
             builder.Entity<OnboardingAnalytics>().Property(a => a.Timestamp_month).HasComputedColumnSql("CAST(strftime('%m', TimeStamp) AS INTEGER)");
             builder.Entity<OnboardingAnalytics>().Property(a => a.Timestamp_week).HasComputedColumnSql("CAST(strftime('%W', TimeStamp) AS INTEGER)");
+            // the analytics reports read these two navigations after their queries
+            builder.Entity<OnboardingAnalytics>().Navigation(a => a.User).AutoInclude();
+            builder.Entity<OnboardingAnalytics>().Navigation(a => a.Onboarding).AutoInclude();
             // deleteOnboarding removes the onboarding alone: its steps and their criteria go with it
             builder.Entity<OnboardingStep>().HasOne(s => s.Onboarding).WithMany(o => o.OnboardingSteps).OnDelete(DeleteBehavior.Cascade);
             builder.Entity<OnboardingStepCriteria>().HasOne(c => c.OnboardingStep).WithMany().OnDelete(DeleteBehavior.Cascade);

@@ -72,8 +72,12 @@ StaticHosticEnvironment.WebHostEnvironment = app.Environment;
 using (var scope = app.Services.CreateScope())
 {
     var context = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-    context.Database.EnsureCreated();
-    scope.ServiceProvider.GetRequiredService<VersionHistoryDbContext>().Database.EnsureCreated();
+    foreach (var database in new DbContext[] { context, scope.ServiceProvider.GetRequiredService<VersionHistoryDbContext>() })
+    {
+        database.Database.EnsureCreated();
+        // EF Core creates SQLite files in WAL mode; with a rollback journal each committed row is in the main file the admin downloads copy.
+        database.Database.ExecuteSqlRaw("PRAGMA journal_mode = DELETE");
+    }
     foreach (var (id, name) in new[] {
         (SecurityConstants.AdministrationRoleId, SecurityConstants.AdministrationRoleName),
         (SecurityConstants.EditorRoleId, SecurityConstants.EditorRoleName),

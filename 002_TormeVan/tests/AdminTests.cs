@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Identity;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using TormeVan.Data;
 using TormeVan.Models;
@@ -69,7 +70,20 @@ public class AdminTests
         (await client.PostAsJsonAsync("/api/admin/EditInjectScript", "console.log(1);")).EnsureSuccessStatusCode();
         Assert.Equal("console.log(1);", await client.GetStringAsync("/api/admin/GetInjectScriptCode"));
 
-        foreach (var name in new[] { "DownloadDatabase", "DownloadVersionHistoryDatabase" })
-            Assert.StartsWith("SQLite format 3", System.Text.Encoding.ASCII.GetString(await client.GetByteArrayAsync("/api/admin/" + name)));
+        factory.Db(db => db.Onboardings.Add(new Onboarding { Name = "Saved" }));
+        using (var scope = factory.Services.CreateScope())
+        {
+            var history = scope.ServiceProvider.GetRequiredService<VersionHistoryDbContext>();
+            history.OnboardingVersions.Add(new OnboardingVersion { Name = "Draft" });
+            history.SaveChanges();
+        }
+        foreach (var (name, table, saved) in new[] { ("DownloadDatabase", "Onboardings", "Saved"), ("DownloadVersionHistoryDatabase", "OnboardingVersions", "Draft") })
+        {
+            var file = Path.Combine(factory.Folder, "downloaded-" + name);
+            File.WriteAllBytes(file, await client.GetByteArrayAsync("/api/admin/" + name));
+            using var downloaded = new SqliteConnection($"Data Source={file};Pooling=False");
+            downloaded.Open();
+            Assert.Equal(saved, new SqliteCommand($"SELECT Name FROM {table}", downloaded).ExecuteScalar());
+        }
     }
 }

@@ -148,9 +148,15 @@ public class AnalyticsTests
         Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/OnboardingStep?OnboardingId={site.Intro}&StepId=s1&FeedbackType=0&UserEmail={Ann}"));
 
         var month = DateTime.Now.Month;
-        Assert.Equal(1, (int)(await site.Get($"/api/analytics/GetFlaggedData?SelectedMonth={month}"))["numberOfOpenedOrClosedOnboardings"]);
-        Assert.Equal(1, (int)(await site.Get($"/api/analytics/GetOnboardingData?OnboardingType=0&SelectedMonth={month}"))["numberOfOpenedOrClosedOnboardings"]);
-        Assert.Equal(1, (int)(await site.Get($"/api/analytics/GetEngagedUsers?SelectedMonth={month}"))["allCompletedOnboardings"]["numberOfOpenedOrClosedOnboardings"]);
+        async Task<int> Count(string url)
+        {
+            var counts = await site.Get(url);
+            return (int)(counts["allCompletedOnboardings"] ?? counts)["numberOfOpenedOrClosedOnboardings"];
+        }
+        var (flaggedUrl, blockedUrl, engaged) = ($"/api/analytics/GetFlaggedData?SelectedMonth={month}", $"/api/analytics/GetOnboardingData?OnboardingType=0&SelectedMonth={month}", $"/api/analytics/GetEngagedUsers?SelectedMonth={month}");
+        Assert.Equal(1, await Count(flaggedUrl));
+        Assert.Equal(1, await Count(blockedUrl));
+        Assert.Equal(1, await Count(engaged));
         var open = (await site.PostRead("/Analytics/HeatMapStats", new { SpaceIds = new int[0], OnboardingIds = new int[0] })).Single();
         Assert.Equal(new[] { "BLOCKED", "COMPLETED" }, open["items"].Select(i => (string)i["status"]).Order());
 
@@ -174,11 +180,9 @@ public class AnalyticsTests
             db.OnboardingStepAnalytics.AddRange(new[] { FeedbackType.Type.BLOCKED, FeedbackType.Type.COMPLETED }.Select(type => new OnboardingStepAnalytics { OnboardingId = site.Intro, StepId = "late", UserId = "late@example.com", Type = type, Timestamp = lastDay }));
             db.OnboardingAnalytics.Add(new OnboardingAnalytics { OnboardingId = site.Intro, UserID = "late@example.com", Type = OnboardingType.OnboardingTypeEnum.OPEN, TimeStamp = lastDay });
         });
-        Task<int> Count(string url) => site.Get(url).ContinueWith(t => (int)(t.Result["allCompletedOnboardings"] ?? t.Result)["numberOfOpenedOrClosedOnboardings"]);
-        Assert.Equal(2, await Count($"/api/analytics/GetFlaggedData?SelectedMonth={month}"));
-        Assert.Equal(2, await Count($"/api/analytics/GetOnboardingData?OnboardingType=0&SelectedMonth={month}"));
+        Assert.Equal(2, await Count(flaggedUrl));
+        Assert.Equal(2, await Count(blockedUrl));
         Assert.Equal(1, await Count($"/Select-Month?OnboardingType=0&SelectedMonth={month}"));
-        var engaged = $"/api/analytics/GetEngagedUsers?SelectedMonth={month}";
         Assert.Equal(2, await Count(engaged));
 
         // A second user's completion of s1 is kept beside Ann's; Ann completing s1 again un-ticks hers alone.

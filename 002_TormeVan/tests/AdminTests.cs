@@ -14,14 +14,24 @@ public class AdminTests
     static object Image => new { ImageUrl = "http://localhost/img", Base64 = Convert.ToBase64String(new byte[] { 1 }) };
 
     static string StoredKey(TormeVanFactory factory) =>
-        factory.Services.CreateScope().ServiceProvider.GetRequiredService<ApplicationDbContext>().AspNetUsers.Single().ApiKey;
+        factory.Services.CreateScope().ServiceProvider.GetRequiredService<ApplicationDbContext>().AspNetUsers.Single(u => u.Email == "boss@example.com").ApiKey;
+
+    static async Task<HttpClient> SignedIn(TormeVanFactory factory, string email, string apiKey, string role = null)
+    {
+        await factory.AddUser(email, apiKey);
+        if (role != null)
+            factory.Db(db => db.UserRoles.Add(new AspNetUserRole { UserId = db.Users.Single(u => u.Email == email).Id, RoleId = role }));
+        var client = factory.CreateClient();
+        client.DefaultRequestHeaders.Add("ApiKey", apiKey);
+        return client;
+    }
 
     [Fact]
     public async Task ApiKeyIsGeneratedForAUserWithARoleUsedAndResetWhichRevokesTheOldKey()
     {
         using var factory = new TormeVanFactory();
-        var client = factory.CreateClient();
-        await factory.AddUser("boss@example.com");
+        var client = await SignedIn(factory, "boss@example.com", "key-0");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await factory.CreateClient().PostAsync("/api/admin/GenerateAPIKey?userId=boss@example.com", null)).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync("/api/admin/GenerateAPIKey?userId=boss@example.com", null)).StatusCode);
         using (var scope = factory.Services.CreateScope())
         {
@@ -29,9 +39,18 @@ public class AdminTests
             await users.AddToRoleAsync(await users.FindByEmailAsync("boss@example.com"), SecurityConstants.AdministrationRoleName);
         }
 
+        // a guest makes a key for herself alone; the administrator for anyone
+        var guest = await SignedIn(factory, "ann@example.com", "key-a", SecurityConstants.GuestRoleId);
+        Assert.Equal(HttpStatusCode.Forbidden, (await guest.PostAsync("/api/admin/GenerateAPIKey?userId=boss@example.com", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await guest.PostAsync("/api/admin/ResetAPIKey?userId=boss@example.com", null)).StatusCode);
+        Assert.Equal("key-0", factory.Services.CreateScope().ServiceProvider.GetRequiredService<ApplicationDbContext>().AspNetUsers.Single(u => u.Email == "boss@example.com").ApiKey);
+        Assert.Equal(14, (await (await guest.PostAsync("/api/admin/GenerateAPIKey?userId=ann@example.com", null)).Content.ReadFromJsonAsync<Dictionary<string, string>>())["api_key"].Length);
+        (await client.PostAsync("/api/admin/ResetAPIKey?userId=ann@example.com", null)).EnsureSuccessStatusCode();
+
         var generated = await client.PostAsync("/api/admin/GenerateAPIKey?userId=boss@example.com", null);
         var key = (await generated.Content.ReadFromJsonAsync<Dictionary<string, string>>())["api_key"];
         Assert.Equal(32, key.Length); // administrators get the long key
+        client.DefaultRequestHeaders.Remove("ApiKey");
         client.DefaultRequestHeaders.Add("ApiKey", key);
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/download/SaveImage", Image)).StatusCode);
 
@@ -49,7 +68,7 @@ public class AdminTests
         var client = factory.CreateClient();
         var user = await factory.AddUser("boss@example.com", "key-1");
         var url = $"/api/admin/GenerateMagicLink?link=http://x/join&roleId={SecurityConstants.GuestRoleId}&campaignName=spring";
-        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync(url, null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsync(url, null)).StatusCode);
 
         client.DefaultRequestHeaders.Add("ApiKey", "key-1");
         (await client.PostAsync(url, null)).EnsureSuccessStatusCode();
@@ -62,8 +81,14 @@ public class AdminTests
     public async Task SystemSettingsInjectScriptAndDatabasesComeBack()
     {
         using var factory = new TormeVanFactory();
-        var client = factory.CreateClient();
+        var client = await SignedIn(factory, "boss@example.com", "key-0", SecurityConstants.AdministrationRoleId);
+        var anonymous = factory.CreateClient();
+        var guest = await SignedIn(factory, "ann@example.com", "key-a", SecurityConstants.GuestRoleId);
         Assert.Equal(HttpStatusCode.NoContent, (await client.GetAsync("/api/admin/GetInjectScriptCode")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PostAsJsonAsync("/api/admin/UpdateSystemSettings", "{}")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("/api/admin/DownloadDatabase")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await guest.GetAsync("/api/admin/DownloadDatabase")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await guest.GetAsync("/api/admin/DownloadVersionHistoryDatabase")).StatusCode);
 
         (await client.PostAsJsonAsync("/api/admin/UpdateSystemSettings", "{\"AllowRegistration\":true}")).EnsureSuccessStatusCode();
         Assert.Equal("{\"FeatureManagement\":{\"AllowRegistration\":true}}", await client.GetStringAsync("/api/admin/GetSystemSettings"));

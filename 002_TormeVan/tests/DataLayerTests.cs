@@ -24,6 +24,14 @@ public class DataLayerTests
         using var history = new SqliteConnection($"Data Source={Path.Combine(factory.Folder, "VersionHistory")}");
         history.Open();
         Assert.Equal(0L, new SqliteCommand("SELECT COUNT(*) FROM OnboardingVersions", history).ExecuteScalar());
+
+        // cross-origin reads are allowed to the front end's own origins alone
+        foreach (var (origin, allowed) in new[] { ("http://localhost:5173", true), ("http://elsewhere.example", false) })
+        {
+            var request = new HttpRequestMessage(HttpMethod.Options, "/graphql") { Headers = { { "Origin", origin } } };
+            var response = await factory.CreateClient().SendAsync(request);
+            Assert.Equal(allowed ? new[] { origin } : null, response.Headers.TryGetValues("Access-Control-Allow-Origin", out var values) ? values.ToArray() : null);
+        }
     }
 
     [Fact]

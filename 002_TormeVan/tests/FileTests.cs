@@ -33,11 +33,11 @@ public class FileTests
             (stored.FirstName, stored.LastName) = ("Ann", "Lee");
             db.SaveChanges();
         }
-        var space = Add(factory, new Space { Title = "Safety basics" });
+        var space = Add(factory, new Space { Title = "Safety & basics" });
 
         var html = await client.GetStringAsync($"/api/certificates/display?userId={user.Id.ToUpper()}&spaceId={space.Id}");
         Assert.Contains("<h2>Ann Lee</h2>", html);
-        Assert.Contains("<h2>Safety basics</h2>", html);
+        Assert.Contains("<h2>Safety &amp; basics</h2>", html);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/certificates/display?userId={user.Id}&spaceId={space.Id + 1}")).StatusCode);
 
         var capture = await client.PostAsJsonAsync("/api/certificates/screencapture", new { imageData = "data:image/png;base64,AQID" });
@@ -48,6 +48,8 @@ public class FileTests
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsync("/api/upload/certificate-icon", form)).StatusCode);
         client.DefaultRequestHeaders.Add("ApiKey", "key-1");
         var icon = await client.PostAsync("/api/upload/certificate-icon", form);
+        var page = new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 4, 5 }), "file", "icon.html" } };
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("/api/upload/certificate-icon", page)).StatusCode);
         Assert.Equal(new byte[] { 4, 5 }, await client.GetByteArrayAsync((await icon.Content.ReadFromJsonAsync<Dictionary<string, string>>())["fileUrl"]));
     }
 
@@ -77,10 +79,12 @@ public class FileTests
         var kettle = Add(factory, new Onboarding { Name = "Kettle guide", Description = "Boil water", RawContent = "<p>Fill the kettle</p><p>Press the switch<img src='x.png'></p>" });
         var door = Add(factory, new Onboarding { Name = "Door guide", Description = "Open doors", RawContent = "<ul><li>Turn the handle</li><li>Push</li></ul>" });
 
-        var text = await client.GetStringAsync($"/api/export/ExportToTxt?onboardingIds={door.Id}&onboardingIds={kettle.Id}");
+        var export = $"/api/export/ExportToTxt?onboardingIds={door.Id}&onboardingIds={kettle.Id}";
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync(export)).StatusCode);
+        client.DefaultRequestHeaders.Add("ApiKey", "key-1");
+        var text = await client.GetStringAsync(export);
         Assert.Equal("Door guide\nOpen doors\nTurn the handle\nPush\n\nKettle guide\nBoil water\nFill the kettle\nPress the switch\n\n", text.ReplaceLineEndings("\n"));
 
-        client.DefaultRequestHeaders.Add("ApiKey", "key-1");
         var pdf = await client.GetAsync($"/api/renderers/pdf?oid={kettle.Id}");
         Assert.Equal("Kettle guide.pdf", pdf.Content.Headers.ContentDisposition.FileNameStar);
         var page = Encoding.Latin1.GetString(new PdfReader(await pdf.Content.ReadAsByteArrayAsync()).GetPageContent(1));
@@ -92,10 +96,12 @@ public class FileTests
     {
         using var factory = new TormeVanFactory();
         var client = factory.CreateClient();
-        var ann = await factory.AddUser("ann@example.com");
+        var ann = await factory.AddUser("ann@example.com", "key-1");
         await factory.AddUser("bob@example.com");
         var due = new DateTime(2027, 1, 2);
         Add(factory, new OnboardingSchedule { OnboardingId = 7, UserId = ann.Id, Type = OnboardingScheduleType.ScheduleType.REVIEW, Cadence = OnboardingSchedulePeriod.Cadence.WEEKLY, DueForReview = due });
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/onboarding/OnboardingSchedule?onboardingId=7&type=1")).StatusCode);
+        client.DefaultRequestHeaders.Add("ApiKey", "key-1");
 
         var review = await client.GetFromJsonAsync<List<OnboardingReviewDTO>>("/api/onboarding/OnboardingSchedule?onboardingId=7&type=1");
         Assert.Equal(new[] { ("ann@example.com", 7, (DateTime?)due), ("bob@example.com", 0, null) }, review.OrderBy(r => r.Email).Select(r => (r.Email, r.OnboardingId.Value, r.DateDue)));

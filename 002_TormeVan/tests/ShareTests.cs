@@ -83,6 +83,13 @@ public class ShareTests : IDisposable
         await Post(owner, $"/api/share/DeleteSharedLink?id={link["id"]}");
         Assert.Empty((await Items())["sharedLinks"]);
         Assert.Equal(HttpStatusCode.NotFound, await Status(owner, $"/api/share/DeleteSharedLink?id={link["id"]}"));
+
+        // a share meant for another address admits neither this guest nor her e-mail; a PIN lasts 30 minutes
+        var other = await Share(0, "other@example.org");
+        Assert.Equal(HttpStatusCode.Forbidden, await Status(guest, $"/api/share/AuthorizeLoggedInUser?targetObjectId={onboardingId}&token_id={other}"));
+        Assert.Equal(HttpStatusCode.BadRequest, await Status(guest, $"/api/share/ConfirmTargetAudience?email=guest@example.org&token={other}"));
+        factory.Db(db => db.SharedLinksTokens.Single(t => t.TokenId == token && t.PIN == pin).PIN_Timestamp = DateTime.Now.AddMinutes(-31));
+        Assert.Equal(HttpStatusCode.NotFound, await Status(guest, $"/api/share/VerifyPIN?pin={pin}&token={token}"));
     }
 
     [Fact]
@@ -97,6 +104,9 @@ public class ShareTests : IDisposable
         await Post(guest, $"/api/share/ConfirmTargetAudience?email=anyone@example.org&token={link}");
         await Post(guest, $"/api/share/ConfirmTargetAudience?email=bob@acme.example&token={domain}");
         Assert.Equal(HttpStatusCode.BadRequest, await Status(guest, $"/api/share/ConfirmTargetAudience?email=eve@other.example&token={domain}"));
+        var bare = await Share(1, "acme.example");
+        await Post(guest, $"/api/share/ConfirmTargetAudience?email=bob@acme.example&token={bare}");
+        Assert.Equal(HttpStatusCode.BadRequest, await Status(guest, $"/api/share/ConfirmTargetAudience?email=eve@notacme.example&token={bare}"));
         Assert.Equal(HttpStatusCode.Forbidden, await Status(guest, $"/api/share/AuthorizeLoggedInUser?targetObjectId={onboardingId}&token_id={domain}"));
 
         await Post(guest, $"/api/share/SendVerificationEmail?OnboardingId={onboardingId}&token={domain}&email=bob@acme.example");
@@ -111,7 +121,7 @@ public class ShareTests : IDisposable
         Assert.Equal(HttpStatusCode.NotFound, await Status(guest, $"/api/share/SendVerificationEmail?OnboardingId={onboardingId}&token={domain}&email=bob@acme.example"));
 
         var space = await Share(2, objectType: 1);
-        Assert.Equal("2", await (await owner.PostAsync($"/api/share/IsSharedSpace?SpaceId={spaceId}&token={space}", null)).Content.ReadAsStringAsync());
+        Assert.Equal("2", await (await guest.PostAsync($"/api/share/IsSharedSpace?SpaceId={spaceId}&token={space}", null)).Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.NotFound, await Status(owner, $"/api/share/IsSharedSpace?SpaceId={spaceId + 1}&token={space}"));
     }
 
@@ -120,6 +130,7 @@ public class ShareTests : IDisposable
     {
         await factory.AddUser("member@example.com");
         var item = new { itemId = onboardingId, roleId = SecurityConstants.EditorRoleId.ToUpper(), shareObjectType = 0 };
+        Assert.Equal(HttpStatusCode.Unauthorized, (await guest.PostAsJsonAsync("/api/share/AssignRoleToItem", item)).StatusCode);
         await Post(owner, "/api/share/AssignRoleToItem", item);
         Assert.Equal(HttpStatusCode.BadRequest, (await owner.PostAsJsonAsync("/api/share/AssignRoleToItem", item with { roleId = "no-role" })).StatusCode);
         await Post(owner, "/api/share/AssignUsersToItem", new { itemId = onboardingId, emails = new[] { "member@example.com" }, shareObjectType = 0 });

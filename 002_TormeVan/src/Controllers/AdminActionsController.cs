@@ -1,4 +1,4 @@
-using HotChocolate.Authorization;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
@@ -10,6 +10,7 @@ using System.Security.Cryptography;
 using TormeVan.Data;
 using TormeVan.Enums;
 using TormeVan.Models;
+using TormeVan.Secuirty;
 using TormeVan.Webhooks;
 using static Microsoft.EntityFrameworkCore.DbLoggerCategory;
 
@@ -62,6 +63,9 @@ namespace TormeVan.Controllers
         [Authorize]
         public async Task<IActionResult> DownloadDatabase()
         {
+            if (!await CallerIsAdmin())
+                return Forbid(); //403
+
             try
             {
                 string dbFilePath = Path.Combine(Directory.GetCurrentDirectory(), "BraneVia");
@@ -92,6 +96,9 @@ namespace TormeVan.Controllers
         [Authorize]
         public async Task<IActionResult> DownloadVersionHistoryDatabase()
         {
+            if (!await CallerIsAdmin())
+                return Forbid(); //403
+
             try
             {
                 string dbFilePath = Path.Combine(Directory.GetCurrentDirectory(), "VersionHistory");
@@ -125,6 +132,10 @@ namespace TormeVan.Controllers
 
             var user = await _userManager.FindByEmailAsync(userId);
             if (user == null)
+                return Forbid(); //403
+
+            // a key is made for the caller's own account, or by an administrator for another's
+            if (user.Id != User.FindFirst("id")?.Value && !await CallerIsAdmin())
                 return Forbid(); //403
 
             var role = await _context.AspNetRoles.FirstOrDefaultAsync(x => _context.AspNetUserRoles.Any(ur => ur.UserId == user.Id && ur.RoleId == x.Id));
@@ -185,6 +196,10 @@ namespace TormeVan.Controllers
 
             var user = await _userManager.FindByEmailAsync(userId);
             if (user == null)
+                return Forbid(); //403
+
+            // a key is made for the caller's own account, or by an administrator for another's
+            if (user.Id != User.FindFirst("id")?.Value && !await CallerIsAdmin())
                 return Forbid(); //403
 
             var role = await _context.AspNetRoles.FirstOrDefaultAsync(x => _context.AspNetUserRoles.Any(ur => ur.UserId == user.Id && ur.RoleId == x.Id));
@@ -320,6 +335,7 @@ namespace TormeVan.Controllers
 
         
         [HttpPost("/api/admin/CreateWebhook")]
+        [Authorize]
         public async Task<IActionResult> CreateWebhook([FromBody] WebhookDTO wh)
         {
             if (wh.Id == null || wh.Id == 0)
@@ -350,6 +366,7 @@ namespace TormeVan.Controllers
         }
 
         [HttpGet("/api/admin/LoadWebhooks")]
+        [Authorize]
         public async Task<IActionResult> LoadWebhook()
         {
             var webhooks = await _context.Webhooks.ToListAsync();
@@ -358,6 +375,7 @@ namespace TormeVan.Controllers
         }
 
         [HttpPost("/api/admin/DeleteWebhook")]
+        [Authorize]
         public async Task<IActionResult> DeleteWebhook([FromQuery] int id)
         {
             try
@@ -392,7 +410,13 @@ namespace TormeVan.Controllers
         public static FeatureManagementConfig? GetSystemSettingsConfig()
         {
             var json = GetSystemSettingsImpl();
-            return JsonConvert.DeserializeObject<FeatureManagementConfig>(json);
+            return json == null ? null : JsonConvert.DeserializeObject<FeatureManagementConfig>(json);
+        }
+
+        private async Task<bool> CallerIsAdmin()
+        {
+            var caller = await _userManager.FindByIdAsync(User.FindFirst("id")?.Value ?? "");
+            return caller != null && await _userManager.IsInRoleAsync(caller, SecurityConstants.AdministrationRoleName);
         }
 
     }

@@ -71,7 +71,7 @@ namespace TormeVan.Controllers
 
                     foreach (var property in content.Properties())
                     {
-                        templateHTML = templateHTML.Replace("(::" + property.Name.ToUpper() + "::)", property.Value?.ToString() ?? "");
+                        templateHTML = templateHTML.Replace("(::" + property.Name.ToUpper() + "::)", System.Net.WebUtility.HtmlEncode(property.Value?.ToString() ?? ""));
                     }
 
                     return Content(templateHTML, "text/html");
@@ -134,6 +134,11 @@ namespace TormeVan.Controllers
         {
             if (file == null || file.Length == 0)
                 return BadRequest("No file uploaded.");
+
+            // icons are served from the public web root, so only image types are stored
+            string[] allowedExtensions = { ".png", ".jpg", ".jpeg", ".gif", ".webp", ".ico" };
+            if (!allowedExtensions.Contains(Path.GetExtension(file.FileName).ToLowerInvariant()))
+                return BadRequest("Only image file types are allowed.");
 
             string uploadsFolder = Path.Combine(wwwrootPath, "certificate-icons");
             if (!Directory.Exists(uploadsFolder))

@@ -8,7 +8,6 @@ using TormeVan.Data;
 using TormeVan.Enums;
 using TormeVan.Settings;
 using TormeVan.TextExports;
-using HotChocolate.Authorization;
 using HotChocolate.Types;
 
 namespace TormeVan.Controllers
@@ -25,7 +24,7 @@ namespace TormeVan.Controllers
         }
 
         [HttpGet("/api/export/ExportToTxt")]
-        [HotChocolate.Authorization.Authorize]
+        [Authorize]
         public async Task<FileContentResult> Export(List<int> onboardingIds)
         {
             TormeVan.TextExports.OnboardingToTxt processor = new OnboardingToTxt(_httpAccessor);

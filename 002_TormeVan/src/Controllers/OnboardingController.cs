@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Threading.Tasks;
 using Syridor.CodeKnight.Email;
-using HotChocolate.Authorization;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
@@ -54,6 +54,7 @@ namespace TormeVan.Controllers
         }
 
         [HttpPost("api/onboarding/ShareOnboardingRaw")]
+        [Authorize]
         public bool ShareOnboardingRaw([FromBody] ShareOnboardingModel request)
         {
             try
@@ -75,6 +76,7 @@ namespace TormeVan.Controllers
         }
 
         [HttpGet("api/onboarding/OnboardingSchedule")]
+        [Authorize]
         public async Task<List<OnboardingReviewDTO>> OnboardingSchedule([FromQuery] int onboardingId, int type)
         {
             var list = await _dbContext

@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using Duende.IdentityServer.Extensions;
-using HotChocolate.Authorization;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Serilog;

@@ -1,5 +1,5 @@
 using Syridor.CodeKnight.Email;
-using HotChocolate.Authorization;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
@@ -268,7 +268,7 @@ namespace TormeVan.Controllers
                     return Ok();
                 }
                 var pin = Guid.NewGuid().ToString();
-                _cache.Set("VerC_" + email, pin);
+                _cache.Set("VerC_" + email, pin, TimeSpan.FromMinutes(30));
                 var requestObject = JObject.FromObject(new
                 {
                     html = "<p>Your verification code is </p><strong>" + pin + "</strong><br/><br/>",
@@ -311,6 +311,7 @@ namespace TormeVan.Controllers
         }
 
         [HttpPost("api/share/UnassignRoleToItem")]
+        [Authorize]
         public async Task<IActionResult> UnassignRoleToItem([FromBody] AssignRoleRequest req)
         {
             if (HttpContext.User == null)
@@ -333,6 +334,7 @@ namespace TormeVan.Controllers
         }
 
         [HttpPost("api/share/AssignRoleToItem")]
+        [Authorize]
         public async Task<IActionResult> AssignRoleToItem([FromBody] AssignRoleRequest req)
         {
 
@@ -365,6 +367,7 @@ namespace TormeVan.Controllers
         }
 
         [HttpPost("api/share/AssignUsersToItem")]
+        [Authorize]
         public async Task<IActionResult> AssignUsersToItem([FromBody] AssignUserRequest req)
         {
 
@@ -432,7 +435,7 @@ namespace TormeVan.Controllers
             }
             if (link.ShareType == ShareType.Type.SpecificDomains)
             {
-                if (email != "" && link.TargetAudience != "" && email.EndsWith(link.TargetAudience))
+                if (email != "" && link.TargetAudience != "" && email.EndsWith("@" + link.TargetAudience.TrimStart('@')))
                 {
                     _context.SharedLinksTokens.Add(new SharedLinkToken()
                     {
@@ -456,7 +459,7 @@ namespace TormeVan.Controllers
                 this._context.SaveChanges();
                 return Ok();
             }
-            return Ok();
+            return link.ShareType == ShareType.Type.Email ? BadRequest() : Ok();
         }
     
         [HttpPost("api/share/IsSharedOnboarding")]
@@ -558,7 +561,7 @@ namespace TormeVan.Controllers
             
             if (link.ShareType == ShareType.Type.SpecificDomains)
             {
-                if (userEmail != "" && link.TargetAudience != "" && userEmail.EndsWith(link.TargetAudience))
+                if (userEmail != "" && link.TargetAudience != "" && userEmail.EndsWith("@" + link.TargetAudience.TrimStart('@')))
                 {
                     _context.SharedLinksTokens.Add(new SharedLinkToken()
                     {
@@ -583,7 +586,7 @@ namespace TormeVan.Controllers
                 return Ok();
             }
 
-            else if (link.ShareType == ShareType.Type.Email && link.TargetAudience == userEmail)
+            else if (link.ShareType == ShareType.Type.Email)
             {
                 if(link.TargetAudience == userEmail)
                 {
@@ -609,7 +612,7 @@ namespace TormeVan.Controllers
             try
             {
                 var request = _context.SharedLinksTokens.FirstOrDefault(x=>x.TokenId== token && x.PIN == pin);
-                if(request == null || request.PIN == null)
+                if(request == null || request.PIN == null || request.PIN_Timestamp.AddMinutes(30) < DateTime.Now)
                 {
                    return NotFound();
                 }
@@ -745,7 +748,8 @@ namespace TormeVan.Controllers
         }
 
 
-        [HttpPost, Route("api/share/IsSharedSpace"), Authorize]
+        // the share token comes as the query value "token", which CheckForApiKey hands on as a bearer token, so no sign-in is asked here
+        [HttpPost, Route("api/share/IsSharedSpace"), AllowAnonymous]
         public async Task<IActionResult> IsSharedSpace([FromQuery] int SpaceId, string token)
         {
             var link = _context.SharedLinks.FirstOrDefault(x => x.Token == token&x.TargetObjectId == SpaceId);

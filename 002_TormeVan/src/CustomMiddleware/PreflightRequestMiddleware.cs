@@ -15,7 +15,6 @@ namespace TormeVan.CustomMiddleware
 
         public async Task InvokeAsync(HttpContext context)
         {
-            context.Response.Headers.Add("Access-Control-Allow-Origin", "*");
             context.Response.Headers.Add(
                 "Access-Control-Allow-Methods",
                 "GET, POST, PUT, DELETE, OPTIONS"
@@ -25,9 +24,9 @@ namespace TormeVan.CustomMiddleware
                 "Content-Type, ApiKey, Authorization"
             );
             var origin = context.Request.Headers["Origin"].FirstOrDefault();
-            if (!string.IsNullOrEmpty(origin))
+            if (!string.IsNullOrEmpty(origin) && IsAllowedOrigin(origin))
             {
-                IsAllowedOrigin(origin);
+                context.Response.Headers.Add("Access-Control-Allow-Origin", origin);
             }
 
             if (context.Request.Method == HttpMethods.Options)

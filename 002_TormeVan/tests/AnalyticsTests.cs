@@ -131,7 +131,23 @@ public class AnalyticsTests
         Assert.Equal(2, summary["week"]["pov"].Last()["startCount"].Value<int>());
         var spaces = (await site.Get("/Analytics/OnboardingAddOnCompletionSummary")).Single();
         Assert.Equal(1, (int)spaces["uniqueUsers"]);
-        Assert.Equal(1, (int)spaces["daily"][0]["value"]);
+        Assert.Equal(1, (int)spaces["daily"].Last()["value"]);
+
+        // Bob's assignment done before its due date is completed; Safety rated 4 and 5 averages 4.5;
+        // Intro's completions 10 and 20 days ago count in the last 30 days.
+        var bob = await site.Factory.AddUser("bob@example.com");
+        site.Db(db =>
+        {
+            db.UserRoleOnboardings.Add(new UserRoleOnboarding { OnboardingId = site.Intro, UserId = bob.Id, RoleId = SecurityConstants.GuestRoleId, OpenedAt = DateTime.Now.AddDays(-2), CompletedAt = DateTime.Now.AddDays(-1), DueDate = DateTime.Now.AddDays(5) });
+            db.OnboardingAnalytics.AddRange(new[] { (site.Safety, 0, 4), (site.Safety, 0, 5), (site.Intro, -10, 0), (site.Intro, -20, 0) }.Select(r => new OnboardingAnalytics { OnboardingId = r.Item1, UserID = site.User.Id, Type = OnboardingType.OnboardingTypeEnum.COMPLETED, TimeStamp = DateTime.Now.AddDays(r.Item2), Rating = r.Item3 }));
+        });
+        program = (await site.Get($"/Analytics/PopulateOnboardingAnalyticsTotalForProgram?programId={site.Intro}")).Single(p => (string)p["userId"] == bob.Id);
+        Assert.Equal("COMPLETED", ((OnboardingType.OnboardingTypeEnum)(int)program["status"]).ToString());
+        Assert.Equal(4.5m, (decimal)(await site.Get("/Analytics/OnboardingsOverview")).Single(o => (int)o["onboardingId"] == site.Safety)["averageRating"]);
+        var last30 = (await site.Get("/Analytics/Programs_Overall_StartedCompleted"))["last30"];
+        Assert.Equal(new[] { 1, 1, 1 }, new[] { 9, 19, 29 }.Select(i => (int)last30[i]["completionCount"]));
+        var daily = (await site.Get("/Analytics/OnboardingAddOnCompletionSummary")).Single()["daily"];
+        Assert.Equal(new[] { 1, 1, 1 }, new[] { 10, 20, 30 }.Select(i => (int)daily[i]["value"]));
     }
 
     [Fact]
@@ -201,11 +217,16 @@ public class AnalyticsTests
             db.OnboardingFeedbacks.Add(new OnboardingFeedback { OnboardingId = site.Intro, UserId = site.User.Id, Timestamp = DateTime.Now, Rating = 4, TimeSaved = 10, Comment = "Handy", WasArticleHelpful = true });
             db.OnboardingFeedbacks.Add(new OnboardingFeedback { OnboardingId = site.Intro, UserId = site.User.Id, Timestamp = DateTime.Now, Rating = 2, TimeSaved = 5 });
             db.DocumentationRequests.Add(new DocumentationRequest { From = Ann, Comment = "Kettle?", Date = DateTime.Now });
+            db.DocumentationRequests.Add(new DocumentationRequest { From = Ann, Comment = "Last year", Date = DateTime.Now.AddDays(-364) });
         });
         var filters = new { StartDate = DateTime.Now.AddDays(-1), EndDate = DateTime.Now.AddDays(1), RoleId = SecurityConstants.GuestRoleId, StepStatuses = new { } };
         var stats = await site.PostRead("/api/analytics/GetFeedbackStatisticsData", filters);
         Assert.Equal((2, 3m, 15, 1), ((int)stats["feedbackCount"], (decimal)stats["averageRating"], (int)stats["totalTimeSaved"], (int)stats["helpfulCount"]));
         Assert.Equal(1, (int)(await site.Get("/api/analytics/GetDocumentationRequestStats?days=7"))["numberOfDoneTasks"]);
+        // A year's weeks run on across New Year; this week and last year's are two weeks.
+        var year = await site.Get("/api/analytics/GetDocumentationRequestStats?days=365");
+        Assert.Equal(new[] { 1, 1 }, year["avgCompletedPerWeek"].Select(w => (int)w["count"]).Where(c => c > 0));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await site.Factory.CreateClient().GetAsync("/api/analytics/GetDocumentationRequestStats")).StatusCode);
         var feedback = (await site.Get("/Analytics/GetUserActivity"))["items"].Where(i => (string)i["type"] == "feedback");
         Assert.Equal(new[] { "green", "red" }, feedback.Select(i => (string)i["color"]).Order());
         var result = (await site.Form("/api/Analytics/GetHeatMapData", new() { ["SpaceIds"] = site.Space.ToString(), ["Days"] = "7", ["RoleIds"] = SecurityConstants.GuestRoleId }))["result"].Single();
@@ -234,7 +255,16 @@ public class AnalyticsTests
         var all = (await site.Get("/Analytics/AllOnboardingsHeatMapData?SOP=true&roles=Guest")).First(o => (int)o["id"] == site.Intro);
         Assert.Equal((Ann, 2), ((string)all["userArray"].Single()["name"], (int)all["userArray"].Single()["status"]));
         var days = await site.Get("/Analytics/OnboardingsHeatMapData?SOP=true");
-        Assert.Equal(new[] { 0, 1, 0, 1 }, days.Last()["values"].Select(v => (int)v));
+        Assert.Equal(new[] { 0, 1, 1, 0 }, days.Last()["values"].Select(v => (int)v));
+
+        // Ann holding two chosen roles is one row; a role nobody holds rates 0; no role or space chosen shows everyone.
+        site.Db(db => db.UserRoles.Add(new AspNetUserRole { UserId = site.User.Id, RoleId = SecurityConstants.EditorRoleId }));
+        var two = await site.Form("/api/Analytics/GetHeatMapData", new() { ["SpaceIds"] = site.Space.ToString(), ["RoleIds[0]"] = SecurityConstants.GuestRoleId, ["RoleIds[1]"] = SecurityConstants.EditorRoleId });
+        Assert.Single(two["heatMapData"].Single()["data"]);
+        var none = await site.Form("/api/Analytics/GetHeatMapData", new() { ["SpaceIds"] = site.Space.ToString(), ["RoleIds"] = SecurityConstants.AdministrationRoleId });
+        Assert.Equal(0, (double)none["hmData"]["completionRateAvg"]);
+        var everyone = await site.Form("/api/Analytics/GetHeatMapData", new() { ["OnboardingIds"] = site.Intro.ToString() });
+        Assert.Equal((int)OnboardingType.OnboardingTypeEnum.OPEN, (int)everyone["heatMapData"].Single()["data"].Single()["status"]);
     }
 
     [Fact]

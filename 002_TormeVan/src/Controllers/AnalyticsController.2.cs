@@ -1,5 +1,5 @@
 using AngleSharp.Dom;
-using HotChocolate.Authorization;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.SignalR;
@@ -154,20 +154,18 @@ namespace TormeVan.Controllers
                 var cultureInfo = CultureInfo.CurrentCulture;
                 var calendar = cultureInfo.Calendar;
 
-                int startWeek = calendar.GetWeekOfYear(
-                    startDate,
+                // A week is told by its year and number, so that a range across New Year runs from
+                // the old year's last weeks on into week 1, and one number in two years stays two
+                // weeks.
+                (int Year, int Week) WeekOf(DateTime date) => (date.Year, calendar.GetWeekOfYear(
+                    date,
                     cultureInfo.DateTimeFormat.CalendarWeekRule,
-                    cultureInfo.DateTimeFormat.FirstDayOfWeek);
-
-                int endWeek = calendar.GetWeekOfYear(
-                    endDate,
-                    cultureInfo.DateTimeFormat.CalendarWeekRule,
-                    cultureInfo.DateTimeFormat.FirstDayOfWeek);
+                    cultureInfo.DateTimeFormat.FirstDayOfWeek));
 
 
-                // One entry per week number from startWeek to endWeek inclusive. For example,
+                // One entry per week of the range's days, in date order. For example, days in
                 // weeks 10 to 14 give 5 entries.
-                List<int> allWeeks = Enumerable.Range(startWeek, endWeek - startWeek + 1).ToList();
+                var allWeeks = Enumerable.Range(0, days).Select(day => WeekOf(startDate.AddDays(day))).Distinct().ToList();
 
 
 
@@ -175,23 +173,19 @@ namespace TormeVan.Controllers
                 // database query.
                 var tmpList = await _context.DocumentationRequests.Where(x => x.Date >= startDate && x.Date <= endDate).ToListAsync();
 
-                // Grouping uses the same culture calendar, week rule and first day as startWeek
-                // and endWeek, so the group keys match the entries in allWeeks.
+                // Grouping uses the same WeekOf as allWeeks, so the group keys match its entries.
                 var tasksByWeek = tmpList
-                    .GroupBy(t => calendar.GetWeekOfYear(
-                                    t.Date,
-                                    cultureInfo.DateTimeFormat.CalendarWeekRule,
-                                    cultureInfo.DateTimeFormat.FirstDayOfWeek))
+                    .GroupBy(t => WeekOf(t.Date))
                     .OrderBy(g => g.Key)
-                    .Select(g => new WeekCountDTO { WeekNumber = g.Key, Count = g.Count() })
+                    .Select(g => new { Week = g.Key, Count = g.Count() })
                     .ToList();
 
                 // Weeks with no requests get a Count of 0.
                 var completeResult = allWeeks
                     .Select(week => new WeekCountDTO
                     {
-                        WeekNumber = week,
-                        Count = tasksByWeek.Any(w => w.WeekNumber == week) ? tasksByWeek.FirstOrDefault(w => w.WeekNumber == week).Count : 0
+                        WeekNumber = week.Week,
+                        Count = tasksByWeek.Any(w => w.Week == week) ? tasksByWeek.FirstOrDefault(w => w.Week == week).Count : 0
                     }).ToList();
 
                 return Ok(new
@@ -202,7 +196,7 @@ namespace TormeVan.Controllers
             }
             catch (Exception ex)
             {
-                return BadRequest(ex);
+                return BadRequest();
             }
         }
     }

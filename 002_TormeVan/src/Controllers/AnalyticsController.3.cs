@@ -11,9 +11,9 @@ public partial class AnalyticsController : Controller
     /// <summary>
     /// Builds one status row per assignment of the program, then lets the latest analytics for that
     /// user override it. Every assignment's UserId must be among the loaded users and its RoleId
-    /// among Roles, or First throws InvalidOperationException. An opened row with a null
-    /// CompletedAt or DueDate compares false and so counts as OPEN. A null StatusUpdatedAt is
-    /// reported as the current UTC time.
+    /// among Roles, or First throws InvalidOperationException. An opened row counts as COMPLETED
+    /// once it has a CompletedAt, whether before or after its DueDate, else as OPEN. A null
+    /// StatusUpdatedAt is reported as the current UTC time.
     /// </summary>
     public async Task<IActionResult> PopulateOnboardingAnalyticsTotalForProgram(int programId)
     {
@@ -47,7 +47,7 @@ public partial class AnalyticsController : Controller
 
                 Status = !uro.OpenedAt.HasValue
                     ? OnboardingType.OnboardingTypeEnum.ASSIGNED
-                    : uro.CompletedAt >= uro.DueDate
+                    : uro.CompletedAt.HasValue
                         ? OnboardingType.OnboardingTypeEnum.COMPLETED
                         : OnboardingType.OnboardingTypeEnum.OPEN,
                 StatusUpdated = uro.StatusUpdatedAt ?? DateTime.UtcNow
@@ -420,8 +420,8 @@ public partial class AnalyticsController : Controller
 
     /// <summary>
     /// Every PROGRAM event from all years is loaded into memory, and each lookup below filters it
-    /// to the current year. All counts are distinct users, so one user completing two programs in a
-    /// month counts once.
+    /// to the current year, the daily ones to the last 30 days. All counts are distinct users, so
+    /// one user completing two programs in a month counts once.
     /// </summary>
     public async Task<IActionResult> Programs_Overall_StartedCompleted()
     {
@@ -478,10 +478,13 @@ public partial class AnalyticsController : Controller
             })
             .ToList();
 
+        // the daily counts cover the last 30 days, which in January reach into the year before
+        var startDate30 = endDate.Date.AddDays(-29);
+
         // Count unique users per day
         var completionsLookup = data
             .Where(item => item.Type == OnboardingType.OnboardingTypeEnum.COMPLETED)
-            .Where(item => item.TimeStamp.Date >= startDate && item.TimeStamp.Date <= endDate)
+            .Where(item => item.TimeStamp.Date >= startDate30 && item.TimeStamp.Date <= endDate)
             .GroupBy(item => item.TimeStamp.Date)
             .Select(grouped => new
             {
@@ -496,7 +499,7 @@ public partial class AnalyticsController : Controller
         // CompletionCount here holds the distinct users with an OPEN event that day.
         var startedLookup = data
             .Where(item => item.Type == OnboardingType.OnboardingTypeEnum.OPEN)
-            .Where(item => item.TimeStamp.Date >= startDate && item.TimeStamp.Date <= endDate)
+            .Where(item => item.TimeStamp.Date >= startDate30 && item.TimeStamp.Date <= endDate)
             .GroupBy(item => item.TimeStamp.Date)
             .Select(grouped => new
             {
@@ -507,10 +510,9 @@ public partial class AnalyticsController : Controller
             })
             .ToDictionary(item => item.Timestamp, item => item.CompletionCount);
 
-        // The 30 days start at Jan 1 of the current year, covering Jan 1 through Jan 30 whatever
-        // today's date is.
+        // The 30 days run from today minus 29 through today.
         var dataDaily30 = Enumerable.Range(0, 30)
-            .Select(offset => startDate.AddDays(offset))
+            .Select(offset => startDate30.AddDays(offset))
             .Select(date => new
             {
                 WeekLabel = date.ToString("MM/dd"),
@@ -592,7 +594,7 @@ public partial class AnalyticsController : Controller
                 OnboardingId = y.Key,
                 y.First().OnboardingName,
                 RatingCount = y.Select(x => x.Rating).Count(),
-                AverageRating = y.Select(x => x.Rating).Sum() / y.Count(),
+                AverageRating = (decimal)y.Select(x => x.Rating).Sum() / y.Count(),
                 TimeSaved = (decimal)y.Select(x => (double)(x.TimeSaved ?? 0)).Sum(),
                 Comments = y.Where(x => !string.IsNullOrWhiteSpace(x.Comment)).Select(x =>
                     new { x.LastName, x.FirstName, x.UserName, x.Comment })
@@ -755,10 +757,10 @@ public partial class AnalyticsController : Controller
                      a.Type == OnboardingType.OnboardingTypeEnum.OPEN)
                     && a.StatusUpdated.Date == date),
                 Open = analytics.Count(a =>
-                    a.Type == OnboardingType.OnboardingTypeEnum.ASSIGNED
+                    a.Type == OnboardingType.OnboardingTypeEnum.OPEN
                     && a.StatusUpdated.Date == date),
                 Assigned = analytics.Count(a =>
-                    a.Type == OnboardingType.OnboardingTypeEnum.OPEN
+                    a.Type == OnboardingType.OnboardingTypeEnum.ASSIGNED
                     && a.StatusUpdated.Date == date)
             })
             .ToList();
@@ -1121,8 +1123,8 @@ public partial class AnalyticsController : Controller
     }
 
     /// <summary>
-    /// The window runs forward from today. The daily breakdown has 31 buckets, today through today
-    /// plus 30.
+    /// The window runs back from today. The daily breakdown has 31 buckets, today minus 30 through
+    /// today.
     /// </summary>
     public async Task<IActionResult> OnboardingAddOnCompletionSummary(int? onboardingId)
     {
@@ -1131,7 +1133,7 @@ public partial class AnalyticsController : Controller
             .ToListAsync();
 
         var today = DateTime.UtcNow.Date;
-        var endOfRange = today.AddDays(31);
+        var startOfRange = today.AddDays(-30);
 
         // Build one summary per space, in space order
         var result = _context.Spaces
@@ -1150,14 +1152,14 @@ public partial class AnalyticsController : Controller
                     .Where(a => a.User != null
                                 && spaceSops.Contains(a.OnboardingId)
                                 && a.Type == OnboardingType.OnboardingTypeEnum.COMPLETED
-                                && a.TimeStamp.Date >= today
-                                && a.TimeStamp.Date <= endOfRange)
+                                && a.TimeStamp.Date >= startOfRange
+                                && a.TimeStamp.Date <= today)
                     .Select(a => new { a.OnboardingId, a.TimeStamp })
                     .ToList();
 
                 // daily breakdown
                 var daily = Enumerable.Range(0, 31)
-                    .Select(day => today.AddDays(day))
+                    .Select(day => startOfRange.AddDays(day))
                     .Select(date => new
                     {
                         name = date.ToString("ddd, MMM d"),

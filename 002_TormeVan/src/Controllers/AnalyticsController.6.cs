@@ -25,6 +25,7 @@ namespace TormeVan.Controllers
                 if (!heatMapFilters.Days.HasValue) heatMapFilters.Days = 7;
 
                 var spaceOrder = new int[] { };
+                heatMapFilters.SpaceIds = heatMapFilters.SpaceIds ?? new int[] { };
                 if (heatMapFilters.SpaceIds.Length > 0)
                 {
                     heatMapFilters.OnboardingIds = _context.OnboardingsInSpaces.Where(s => heatMapFilters.SpaceIds.Contains(s.SpaceId)).OrderBy(x => x.OrdinalPosition).Select(s => s.OnboardingId).ToArray();
@@ -41,7 +42,7 @@ namespace TormeVan.Controllers
 
 
                 // Convert RoleIds to lowercase for case-insensitive comparison
-                var roleIdsLower = heatMapFilters.RoleIds.Select(r => r.ToLower()).ToList();
+                var roleIdsLower = heatMapFilters.RoleIds?.Select(r => r.ToLower()).ToList();
 
                 if (heatMapFilters.RoleIds != null && heatMapFilters.RoleIds.Count() > 0)
                 {
@@ -60,6 +61,7 @@ namespace TormeVan.Controllers
                                 FirstName = x.user.FirstName,
                                 LastName = x.user.LastName
                             })
+                            .Distinct()
                             .ToList();
                     }
                 }
@@ -205,7 +207,7 @@ namespace TormeVan.Controllers
                 var hmData = new
                 {
                     totalOnboardings = onboardingIdsToProcess.Count(),
-                    completionRateAvg = result.Any() ? Math.Round(
+                    completionRateAvg = result.Any() && totalOnboardingsPerUser > 0 ? Math.Round(
                         ((double)result.SelectMany(x => x.data).Where(x => x.status != null && x.status == (int)OnboardingType.OnboardingTypeEnum.COMPLETED).Count() /
                         (result.Count() * totalOnboardingsPerUser)) * 100,
                         2) : 0,
@@ -351,7 +353,7 @@ namespace TormeVan.Controllers
             }
             catch (Exception ex)
             {
-                return BadRequest(ex);
+                return BadRequest();
             }
         }
     }

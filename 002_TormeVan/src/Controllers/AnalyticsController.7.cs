@@ -57,7 +57,7 @@ namespace TormeVan.Controllers
             }
             catch (Exception ex)
             {
-                return BadRequest(ex);
+                return BadRequest();
             }
         }
     }

@@ -18,10 +18,6 @@ namespace TormeVan.Controllers {
         [HttpPost]
         public async Task<IActionResult> HeatMapStats([FromBody] HeatMapFilters filters, int? type, int? skip = 0, int? take = 20) {
 
-            var allOnboardingIds = _context.OnboardingsInSpaces.Where(x => filters.SpaceIds.Contains(x.SpaceId)).Select(y => y.OnboardingId).ToList();
-
-            allOnboardingIds.AddRange(filters.OnboardingIds);
-
             try {
                 skip ??= 0;
                 take ??= 20;
@@ -29,6 +25,10 @@ namespace TormeVan.Controllers {
                 if(User.FindFirst("id")?.Value is not string userId) return Forbid();
 
                 if(!ModelState.IsValid) return BadRequest(ModelState);
+
+                var allOnboardingIds = _context.OnboardingsInSpaces.Where(x => filters.SpaceIds.Contains(x.SpaceId)).Select(y => y.OnboardingId).ToList();
+
+                allOnboardingIds.AddRange(filters.OnboardingIds);
 
                 var anyOnboardings = allOnboardingIds.Any();
 
@@ -79,7 +79,7 @@ namespace TormeVan.Controllers {
                 return Ok(heatMapStepStats);
             }
             catch(Exception err) {
-                return BadRequest(err);
+                return BadRequest();
             }
         }
     }

@@ -71,10 +71,15 @@ public class AnalyticsTests
         using var anonymous = site.Factory.CreateClient();
         Assert.Equal(HttpStatusCode.Forbidden, (await anonymous.PostAsync($"/api/analytics/OpenedOnboarding?OnboardingId={site.Intro}&OnboardingType=0", null)).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PostAsync($"/api/analytics/new?OnboardingId={site.Intro}&OnboardingType=0", null)).StatusCode);
+        foreach (var url in new[] { "GetLatestSteps", "GetFeedbackStatisticsData" })
+            Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PostAsJsonAsync($"/api/analytics/{url}", new { StartDate = DateTime.Now.AddDays(-1), EndDate = DateTime.Now.AddDays(1), StepStatuses = new { } })).StatusCode);
         anonymous.DefaultRequestHeaders.Add("X-Anonymous-Id", "anon-7");
         Assert.Equal(HttpStatusCode.OK, (await anonymous.PostAsync($"/api/analytics/OpenedOnboarding?OnboardingId={site.Intro}&OnboardingType=0", null)).StatusCode);
         foreach (var url in new[] { "OpenedOnboarding?OnboardingType=0&UserEmail=" + Ann, "new?OnboardingType=0", "OnboardingStep?StepId=s1&FeedbackType=0" })
             Assert.Equal(HttpStatusCode.BadRequest, await site.Post($"/api/analytics/{url}&OnboardingId=999"));
+        // A signed-in caller records under no other user's e-mail.
+        foreach (var url in new[] { "OpenedOnboarding?OnboardingType=0", "new?OnboardingType=0", "OnboardingStep?StepId=s1&FeedbackType=0" })
+            Assert.Equal(HttpStatusCode.Forbidden, await site.Post($"/api/analytics/{url}&OnboardingId={site.Intro}&UserEmail=bob@example.com"));
         // Without UserEmail the signed-in user's id is recorded; with it, the e-mail.
         Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/new?OnboardingId={site.Safety}&OnboardingType=0"));
         Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/new?OnboardingId={site.Intro}&OnboardingType=0&UserEmail={Ann}"));
@@ -184,12 +189,32 @@ public class AnalyticsTests
         Assert.Equal(2, await Count(blockedUrl));
         Assert.Equal(1, await Count($"/Select-Month?OnboardingType=0&SelectedMonth={month}"));
         Assert.Equal(2, await Count(engaged));
+        // January, where the server's week rule puts January 1 in last year's final week, starts with that week.
+        var weeks = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+        (weeks.DateTimeFormat.CalendarWeekRule, weeks.DateTimeFormat.FirstDayOfWeek) = (System.Globalization.CalendarWeekRule.FirstFourDayWeek, (DayOfWeek)(((int)new DateTime(DateTime.Now.Year, 1, 1).DayOfWeek + 3) % 7));
+        System.Globalization.CultureInfo.DefaultThreadCurrentCulture = weeks;
+        try
+        {
+            foreach (var url in new[] { flaggedUrl, blockedUrl, engaged, $"/Select-Month?OnboardingType=0&SelectedMonth={month}", $"/Analytics/GetOnboardingData?SelectedMonth={month}" })
+            {
+                var counts = await site.Get(url.Replace($"SelectedMonth={month}", "SelectedMonth=1"));
+                Assert.True((int)(counts["allCompletedOnboardings"] ?? counts)["openedPerWeek"][0]["weekNumber"] >= 52, url);
+            }
+        }
+        finally { System.Globalization.CultureInfo.DefaultThreadCurrentCulture = null; }
 
         // A second user's completion of s1 is kept beside Ann's; Ann completing s1 again un-ticks hers alone.
-        Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/OnboardingStep?OnboardingId={site.Intro}&StepId=s1&FeedbackType=0&UserEmail=bob@example.com"));
+        await site.Factory.AddUser("bob@example.com", "key-2");
+        using var bob = site.Factory.CreateClient();
+        bob.DefaultRequestHeaders.Add("ApiKey", "key-2");
+        Assert.Equal(HttpStatusCode.OK, (await bob.PostAsync($"/api/analytics/OnboardingStep?OnboardingId={site.Intro}&StepId=s1&FeedbackType=0&UserEmail=bob@example.com", null)).StatusCode);
         Assert.Equal(3, await Count(engaged));
         Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/OnboardingStep?OnboardingId={site.Intro}&StepId=s1&FeedbackType=0&UserEmail={Ann}"));
         Assert.Equal(2, await Count(engaged));
+
+        // A flag on an onboarding with neither role nor owner is listed too.
+        Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/OnboardingStep?OnboardingId={site.Safety}&StepId=x1&FeedbackType=1&Reason=Dark"));
+        Assert.Contains("Dark", (await site.PostRead("/api/analytics/GetLatestSteps", filters)).Select(s => (string)s["stepComment"]));
     }
 
     [Fact]
@@ -227,7 +252,9 @@ public class AnalyticsTests
             Assert.Equal((int)OnboardingType.OnboardingTypeEnum.OPEN, (int)map["heatMapData"].Single()["data"].Single()["status"]);
             Assert.Equal(1, (int)map["hmData"]["startedTotal"]);
         }
-        var top = (await site.Get($"/api/analytics/heat-map?SpaceIds={site.Space}&RoleIds={SecurityConstants.GuestRoleId}&Days=7")).Single();
+        // Ann's one completion counts once although she holds two of the chosen roles.
+        site.Db(db => db.UserRoles.Add(new AspNetUserRole { UserId = site.User.Id, RoleId = SecurityConstants.EditorRoleId }));
+        var top = (await site.Get($"/api/analytics/heat-map?SpaceIds={site.Space}&RoleIds={SecurityConstants.GuestRoleId}&RoleIds={SecurityConstants.EditorRoleId}&Days=7")).Single();
         Assert.Equal((Ann, 1), ((string)top["user"]["userName"], (int)top["count"]));
         var metrics = await site.PostRead("/api/analytics/GetHeatMapAndMetricsData", new { StartDate = DateTime.Now.AddDays(-1), EndDate = DateTime.Now.AddDays(1), StepStatuses = new { } });
         Assert.Equal(1, (int)metrics["heatMapData"].Single()["taskStatuses"].Single()["value"]);
@@ -243,14 +270,20 @@ public class AnalyticsTests
         using var hook = new HttpCapture();
         using var site = await Start();
         Assert.Equal(HttpStatusCode.OK, await site.Post("/api/admin/CreateWebhook", new { Title = "cert", URL = hook.Url, EventType = (int)WebhookEventType.EventType.CERTIFICATE_ISSUED, Headers = "{}" }));
-        site.Db(db => db.OnboardingsInSpaces.Add(new OnboardingsInSpace { OnboardingId = site.Safety, SpaceId = site.Space }));
+        site.Db(db =>
+        {
+            db.OnboardingsInSpaces.Add(new OnboardingsInSpace { OnboardingId = site.Safety, SpaceId = site.Space });
+            db.OnboardingsInSpaces.Add(new OnboardingsInSpace { OnboardingId = site.Safety, Space = new Space { Title = "Extra", CertificateTitle = "Extra done", CertificateIcon = "star" } });
+        });
 
         Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/OpenedOnboarding?OnboardingId={site.Intro}&OnboardingType=1&UserEmail={Ann}"));
         Assert.DoesNotContain("certificate_issued", (await site.Get("/Analytics/GetUserActivity"))["items"].Select(i => (string)i["activityType"]));
         Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/OpenedOnboarding?OnboardingId={site.Safety}&OnboardingType=1&UserEmail={Ann}"));
-        var certificate = JObject.Parse((await hook.Next()).Body);
-        Assert.Equal((site.Safety, site.Space, "Basics done"), ((int)certificate["onboardingId"], (int)certificate["spaceId"], (string)certificate["spaceTitle"]));
+        // Safety's completion completes Basics and Extra: each issues its certificate.
+        var certificates = new[] { await hook.Next(), await hook.Next() }.Select(h => JObject.Parse(h.Body)).OrderBy(c => (string)c["spaceTitle"]).ToList();
+        Assert.Equal((site.Safety, site.Space, "Basics done"), ((int)certificates[0]["onboardingId"], (int)certificates[0]["spaceId"], (string)certificates[0]["spaceTitle"]));
+        Assert.Equal("Extra done", (string)certificates[1]["spaceTitle"]);
         Assert.Equal(HttpStatusCode.OK, await site.Post($"/api/analytics/OpenedOnboarding?OnboardingId={site.Safety}&OnboardingType=1&UserEmail={Ann}"));
-        Assert.Single((await site.Get("/Analytics/GetUserActivity"))["items"], i => (string)i["activityType"] == "certificate_issued");
+        Assert.Equal(2, (await site.Get("/Analytics/GetUserActivity"))["items"].Count(i => (string)i["activityType"] == "certificate_issued"));
     }
 }

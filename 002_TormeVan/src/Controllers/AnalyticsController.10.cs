@@ -241,9 +241,8 @@ public partial class AnalyticsController : Controller
         }
         catch (Exception ex)
         {
-            // Any failure, including database errors, is returned as 400 with the exception object
-            // as the body.
-            return BadRequest(ex);
+            // Any failure, including database errors, is returned as 400 without its details.
+            return BadRequest();
         }
     }
 }

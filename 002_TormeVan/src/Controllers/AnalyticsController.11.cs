@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Authorization;
 using TormeVan.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
+using System.Security.Claims;
 
 namespace TormeVan.Controllers
 {
@@ -56,13 +57,10 @@ namespace TormeVan.Controllers
                         UserId = user.Id
                     });
 
-            // Join the roles
+            // Filter on the roles, keeping each completion once whatever number of roles its user holds
             var roleData = data
-                .Join(
-                    _context.AspNetUserRoles,
-                    onboardedUser => onboardedUser.UserId.ToLower(),
-                    role => role.UserId.ToLower(),
-                    (onboardedUser, role) => new
+                .Where(onboardedUser => !filters.RoleIds.Any() || _context.AspNetUserRoles.Any(role => role.UserId.ToLower() == onboardedUser.UserId.ToLower() && filters.RoleIds.Contains(role.RoleId.ToLower())))
+                .Select(onboardedUser => new
                     {
                         Id = onboardedUser.Id,
                         OnboardingId = onboardedUser.OnboardingId,
@@ -70,13 +68,11 @@ namespace TormeVan.Controllers
                         avatarUrl = onboardedUser.AvatarUrl,
                         UserName = onboardedUser.UserName,
                         FirstName = onboardedUser.FirstName,
-                        LastName = onboardedUser.LastName,
-                        RoleId = role.RoleId
+                        LastName = onboardedUser.LastName
                     });
 
             var filteredData = roleData
-                .Where(x => (!allOnboardingIds.Any() || allOnboardingIds.Contains(x.OnboardingId))
-                    && (!filters.RoleIds.Any() || filters.RoleIds.Contains(x.RoleId.ToLower())));
+                .Where(x => filters.SpaceIds == null || !filters.SpaceIds.Any() || allOnboardingIds.Contains(x.OnboardingId));
 
             // Group by user
             return Ok(filteredData
@@ -102,6 +98,8 @@ namespace TormeVan.Controllers
                 var id = User.FindFirst("id")?.Value;
                 if (UserEmail != null)
                 {
+                    if (!UserEmail.Equals(User.FindFirst(ClaimTypes.Email)?.Value, StringComparison.OrdinalIgnoreCase))
+                        return Forbid();
                     id = UserEmail;
 
                 }
@@ -130,15 +128,13 @@ namespace TormeVan.Controllers
                     TimeStamp = DateTime.Now
                 });
 
-                _context.SaveChanges();
-
                 var result = _context.SaveChanges();
 
                 return Ok(result);
             }
             catch (Exception e)
             {
-                return BadRequest(e);
+                return BadRequest();
             }
         }
         

@@ -30,6 +30,14 @@ namespace TormeVan.Controllers
                 if (!spaces.Any())
                     return;
 
+                // Keyed on onboarding and user and read before any space is checked, so a completion
+                // that completes several certificate spaces issues each of them, and a repeated
+                // completion issues none.
+                var certificateExists = await _context.OnboardingAnalytics
+                    .AnyAsync(a => a.OnboardingId == onboardingId && 
+                                  a.UserID == userId && 
+                                  a.Type == OnboardingTypeEnum.CERTIFICATE_ISSUED);
+
                 foreach (var space in spaces)
                 {
                     var spaceSops = await _context.OnboardingsInSpaces
@@ -55,13 +63,6 @@ namespace TormeVan.Controllers
                         // issue nothing.
                         if (lastCompletedSop != null && lastCompletedSop.OnboardingId == onboardingId)
                         {
-                            // Keyed on onboarding and user, which keeps at most one certificate
-                            // record per pair.
-                            var certificateExists = await _context.OnboardingAnalytics
-                                .AnyAsync(a => a.OnboardingId == onboardingId && 
-                                              a.UserID == userId && 
-                                              a.Type == OnboardingTypeEnum.CERTIFICATE_ISSUED);
-
                             if (!certificateExists)
                             {
                                 _context.OnboardingAnalytics.Add(new OnboardingAnalytics
@@ -113,8 +114,10 @@ namespace TormeVan.Controllers
                 return Forbid();
             if (!ModelState.IsValid)
                 return BadRequest(ModelState);
+            if (SelectedMonth < 1 || SelectedMonth > 12)
+                return BadRequest("No such month.");
 
-            // SelectedMonth outside 1 to 12 throws. It always uses the current year. For example,
+            // SelectedMonth is 1 to 12. It always uses the current year. For example,
             // month 2 in 2024 gives Feb 1 to Feb 29.
             DateTime startDate = new DateTime(DateTime.Now.Year, SelectedMonth, 1);
             DateTime endDate = startDate.AddMonths(1).AddDays(-1);
@@ -122,10 +125,9 @@ namespace TormeVan.Controllers
             var cultureInfo = System.Globalization.CultureInfo.CurrentCulture;
             var calendar = cultureInfo.Calendar;
 
-            int startWeekOfYear = calendar.GetWeekOfYear(startDate, cultureInfo.DateTimeFormat.CalendarWeekRule, cultureInfo.DateTimeFormat.FirstDayOfWeek);
-            int endWeekOfYear = calendar.GetWeekOfYear(endDate, cultureInfo.DateTimeFormat.CalendarWeekRule, cultureInfo.DateTimeFormat.FirstDayOfWeek);
-            // Inclusive range, so weeks 9 to 13 give five entries.
-            var weeksInRange = Enumerable.Range(startWeekOfYear, endWeekOfYear - startWeekOfYear + 1).ToList();
+            // The weeks of the month's days in order, so weeks 9 to 13 give five entries, and a January
+            // whose first days lie in last year's final week starts with that week.
+            var weeksInRange = Enumerable.Range(0, endDate.Day).Select(day => calendar.GetWeekOfYear(startDate.AddDays(day), cultureInfo.DateTimeFormat.CalendarWeekRule, cultureInfo.DateTimeFormat.FirstDayOfWeek)).Distinct().ToList();
 
             // The exclusive bound one day past endDate takes in the whole last day, including
             // times after midnight.

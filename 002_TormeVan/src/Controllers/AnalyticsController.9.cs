@@ -33,10 +33,8 @@ public partial class AnalyticsController : Controller
             CultureInfo cultureInfo = CultureInfo.CurrentCulture;
             Calendar calendar = cultureInfo.Calendar;
 
-            int startWeekNumber = calendar.GetWeekOfYear(startDate, cultureInfo.DateTimeFormat.CalendarWeekRule, cultureInfo.DateTimeFormat.FirstDayOfWeek);
-            int endWeekNumber = calendar.GetWeekOfYear(endDate, cultureInfo.DateTimeFormat.CalendarWeekRule, cultureInfo.DateTimeFormat.FirstDayOfWeek);
-
-            List<int> allPossibleWeeksOfMonth = Enumerable.Range(startWeekNumber, endWeekNumber - startWeekNumber + 1).ToList();
+            // The weeks of the month's days in order: January 1 may lie in last year's final week
+            List<int> allPossibleWeeksOfMonth = Enumerable.Range(0, endDate.Day).Select(day => calendar.GetWeekOfYear(startDate.AddDays(day), cultureInfo.DateTimeFormat.CalendarWeekRule, cultureInfo.DateTimeFormat.FirstDayOfWeek)).Distinct().ToList();
 
             List<OnboardingAnalytics> tasksByWeek = await _context.OnboardingAnalytics
                 .Where(x => x.Type == (TormeVan.Enums.OnboardingType.OnboardingTypeEnum)OnboardingType &&
@@ -64,7 +62,7 @@ public partial class AnalyticsController : Controller
         }
         catch (Exception e)
         {
-            return BadRequest(e);
+            return BadRequest();
         }
     }
 }

@@ -7,7 +7,7 @@ using System.Security.Claims;
 using System.Threading.Tasks;
 using Syridor.CodeKnight.Email;
 using HotChocolate;
-using HotChocolate.Authorization;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
@@ -54,6 +54,9 @@ namespace TormeVan.Controllers
             {
                 // Pick userId from param or header
                 string? userId = UserEmail;
+                // A signed-in caller records only under their own e-mail
+                if (User.Identity?.IsAuthenticated == true && UserEmail != null && !UserEmail.Equals(User.FindFirst(ClaimTypes.Email)?.Value, StringComparison.OrdinalIgnoreCase))
+                    return Forbid();
                 if (string.IsNullOrEmpty(userId))
                 {
                     var anonIdHeader = Request.Headers["X-Anonymous-Id"].FirstOrDefault();
@@ -104,7 +107,7 @@ namespace TormeVan.Controllers
             }
             catch (Exception ex)
             {
-                return BadRequest(ex);
+                return BadRequest();
             }
         }
         
@@ -129,7 +132,7 @@ namespace TormeVan.Controllers
             }
             catch (Exception ex)
             {
-                return BadRequest(ex);
+                return BadRequest();
             }
         }
 
@@ -151,6 +154,8 @@ namespace TormeVan.Controllers
 
                 if (UserEmail != null)
                 {
+                    if (!UserEmail.Equals(User.FindFirst(ClaimTypes.Email)?.Value, StringComparison.OrdinalIgnoreCase))
+                        return Forbid();
                     UserId = UserEmail;
                 }
 
@@ -255,7 +260,7 @@ namespace TormeVan.Controllers
             }
             catch (Exception ex)
             {
-                return BadRequest(ex);
+                return BadRequest();
             }
         }
 
@@ -320,7 +325,7 @@ namespace TormeVan.Controllers
             }
             catch (Exception ex)
             {
-                return BadRequest(ex);
+                return BadRequest();
             }
         }
 
@@ -336,6 +341,8 @@ namespace TormeVan.Controllers
 
             if (!ModelState.IsValid) return BadRequest(ModelState);
 
+            if (SelectedMonth < 1 || SelectedMonth > 12) return BadRequest("No such month.");
+
             var startDate = new DateTime(DateTime.Now.Year, SelectedMonth, 1);
             var endDate = startDate.AddMonths(1).AddDays(-1);
 
@@ -343,9 +350,8 @@ namespace TormeVan.Controllers
             var culture = CultureInfo.CurrentCulture;
             var calendar = culture.Calendar;
 
-            var week = calendar.GetWeekOfYear(startDate, culture.DateTimeFormat.CalendarWeekRule, culture.DateTimeFormat.FirstDayOfWeek);
-            var weekEnd = calendar.GetWeekOfYear(endDate, culture.DateTimeFormat.CalendarWeekRule, culture.DateTimeFormat.FirstDayOfWeek);
-            var weekList = Enumerable.Range(week, weekEnd - week + 1).ToList();
+            // The weeks of the month's days in order: January 1 may lie in last year's final week
+            var weekList = Enumerable.Range(0, endDate.Day).Select(day => calendar.GetWeekOfYear(startDate.AddDays(day), culture.DateTimeFormat.CalendarWeekRule, culture.DateTimeFormat.FirstDayOfWeek)).Distinct().ToList();
 
             var opened = _context.OnboardingStepAnalytics
                 .Where(s => s.Type == Enums.FeedbackType.Type.BLOCKED && (s.Timestamp >= startDate && s.Timestamp < endDate.AddDays(1)))
@@ -379,6 +385,8 @@ namespace TormeVan.Controllers
 
             if (!ModelState.IsValid) return BadRequest(ModelState);
 
+            if (SelectedMonth < 1 || SelectedMonth > 12) return BadRequest("No such month.");
+
             var startDate = new DateTime(DateTime.Now.Year, SelectedMonth , 1);
             var endDate = startDate.AddMonths(1).AddDays(-1);
 
@@ -386,9 +394,8 @@ namespace TormeVan.Controllers
             var culture = CultureInfo.CurrentCulture;
             var calendar = culture.Calendar;
 
-            var week = calendar.GetWeekOfYear(startDate, culture.DateTimeFormat.CalendarWeekRule, culture.DateTimeFormat.FirstDayOfWeek);
-            var weekEnd = calendar.GetWeekOfYear(endDate, culture.DateTimeFormat.CalendarWeekRule, culture.DateTimeFormat.FirstDayOfWeek);
-            var weekList = Enumerable.Range(week, weekEnd - week + 1).ToList();
+            // The weeks of the month's days in order: January 1 may lie in last year's final week
+            var weekList = Enumerable.Range(0, endDate.Day).Select(day => calendar.GetWeekOfYear(startDate.AddDays(day), culture.DateTimeFormat.CalendarWeekRule, culture.DateTimeFormat.FirstDayOfWeek)).Distinct().ToList();
 
             var flagged = _context.OnboardingStepAnalytics
                 .Where(s =>  s.Type == FeedbackType.Type.BLOCKED && (s.Timestamp >= startDate && s.Timestamp < endDate.AddDays(1)))
@@ -422,6 +429,8 @@ namespace TormeVan.Controllers
 
             if (!ModelState.IsValid) return BadRequest(ModelState);
 
+            if (SelectedMonth < 1 || SelectedMonth > 12) return BadRequest("No such month.");
+
             var startDate = new DateTime(DateTime.Now.Year, SelectedMonth, 1);
             var endDate = startDate.AddMonths(1).AddDays(-1);
 
@@ -429,9 +438,8 @@ namespace TormeVan.Controllers
             var culture = CultureInfo.CurrentCulture;
             var calendar = culture.Calendar;
 
-            var week = calendar.GetWeekOfYear(startDate, culture.DateTimeFormat.CalendarWeekRule, culture.DateTimeFormat.FirstDayOfWeek);
-            var weekEnd = calendar.GetWeekOfYear(endDate, culture.DateTimeFormat.CalendarWeekRule, culture.DateTimeFormat.FirstDayOfWeek);
-            var weekList = Enumerable.Range(week, weekEnd - week + 1).ToList();
+            // The weeks of the month's days in order: January 1 may lie in last year's final week
+            var weekList = Enumerable.Range(0, endDate.Day).Select(day => calendar.GetWeekOfYear(startDate.AddDays(day), culture.DateTimeFormat.CalendarWeekRule, culture.DateTimeFormat.FirstDayOfWeek)).Distinct().ToList();
 
             var opened = _context.OnboardingStepAnalytics
                 .Where(s => s.Type == FeedbackType.Type.COMPLETED && (s.Timestamp >= startDate && s.Timestamp < endDate.AddDays(1)))
@@ -549,7 +557,7 @@ namespace TormeVan.Controllers
             }
             catch (Exception ex)
             {
-                return BadRequest(ex);
+                return BadRequest();
             }
         }
 
@@ -617,7 +625,7 @@ namespace TormeVan.Controllers
             }
             catch (Exception ex)
             {
-                return BadRequest(ex);
+                return BadRequest();
             }
         }
 
@@ -676,7 +684,7 @@ namespace TormeVan.Controllers
             }
             catch (Exception ex)
             {
-                return BadRequest(ex);
+                return BadRequest();
             }
         }
 
@@ -788,10 +796,11 @@ namespace TormeVan.Controllers
             }
             catch (Exception ex)
             {
-                return BadRequest(ex);
+                return BadRequest();
             }
         }
 
+        [Authorize]
         [HttpPost("api/analytics/GetLatestSteps")]
         public async Task<IActionResult> GetLatestSteps([FromBody] HeatMapFilters filters, [FromQuery] int? type = null, int? skip = null, int? take = null)
         {
@@ -856,7 +865,7 @@ namespace TormeVan.Controllers
                         { "taskName", step.stepName },
                         { "flag", step.stepFlag },
                         { "time", step.timestamp.ToString("dd.MM.yyyy HH:mm") },
-                        { "reportedBy", GetFriendlyUserName(new TempUserDTO() { UserName = step.sender.UserName, FirstName = step.sender.FirstName, LastName = step.sender.LastName, Email = step.sender.Email, DisplayName = step.sender.DisplayName }) },
+                        { "reportedBy", GetFriendlyUserName(new TempUserDTO() { UserName = step.sender?.UserName, FirstName = step.sender?.FirstName, LastName = step.sender?.LastName, Email = step.sender?.Email, DisplayName = step.sender?.DisplayName }) },
                         { "fileName", step.FileName },
                         { "stepNo", step.stepIndex },
                         { "id", step.id },
@@ -864,7 +873,7 @@ namespace TormeVan.Controllers
                         { "resolved", step.resolved ? 1 : 0 },
                         { "resolvedComment", step.resolvedComment },
                         { "resolver", step.resolver },
-                        { "svod", step.role.Name },
+                        { "svod", step.role?.Name },
                         { "stepUrl", $"/pages/pdf-view?oid={step.onboardingId}&stepId={step.stepId}" },
                         { "hasMoreData", hasMoreData }
                     });
@@ -873,10 +882,11 @@ namespace TormeVan.Controllers
             }
             catch (Exception ex)
             {
-                return BadRequest(ex);
+                return BadRequest();
             }
         }
 
+        [Authorize]
         [HttpPost("api/analytics/GetFeedbackStatisticsData")]
         public async Task<IActionResult> GetFeedbackStatisticsData([FromBody] HeatMapFilters filters)
         {
@@ -888,7 +898,7 @@ namespace TormeVan.Controllers
             }
             catch(Exception ex)
             {
-                return BadRequest(ex);
+                return BadRequest();
             }
             
             return Ok(data);

@@ -275,7 +275,9 @@ public class AnalyticsTests
         }
         // Ann's one completion counts once although she holds two of the chosen roles.
         site.Db(db => db.UserRoles.Add(new AspNetUserRole { UserId = site.User.Id, RoleId = SecurityConstants.EditorRoleId }));
-        var top = (await site.Get($"/api/analytics/heat-map?SpaceIds={site.Space}&RoleIds={SecurityConstants.GuestRoleId}&RoleIds={SecurityConstants.EditorRoleId}&Days=7")).Single();
+        var heatMap = $"/api/analytics/heat-map?SpaceIds={site.Space}&RoleIds={SecurityConstants.GuestRoleId}&RoleIds={SecurityConstants.EditorRoleId}&Days=7";
+        Assert.Equal(HttpStatusCode.Unauthorized, (await site.Factory.CreateClient().GetAsync(heatMap)).StatusCode);
+        var top = (await site.Get(heatMap)).Single();
         Assert.Equal((Ann, 1), ((string)top["user"]["userName"], (int)top["count"]));
         var metrics = await site.PostRead("/api/analytics/GetHeatMapAndMetricsData", new { StartDate = DateTime.Now.AddDays(-1), EndDate = DateTime.Now.AddDays(1), StepStatuses = new { } });
         Assert.Equal(1, (int)metrics["heatMapData"].Single()["taskStatuses"].Single()["value"]);
@@ -285,7 +287,6 @@ public class AnalyticsTests
         Assert.Equal(new[] { 0, 1, 1, 0 }, days.Last()["values"].Select(v => (int)v));
 
         // Ann holding two chosen roles is one row; a role nobody holds rates 0; no role or space chosen shows everyone.
-        site.Db(db => db.UserRoles.Add(new AspNetUserRole { UserId = site.User.Id, RoleId = SecurityConstants.EditorRoleId }));
         var two = await site.Form("/api/Analytics/GetHeatMapData", new() { ["SpaceIds"] = site.Space.ToString(), ["RoleIds[0]"] = SecurityConstants.GuestRoleId, ["RoleIds[1]"] = SecurityConstants.EditorRoleId });
         Assert.Single(two["heatMapData"].Single()["data"]);
         var none = await site.Form("/api/Analytics/GetHeatMapData", new() { ["SpaceIds"] = site.Space.ToString(), ["RoleIds"] = SecurityConstants.AdministrationRoleId });

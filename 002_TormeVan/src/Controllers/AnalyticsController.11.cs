@@ -18,6 +18,7 @@ namespace TormeVan.Controllers
         /// The filters object is comprised of SpaceIds and RoleIds, wich are collections (from HTTP API: ?SpaceIds=1&SpaceIds=2&RoleIds=a&RoleIds=b&Days=30).</param>
         /// <returns>A list of objects containing username and number of completions for each user which matches the filters</returns>
         [HttpGet("api/analytics/heat-map")]
+        [Authorize]
         public async Task<IActionResult> HeatMapAsync([FromQuery] HeatMapFilters filters)
         {
             var allOnboardingIds = _context.OnboardingsInSpaces

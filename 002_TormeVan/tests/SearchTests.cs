@@ -1,6 +1,10 @@
 using System.Net;
 using System.Net.Http.Json;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using TormeVan.BL.Search;
+using TormeVan.Models;
 
 namespace TormeVan.Tests;
 
@@ -27,6 +31,10 @@ public class SearchTests
 
         var intent = await Post("/api/SearchWithIntent", new { query = "guide", intentParams = new { System = new[] { "Windows" } } });
         Assert.Equal("8", Assert.Single(JArray.Parse(await intent.Content.ReadAsStringAsync()))["Id"].ToString());
+        intent = await Post("/api/SearchWithIntent", new { query = "guide", urlContext = "http://localhost/kb/toaster", intentParams = new { System = new[] { "Windows" } } });
+        Assert.Equal("8", Assert.Single(JArray.Parse(await intent.Content.ReadAsStringAsync()))["Id"].ToString());
+        var windows = new Dictionary<string, List<string>> { ["System"] = new() { "Windows" } };
+        Assert.Equal("8", Assert.Single(JArray.Parse(new SearchManager().SearchIndex("", "", true, windows)))["Id"].ToString());
         var intents = JObject.Parse(await client.GetStringAsync("/api/existingintents"));
         Assert.Equal(new[] { "Linux", "Windows" }, intents["System"].Select(v => v.ToString()));
         Assert.Contains("Linux", JObject.Parse(await client.GetStringAsync("/api/intentvalues"))["System"].Select(v => v.ToString()));
@@ -35,5 +43,13 @@ public class SearchTests
         Assert.Empty(await Search("kettle"));
         (await client.GetAsync("/api/resetsearch")).EnsureSuccessStatusCode();
         Assert.Empty(await Search("guide"));
+
+        factory.Db(db => db.Onboardings.AddRange(Enumerable.Range(1, 51).Select(i => new Onboarding { Name = i == 51 ? "Latecomer" : "Filler" })));
+        using (var scope = factory.Services.CreateScope())
+        {
+            scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
+            new SearchManager().ReIndexAllOnboardings();
+        }
+        Assert.Single(await Search("latecomer"));
     }
 }

@@ -28,7 +28,6 @@ namespace TormeVan.BL.Search
         private readonly string _luceneDir;
         private readonly FSDirectory _directory;
         private ApplicationDbContext _context;
-        private const int page_size = 50;
 
         public SearchManager()
         {
@@ -203,9 +202,8 @@ namespace TormeVan.BL.Search
         public void ReIndexAllOnboardings()
         {
             _context = ServiceLocator.GetService<ApplicationDbContext>();
-            // The whole table is loaded, but only the first page_size (50) records are indexed in
-            // each call.
-            var onboardings = _context.Onboardings.ToList().Take(page_size);
+            // The whole table is loaded and every record is indexed.
+            var onboardings = _context.Onboardings.ToList();
             foreach (var onboarding in onboardings)
             {
                 // For entity types this check is false, so every loaded record is serialized.
@@ -258,7 +256,7 @@ namespace TormeVan.BL.Search
                         var path = uri.AbsolutePath.ToLower();
                         // Boosts an exact match of the page path in any field by 10, ORed onto the
                         // user's text.
-                        var hostSearchText = string.Join(" OR ", fieldNames.Select(field => $"{field}:\"{path.ToLower()}\"^10"));
+                        var hostSearchText = string.Join(" OR ", fieldNames.Select(field => $"{QueryParserBase.Escape(field)}:\"{path.ToLower()}\"^10"));
                         searchText = $"{searchText} {hostSearchText}";
                     }
                     
@@ -274,7 +272,7 @@ namespace TormeVan.BL.Search
                             if (values != null && values.Count > 0)
                             {
                                 var valueQueries = values.Where(v => !string.IsNullOrEmpty(v))
-                                                        .Select(v => $"Additional_{prop.Key}:\"{v}\"");
+                                                        .Select(v => $"Additional_{QueryParserBase.Escape(prop.Key)}:\"{QueryParserBase.Escape(v)}\"");
                                 if (valueQueries.Any())
                                 {
                                     var propQuery = string.Join(" OR ", valueQueries);
@@ -297,7 +295,11 @@ namespace TormeVan.BL.Search
                     string finalSearchText = searchText;
                     if (combinedIntentQuery.Length > 0)
                     {
-                        finalSearchText += $" {combinedIntentQuery.ToString()}";
+                        // The text and page path are grouped so the first AND joins all of them; with no
+                        // text the intents stand alone, without their leading AND.
+                        finalSearchText = string.IsNullOrWhiteSpace(searchText)
+                            ? combinedIntentQuery.ToString().Substring(" AND ".Length)
+                            : $"({searchText}) {combinedIntentQuery.ToString()}";
                     }
 
                     var query = queryParser.Parse(finalSearchText);

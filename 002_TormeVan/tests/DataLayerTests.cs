@@ -1,6 +1,12 @@
 using System.Net;
 using System.Net.Http.Json;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Caching.Memory;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Internal;
+using TormeVan.CustomMiddleware;
+using TormeVan.Data;
 using TormeVan.Secuirty;
 
 namespace TormeVan.Tests;
@@ -43,5 +49,26 @@ public class DataLayerTests
         Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
         var path = (await saved.Content.ReadFromJsonAsync<Dictionary<string, object>>())["noveId"].ToString();
         Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(path));
+
+        // A key changed in the database stops signing in once its cached token lapses, long before the token's 7 days.
+        var clock = new Clock();
+        var cache = new MemoryCache(new MemoryCacheOptions { Clock = clock });
+        using var scope = factory.Services.CreateScope();
+        async Task<string> SignIn(string key)
+        {
+            var request = new DefaultHttpContext();
+            request.Request.Headers["ApiKey"] = key;
+            await new CheckForApiKey(_ => Task.CompletedTask).InvokeAsync(request, scope.ServiceProvider.GetRequiredService<ApplicationDbContext>(), cache);
+            return request.Request.Headers.Authorization.ToString();
+        }
+        Assert.StartsWith("Bearer ", await SignIn("key-123"));
+        factory.Db(db => db.AspNetUsers.Single(u => u.ApiKey == "key-123").ApiKey = "key-456");
+        clock.UtcNow += TimeSpan.FromHours(1);
+        Assert.Empty(await SignIn("key-123"));
+    }
+
+    class Clock : ISystemClock
+    {
+        public DateTimeOffset UtcNow { get; set; } = DateTimeOffset.UtcNow;
     }
 }

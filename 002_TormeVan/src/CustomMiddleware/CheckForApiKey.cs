@@ -59,7 +59,9 @@ namespace TormeVan.CustomMiddleware
                     user,
                     context.Request.Host.ToString()
                 );
-                cache.Set(apiKey + API_KEY, jwtToken);
+                // Kept well inside the token's 7 days, so an expired token is not served and a changed or
+                // deleted key stops signing in once the entry lapses.
+                cache.Set(apiKey + API_KEY, jwtToken, TimeSpan.FromMinutes(5));
                 context.Request.Headers.Authorization = "Bearer " + jwtToken;
 
                 await _next(context);

@@ -50,6 +50,7 @@ public class AdminTests
         var generated = await client.PostAsync("/api/admin/GenerateAPIKey?userId=boss@example.com", null);
         var key = (await generated.Content.ReadFromJsonAsync<Dictionary<string, string>>())["api_key"];
         Assert.Equal(32, key.Length); // administrators get the long key
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsJsonAsync("/api/download/SaveImage", Image)).StatusCode); // key-0 is replaced
         client.DefaultRequestHeaders.Remove("ApiKey");
         client.DefaultRequestHeaders.Add("ApiKey", key);
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/download/SaveImage", Image)).StatusCode);

@@ -14,7 +14,10 @@ public class WebhookTests
         using var factory = new TormeVanFactory();
         using var listener = new HttpCapture();
         var client = factory.CreateClient();
-        var user = await factory.AddUser("leaver@example.com");
+        var user = await factory.AddUser("leaver@example.com", "key-leaver");
+        var leaver = factory.CreateClient();
+        leaver.DefaultRequestHeaders.Add("ApiKey", "key-leaver");
+        (await leaver.GetAsync("/api/admin/LoadWebhooks")).EnsureSuccessStatusCode();
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/admin/LoadWebhooks")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsJsonAsync("/api/admin/CreateWebhook", new { Title = "t", URL = listener.Url, EventType = 0 })).StatusCode);
         await factory.AddUser("boss@example.com", "key-1");
@@ -23,6 +26,7 @@ public class WebhookTests
             (await client.PostAsJsonAsync("/api/admin/CreateWebhook", new { Title = type.ToString(), URL = listener.Url, EventType = (int)type, Headers = $"{{\"X-Secret\":\"{secret}\"}}" })).EnsureSuccessStatusCode();
 
         (await client.PostAsync($"/api/admin/DeleteUser?userId={user.Id}", null)).EnsureSuccessStatusCode();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await leaver.GetAsync("/api/admin/LoadWebhooks")).StatusCode);
 
         var (headers, body) = await listener.Next();
         Assert.Equal("s3cret", headers["X-Secret"]);

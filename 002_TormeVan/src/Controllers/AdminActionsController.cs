@@ -142,6 +142,7 @@ namespace TormeVan.Controllers
             if (role == null)
                 return Forbid(); //403
 
+            _memoryCache.Remove(user.ApiKey + "_API_KEY"); // the old key stops signing in
             if (role.Name == "Admin")
                 user.ApiKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
             else
@@ -228,6 +229,7 @@ namespace TormeVan.Controllers
                     return NotFound("User not found.");
 
                 await _userManager.DeleteAsync(user);
+                _memoryCache.Remove(user.ApiKey + "_API_KEY"); // the deleted user's key stops signing in
                 CacheManager.Invalidate("UsersWithRoles");
 
 

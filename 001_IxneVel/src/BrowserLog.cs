@@ -30,14 +30,15 @@ namespace IxneVel
         {
             string searchQuery = "SELECT ProcessId, CommandLine FROM Win32_Process WHERE Name = 'chrome.exe'";
 
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(searchQuery);
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher(searchQuery);
 
             // Setting the text here also raises TextChanged, which writes the same port back.
             txtPort.Text = BrowserControlManager.Chrome.Port.ToString();
 
             richTextBox1.SelectedText = BrowserControlManager.Log;
 
-            foreach (ManagementObject process in searcher.Get())
+            using ManagementObjectCollection processes = searcher.Get();
+            foreach (ManagementObject process in processes)
             {
                 // WMI can return null for either property, so each falls back to "N/A".
                 string processId = process["ProcessId"]?.ToString() ?? "N/A";

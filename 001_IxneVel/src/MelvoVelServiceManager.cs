@@ -80,13 +80,10 @@ namespace IxneVel
                     // ProcessName has no ".exe" suffix and is lowered, so the match ignores case.
                     if (process.ProcessName?.ToLower() is "tormevan")
                     {
-                        if (process.StartInfo is not null && process.StartInfo.Arguments.IndexOf("tormevan") > -1)
-                        {
-                            // Kill(true) ends the whole process tree. Only the first match is
-                            // killed, because the loop then stops.
-                            process.Kill(true);
-                            break;
-                        }
+                        // Kill(true) ends the whole process tree. Only the first match is
+                        // killed, because the loop then stops.
+                        process.Kill(true);
+                        break;
                     }
                 }
                 catch (Exception ex)
@@ -144,7 +141,9 @@ namespace IxneVel
                 WorkingDirectory = new FileInfo(nanoServerPath).Directory.FullName,
                 FileName = nanoServerPath,
                 Arguments = $"--urls {PersonalUrl}{_allocatedPort}",
-                UseShellExecute = true,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
                 WindowStyle = ProcessWindowStyle.Hidden
             };
 
@@ -155,7 +154,10 @@ namespace IxneVel
                 _melvovelProcess.OutputDataReceived += ExistingProcess_OutputDataReceived;
                 _melvovelProcess.ErrorDataReceived += ExistingProcess_ErrorDataReceived;
                 _melvovelProcess.Exited += ExistingProcess_Exited;
+                _melvovelProcess.EnableRaisingEvents = true;
                 _melvovelProcess.Start();
+                _melvovelProcess.BeginOutputReadLine();
+                _melvovelProcess.BeginErrorReadLine();
 
                 Program._processToClear.Add(_melvovelProcess);
 

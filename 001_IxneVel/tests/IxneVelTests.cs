@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using IxneVel.Browsers;
 using IxneVel.Browsers.VELRAVELPortableBrowser;
@@ -26,6 +28,10 @@ namespace IxneVel.Tests
             File.WriteAllText(server, $"#!/bin/sh\necho \"$$ $@\" > {argsFile}\nexec sleep 60\n");
             Process.Start("chmod", $"+x {server}").WaitForExit();
             File.WriteAllText(Path.Combine(folder, "nano-server.json"), new JObject { ["ProcName"] = server }.ToString());
+            string leftover = Path.Combine(folder, "leftover", "TormeVan");
+            Directory.CreateDirectory(Path.GetDirectoryName(leftover));
+            File.Copy("/bin/sleep", leftover, true);
+            var oldServer = Process.Start(leftover, "60");
 
             var ixneVel = Process.Start(new ProcessStartInfo("mono", Path.Combine(folder, "IxneVel.exe")) { UseShellExecute = false });
             try
@@ -34,6 +40,8 @@ namespace IxneVel.Tests
                 var args = File.ReadAllText(argsFile).Split(' ');
                 Assert.Equal("--urls", args[1]);
                 Assert.Matches(@"^http://personal\.agentsite\.example:[1-9][0-9]*$", args[2].Trim());
+                // The server that an earlier run left behind is ended before the new one starts.
+                Assert.True(oldServer.HasExited);
                 // Main stays only in MainForm's message loop.
                 Assert.False(ixneVel.WaitForExit(4000));
                 Process.GetProcessById(int.Parse(args[0])).Kill();
@@ -41,6 +49,7 @@ namespace IxneVel.Tests
             finally
             {
                 ixneVel.Kill();
+                if (!oldServer.HasExited) oldServer.Kill();
             }
         }
 
@@ -169,6 +178,13 @@ namespace IxneVel.Tests
                 Assert.Equal(2, browser.TabCount);
                 Ui.PumpUntil(() => browser.TabPages[1].Text == "Page /popup");
 
+                // What an async void handler throws goes to the UI thread's context, which would end the program.
+                var ui = SynchronizationContext.Current;
+                var thrown = new Thrown();
+                SynchronizationContext.SetSynchronizationContext(thrown);
+                view.CoreWebView2.PostWebMessageFromPage("\"plain text\"");
+                SynchronizationContext.SetSynchronizationContext(ui);
+                Assert.Empty(thrown.Exceptions);
                 view.CoreWebView2.PostWebMessageFromPage("{\"action\":\"click\",\"tag\":\"A\"}");
                 Ui.PumpUntil(() => melvoVel.CoreWebView2.PageInbox.Count == 1);
                 var step = JObject.Parse(melvoVel.CoreWebView2.PageInbox[0])["step"];
@@ -176,14 +192,30 @@ namespace IxneVel.Tests
                 var png = Convert.FromBase64String(((string)step["screenshot"]).Substring("data:image/png;base64,".Length));
                 Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.Take(4));
 
+                var popup = (WebView2)((BrowserTabPage)browser.TabPages[1]).pnlBrowser.Controls[0];
                 var header = browser.GetTabRect(1);
                 Ui.Call(browser, typeof(Control), "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, header.X + 2, header.Y + 2, 0));
                 Ui.Call(browser, typeof(Control), "OnMouseDown", new MouseEventArgs(MouseButtons.Middle, 1, header.Right + 500, header.Y + 2, 0));
                 Assert.Equal(2, browser.TabCount);
                 Ui.Call(browser, typeof(Control), "OnMouseDown", new MouseEventArgs(MouseButtons.Middle, 1, header.X + 2, header.Y + 2, 0));
                 Assert.Equal(1, browser.TabCount);
+                Assert.True(popup.IsDisposed);
             }
             server.Close();
+        }
+
+        /// <summary>
+        /// Runs what is posted to it at once and keeps what that throws.
+        /// </summary>
+        private class Thrown : SynchronizationContext
+        {
+            public readonly List<Exception> Exceptions = new List<Exception>();
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                try { d(state); }
+                catch (Exception e) { Exceptions.Add(e); }
+            }
         }
 
         private static async void ServePages(HttpListener server)

@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly string _queryString;
 
@@ -49,6 +49,8 @@ namespace System.Management
             return new ManagementObjectCollection(found);
         }
 
+        public void Dispose() { }
+
         private static bool SameProgram(string a, string b) =>
             string.Equals(StripExe(a), StripExe(b), StringComparison.OrdinalIgnoreCase);
 
@@ -56,13 +58,15 @@ namespace System.Management
             name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? name.Substring(0, name.Length - 4) : name;
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> _objects;
 
         internal ManagementObjectCollection(List<ManagementObject> objects) => _objects = objects;
 
         public IEnumerator GetEnumerator() => _objects.GetEnumerator();
+
+        public void Dispose() { }
     }
 
     public class ManagementObject

@@ -102,6 +102,8 @@ public class BrowserTabPage : TabPage
         }
         
         var step = JsonConvert.DeserializeObject(e.WebMessageAsJson) as JObject;
+        // Only an object is a step; a string or other value posted by the page is ignored.
+        if (step == null) return;
         // The image is stored as a data URI, e.g. "data:image/png;base64,iVBOR...", so it can be
         // displayed without decoding.
         step.Add("screenshot", "data:image/png;base64,"+screenShot);

@@ -41,7 +41,9 @@ public class MelvoVelTabbedBrowser : TabControl
             {
                 if (GetTabRect(i).Contains(e.Location))
                 {
+                    var page = TabPages[i];
                     TabPages.RemoveAt(i);
+                    page.Dispose();
                     break;
                 }
             }

@@ -95,7 +95,7 @@ public class OpenAIController : Controller
                     {
                         ["type"] = "object",
                         ["properties"] = properties ?? new JObject(),
-                        ["required"] = new string[] { }
+                        ["required"] = (rawParameters as JObject)?["required"]?.ToObject<string[]>() ?? new string[] { }
                     };
                     
                     var schemaJObject = JObject.FromObject(schema);

@@ -46,7 +46,7 @@ namespace TormeVan
         {
             var result = CacheManager.GraphQLWithMemCache<Onboarding>(() =>
                     dbContext.Onboardings.Include("OnboardingSteps").ToList(), "Onboardings")
-                .ApplyCurrentUserPermissions(dbContext, memoryCache);
+                .ApplyCurrentUserPermissions(dbContext, memoryCache).Select(Copy).ToList();
             GetStatsForUserAndOnboarding(result, dbContext, context);
             return result;
         }
@@ -194,7 +194,7 @@ namespace TormeVan
         public List<OnboardingsInSpace> OnboardingsInSpace([Service] ApplicationDbContext dbContext, [Service] IMemoryCache memoryCache, HttpContext httpContext)
         {
            var result = CacheManager.GraphQLWithMemCache(() => dbContext.OnboardingsInSpaces.Include("Onboarding").Include("Space")
-               .OrderBy(x=>x.OrdinalPosition).ToList(), "OnboardingsInSpace");
+               .OrderBy(x=>x.OrdinalPosition).ToList(), "OnboardingsInSpace").Select(Copy).ToList();
            GetStatsForUserAndOnboarding(result, dbContext, httpContext);
             return result;
         }
@@ -226,10 +226,13 @@ namespace TormeVan
                 }
 
                 return result;
-            }, "OnboardingsInSpaceMinimalSteps");
+            }, "OnboardingsInSpaceMinimalSteps").Select(Copy).ToList();
             GetStatsForUserAndOnboarding(result, dbContext, httpContext);
             return result;
         }
+
+        // A request's own shallow copy of a cached object, so that one user's stats are not written where every user reads them.
+        private static T Copy<T>(T item) => (T)typeof(object).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(item, null)!;
 
         private void GetStatsForUserAndOnboarding(List<OnboardingsInSpace> result, ApplicationDbContext context, HttpContext httpContext)
         {
@@ -315,13 +318,8 @@ namespace TormeVan
                 if (users.Count == 0)
                 {
                         var escapedSearch = EscapeLdapFilterValue(search);
-                        string ldapFilter = $@"
-                    (|  // OR condition
-                        (sAMAccountName=*{escapedSearch}*)  // Username contains
-                        (mail=*{escapedSearch}*)           // Email contains
-                        (givenName=*{escapedSearch}*)      // First name contains
-                        (sn=*{escapedSearch}*)             // Last name contains
-                    )";
+                        // Username, email, first name or last name contains
+                        string ldapFilter = $"(|(sAMAccountName=*{escapedSearch}*)(mail=*{escapedSearch}*)(givenName=*{escapedSearch}*)(sn=*{escapedSearch}*))";
                 
                      
                         var ldap = new LdapAuthentication(_config);
@@ -409,7 +407,7 @@ namespace TormeVan
                     var items = dbContext.SharedLinks.Where(s => s.TargetObjectId == spaceId && s.ShareObjectType == ShareObjectTypeEnum.SPACE).ToList();
                     foreach (var item in items)
                     {
-                        item.User = Users(dbContext, context, skip, int.MaxValue, item.TargetAudience?.ToLower(), "", "" )?.Result?.FirstOrDefault();
+                        item.User = Users(dbContext, context, 0, int.MaxValue, item.TargetAudience?.ToLower(), "", "" )?.Result?.FirstOrDefault();
                     }
                     
                     return items;

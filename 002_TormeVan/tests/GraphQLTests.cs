@@ -1,6 +1,7 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using TormeVan.Data;
@@ -70,6 +71,10 @@ public class GraphQLTests
             var history = scope.ServiceProvider.GetRequiredService<VersionHistoryDbContext>();
             for (var i = 0; i < 50 && !history.OnboardingVersions.Any(v => v.ExternalId == id); i++) await Task.Delay(100);
             Assert.Equal((string)added["uniqueVersionId"], history.OnboardingVersions.Single(v => v.ExternalId == id).UniqueVersionId.ToString());
+            // Saves one after another in one request each keep their version.
+            await Gql(client, "mutation {" + string.Concat(Enumerable.Range(1, 20).Select(i => $" u{i}: addOnboarding(entity:{{id:{id}, name:\"Zebrafish\", rawContent:\"<p>{i}</p>\", uniqueVersionId:\"{added["uniqueVersionId"]}\", {Dates}, softDelete:0}}) {{ id }}")) + " }");
+            for (var i = 0; i < 50 && history.OnboardingVersions.Count(v => v.ExternalId == id) < 21; i++) await Task.Delay(100);
+            Assert.Equal(21, history.OnboardingVersions.Count(v => v.ExternalId == id));
         }
 
         await Gql(client, $"mutation {{ updateMainFields(entity:{{id:{id}, name:\"Renamed\", description:\"d\", {Dates}, softDelete:0}}) {{ name }} addOnboardingStep(parentID:{id}, entity:{{id:0}}) {{ id }} }}");
@@ -102,8 +107,14 @@ public class GraphQLTests
         Assert.Contains("RelationAlreadyExists", (await Gql(client, $"mutation {{ addToSpace(onboardingId:{onb}, spaceId:{root}) {{ id }} }}", errors: true)).ToString());
 
         await Gql(client, $"mutation {{ reorderOnboardings(items:[{{spaceId:{root}, onboardingId:{onb}, position:5}}]) reorderSubspaces(items:[{{spaceId:{child["id"]}, parentId:{root}, position:3}}]) }}");
-        var read = await Gql(client, "{ onboardingsInSpace { ordinalPosition space { title } onboarding { name } } onboardingsInSpaceMinimalSteps { onboarding { minimalRawContent } }"
-            + " subspaces { title ordinalPosition } spaces { title } loadSpaces(onboardingId:0) { title } }");
+        factory.Db(db => db.OnboardingAnalytics.Add(new OnboardingAnalytics { OnboardingId = onb, UserID = admin.Email, Type = OnboardingType.OnboardingTypeEnum.COMPLETED }));
+        var read = await Gql(client, "{ onboardingsInSpace { ordinalPosition space { title } onboarding { name } currentUserStats } onboardingsInSpaceMinimalSteps { onboarding { minimalRawContent } currentUserStats }"
+            + " onboardings { currentUserStats } subspaces { title ordinalPosition } spaces { title } loadSpaces(onboardingId:0) { title } }");
+        // The caller's stats are answered on copies; the cached objects that the next user is answered from stay without them.
+        Assert.Equal("COMPLETED,COMPLETED,COMPLETED,COMPLETED,COMPLETED", string.Join(",", read.SelectTokens("$..currentUserStats")));
+        var cache = factory.Services.GetRequiredService<IMemoryCache>();
+        Assert.All(cache.Get<List<OnboardingsInSpace>>("OnboardingsInSpace").Concat(cache.Get<List<OnboardingsInSpace>>("OnboardingsInSpaceMinimalSteps")), o => Assert.Null(o.CurrentUserStats));
+        Assert.Null(cache.Get<List<Onboarding>>("Onboardings").Single().CurrentUserStats);
         Assert.Equal("Root:5,Child:1", string.Join(",", read["onboardingsInSpace"].Select(x => $"{x.SelectToken("space.title")}:{x["ordinalPosition"]}").Reverse()));
         Assert.Equal("<p>a</p>", (string)read.SelectToken("onboardingsInSpaceMinimalSteps[0].onboarding.minimalRawContent"));
         Assert.Equal(3, (int)read.SelectToken("subspaces[?(@.title=='Child')].ordinalPosition"));
@@ -112,7 +123,7 @@ public class GraphQLTests
         Assert.Equal(("Child,Root", "Child"), (Names(loaded["loadSpaces"]), Names(loaded["loadSubspaces"])));
 
         factory.Db(db => db.SharedLinks.Add(new SharedLinks { TargetObjectId = root, ShareObjectType = ShareObjectTypeEnum.SPACE, ShareType = ShareType.Type.Email, TargetAudience = "Admin@example.com", Date = DateTime.Now }));
-        var permissions = (await Gql(client, $"{{ spacePermissions(spaceId:{root}) {{ totalCount result {{ user {{ id }} }} }} }}"))["spacePermissions"];
+        var permissions = (await Gql(client, $"{{ spacePermissions(spaceId:{root}, skip:1) {{ totalCount result {{ user {{ id }} }} }} }}"))["spacePermissions"];
         Assert.Equal((1, admin.Id), ((int)permissions["totalCount"], (string)permissions.SelectToken("result[0].user.id")));
 
         var removed = await Gql(client, $"mutation {{ removeFromSpace(onboardingId:{onb}, spaceId:{root}) deleteSpace(spaceId:{child["id"]}) }}");
@@ -270,13 +281,20 @@ public class GraphQLTests
             otherId = other.Id;
             var child = new Space { Title = "Child", ParentId = root.Id, RootId = root.Id };
             db.Spaces.Add(child);
-            var o = "Shared,InChild,InOther,ForSomeoneElse,Linked,LinkExpired".Split(',').ToDictionary(n => n, n => new Onboarding { Name = n });
+            db.SaveChanges();
+            var grand = new Space { Title = "Grand", ParentId = child.Id, RootId = root.Id };
+            db.Spaces.Add(grand);
+            db.SaveChanges();
+            var great = new Space { Title = "Great", ParentId = grand.Id, RootId = root.Id };
+            db.Spaces.Add(great);
+            var o = "Shared,InChild,InOther,ForSomeoneElse,Linked,LinkExpired,InRoot,InGreat".Split(',').ToDictionary(n => n, n => new Onboarding { Name = n });
             db.Onboardings.AddRange(o.Values);
             db.AspNetRoles.Add(new AspNetRole { Id = "team", Name = "TEAM" });
             db.SaveChanges();
             db.AspNetUserRoles.AddRange(new AspNetUserRole { UserId = sam.Id, RoleId = "team" }, new AspNetUserRole { UserId = nobody.Id, RoleId = SecurityConstants.GuestRoleId });
             db.AssignedItemsByRoles.Add(new AssignedItemsByRole { RoleId = "team", ItemId = child.Id, ShareObjectType = ShareObjectTypeEnum.SPACE });
-            db.OnboardingsInSpaces.AddRange(new OnboardingsInSpace { Onboarding = o["InChild"], Space = child }, new OnboardingsInSpace { Onboarding = o["InOther"], Space = other });
+            db.OnboardingsInSpaces.AddRange(new OnboardingsInSpace { Onboarding = o["InChild"], Space = child }, new OnboardingsInSpace { Onboarding = o["InOther"], Space = other },
+                new OnboardingsInSpace { Onboarding = o["InRoot"], Space = root }, new OnboardingsInSpace { Onboarding = o["InGreat"], Space = great });
             SharedLinks Share(string name, ShareType.Type type, string to, int daysAgo = 0) => new() { TargetObjectId = o[name].Id, ShareObjectType = ShareObjectTypeEnum.ONBOARDING, ShareType = type, TargetAudience = to, Date = DateTime.Now.AddDays(-daysAgo) };
             db.SharedLinks.AddRange(Share("Shared", ShareType.Type.Email, "sam@example.com"), Share("ForSomeoneElse", ShareType.Type.Email, "else@example.com"),
                 Share("Linked", ShareType.Type.Link, ""), Share("LinkExpired", ShareType.Type.Link, "", daysAgo: 40));
@@ -284,11 +302,12 @@ public class GraphQLTests
         const string query = "{ onboardings { name } onboardingsAndDrafts { name } spaces { title } }";
 
         var all = await Gql(admin, query);
-        Assert.Equal(("ForSomeoneElse,InChild,InOther,Linked,LinkExpired,Shared", "Child,Other,Root"), (Names(all["onboardings"]), Names(all["spaces"])));
+        Assert.Equal(("ForSomeoneElse,InChild,InGreat,InOther,InRoot,Linked,LinkExpired,Shared", "Child,Grand,Great,Other,Root"), (Names(all["onboardings"]), Names(all["spaces"])));
         Assert.Equal(Names(all["onboardings"]), Names(all["onboardingsAndDrafts"]));
 
         var shared = await Gql(As(factory, sam), query);
-        Assert.Equal(("InChild,Linked,Shared", "Child,Root"), (Names(shared["onboardings"]), Names(shared["spaces"])));
+        // A space given grants its subspaces at every depth, and not the spaces above it.
+        Assert.Equal(("InChild,InGreat,Linked,Shared", "Child,Grand,Great"), (Names(shared["onboardings"]), Names(shared["spaces"])));
         Assert.Equal(Names(shared["onboardings"]), Names(shared["onboardingsAndDrafts"]));
 
         var none = await Gql(As(factory, nobody), query);
@@ -302,5 +321,10 @@ public class GraphQLTests
         (await admin.PostAsJsonAsync("/api/share/UnassignRoleToItem", item)).EnsureSuccessStatusCode();
         guest = await Gql(As(factory, nobody), query);
         Assert.Equal(("Linked", ""), (Names(guest["onboardings"]), Names(guest["spaces"])));
+
+        // Outside a request both filters answer what a caller without roles or e-mail may see.
+        using var scope = factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        Assert.Equal(("Linked", "Linked"), (string.Join(",", db.Onboardings.ApplyCurrentUserPermissions(db, null).Select(o => o.Name)), string.Join(",", db.Onboardings.ToList().ApplyCurrentUserPermissions(db, null).Select(o => o.Name))));
     }
 }

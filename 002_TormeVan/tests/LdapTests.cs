@@ -27,8 +27,8 @@ public class LdapTests
         var ldap = new LdapAuthentication(scope.ServiceProvider.GetRequiredService<IConfiguration>());
 
         Assert.Equal(new[] { "ann@example.org", "bob@example.org" }, ldap.GetUsers().Select(u => u.Email).Order());
-        // Query.Users writes its filter over several lines with // comments.
-        var found = Assert.Single(ldap.GetUsers("(|  // OR\n (sAMAccountName=*sto*)  // Username\n (sn=*sto*) // Last name\n)"));
+        // The filter Query.Users searches with when no cached user matches.
+        var found = Assert.Single(ldap.GetUsers("(|(sAMAccountName=*sto*)(mail=*sto*)(givenName=*sto*)(sn=*sto*))"));
         Assert.Equal(("Bob", "Stone"), (found.FirstName, found.LastName));
         Assert.Null(ldap.GetUserByEmail("nobody@example.org"));
         Assert.Empty(new LdapAuthentication(new ConfigurationBuilder().Build()).GetUsers());

@@ -199,6 +199,9 @@ namespace TormeVan.GraphQL
                     // Background archive task (do not kill main function on fail)
                     _ = Task.Run(() =>
                     {
+                        // The request's context is in use or disposed by then, so the archive saves through one of its own.
+                        using var scope = ServiceProvider.ServiceLocator.Instance.CreateScope();
+                        var context_vh = scope.ServiceProvider.GetRequiredService<VersionHistoryDbContext>();
                         context_vh.OnboardingVersions.Add(new OnboardingVersion()
                         {
                             Created = entity.Created,
@@ -212,7 +215,7 @@ namespace TormeVan.GraphQL
                             Properties = entity.Properties,
                             UniqueVersionId = entity.UniqueVersionId,
                         });
-                        context_vh.SaveChangesAsync();
+                        context_vh.SaveChanges();
                     });
 
                     webHookManager.CallRelatedWebhooks(WebhookEventType.EventType.SOP_SAVED, JsonConvert.SerializeObject(
@@ -231,6 +234,8 @@ namespace TormeVan.GraphQL
 
                     _ = Task.Run(() =>
                     {
+                        using var scope = ServiceProvider.ServiceLocator.Instance.CreateScope();
+                        var context_vh = scope.ServiceProvider.GetRequiredService<VersionHistoryDbContext>();
                         context_vh.OnboardingVersions.Add(new OnboardingVersion()
                         {
                             Created = currentTime,
@@ -244,7 +249,7 @@ namespace TormeVan.GraphQL
                             Properties = entity.Properties,
                             UniqueVersionId = entity.UniqueVersionId,
                         });
-                        context_vh.SaveChangesAsync();
+                        context_vh.SaveChanges();
                     });
 
                     webHookManager.CallRelatedWebhooks(WebhookEventType.EventType.SOP_SAVED, JsonConvert.SerializeObject(new { Id = entity.Id }));
@@ -314,13 +319,15 @@ namespace TormeVan.GraphQL
         {
             var space = context.Spaces.FirstOrDefault(s => s.Id == SpaceId);
 
-            string bcList = space.Title;
+            string bcList = space?.Title;
             while (space != null && space.ParentId > 0)
             {
                 space = context.Spaces.FirstOrDefault(s => s.Id == space.ParentId);
                 bcList = space?.Title + " > " + bcList;
             }
 
+            if (space == null)
+                throw new GraphQLException(new ErrorBuilder().SetCode("NoSuchSpace").SetMessage("There is no such space in the database.").Build());
             os.RootSpaceId = space.Id;
             os.CalculatedBreadCrumb = bcList;
         }
@@ -457,7 +464,7 @@ namespace TormeVan.GraphQL
         {
             try
             {
-                string userId = httpContext.User.FindFirst("id").Value.ToString();
+                string userId = httpContext.User.FindFirst("id")?.Value.ToString();
                 if (userId == null)
                 {
                     return false;
@@ -542,7 +549,7 @@ namespace TormeVan.GraphQL
 
         public async Task<bool> UpdateUserPreference(string key, string value, [Service] ApplicationDbContext dbContext, HttpContext context)
         {
-            string userId = context.User.FindFirst("id").Value.ToString();
+            string userId = context.User.FindFirst("id")?.Value.ToString();
             if (userId == null)
             {
                 return false;

@@ -64,8 +64,8 @@ namespace TormeVan.Secuirty
         /// <returns></returns>
         public static IQueryable<T> ApplyCurrentUserPermissions<T>(this DbSet<T> set, ApplicationDbContext context, IMemoryCache memoryCache) where T : class, IIdentification
         {
-            var userId = context._httpContextAccessor.HttpContext.User.FindFirst("id")?.Value;
-            var userEmail = context._httpContextAccessor.HttpContext.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress")?.Value;
+            var userId = context._httpContextAccessor.HttpContext?.User.FindFirst("id")?.Value;
+            var userEmail = context._httpContextAccessor.HttpContext?.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress")?.Value;
             //get the user roles and check whether the current user is admin or editor
             var user = context.AspNetUsers.FirstOrDefault(x => x.Id == userId);
             if ((user == null) && context._httpContextAccessor.HttpContext != null)
@@ -73,7 +73,7 @@ namespace TormeVan.Secuirty
 
             var sharableAttribute = typeof(T).GetCustomAttributes(typeof(SharableAttribute), false).FirstOrDefault() as SharableAttribute;
 
-            List<string> userRoles = context.AspNetUserRoles.Where(x => x.UserId.ToLower() == userId.ToLower()).Select(x => x.RoleId.ToLower()).ToList();
+            List<string> userRoles = context.AspNetUserRoles.Where(x => x.UserId.ToLower() == (userId ?? "").ToLower()).Select(x => x.RoleId.ToLower()).ToList();
             if (!userRoles.Contains(SecurityConstants.AdministrationRoleId.ToLower()) &&
                 !userRoles.Contains(SecurityConstants.EditorRoleId.ToLower()))
             {
@@ -198,7 +198,7 @@ namespace TormeVan.Secuirty
         public static List<T> ApplyCurrentUserPermissions<T>(this List<T> set, ApplicationDbContext context, IMemoryCache memoryCache) where T : class, IIdentification
         {
             string userId = context._httpContextAccessor?.HttpContext?.User?.FindFirst("id")?.Value?.ToString().ToLower();
-            string userEmail = context._httpContextAccessor.HttpContext.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress")?.Value;
+            string userEmail = context._httpContextAccessor?.HttpContext?.User?.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress")?.Value;
 
             List<string> userRoles = null;
             if (userId != null)
@@ -314,7 +314,7 @@ namespace TormeVan.Secuirty
                             {
                                 if (tempSpace.RootId != null)
                                     BuildAccessForSubspaces(
-                                        allSpaces.FirstOrDefault(a => a.Id == tempSpace.ParentId),
+                                        tempSpace,
                                         allSpaces, space_permissions
                                     );
                             }
@@ -359,20 +359,17 @@ namespace TormeVan.Secuirty
 
         public static void BuildAccessForSubspaces(Space space, IReadOnlyList<Space> allSpacesSource, List<int> space_ids_to_populate)
         {
-            var allSpacesById = allSpacesSource.ToDictionary(s => s.Id);
+            var pending = new Queue<Space>();
 
             var tempRS = space;
             while (tempRS != null)
             {
                 space_ids_to_populate.Add(tempRS.Id);
 
-                if (!tempRS.ParentId.HasValue)
-                    break;
+                foreach (var subspace in allSpacesSource.Where(s => s.ParentId == tempRS.Id))
+                    pending.Enqueue(subspace);
 
-                if (!allSpacesById.TryGetValue(tempRS.ParentId.Value, out var parent))
-                    break;
-
-                tempRS = parent;
+                tempRS = pending.Count > 0 ? pending.Dequeue() : null;
             }
         }
     }

@@ -2,7 +2,6 @@ using System.DirectoryServices.Protocols;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Identity;
 using TormeVan.Data;
 using TormeVan.Models;
@@ -30,8 +29,6 @@ namespace TormeVan.Secuirty.LDAP
             if (string.IsNullOrWhiteSpace(settings["Server"]))
                 return new List<AspNetUser>();
 
-            // Callers write filters over several lines with // comments.
-            filter = Regex.Replace(Regex.Replace(filter, "//[^\n]*", ""), @"\s*([()])\s*", "$1").Trim();
             using var connection = new LdapConnection(new LdapDirectoryIdentifier(settings["Server"], settings.GetValue("Port", 389)));
             connection.SessionOptions.ProtocolVersion = 3;
             connection.AuthType = string.IsNullOrEmpty(settings["BindDn"]) ? AuthType.Anonymous : AuthType.Basic;

@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Authorization;
 using TormeVan.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
-using System.Security.Claims;
 
 namespace TormeVan.Controllers
 {
@@ -99,7 +98,7 @@ namespace TormeVan.Controllers
                 var id = User.FindFirst("id")?.Value;
                 if (UserEmail != null)
                 {
-                    if (!UserEmail.Equals(User.FindFirst(ClaimTypes.Email)?.Value, StringComparison.OrdinalIgnoreCase))
+                    if (!IsCallersEmail(UserEmail))
                         return Forbid();
                     id = UserEmail;
 

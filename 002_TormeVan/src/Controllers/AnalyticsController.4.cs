@@ -125,9 +125,8 @@ namespace TormeVan.Controllers
             var cultureInfo = System.Globalization.CultureInfo.CurrentCulture;
             var calendar = cultureInfo.Calendar;
 
-            // The weeks of the month's days in order, so weeks 9 to 13 give five entries, and a January
-            // whose first days lie in last year's final week starts with that week.
-            var weeksInRange = Enumerable.Range(0, endDate.Day).Select(day => calendar.GetWeekOfYear(startDate.AddDays(day), cultureInfo.DateTimeFormat.CalendarWeekRule, cultureInfo.DateTimeFormat.FirstDayOfWeek)).Distinct().ToList();
+            // Weeks 9 to 13 give five entries.
+            var weeksInRange = WeeksOfMonth(startDate, endDate, cultureInfo);
 
             // The exclusive bound one day past endDate takes in the whole last day, including
             // times after midnight.

@@ -33,8 +33,7 @@ public partial class AnalyticsController : Controller
             CultureInfo cultureInfo = CultureInfo.CurrentCulture;
             Calendar calendar = cultureInfo.Calendar;
 
-            // The weeks of the month's days in order: January 1 may lie in last year's final week
-            List<int> allPossibleWeeksOfMonth = Enumerable.Range(0, endDate.Day).Select(day => calendar.GetWeekOfYear(startDate.AddDays(day), cultureInfo.DateTimeFormat.CalendarWeekRule, cultureInfo.DateTimeFormat.FirstDayOfWeek)).Distinct().ToList();
+            List<int> allPossibleWeeksOfMonth = WeeksOfMonth(startDate, endDate, cultureInfo);
 
             List<OnboardingAnalytics> tasksByWeek = await _context.OnboardingAnalytics
                 .Where(x => x.Type == (TormeVan.Enums.OnboardingType.OnboardingTypeEnum)OnboardingType &&

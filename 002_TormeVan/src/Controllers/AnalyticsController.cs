@@ -43,6 +43,14 @@ namespace TormeVan.Controllers
             _webHookManager = webHookManager;
         }
 
+        /// <summary>The week numbers of a month's days in order: January 1 may lie in last year's final week.</summary>
+        private static List<int> WeeksOfMonth(DateTime startDate, DateTime endDate, CultureInfo culture) =>
+            Enumerable.Range(0, endDate.Day).Select(day => culture.Calendar.GetWeekOfYear(startDate.AddDays(day), culture.DateTimeFormat.CalendarWeekRule, culture.DateTimeFormat.FirstDayOfWeek)).Distinct().ToList();
+
+        /// <summary>Whether an e-mail is the signed-in caller's own, the only one a caller may record under.</summary>
+        private bool IsCallersEmail(string email) =>
+            email.Equals(User.FindFirst(ClaimTypes.Email)?.Value, StringComparison.OrdinalIgnoreCase);
+
         [HttpPost]
         [Route("api/analytics/OpenedOnboarding")]  
         public async Task<IActionResult> OpenedOnboarding(
@@ -55,7 +63,7 @@ namespace TormeVan.Controllers
                 // Pick userId from param or header
                 string? userId = UserEmail;
                 // A signed-in caller records only under their own e-mail
-                if (User.Identity?.IsAuthenticated == true && UserEmail != null && !UserEmail.Equals(User.FindFirst(ClaimTypes.Email)?.Value, StringComparison.OrdinalIgnoreCase))
+                if (User.Identity?.IsAuthenticated == true && UserEmail != null && !IsCallersEmail(UserEmail))
                     return Forbid();
                 if (string.IsNullOrEmpty(userId))
                 {
@@ -154,7 +162,7 @@ namespace TormeVan.Controllers
 
                 if (UserEmail != null)
                 {
-                    if (!UserEmail.Equals(User.FindFirst(ClaimTypes.Email)?.Value, StringComparison.OrdinalIgnoreCase))
+                    if (!IsCallersEmail(UserEmail))
                         return Forbid();
                     UserId = UserEmail;
                 }
@@ -350,8 +358,7 @@ namespace TormeVan.Controllers
             var culture = CultureInfo.CurrentCulture;
             var calendar = culture.Calendar;
 
-            // The weeks of the month's days in order: January 1 may lie in last year's final week
-            var weekList = Enumerable.Range(0, endDate.Day).Select(day => calendar.GetWeekOfYear(startDate.AddDays(day), culture.DateTimeFormat.CalendarWeekRule, culture.DateTimeFormat.FirstDayOfWeek)).Distinct().ToList();
+            var weekList = WeeksOfMonth(startDate, endDate, culture);
 
             var opened = _context.OnboardingStepAnalytics
                 .Where(s => s.Type == Enums.FeedbackType.Type.BLOCKED && (s.Timestamp >= startDate && s.Timestamp < endDate.AddDays(1)))
@@ -394,8 +401,7 @@ namespace TormeVan.Controllers
             var culture = CultureInfo.CurrentCulture;
             var calendar = culture.Calendar;
 
-            // The weeks of the month's days in order: January 1 may lie in last year's final week
-            var weekList = Enumerable.Range(0, endDate.Day).Select(day => calendar.GetWeekOfYear(startDate.AddDays(day), culture.DateTimeFormat.CalendarWeekRule, culture.DateTimeFormat.FirstDayOfWeek)).Distinct().ToList();
+            var weekList = WeeksOfMonth(startDate, endDate, culture);
 
             var flagged = _context.OnboardingStepAnalytics
                 .Where(s =>  s.Type == FeedbackType.Type.BLOCKED && (s.Timestamp >= startDate && s.Timestamp < endDate.AddDays(1)))
@@ -438,8 +444,7 @@ namespace TormeVan.Controllers
             var culture = CultureInfo.CurrentCulture;
             var calendar = culture.Calendar;
 
-            // The weeks of the month's days in order: January 1 may lie in last year's final week
-            var weekList = Enumerable.Range(0, endDate.Day).Select(day => calendar.GetWeekOfYear(startDate.AddDays(day), culture.DateTimeFormat.CalendarWeekRule, culture.DateTimeFormat.FirstDayOfWeek)).Distinct().ToList();
+            var weekList = WeeksOfMonth(startDate, endDate, culture);
 
             var opened = _context.OnboardingStepAnalytics
                 .Where(s => s.Type == FeedbackType.Type.COMPLETED && (s.Timestamp >= startDate && s.Timestamp < endDate.AddDays(1)))

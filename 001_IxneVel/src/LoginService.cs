@@ -67,11 +67,10 @@ namespace IxneVel
                 }
 
                 // Wait for token with timeout
-                using var tokenCancellationToken = new System.Threading.CancellationTokenSource(TimeSpan.FromMinutes(5));
+                using var tokenTimeout = new System.Threading.CancellationTokenSource(TimeSpan.FromMinutes(5));
                 // After five minutes the callback cancels the source and the await below throws
                 // OperationCanceledException.
-                var tokenCancellationTokenToken = tokenCancellationToken.Token;
-                tokenCancellationTokenToken.Register(() =>
+                tokenTimeout.Token.Register(() =>
                 {
                     _tokenCompletionSource?.TrySetCanceled();
                 });

@@ -57,10 +57,10 @@ namespace IxneVel
 
                 PersonalUrl = "http://personal.agentsite.example:" + _allocatedPort;
 
-                var MyForm = new MainForm();
-                MyForm.AllocatedPort = _allocatedPort;
-                MyForm.FullPersonalWebServerUrl = this.PersonalUrl;
-                MyForm.Show();
+                var mainForm = new MainForm();
+                mainForm.AllocatedPort = _allocatedPort;
+                mainForm.FullPersonalWebServerUrl = this.PersonalUrl;
+                mainForm.Show();
             }
             catch (Exception ex)
             {
@@ -98,10 +98,10 @@ namespace IxneVel
 
         private void StartTormeVanProcess()
         {
-            var OriginalFile = new FileInfo(Application.ExecutablePath);
-            var workingFolder = OriginalFile?.Directory;
+            var originalFile = new FileInfo(Application.ExecutablePath);
+            var workingFolder = originalFile?.Directory;
             string nanoServerPath = Path.Combine(workingFolder.FullName, "LocalWS", "TormeVan.exe");
-            string configPath = Path.Combine(OriginalFile.Directory.FullName, NanoServerConfigPath);
+            string configPath = Path.Combine(originalFile.Directory.FullName, NanoServerConfigPath);
 
             // The lookup order is the bundled LocalWS copy, then the path saved in
             // nano-server.json, then a file picker.
@@ -151,9 +151,9 @@ namespace IxneVel
             {
                 _melvovelProcess = new Process();
                 _melvovelProcess.StartInfo = startInfo;
-                _melvovelProcess.OutputDataReceived += ExistingProcess_OutputDataReceived;
-                _melvovelProcess.ErrorDataReceived += ExistingProcess_ErrorDataReceived;
-                _melvovelProcess.Exited += ExistingProcess_Exited;
+                _melvovelProcess.OutputDataReceived += TormeVanProcess_OutputDataReceived;
+                _melvovelProcess.ErrorDataReceived += TormeVanProcess_ErrorDataReceived;
+                _melvovelProcess.Exited += TormeVanProcess_Exited;
                 _melvovelProcess.EnableRaisingEvents = true;
                 _melvovelProcess.Start();
                 _melvovelProcess.BeginOutputReadLine();
@@ -207,13 +207,13 @@ namespace IxneVel
             }
         }
 
-        private void ExistingProcess_Exited(object sender, EventArgs e)
+        private void TormeVanProcess_Exited(object sender, EventArgs e)
         {
             Console.WriteLine("TormeVan process exited");
         }
 
 
-        private void ExistingProcess_ErrorDataReceived(object sender, DataReceivedEventArgs e)
+        private void TormeVanProcess_ErrorDataReceived(object sender, DataReceivedEventArgs e)
         {
             if (string.IsNullOrEmpty(e.Data) is false)
             {
@@ -221,7 +221,7 @@ namespace IxneVel
             }
         }
 
-        private void ExistingProcess_OutputDataReceived(object sender, DataReceivedEventArgs e)
+        private void TormeVanProcess_OutputDataReceived(object sender, DataReceivedEventArgs e)
         {
             if (string.IsNullOrEmpty(e.Data) is false)
             {

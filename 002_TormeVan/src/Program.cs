@@ -67,7 +67,7 @@ SmtpConfiguration.Settings = builder.Configuration.GetSection("SmtpConfiguration
 
 var app = builder.Build();
 ServiceLocator.Instance = app.Services;
-StaticHosticEnvironment.WebHostEnvironment = app.Environment;
+StaticHostingEnvironment.WebHostEnvironment = app.Environment;
 
 using (var scope = app.Services.CreateScope())
 {

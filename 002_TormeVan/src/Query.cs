@@ -236,8 +236,8 @@ namespace TormeVan
 
         private void GetStatsForUserAndOnboarding(List<OnboardingsInSpace> result, ApplicationDbContext context, HttpContext httpContext)
         {
-            var userId = httpContext.User.FindFirst(ClaimTypes.Email)?.Value?.ToLower();
-            var analytics = context.OnboardingAnalytics.Where(x => x.UserID != null && x.UserID.ToLower() == userId && x.Type == OnboardingTypeEnum.COMPLETED).Select(x => new OnboardingAnalytics
+            var userEmail = httpContext.User.FindFirst(ClaimTypes.Email)?.Value?.ToLower();
+            var analytics = context.OnboardingAnalytics.Where(x => x.UserID != null && x.UserID.ToLower() == userEmail && x.Type == OnboardingTypeEnum.COMPLETED).Select(x => new OnboardingAnalytics
             {
                 OnboardingId = x.OnboardingId,
                 UserID = x.UserID,
@@ -256,8 +256,8 @@ namespace TormeVan
         
         private void GetStatsForUserAndOnboarding(List<Onboarding> result, ApplicationDbContext context, HttpContext httpContext)
         {
-            var userId = httpContext.User.FindFirst(ClaimTypes.Email)?.Value;
-            var analytics = context.OnboardingAnalytics.Where(x => x.UserID == userId && x.Type == OnboardingTypeEnum.COMPLETED).Select(x => new OnboardingAnalytics
+            var userEmail = httpContext.User.FindFirst(ClaimTypes.Email)?.Value;
+            var analytics = context.OnboardingAnalytics.Where(x => x.UserID == userEmail && x.Type == OnboardingTypeEnum.COMPLETED).Select(x => new OnboardingAnalytics
             {
                 OnboardingId = x.OnboardingId,
                 UserID = x.UserID,

@@ -27,7 +27,7 @@ namespace Syridor.CodeKnight.Email
     {
         public static bool SendEmailWithTemplate(List<string> to, string subject, string template, JObject data)
         {
-            var body = File.ReadAllText(Path.Combine(StaticHosticEnvironment.WebHostEnvironment.ContentRootPath,
+            var body = File.ReadAllText(Path.Combine(StaticHostingEnvironment.WebHostEnvironment.ContentRootPath,
                 "EmailTemplates", template, "index.html"));
             foreach (var property in data.Properties())
                 body = body.Replace("(::" + property.Name + "::)", property.Value.ToString());

@@ -35,10 +35,10 @@ namespace TormeVan.Controllers
 
     public class AdminActionsController : Controller
     {
-        private static string systemSettingsfilePath = "systemsettings.json";
+        private static string systemSettingsFilePath = "systemsettings.json";
         private static string wwwrootPath = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot");
         private readonly ApplicationDbContext _context;
-        private readonly WebHookManager _webHookManger;
+        private readonly WebHookManager _webHookManager;
         private readonly UserManager<AspNetUser> _userManager;
         
         private readonly IConfiguration _config;
@@ -56,7 +56,7 @@ namespace TormeVan.Controllers
             this._config = config;
             this._featureManager = featureManager;
             this._memoryCache = memoryCache;
-            this._webHookManger = webHookManager;
+            this._webHookManager = webHookManager;
         }
 
         [HttpGet("/api/admin/DownloadDatabase")]
@@ -233,7 +233,7 @@ namespace TormeVan.Controllers
                 CacheManager.Invalidate("UsersWithRoles");
 
 
-                this._webHookManger.CallRelatedWebhooks(
+                this._webHookManager.CallRelatedWebhooks(
                     WebhookEventType.EventType.USER_DELETED,
                     new
                     {
@@ -297,7 +297,7 @@ namespace TormeVan.Controllers
             //write json file
             var data = "{\"FeatureManagement\":" + settings + "}";
 
-            System.IO.File.WriteAllText(systemSettingsfilePath, data);
+            System.IO.File.WriteAllText(systemSettingsFilePath, data);
             
             return Ok();
         }
@@ -401,9 +401,9 @@ namespace TormeVan.Controllers
 
         public static string GetSystemSettingsImpl()
         {
-            if (System.IO.File.Exists(systemSettingsfilePath))
+            if (System.IO.File.Exists(systemSettingsFilePath))
             {
-                var result = System.IO.File.ReadAllText(systemSettingsfilePath);
+                var result = System.IO.File.ReadAllText(systemSettingsFilePath);
                 return result;
             }
             return null;

@@ -43,7 +43,7 @@ namespace TormeVan.Controllers
             public int NumberOfSteps { get; set; }
         }
 
-        private class UserWithMostaCompletedOnboardingsDTO
+        private class UserWithMostCompletedOnboardingsDTO
         {
             public string Name { get; set; }
             public int completedOnboardings { get; set; }
@@ -55,7 +55,7 @@ namespace TormeVan.Controllers
         private class OnboardingStatus
         {
             public string UserId { get; set; }
-            public int OnbardingId { get; set; }
+            public int OnboardingId { get; set; }
             public bool? IsFinished { get; set; }
         }
 

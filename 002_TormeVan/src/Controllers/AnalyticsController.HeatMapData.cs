@@ -133,7 +133,7 @@ namespace TormeVan.Controllers
                     .OrderBy(x => spaceOrder.ToList().FindIndex(y => y == x.id));
 
 
-                var totalOnboardingsPerUser = result.Any() ? result.First().data.Any() ? result.First().data.Count() : 0 : 0;
+                var usersPerOnboarding = result.Any() ? result.First().data.Any() ? result.First().data.Count() : 0 : 0;
 
 
                 //analytics feedback start
@@ -207,14 +207,14 @@ namespace TormeVan.Controllers
                 var hmData = new
                 {
                     totalOnboardings = onboardingIdsToProcess.Count(),
-                    completionRateAvg = result.Any() && totalOnboardingsPerUser > 0 ? Math.Round(
+                    completionRateAvg = result.Any() && usersPerOnboarding > 0 ? Math.Round(
                         ((double)result.SelectMany(x => x.data).Where(x => x.status != null && x.status == (int)OnboardingType.OnboardingTypeEnum.COMPLETED).Count() /
-                        (result.Count() * totalOnboardingsPerUser)) * 100,
+                        (result.Count() * usersPerOnboarding)) * 100,
                         2) : 0,
                     plannedCount = result.SelectMany(x => x.data).Where(x => x.status != null && x.status == (int)OnboardingType.OnboardingTypeEnum.ASSIGNED).Count(),
                     startedTotal = result.SelectMany(x => x.data).Where(x => x.status != null && x.status == (int)OnboardingType.OnboardingTypeEnum.OPEN).Count(),
                     adoptedTotal = result.SelectMany(x => x.data).Where(x => x.status != null && x.status == (int)OnboardingType.OnboardingTypeEnum.COMPLETED).Count(),
-                    totalUsersCount = totalOnboardingsPerUser,
+                    totalUsersCount = usersPerOnboarding,
                     totalSavedTime = totalSavedTime,
                 };
 

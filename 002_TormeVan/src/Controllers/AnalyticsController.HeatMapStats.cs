@@ -38,20 +38,20 @@ namespace TormeVan.Controllers {
                      .Where(os => !anyOnboardings || allOnboardingIds.Contains(os.OnboardingId));
 
                 var heatMapStepStats = stepAnalytics
-                    .Join(_context.Onboardings, req1 => req1.OnboardingId, req2 => req2.Id, (req1, req2) => new { req1, req2 })
-                    .Join(_context.Users, combined => combined.req1.UserId, user => user.Email, (combined, user) => new {
-                        OnboardingName = combined.req2.Name,
-                        Id = combined.req1.Id,
-                        OnboardingId = combined.req1.OnboardingId,
-                        Timestamp = combined.req1.Timestamp,
-                        User = combined.req1.UserId,
+                    .Join(_context.Onboardings, step => step.OnboardingId, onboarding => onboarding.Id, (step, onboarding) => new { step, onboarding })
+                    .Join(_context.Users, combined => combined.step.UserId, user => user.Email, (combined, user) => new {
+                        OnboardingName = combined.onboarding.Name,
+                        Id = combined.step.Id,
+                        OnboardingId = combined.step.OnboardingId,
+                        Timestamp = combined.step.Timestamp,
+                        User = combined.step.UserId,
                         avatarUrl = user.AvatarUrl,
                         UserName = user.UserName,
                         FirstName = user.FirstName,
                         LastName = user.LastName,
-                        StepId = combined.req1.StepId,
-                        Status = combined.req1.Type.ToString(),
-                        Reason = combined.req1.Reason != null ? combined.req1.Reason : ""
+                        StepId = combined.step.StepId,
+                        Status = combined.step.Type.ToString(),
+                        Reason = combined.step.Reason != null ? combined.step.Reason : ""
                     })
                     .OrderByDescending(e => e.Timestamp)
                     .Skip(skip.Value)

@@ -28,26 +28,26 @@ namespace TormeVan.Controllers
                 // joins, so only matched rows count toward the ten. The result can hold fewer than
                 // ten or be empty.
                 var res = _context.OnboardingAnalytics.Join(_context.Onboardings,
-                                                        req1 => req1.OnboardingId,
-                                                        req2 => req2.Id,
-                                                        (req1, req2) => new
+                                                        analytics => analytics.OnboardingId,
+                                                        onboarding => onboarding.Id,
+                                                        (analytics, onboarding) => new
                                                         {
-                                                            req1,
-                                                            req2
+                                                            analytics,
+                                                            onboarding
                                                         })
                                                        .Join(_context.Users,
-                                                       combined => combined.req1.UserID,
+                                                       combined => combined.analytics.UserID,
                                                        user => user.Email,
                                                        (combined, user) => new
                                                        {
-                                                           OnboardingName = combined.req2.Name,
-                                                           OnboardingId = combined.req1.OnboardingId,
-                                                           Timestamp = combined.req1.TimeStamp,
-                                                           UserName = combined.req1.UserID,
+                                                           OnboardingName = combined.onboarding.Name,
+                                                           OnboardingId = combined.analytics.OnboardingId,
+                                                           Timestamp = combined.analytics.TimeStamp,
+                                                           UserName = combined.analytics.UserID,
                                                            FirstName = user.FirstName,
                                                            LastName = user.LastName,
                                                            avatarUrl = user.AvatarUrl,
-                                                           Status = combined.req1.Type.ToString()
+                                                           Status = combined.analytics.Type.ToString()
                                                        })
                                                        .OrderByDescending(e => e.Timestamp)
                                                        .Take(10)

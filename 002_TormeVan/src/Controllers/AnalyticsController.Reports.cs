@@ -64,7 +64,7 @@ public partial class AnalyticsController : Controller
             .ToList();
 
         // 4) Pull the most recent non‐completion analytics
-        var NonCompletionAnalytics = (await _context.OnboardingAnalytics
+        var nonCompletionAnalytics = (await _context.OnboardingAnalytics
                 .Where(oa => oa.Onboarding.Id == programId)
                 .Where(oa => oa.User != null)
                 .Where(oa => oa.Type != OnboardingType.OnboardingTypeEnum.COMPLETED)
@@ -80,7 +80,7 @@ public partial class AnalyticsController : Controller
             let completion = completionAnalytics.FirstOrDefault(c =>
                 c.OnboardingId == exp.OnboardingId
                 && string.Equals(c.User.Email, exp.UserEmail, StringComparison.OrdinalIgnoreCase))
-            let other = NonCompletionAnalytics.FirstOrDefault(o =>
+            let other = nonCompletionAnalytics.FirstOrDefault(o =>
                 o.OnboardingId == exp.OnboardingId
                 && string.Equals(o.User.Email, exp.UserEmail, StringComparison.OrdinalIgnoreCase))
             let chosen = completion ?? other
@@ -800,7 +800,7 @@ public partial class AnalyticsController : Controller
     /// <summary>
     /// Builds an onboarding-by-user grid of statuses over the last 14 days. A user is kept if they
     /// hold a requested role on any onboarding, not necessarily the one in the row. With no roles
-    /// requested, roleIdsLower is empty, no user is kept, and every userArray is empty.
+    /// requested, roleIds is empty, no user is kept, and every userArray is empty.
     /// </summary>
     public async Task<IActionResult> AllOnboardingsHeatMapData()
     {
@@ -828,7 +828,7 @@ public partial class AnalyticsController : Controller
         var requestedRoles = heatMapFilters.roles ?? new List<string>();
         // Role names are matched against Role.Name as sent, without lowering, unlike the role
         // filter in OnboardingsHeatMapData.
-        var roleIdsLower = await _context.Roles
+        var roleIds = await _context.Roles
             .Where(role => requestedRoles.Contains(role.Name))
             .Select(role => role.Id)
             .ToListAsync();
@@ -862,7 +862,7 @@ public partial class AnalyticsController : Controller
 
         // keep only users linked to one of the requested roles
         var users = usersRaw
-            .Where(u => roleIdsLower.Any(roleId =>
+            .Where(u => roleIds.Any(roleId =>
                 uros.Any(uro => uro.UserId == u.Id && uro.RoleId == roleId)
             ))
             .ToList();

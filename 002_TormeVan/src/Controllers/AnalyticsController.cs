@@ -236,7 +236,7 @@ namespace TormeVan.Controllers
                         var config = AdminActionsController.GetSystemSettingsConfig();
                         try
                         {
-                            var requestDocutmentionEmails = config.FeatureManagement.RequestDocumentionEmails;
+                            var requestDocumentationEmails = config.FeatureManagement.RequestDocumentionEmails;
 
                             var propagatingData = new JObject();
                             propagatingData["STEP_URL"] = $"{HttpContext.Request.Scheme}://{HttpContext.Request.Host}/pages/pdf-view?oid={OnboardingId}&stepId={StepId}";
@@ -244,7 +244,7 @@ namespace TormeVan.Controllers
                             propagatingData["COMMENT"] = Reason ?? string.Empty;
 
 
-                            var notifyEmailResponse = EmailManager.SendEmailWithTemplate(requestDocutmentionEmails, "[MelvoVel] A step has been flagged.", "StepFlagged", propagatingData);
+                            var notifyEmailResponse = EmailManager.SendEmailWithTemplate(requestDocumentationEmails, "[MelvoVel] A step has been flagged.", "StepFlagged", propagatingData);
                         }
                         catch (Exception ex)
                         {
@@ -646,15 +646,15 @@ namespace TormeVan.Controllers
                 var validUserIdsByLogin = (await _context.Users.Where(x => validUserIdsByCount.Contains(x.Id) && x.LastLoginDate >= filters.StartDate && x.LastLoginDate <= filters.EndDate).ToListAsync()).Select(x => x.Id).ToHashSet();
 
 
-                var e = await _context.OnboardingAnalytics
+                var periodAnalytics = await _context.OnboardingAnalytics
                 .Where(x => x.TimeStamp >= filters.StartDate && x.TimeStamp <= filters.EndDate && validUserIdsByLogin.Contains(x.UserID))
                 .ToListAsync();
 
-                var taskIds = e.Select(t=>t.OnboardingId).ToHashSet();
-                var ali = await _context.Onboardings.Where(x=> taskIds.Contains(x.Id)).ToListAsync();
-                var tslt = new List<TempUserDTO>();
+                var taskIds = periodAnalytics.Select(t=>t.OnboardingId).ToHashSet();
+                var onboardings = await _context.Onboardings.Where(x=> taskIds.Contains(x.Id)).ToListAsync();
+                var tempUsers = new List<TempUserDTO>();
                 
-                var ew = e
+                var topUsers = periodAnalytics
                     .GroupBy(x => x.UserID)
                     .Select(g => new
                     {
@@ -666,7 +666,7 @@ namespace TormeVan.Controllers
                     .ToList().Select(x => { 
                         var user = _context.Users.FirstOrDefault(u => u.Id == x.UserId); 
                         
-                        tslt.Add(new TempUserDTO() 
+                        tempUsers.Add(new TempUserDTO() 
                         {
                             UserName = user.UserName,
                             FirstName = user.FirstName,
@@ -675,17 +675,17 @@ namespace TormeVan.Controllers
                             DisplayName = user.DisplayName
                         });
 
-                        return new UserWithMostaCompletedOnboardingsDTO { 
+                        return new UserWithMostCompletedOnboardingsDTO { 
                         
-                            Name = GetFriendlyUserName(tslt.FirstOrDefault(u => u.Email == user.Email) ) ?? "", 
+                            Name = GetFriendlyUserName(tempUsers.FirstOrDefault(u => u.Email == user.Email) ) ?? "", 
                             completedOnboardings = x.CompletedOnboardings, 
-                            achievments = x.CompletedOnboardings / ali.Count, 
-                            noOfAchievments = ali.Count - x.CompletedOnboardings, 
+                            achievments = x.CompletedOnboardings / onboardings.Count, 
+                            noOfAchievments = onboardings.Count - x.CompletedOnboardings, 
                             userActibvityLevel = 10 };
                     })
                     .ToList();
 
-                return Ok(ew);
+                return Ok(topUsers);
             }
             catch (Exception ex)
             {
@@ -741,11 +741,11 @@ namespace TormeVan.Controllers
                     {
                         if(userIdAndTask.Value.Contains(o_id))
                         {
-                            userStatuses.Add(new OnboardingStatus() { UserId = userIdAndTask.Key, OnbardingId = o_id });
+                            userStatuses.Add(new OnboardingStatus() { UserId = userIdAndTask.Key, OnboardingId = o_id });
                         }
                         else
                         {
-                            userStatuses.Add(new OnboardingStatus() { UserId = userIdAndTask.Key, OnbardingId = o_id, IsFinished = true });
+                            userStatuses.Add(new OnboardingStatus() { UserId = userIdAndTask.Key, OnboardingId = o_id, IsFinished = true });
                         }
                     }
 
@@ -765,7 +765,7 @@ namespace TormeVan.Controllers
                     foreach (var value in userIdTasks.Value)
                     {
                         var allAnalyticsForOnboardingAndUser = finalAnalytics
-                            .Where(x => x.OnboardingId == value.OnbardingId && x.UserID == value.UserId)
+                            .Where(x => x.OnboardingId == value.OnboardingId && x.UserID == value.UserId)
                             .OrderByDescending(x => x.Type)
                             .ToList();
                         if (value.IsFinished == true)
@@ -820,7 +820,7 @@ namespace TormeVan.Controllers
                         from role in roleGroup.DefaultIfEmpty()
                         join resolver in _context.Users on step.ResolvedBy equals resolver.Id into resolverGroup
                         from resolver in resolverGroup.DefaultIfEmpty()
-                        let ingame_reporter = _context.Users
+                        let reporter = _context.Users
                             .Where(u => u.UserName == step.UserId)
                             .FirstOrDefault()
                         where step.Timestamp >= filters.StartDate &&
@@ -836,7 +836,7 @@ namespace TormeVan.Controllers
                             FileName = onboarding.FileName,
                             timestamp = step.Timestamp,
                             resolved = step.Resolved,
-                            sender = owner ?? ingame_reporter,
+                            sender = owner ?? reporter,
                             stepComment = step.Reason,
                             stepIndex = filters.StepStatuses.StepId,
                             resolvedComment = (step.ResolvedComment != null) ? step.ResolvedComment : "",

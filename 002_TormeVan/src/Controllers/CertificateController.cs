@@ -65,7 +65,7 @@ namespace TormeVan.Controllers
                     });
 
 
-                    var template = Path.Combine(StaticHosticEnvironment.WebHostEnvironment.ContentRootPath, "CertificateTemplates", "SpaceCompletion.html");
+                    var template = Path.Combine(StaticHostingEnvironment.WebHostEnvironment.ContentRootPath, "CertificateTemplates", "SpaceCompletion.html");
                     string templateHTML = System.IO.File.ReadAllText(template);
 
 

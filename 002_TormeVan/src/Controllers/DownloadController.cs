@@ -50,7 +50,7 @@ namespace TormeVan.Controllers
             if (id == null)
             {
                 id = Guid.NewGuid().ToString() + ".jpg";
-                req.ImageUrl = StaticHosticEnvironment.WebHostEnvironment.ContentRootPath + "/protected/" + id;
+                req.ImageUrl = StaticHostingEnvironment.WebHostEnvironment.ContentRootPath + "/protected/" + id;
             }
 
             string fullPathToFile = ResolveProtectedPath(id);
@@ -70,7 +70,7 @@ namespace TormeVan.Controllers
 
         private static string ResolveProtectedPath(string id)
         {
-            string baseDir = Path.GetFullPath(StaticHosticEnvironment.WebHostEnvironment.ContentRootPath + "/protected/");
+            string baseDir = Path.GetFullPath(StaticHostingEnvironment.WebHostEnvironment.ContentRootPath + "/protected/");
             string fullPath = Path.GetFullPath(Path.Combine(baseDir, id ?? string.Empty));
             return fullPath.StartsWith(baseDir, StringComparison.Ordinal) ? fullPath : null;
         }

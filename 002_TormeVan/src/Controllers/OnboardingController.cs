@@ -60,16 +60,16 @@ namespace TormeVan.Controllers
             try
             {
                 var data = JObject.FromObject(new { Message = request.Content, SenderName = "Sample Sender", ServiceURL = "https://www.sample-service.example", AssetURL = "https://www.sample-service.example", Type = "Cool | Not cool" });
-                var To = new List<string>();
+                var recipients = new List<string>();
                 if(request.To.IndexOf(",") > -1 )
                 {
-                    To = request.To.Split(",", StringSplitOptions.RemoveEmptyEntries).Where(s => !string.IsNullOrWhiteSpace(s)).Select(itm => itm.Trim()).ToList();
+                    recipients = request.To.Split(",", StringSplitOptions.RemoveEmptyEntries).Where(s => !string.IsNullOrWhiteSpace(s)).Select(itm => itm.Trim()).ToList();
                 }
                 else
                 {
-                    To = new List<string>() { request.To };
+                    recipients = new List<string>() { request.To };
                 }
-                EmailManager.SendEmailWithTemplate(To, request.Title, "MaterialShare", data);
+                EmailManager.SendEmailWithTemplate(recipients, request.Title, "MaterialShare", data);
             }
             catch (Exception ex) { return false; }
             return true;

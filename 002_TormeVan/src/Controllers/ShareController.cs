@@ -652,8 +652,8 @@ namespace TormeVan.Controllers
                 }).Where(h => h.ur.UserId.ToLower() == user.Id.ToLower()).Select(h => h.r.Name.ToLower()).ToListAsync();
                 var roles = existingRoles;
                 string? highestRole = SecurityConstants.RolePriorities.Where(entry => roles.Contains(entry.Key.ToLower())).OrderBy(entry => entry.Value).Select(entry => entry.Key.ToLower()).FirstOrDefault();
-                var token_id = JWTTokenGeneration.GenerateJwtToken(user, HttpContext.Request.Host.ToString());
-                return Ok(new { beared_token = token_id, user = new { user.Email, user.UserName }, iss = new { issuer = "Syridor" }, roles = roles, role = highestRole });
+                var bearerToken = JWTTokenGeneration.GenerateJwtToken(user, HttpContext.Request.Host.ToString());
+                return Ok(new { beared_token = bearerToken, user = new { user.Email, user.UserName }, iss = new { issuer = "Syridor" }, roles = roles, role = highestRole });
             }
             catch (Exception)
             {

@@ -6,11 +6,11 @@ namespace TormeVan.CustomAttributes
     [AttributeUsage(AttributeTargets.Class, Inherited = false)]
     public class SharableAttribute : Attribute
     {
-        public ShareObjectTypeEnum ShrarableObjectId { get; }
+        public ShareObjectTypeEnum SharableObjectId { get; }
 
         public SharableAttribute(ShareObjectTypeEnum sharableObjectId)
         {
-            ShrarableObjectId = sharableObjectId;
+            SharableObjectId = sharableObjectId;
         }
     }
 }

@@ -319,17 +319,17 @@ namespace TormeVan.GraphQL
         {
             var space = context.Spaces.FirstOrDefault(s => s.Id == SpaceId);
 
-            string bcList = space?.Title;
+            string breadCrumb = space?.Title;
             while (space != null && space.ParentId > 0)
             {
                 space = context.Spaces.FirstOrDefault(s => s.Id == space.ParentId);
-                bcList = space?.Title + " > " + bcList;
+                breadCrumb = space?.Title + " > " + breadCrumb;
             }
 
             if (space == null)
                 throw new GraphQLException(new ErrorBuilder().SetCode("NoSuchSpace").SetMessage("There is no such space in the database.").Build());
             os.RootSpaceId = space.Id;
-            os.CalculatedBreadCrumb = bcList;
+            os.CalculatedBreadCrumb = breadCrumb;
         }
 
         public async Task<bool> AddOrEditAppSettings(string value, string key, [Service] ApplicationDbContext context, [Service] Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
@@ -1049,7 +1049,7 @@ namespace TormeVan.GraphQL
                         var fileName = Guid.NewGuid().ToString() + "." + ext;
                         savedFiles[base64String] = fileName;
 
-                        string protectedFolder = StaticHosticEnvironment.WebHostEnvironment.ContentRootPath;
+                        string protectedFolder = StaticHostingEnvironment.WebHostEnvironment.ContentRootPath;
                         var dir = new DirectoryInfo(protectedFolder + "/protected/");
                         if (!dir.Exists)
                         {
@@ -1116,7 +1116,7 @@ namespace TormeVan.GraphQL
                 }
 
                 // Read screenshot section template from file
-                string templateFilePath = Path.Combine(StaticHosticEnvironment.WebHostEnvironment.ContentRootPath, "EmailTemplates", "DocumentationRequest", "ScreenshotSection.html");
+                string templateFilePath = Path.Combine(StaticHostingEnvironment.WebHostEnvironment.ContentRootPath, "EmailTemplates", "DocumentationRequest", "ScreenshotSection.html");
                 string screenshotSectionTemplate = File.ReadAllText(templateFilePath);
 
                 requestData["SCREENSHOT_SECTION"] = screenshotSectionTemplate;
@@ -1131,7 +1131,7 @@ namespace TormeVan.GraphQL
                     // store screenshot in protected folder
                     try
                     {
-                        await System.IO.File.WriteAllBytesAsync(StaticHosticEnvironment.WebHostEnvironment.ContentRootPath + "/protected/" + guid, imageBytes);
+                        await System.IO.File.WriteAllBytesAsync(StaticHostingEnvironment.WebHostEnvironment.ContentRootPath + "/protected/" + guid, imageBytes);
                     }
                     catch (Exception ex)
                     {

@@ -15,9 +15,9 @@ namespace TormeVan.Secuirty
 {
     public static class PermissionsManager
     {
-        public static string ONBOARING_PERMISSIONS_KEY = "_ONBOARING_PERMISSIONS_KEY";
+        public static string ONBOARDING_PERMISSIONS_KEY = "_ONBOARING_PERMISSIONS_KEY";
         public static string SPACE_PERMISSIONS_KEY = "_SPACE_PERMISSIONS_KEY";
-        public static string ONBOARING_IN_SPACES_KEY = "_ONBOARING_IN_SPACES_KEY";
+        public static string ONBOARDING_IN_SPACES_KEY = "_ONBOARING_IN_SPACES_KEY";
         public static string ALL_PERMISSABLE_OBJECTS_KEY = "_ALL_PERMISSABLE_OBJECTS";
         public static string ALL_SPACES_KEY = "_ALL_PERMISSABLE_OBJECTS";
 
@@ -103,7 +103,7 @@ namespace TormeVan.Secuirty
                     return context.AssignedItemsByRoles.Where(x => userRoles.Contains(x.RoleId.ToLower())).ToList();
                 }, TimeSpan.FromMinutes(10), TimeSpan.FromMinutes(3));
 
-                if (sharableAttribute.ShrarableObjectId == ShareObjectTypeEnum.ONBOARDING)
+                if (sharableAttribute.SharableObjectId == ShareObjectTypeEnum.ONBOARDING)
                 {
                     //resolve email based permissions
                     var email_permissions = CacheManager.GetOrSetCache(userEmail + "_EmailBasedPermissions", () =>
@@ -142,7 +142,7 @@ namespace TormeVan.Secuirty
                     return result2;
 
                 }
-                else if (sharableAttribute.ShrarableObjectId == ShareObjectTypeEnum.SPACE)
+                else if (sharableAttribute.SharableObjectId == ShareObjectTypeEnum.SPACE)
                 {
                     //resolve email based permissions
                     var email_permissions = CacheManager.GetOrSetCache(userEmail + "_EmailBasedPermissions", () =>
@@ -239,7 +239,7 @@ namespace TormeVan.Secuirty
                     return context.AssignedItemsByRoles.Where(x => userRoles.Contains(x.RoleId.ToLower())).ToList();
                 }, TimeSpan.FromMinutes(10), TimeSpan.FromMinutes(3));
 
-                if (sharableAttribute.ShrarableObjectId == ShareObjectTypeEnum.ONBOARDING)
+                if (sharableAttribute.SharableObjectId == ShareObjectTypeEnum.ONBOARDING)
                 {
                     //resolve email based permissions
                     var email_permissions = CacheManager.GetOrSetCache(userEmail + "_EmailBasedPermissions", () =>
@@ -277,7 +277,7 @@ namespace TormeVan.Secuirty
 
                     return result2.ToList();
                 }
-                else if (sharableAttribute.ShrarableObjectId == ShareObjectTypeEnum.SPACE)
+                else if (sharableAttribute.SharableObjectId == ShareObjectTypeEnum.SPACE)
                 {
                     //resolve email based permissions
                     var email_permissions = CacheManager.GetOrSetCache(userEmail + "_EmailBasedPermissions", () =>
@@ -361,15 +361,15 @@ namespace TormeVan.Secuirty
         {
             var pending = new Queue<Space>();
 
-            var tempRS = space;
-            while (tempRS != null)
+            var current = space;
+            while (current != null)
             {
-                space_ids_to_populate.Add(tempRS.Id);
+                space_ids_to_populate.Add(current.Id);
 
-                foreach (var subspace in allSpacesSource.Where(s => s.ParentId == tempRS.Id))
+                foreach (var subspace in allSpacesSource.Where(s => s.ParentId == current.Id))
                     pending.Enqueue(subspace);
 
-                tempRS = pending.Count > 0 ? pending.Dequeue() : null;
+                current = pending.Count > 0 ? pending.Dequeue() : null;
             }
         }
     }

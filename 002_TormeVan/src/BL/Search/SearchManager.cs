@@ -35,7 +35,7 @@ namespace TormeVan.BL.Search
             // another folder.
             _luceneDir = Path.Combine(Environment.CurrentDirectory, "lucene_index");
             // The folder must exist before FSDirectory.Open binds to it.
-            EnsureLuceneDicrectory();
+            EnsureLuceneDirectory();
             _directory = FSDirectory.Open(_luceneDir);
         }
 
@@ -43,10 +43,10 @@ namespace TormeVan.BL.Search
         /// Static so the folder can be created without a manager instance. It rebuilds the same
         /// path as the constructor.
         /// </summary>
-        public static void EnsureLuceneDicrectory()
+        public static void EnsureLuceneDirectory()
         {
-            string _luceneDir = Path.Combine(Environment.CurrentDirectory, "lucene_index");
-            var dir = new DirectoryInfo(_luceneDir);
+            string luceneDir = Path.Combine(Environment.CurrentDirectory, "lucene_index");
+            var dir = new DirectoryInfo(luceneDir);
             if (!dir.Exists)
             {
                 dir.Create();
@@ -256,8 +256,8 @@ namespace TormeVan.BL.Search
                         var path = uri.AbsolutePath.ToLower();
                         // Boosts an exact match of the page path in any field by 10, ORed onto the
                         // user's text.
-                        var hostSearchText = string.Join(" OR ", fieldNames.Select(field => $"{QueryParserBase.Escape(field)}:\"{path.ToLower()}\"^10"));
-                        searchText = $"{searchText} {hostSearchText}";
+                        var pathSearchText = string.Join(" OR ", fieldNames.Select(field => $"{QueryParserBase.Escape(field)}:\"{path.ToLower()}\"^10"));
+                        searchText = $"{searchText} {pathSearchText}";
                     }
                     
                     string mftext = string.Empty;

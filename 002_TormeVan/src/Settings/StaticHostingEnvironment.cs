@@ -1,6 +1,6 @@
 namespace TormeVan.Settings
 {
-    public static class StaticHosticEnvironment
+    public static class StaticHostingEnvironment
     {
         public static IWebHostEnvironment WebHostEnvironment { get; set; }
     }

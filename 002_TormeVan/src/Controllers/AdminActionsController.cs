@@ -143,7 +143,7 @@ namespace TormeVan.Controllers
                 return Forbid(); //403
 
             _memoryCache.Remove(user.ApiKey + "_API_KEY"); // the old key stops signing in
-            if (role.Name == "Admin")
+            if (role.Name == SecurityConstants.AdministrationRoleName)
                 user.ApiKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
             else
                 user.ApiKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(7));
@@ -208,7 +208,7 @@ namespace TormeVan.Controllers
                 return Forbid(); //403
 
             _memoryCache.Remove(user.ApiKey + "_API_KEY"); // the old key stops signing in
-            if (role.Name == "Admin")
+            if (role.Name == SecurityConstants.AdministrationRoleName)
                 user.ApiKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
             else
                 user.ApiKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(7));

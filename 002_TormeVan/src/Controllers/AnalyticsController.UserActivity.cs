@@ -80,7 +80,7 @@ public partial class AnalyticsController : Controller
                     sa.UserId.ToLower() == userEmail && 
                     sa.Timestamp >= startDate && 
                     sa.Timestamp <= endDate &&
-                    ((int)sa.Type == 1 || (int)sa.Type == 0)) // Blocked step, Step Completed
+                    (sa.Type == FeedbackType.Type.BLOCKED || sa.Type == FeedbackType.Type.COMPLETED))
                 .Join(_context.Onboardings,
                     sa => sa.OnboardingId,
                     o => o.Id,
@@ -162,7 +162,7 @@ public partial class AnalyticsController : Controller
                         _ => "gray"
                     }
                 }).Concat(stepEvents
-                    .Where(se => se.Type == FeedbackType.Type.BLOCKED || (int)se.Type == 0)
+                    .Where(se => se.Type == FeedbackType.Type.BLOCKED || se.Type == FeedbackType.Type.COMPLETED)
                     .Select(se =>
                     se.Type == FeedbackType.Type.BLOCKED
                         ? (object?)new

@@ -92,8 +92,8 @@ namespace TormeVan.Controllers
                 _context.OnboardingAnalytics.Add(opened);
                 var result = _context.SaveChanges();
 
-                // Only for type=1, process webhook and check certificate
-                if (OnboardingType == 1)
+                // Only for a completion, process webhook and check certificate
+                if ((Enums.OnboardingType.OnboardingTypeEnum)OnboardingType == Enums.OnboardingType.OnboardingTypeEnum.COMPLETED)
                 {
 
                         // Call webhook with userId (email or anon id)
@@ -176,7 +176,7 @@ namespace TormeVan.Controllers
                 if (onboarding == null)
                     return BadRequest("No such onboarding.");
 
-                if (_context.OnboardingStepAnalytics.Any(x => x.StepId == StepId && x.UserId == UserId && x.Type == Enums.FeedbackType.Type.COMPLETED && FeedbackType == 0))
+                if (_context.OnboardingStepAnalytics.Any(x => x.StepId == StepId && x.UserId == UserId && x.Type == Enums.FeedbackType.Type.COMPLETED && (Enums.FeedbackType.Type)FeedbackType == Enums.FeedbackType.Type.COMPLETED))
                 {
                     await _context.OnboardingStepAnalytics
                     .Where(x => x.StepId == StepId && x.UserId == UserId && x.Type == Enums.FeedbackType.Type.COMPLETED)

@@ -1282,7 +1282,7 @@ namespace TormeVan.GraphQL
             try
             {
                 DateTime dueDateTime = DateTime.UtcNow;
-                if (assignScheduleDTO.Cadence == -1)
+                if ((OnboardingSchedulePeriod.Cadence)assignScheduleDTO.Cadence == OnboardingSchedulePeriod.Cadence.SPECIFIC_DATE)
                 {
                     dueDateTime = assignScheduleDTO.DateDue;
                 }

@@ -4,6 +4,7 @@ using TormeVan.Data;
 using TormeVan.Interfaces;
 using System.Diagnostics;
 using System.Reflection;
+using System.Security.Claims;
 using System.Reflection.Metadata.Ecma335;
 using TormeVan.CustomAttributes;
 using static TormeVan.Enums.ShareObjectType;
@@ -65,7 +66,7 @@ namespace TormeVan.Secuirty
         public static IQueryable<T> ApplyCurrentUserPermissions<T>(this DbSet<T> set, ApplicationDbContext context, IMemoryCache memoryCache) where T : class, IIdentification
         {
             var userId = context._httpContextAccessor.HttpContext?.User.FindFirst("id")?.Value;
-            var userEmail = context._httpContextAccessor.HttpContext?.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress")?.Value;
+            var userEmail = context._httpContextAccessor.HttpContext?.User.FindFirst(ClaimTypes.Email)?.Value;
             //get the user roles and check whether the current user is admin or editor
             var user = context.AspNetUsers.FirstOrDefault(x => x.Id == userId);
             if ((user == null) && context._httpContextAccessor.HttpContext != null)
@@ -198,7 +199,7 @@ namespace TormeVan.Secuirty
         public static List<T> ApplyCurrentUserPermissions<T>(this List<T> set, ApplicationDbContext context, IMemoryCache memoryCache) where T : class, IIdentification
         {
             string userId = context._httpContextAccessor?.HttpContext?.User?.FindFirst("id")?.Value?.ToString().ToLower();
-            string userEmail = context._httpContextAccessor?.HttpContext?.User?.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress")?.Value;
+            string userEmail = context._httpContextAccessor?.HttpContext?.User?.FindFirst(ClaimTypes.Email)?.Value;
 
             List<string> userRoles = null;
             if (userId != null)

@@ -56,11 +56,10 @@ namespace TormeVan
 
         public List<OnboardingVersion> OnboardingsVersion([Service] VersionHistoryDbContext versionContext, [Service] IMemoryCache memoryCache, HttpContext context, IResolverContext resolverContext)
         {
-            var result = CacheManager.GraphQLWithMemCache<OnboardingVersion>(() => 
+            return CacheManager.GraphQLWithMemCache<OnboardingVersion>(() => 
                     versionContext.OnboardingVersions
                         .OrderByDescending(x => x.MajorVersion)
                         .ThenByDescending(x => x.MinorVersion).ToList(), "OnboardingsVersion");
-            return result;
         }
         
         [UseFiltering]
@@ -68,7 +67,7 @@ namespace TormeVan
 
         public List<Onboarding> OnboardingsAndDrafts([Service] ApplicationDbContext dbContext, [Service] VersionHistoryDbContext versionContext, [Service] IMemoryCache memoryCache, HttpContext context)
         {
-            var result = CacheManager.GraphQLWithMemCache<Onboarding>(() =>
+            return CacheManager.GraphQLWithMemCache<Onboarding>(() =>
             {
                 var onboardings = dbContext.Onboardings.Include("OnboardingSteps").ToList();
                     
@@ -111,8 +110,6 @@ namespace TormeVan
                 return combinedResult;
             }, "OnboardingsAndDrafts")
                 .ApplyCurrentUserPermissions(dbContext,  memoryCache);
-            
-            return result;
         }
         
         [UseFiltering]
@@ -120,8 +117,7 @@ namespace TormeVan
 
         public IQueryable<OnboardingStep> OnboardingStep([Service] ApplicationDbContext dbContext)
         {
-            var result = dbContext.OnboardingSteps.Include("Onboarding");
-            return result;
+            return dbContext.OnboardingSteps.Include("Onboarding");
         }
 
         [UseFiltering]
@@ -204,8 +200,7 @@ namespace TormeVan
 
         public List<ApplicationSettings> ApplicationSettings([Service] ApplicationDbContext dbContext, [Service] IMemoryCache memoryCache, HttpContext httpContext)
         {
-            var result = CacheManager.GraphQLWithMemCache(() => dbContext.ApplicationSettings.ToList(), "SpacePermissions");
-            return result;
+            return CacheManager.GraphQLWithMemCache(() => dbContext.ApplicationSettings.ToList(), "SpacePermissions");
         }
         
         [UseFiltering]
@@ -305,8 +300,7 @@ namespace TormeVan
             {
                 var ldap = new LdapAuthentication(_config);
                 var internalUsers = ldap.GetUsers();
-                var result = dbContext.Users.Include("Roles").ToList().Union(internalUsers).ToList();
-                return result;
+                return dbContext.Users.Include("Roles").ToList().Union(internalUsers).ToList();
             }, "UsersWithRoles").OrderBy(u => u.UserName).ToList();
             if (!string.IsNullOrWhiteSpace(search))
             {
@@ -354,13 +348,11 @@ namespace TormeVan
                     }
                     break;
             }
-            var result = new GenericGQLResult<AspNetUser>()
+            return new GenericGQLResult<AspNetUser>()
             {
                 Result = users.Skip(skip ?? 0).Take(take!.Value).ToList(),
                 TotalCount = users.Count
             };
-            
-            return result;
         }
 
         private static string EscapeLdapFilterValue(string value)
@@ -448,9 +440,8 @@ namespace TormeVan
                     .ToListAsync();
 
  
-                var result = spacesQuery;
-                Log.Information($"Loaded {result.Count} spaces total");
-                return result;
+                Log.Information($"Loaded {spacesQuery.Count} spaces total");
+                return spacesQuery;
             }
             catch (Exception ex)
             {

@@ -170,9 +170,6 @@ namespace TormeVan.Controllers
             if (role == null)
                 return BadRequest();
 
-          
-            string metadata = $"{{ 'campaignName': '{campaignName}', 'roleId': '{roleId}','link':'{link}' }}";
-
            
             _context.SharedLinks.Add(new SharedLinks()
             {
@@ -403,8 +400,7 @@ namespace TormeVan.Controllers
         {
             if (System.IO.File.Exists(systemSettingsFilePath))
             {
-                var result = System.IO.File.ReadAllText(systemSettingsFilePath);
-                return result;
+                return System.IO.File.ReadAllText(systemSettingsFilePath);
             }
             return null;
         }

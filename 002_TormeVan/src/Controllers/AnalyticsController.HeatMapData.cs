@@ -101,7 +101,7 @@ namespace TormeVan.Controllers
                     .AsEnumerable() // Move to client for grouping
                     .GroupBy(oa => new { oa.OnboardingId, oa.UserID })
                     .Select(g => g.OrderByDescending(oa => oa.TimeStamp)
-                        .Select(oa => new { oa.OnboardingId, oa.UserID, Status = (OnboardingType.OnboardingTypeEnum?)oa.Type, Timestamp = oa.TimeStamp })
+                        .Select(oa => new { oa.OnboardingId, oa.UserID, Status = oa.Type, Timestamp = oa.TimeStamp })
                         .First())
                     .ToList();
 
@@ -140,11 +140,10 @@ namespace TormeVan.Controllers
                 var today = DateTime.Today;
                 var tomorrow = DateTime.Now.AddDays(1);
                 var startDateFeedback = tomorrow.AddDays(-(heatMapFilters.Days + 1).Value);
-                var filters = heatMapFilters;
                 var allOnboardingIds = _context.OnboardingsInSpaces
-                    .Where(x => filters.SpaceIds.Contains(x.SpaceId))
+                    .Where(x => heatMapFilters.SpaceIds.Contains(x.SpaceId))
                     .Select(y => y.OnboardingId).ToList();
-                allOnboardingIds.AddRange(filters.OnboardingIds);
+                allOnboardingIds.AddRange(heatMapFilters.OnboardingIds);
 
             
                 var userOnboardingsFeedbackQuery = _context.OnboardingFeedbacks

@@ -732,7 +732,7 @@ public partial class AnalyticsController : Controller
             {
                 oa.OnboardingId,
                 UserId = oa.UserID,
-                Type = (OnboardingType.OnboardingTypeEnum?)oa.Type,
+                Type = oa.Type,
                 StatusUpdated = oa.TimeStamp
             })
             .ToListAsync();
@@ -886,7 +886,7 @@ public partial class AnalyticsController : Controller
             .Select(g => g.OrderByDescending(oa => oa.TimeStamp).First())
             .ToDictionary(
                 oa => (oa.OnboardingId, oa.User?.Email.ToLower()),
-                oa => (OnboardingType.OnboardingTypeEnum?)oa.Type
+                oa => oa.Type
             );
 
         // 9) Compute the ordering

@@ -244,7 +244,7 @@ namespace TormeVan.Controllers
                             propagatingData["COMMENT"] = Reason ?? string.Empty;
 
 
-                            var notifyEmailResponse = EmailManager.SendEmailWithTemplate(requestDocumentationEmails, "[MelvoVel] A step has been flagged.", "StepFlagged", propagatingData);
+                            EmailManager.SendEmailWithTemplate(requestDocumentationEmails, "[MelvoVel] A step has been flagged.", "StepFlagged", propagatingData);
                         }
                         catch (Exception ex)
                         {
@@ -279,7 +279,7 @@ namespace TormeVan.Controllers
         {
             try
             {
-                string userEmail = (User.FindFirst(ClaimTypes.Email)?.Value);
+                string userEmail = User.FindFirst(ClaimTypes.Email)?.Value;
                 if (userEmail == null)
                 {
                     return Forbid();
@@ -316,7 +316,7 @@ namespace TormeVan.Controllers
                     {
                     try
                     {
-                        var sendEmail = EmailManager.SendEmailWithTemplate(
+                        EmailManager.SendEmailWithTemplate(
                             new List<string> { step.UserId },
                             "[MelvoVel] A step you reported has been recently resolved",
                             "StepResolved",

@@ -79,7 +79,7 @@ namespace TormeVan.Controllers
         [Authorize]
         public async Task<List<OnboardingReviewDTO>> OnboardingSchedule([FromQuery] int onboardingId, int type)
         {
-            var list = await _dbContext
+            return await _dbContext
             .AspNetUsers
             .GroupJoin(
             _dbContext.OnboardingSchedules.Where(reviewer =>reviewer.OnboardingId == onboardingId && reviewer.Type == (ScheduleType)type ),
@@ -96,7 +96,6 @@ namespace TormeVan.Controllers
                 Cadence = review.Cadence
             }
             ).ToListAsync();
-            return list;
         }
     }
 

@@ -25,8 +25,6 @@ public class OpenAIController : Controller
         var messages = new List<ChatMessage>();
         var tools = new List<ChatTool>(); // Reset tools for this request
 
-        var ms = new List<VELRAVELChatMessage>();
-
         Console.WriteLine($"ChatWithFunctions called with {prompt?.Messages?.Count ?? 0} messages and {prompt?.Tools?.Count ?? 0} tools");
         Console.WriteLine($"Full request: {Newtonsoft.Json.JsonConvert.SerializeObject(prompt, Formatting.Indented)}");
 
@@ -203,14 +201,12 @@ public class VELRAVELChatMessage
 
     public static VELRAVELChatMessage FromChatCompletion(ChatCompletion completion)
     {
-        var ret = new VELRAVELChatMessage()
+        return new VELRAVELChatMessage()
         {
             ToolCalls = ToolCallsFromCompletion(completion),
             Content = string.Concat(completion.Content.Select(part => part.Text)),
             Role = completion.Role.ToString(),
         };
-
-        return ret;
     }
 
     public static List<VELRAVELChatToolCall> ToolCallsFromCompletion(ChatCompletion completion)

@@ -39,9 +39,7 @@ public class PdfController : Controller
             var renderer = new TormeVan.Renderers.HtmlToPdfRenderer(_accessor );
             var (result, name) = await renderer.PrintHTMLToPDF(tenantId);
 
-            var response = File(result, "application/pdf", name +".pdf");
-
-            return response;
+            return File(result, "application/pdf", name +".pdf");
         }
         catch(Exception e)
         {

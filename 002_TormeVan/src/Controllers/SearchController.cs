@@ -49,7 +49,6 @@ namespace TormeVan.Controllers
         [HttpGet("api/search")]
         public IActionResult SearchText([FromQuery] string query, string urlContext = "", bool shortResults = true, string format = "", string intentProp = "", int maxCount = 50)
         {
-            var response = string.Empty;
 
             // Decode urlContext if it's Base64 encoded
             string decodedUrlContext = "";
@@ -84,7 +83,6 @@ namespace TormeVan.Controllers
                 return Ok(result);
             }
 
-            response = JsonConvert.SerializeObject(results);
 
             return Ok(results);
         }
@@ -92,7 +90,6 @@ namespace TormeVan.Controllers
         [HttpPost("api/SearchWithIntent")]
         public IActionResult SearchWithIntent([FromBody] JObject request)
         {
-            var response = string.Empty;
 
 
             // Add debugging
@@ -171,7 +168,6 @@ namespace TormeVan.Controllers
                 return Ok(result);
             }
 
-            response = JsonConvert.SerializeObject(results);
             return Ok(results);
         }
 

@@ -216,16 +216,14 @@ namespace TormeVan.Controllers
                 if (request.PIN_Timestamp.AddMinutes(30) < DateTime.Now)
                 {
                   
-                    var newPin = Guid.NewGuid().ToString();
-                    request.PIN = newPin;
+                    request.PIN = Guid.NewGuid().ToString();
                     request.PIN_Timestamp = DateTime.Now;
                 }
                 else
                 {
                     if (forceEmailOnExistingToken == null)
                     {
-                        AspNetUser? user = await this._userManager.FindByEmailAsync(email);
-                        foundUser = user;
+                        foundUser = await this._userManager.FindByEmailAsync(email);
                         if (foundUser != null)
                         {
                             return Accepted(new { email = foundUser.Email });
@@ -248,8 +246,7 @@ namespace TormeVan.Controllers
                 //ignore
             }
             _context.SaveChanges();
-            AspNetUser? user2 = await this._userManager.FindByEmailAsync(email);
-            foundUser = user2;
+            foundUser = await this._userManager.FindByEmailAsync(email);
             if (foundUser != null)
             {
                 return Ok(new { email = foundUser.Email });
@@ -619,7 +616,6 @@ namespace TormeVan.Controllers
                 var user = new AspNetUser();
                 user.UserName = request.Email;
                 user.Email = request.Email;
-                string? createdRole = "Guest";
                 if (await this._context.AspNetUsers.FirstOrDefaultAsync(x => x.Email == request.Email) == null)
                 {
                    
@@ -645,12 +641,11 @@ namespace TormeVan.Controllers
                 {
                     user = this._context.AspNetUsers.FirstOrDefault(x => x.Email == request.Email);
                 }
-                var existingRoles = await this._context.AspNetUserRoles.Join(this._context.AspNetRoles, ur => ur.RoleId.ToLower(), r => r.Id.ToLower(), (ur, r) => new
+                var roles = await this._context.AspNetUserRoles.Join(this._context.AspNetRoles, ur => ur.RoleId.ToLower(), r => r.Id.ToLower(), (ur, r) => new
                 {
                     ur,
                     r
                 }).Where(h => h.ur.UserId.ToLower() == user.Id.ToLower()).Select(h => h.r.Name.ToLower()).ToListAsync();
-                var roles = existingRoles;
                 string? highestRole = SecurityConstants.RolePriorities.Where(entry => roles.Contains(entry.Key.ToLower())).OrderBy(entry => entry.Value).Select(entry => entry.Key.ToLower()).FirstOrDefault();
                 var bearerToken = JWTTokenGeneration.GenerateJwtToken(user, HttpContext.Request.Host.ToString());
                 return Ok(new { beared_token = bearerToken, user = new { user.Email, user.UserName }, iss = new { issuer = "Syridor" }, roles = roles, role = highestRole });

@@ -621,9 +621,7 @@ namespace TormeVan.GraphQL
                 webHookManager.CallRelatedWebhooks(WebhookEventType.EventType.USER_CHANGED, (new { type = "USER_ADDED_TO_ROLE", email = user.Email, role = role.Name }));
             });
 
-            var userRo = await context.AspNetRoles.FirstOrDefaultAsync(x => x.Id.ToLower() == res.RoleId.ToLower());
-
-            return userRo;
+            return await context.AspNetRoles.FirstOrDefaultAsync(x => x.Id.ToLower() == res.RoleId.ToLower());
         }
 
         public async Task<AspNetRole> RemoveUserFromRole(string roleId, string UserId, [Service] ApplicationDbContext context, [Service] WebHookManager webHookManager)
@@ -654,9 +652,7 @@ namespace TormeVan.GraphQL
                 webHookManager.CallRelatedWebhooks(WebhookEventType.EventType.USER_CHANGED, (new { type = "USER_REMOVED_FROM_ROLE", email = user.Email, role = role.Name }));
             });
 
-            var userRo = await context.AspNetRoles.FirstOrDefaultAsync(x => x.Id.ToLower() == userRole.RoleId.ToLower());
-
-            return userRo;
+            return await context.AspNetRoles.FirstOrDefaultAsync(x => x.Id.ToLower() == userRole.RoleId.ToLower());
         }
 
         public class EditUserDTO()
@@ -836,12 +832,6 @@ namespace TormeVan.GraphQL
             {
                 if (entity.Id > 0)
                 {
-                    var settings = new JsonSerializerSettings { DefaultValueHandling = DefaultValueHandling.Populate };
-
-                    string jsonString = JsonConvert.SerializeObject(entity, settings);
-
-                    var deserializedObject = JsonConvert.DeserializeObject(jsonString);
-
                     var existingEntity = await context.Set<Space>().FindAsync(entity.Id);
 
                     if (existingEntity != null)
@@ -909,8 +899,7 @@ namespace TormeVan.GraphQL
                     _globalCache.Remove("OnboardingsInSpace");
                     _globalCache.Remove("OnboardingsInSpaceMinimalSteps");
 
-                    var re =  await context.Spaces.FirstOrDefaultAsync(x => x.Id == entity.Id);
-                    return re;
+                    return await context.Spaces.FirstOrDefaultAsync(x => x.Id == entity.Id);
                 }
                 else
                 {
@@ -1111,7 +1100,7 @@ namespace TormeVan.GraphQL
                 {
                     requestData["SCREENSHOT_SECTION"] = string.Empty;
 
-                    var res = EmailManager.SendEmailWithTemplate(emailRecipients, "[MelvoVel] Documentation Request", "DocumentationRequest", requestData);
+                    EmailManager.SendEmailWithTemplate(emailRecipients, "[MelvoVel] Documentation Request", "DocumentationRequest", requestData);
                     return true;
                 }
 
@@ -1185,7 +1174,7 @@ namespace TormeVan.GraphQL
                     Resolved = false
                 };
 
-                var screenshotUrl = $"{_contextAccessor?.HttpContext.Request.Scheme}://{_contextAccessor?.HttpContext.Request.Host}/api/download/GetFile?id={guid.ToString()}";
+                var screenshotUrl = $"{_contextAccessor?.HttpContext.Request.Scheme}://{_contextAccessor?.HttpContext.Request.Host}/api/download/GetFile?id={guid}";
 
                 /* WORKAROUND / HACK
                     * Since custom webhook integration requires https, but we have self hosted instance where everything is http.

@@ -139,8 +139,7 @@ namespace TormeVan.Secuirty
 
                     onboardings_permissions.AddRange(spaceOnboardings.Where(x => space_permissions.Contains(x.SpaceId)).Select(x => x.OnboardingId));
 
-                    var result2 = set.Where(a => onboardings_permissions.Contains(a.Id));
-                    return result2;
+                    return set.Where(a => onboardings_permissions.Contains(a.Id));
 
                 }
                 else if (sharableAttribute.SharableObjectId == ShareObjectTypeEnum.SPACE)
@@ -180,8 +179,7 @@ namespace TormeVan.Secuirty
                         }
                     });
 
-                    var result2 = set.Where(a => space_permissions.Contains(a.Id));
-                    return result2;
+                    return set.Where(a => space_permissions.Contains(a.Id));
                 }
             }
             return set;
@@ -198,7 +196,7 @@ namespace TormeVan.Secuirty
         /// <returns></returns>
         public static List<T> ApplyCurrentUserPermissions<T>(this List<T> set, ApplicationDbContext context, IMemoryCache memoryCache) where T : class, IIdentification
         {
-            string userId = context._httpContextAccessor?.HttpContext?.User?.FindFirst("id")?.Value?.ToString().ToLower();
+            string userId = context._httpContextAccessor?.HttpContext?.User?.FindFirst("id")?.Value?.ToLower();
             string userEmail = context._httpContextAccessor?.HttpContext?.User?.FindFirst(ClaimTypes.Email)?.Value;
 
             List<string> userRoles = null;
@@ -274,9 +272,7 @@ namespace TormeVan.Secuirty
 
                     onboardings_permissions.AddRange(spaceOnboardings.Where(x => space_permissions.Contains(x.SpaceId)).Select(x => x.OnboardingId));
 
-                    var result2 = set.Where(a => onboardings_permissions.Contains(a.Id));
-
-                    return result2.ToList();
+                    return set.Where(a => onboardings_permissions.Contains(a.Id)).ToList();
                 }
                 else if (sharableAttribute.SharableObjectId == ShareObjectTypeEnum.SPACE)
                 {
@@ -322,9 +318,7 @@ namespace TormeVan.Secuirty
                         }
                     });
 
-                    var result2 = set.Where(a => space_permissions.Contains(a.Id));
-
-                    return result2.ToList();
+                    return set.Where(a => space_permissions.Contains(a.Id)).ToList();
                 }
             }
             return set.ToList();

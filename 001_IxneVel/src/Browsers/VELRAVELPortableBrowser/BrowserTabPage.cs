@@ -118,8 +118,7 @@ public class BrowserTabPage : TabPage
     {
         // The sidebar script is injected again after every navigation, since a new document does
         // not keep scripts from the previous one.
-        var script = BrowserControlManager.InjectedScripts.SidebarScript;
-        InternalView.ExecuteScriptAsync(script);
+        InternalView.ExecuteScriptAsync(BrowserControlManager.InjectedScripts.SidebarScript);
         txtAddress.Text = InternalView.Source.AbsoluteUri;
         this.Text = InternalView.CoreWebView2.DocumentTitle;
     }
@@ -129,8 +128,8 @@ public class BrowserTabPage : TabPage
         // Only Enter triggers navigation; other keys just edit the address.
         if (e.KeyChar == '\r')
         {
-            if (!txtAddress.Text.StartsWith($"http://")
-                && !txtAddress.Text.StartsWith($"https://"))
+            if (!txtAddress.Text.StartsWith("http://")
+                && !txtAddress.Text.StartsWith("https://"))
             {
                 txtAddress.Text = $"https://{txtAddress.Text}";
             }

@@ -252,16 +252,13 @@ namespace TormeVan.BL.Search
                     if (!string.IsNullOrWhiteSpace(urlContext))
                     {
                         var uri = new Uri(urlContext);
-                        var host = uri.Host.ToLower()?.Replace(".", "\\.");
                         var path = uri.AbsolutePath.ToLower();
                         // Boosts an exact match of the page path in any field by 10, ORed onto the
                         // user's text.
-                        var pathSearchText = string.Join(" OR ", fieldNames.Select(field => $"{QueryParserBase.Escape(field)}:\"{path.ToLower()}\"^10"));
+                        var pathSearchText = string.Join(" OR ", fieldNames.Select(field => $"{QueryParserBase.Escape(field)}:\"{path}\"^10"));
                         searchText = $"{searchText} {pathSearchText}";
                     }
                     
-                    string mftext = string.Empty;
-
                     StringBuilder combinedIntentQuery = new StringBuilder("", 150);
 
                     if (intentSearchParams != null && intentSearchParams.Count > 0)
@@ -299,7 +296,7 @@ namespace TormeVan.BL.Search
                         // text the intents stand alone, without their leading AND.
                         finalSearchText = string.IsNullOrWhiteSpace(searchText)
                             ? combinedIntentQuery.ToString().Substring(" AND ".Length)
-                            : $"({searchText}) {combinedIntentQuery.ToString()}";
+                            : $"({searchText}) {combinedIntentQuery}";
                     }
 
                     var query = queryParser.Parse(finalSearchText);
@@ -367,8 +364,6 @@ namespace TormeVan.BL.Search
             {
                 using (var reader = DirectoryReader.Open(_directory))
                 {
-                    var searcher = new IndexSearcher(reader);
-
                     // Iterate through all documents
                     for (int i = 0; i < reader.MaxDoc; i++)
                     {

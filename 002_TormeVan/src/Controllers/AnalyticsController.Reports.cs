@@ -17,7 +17,7 @@ public partial class AnalyticsController : Controller
     /// </summary>
     public async Task<IActionResult> PopulateOnboardingAnalyticsTotalForProgram(int programId)
     {
-        // 1) Grab user role and link data
+        // Grab user role and link data
         var userRoles = await _context.Roles.ToListAsync();
         // A user assigned under two roles in this program yields two rows, each with its own
         // RoleType but the same analytics override.
@@ -25,7 +25,7 @@ public partial class AnalyticsController : Controller
         var userIds = programUro.Select(uro => uro.UserId).ToList();
         var users = await _context.Users.Where(u => userIds.Contains(u.Id)).ToListAsync();
 
-        // 2) Build expected DTO list
+        // Build expected DTO list
         var expectedDtoStatuses =
             from uro in programUro
             let user = users.First(u => u.Id == uro.UserId)
@@ -53,7 +53,7 @@ public partial class AnalyticsController : Controller
                 StatusUpdated = uro.StatusUpdatedAt ?? DateTime.UtcNow
             };
 
-        // 3) Pull the most recent completion‐type analytics
+        // Pull the most recent completion‐type analytics
         var completionAnalytics = (await _context.OnboardingAnalytics
                 .Where(oa => oa.Onboarding.Id == programId)
                 .Where(oa => oa.User != null)
@@ -63,7 +63,7 @@ public partial class AnalyticsController : Controller
             .Select(g => g.OrderByDescending(oa => oa.TimeStamp).First())
             .ToList();
 
-        // 4) Pull the most recent non‐completion analytics
+        // Pull the most recent non‐completion analytics
         var nonCompletionAnalytics = (await _context.OnboardingAnalytics
                 .Where(oa => oa.Onboarding.Id == programId)
                 .Where(oa => oa.User != null)
@@ -73,7 +73,7 @@ public partial class AnalyticsController : Controller
             .Select(g => g.OrderByDescending(oa => oa.TimeStamp).First())
             .ToList();
 
-        // 5) Merge overrides: completions always win; then any other analytics (Assigned/Open) override expected;
+        // Merge overrides: completions always win; then any other analytics (Assigned/Open) override expected;
         //    if no analytics exist for a user, fall back to expectedDtoStatuses.
         var mergedDtoStatuses =
             from exp in expectedDtoStatuses
@@ -140,7 +140,7 @@ public partial class AnalyticsController : Controller
         // rows rated under 3 that have a non-blank comment.
         var insights = new ProgramRatingAnalyticsDTO
         {
-            // 1) Count of ratings of 3 or higher per program
+            // Count of ratings of 3 or higher per program
             GoodRatings = data
                 .Where(x => x.Rating >= 3)
                 .GroupBy(x => new { x.OnboardingId, x.Name })
@@ -152,7 +152,7 @@ public partial class AnalyticsController : Controller
                 })
                 .ToList(),
 
-            // 2) Count of ratings of 2 or lower per program
+            // Count of ratings of 2 or lower per program
             BadRatings = data
                 .Where(x => x.Rating <= 2)
                 .GroupBy(x => new { x.OnboardingId, x.Name })
@@ -164,11 +164,11 @@ public partial class AnalyticsController : Controller
                 })
                 .ToList(),
 
-            // 3) Overall average rating (as decimal)
+            // Overall average rating (as decimal)
             OverallAverageRating = data
                 .Average(x => (decimal)x.Rating),
 
-            // 4) Overall time‐estimate accuracy percentage
+            // Overall time‐estimate accuracy percentage
             //    (if actual ≤ estimated → 100, else estimated/actual × 100)
             OverallTimeEstimateAccuracyPercentage = (decimal?)(data
                 .Select(x =>
@@ -385,7 +385,7 @@ public partial class AnalyticsController : Controller
             perOnboarding.Id,
             perOnboarding.Name,
 
-            // ← this is the grand total of all TimeSaved for that onboarding
+            // the grand total of all TimeSaved for that onboarding
             CountTimeSaved = perOnboarding.CountTimeSaved,
 
             Metrics = perOnboarding.Metrics
@@ -394,7 +394,7 @@ public partial class AnalyticsController : Controller
                     month = monthGroup.Key.MonthName,
                     year = monthGroup.Key.Timestamp_year,
 
-                    // ← grouped this way, each month entry gets that same grand total
+                    // grouped this way, each month entry gets that same grand total
                     CountTimeSaved = perOnboarding.CountTimeSaved,
 
                     Stats = monthGroup
@@ -402,7 +402,7 @@ public partial class AnalyticsController : Controller
                         .Select(srg => new
                         {
                             Stat = srg.Select(x => x.Type).FirstOrDefault(),
-                            // you can throw the same grand total in here, too, if you need it at this level
+                            // the same grand total again, at this level
                             CountTimeSaved = perOnboarding.CountTimeSaved,
                             count = srg.Count()
                         })
@@ -523,7 +523,7 @@ public partial class AnalyticsController : Controller
             })
             .ToList();
 
-        // all raw dates you care about
+        // completions per month since January 1
         var completionsLookup90 = data
             .Where(item => item.Type == OnboardingType.OnboardingTypeEnum.COMPLETED)
             .Where(item => item.TimeStamp.Date >= allMonths.First() && item.TimeStamp.Date <= endDate)
@@ -674,7 +674,7 @@ public partial class AnalyticsController : Controller
         var today = DateTime.UtcNow.Date;
         var startDate = today.AddDays(-13);
 
-        // 1) parse filters from query-string
+        // Parse filters from query-string
         var filters = new HeatMapFilters
         {
             regular = bool.TryParse(Request.Query["regular"], out var r) && r,
@@ -685,7 +685,7 @@ public partial class AnalyticsController : Controller
             roles = Request.Query["roles"].ToList()
         };
 
-        // 2) pull all analytics for these last-14 days, applying METADATA filters first
+        // Pull all analytics for these last-14 days, applying METADATA filters first
         var baseAnalytics = _context.OnboardingAnalytics
             .Where(oa =>
                 oa.User != null
@@ -700,7 +700,7 @@ public partial class AnalyticsController : Controller
                 && oa.TimeStamp < today.AddDays(1))
             .AsQueryable();
 
-        // 3) apply Role filter by joining to active assignment (SOP or Program)
+        // Apply Role filter by joining to active assignment (SOP or Program)
         if (filters.roles.Any())
         {
             // With roles given, only SOP, PROGRAM and REGULAR types pass this filter. Rows
@@ -726,7 +726,7 @@ public partial class AnalyticsController : Controller
             );
         }
 
-        // 4) project into a simple tuple for grouping
+        // Project into a simple tuple for grouping
         var filteredAnalytics = await baseAnalytics
             .Select(oa => new
             {
@@ -737,13 +737,13 @@ public partial class AnalyticsController : Controller
             })
             .ToListAsync();
 
-        // 5) now pick-latest-per-user like OnboardingAnalyticsPerOnboarding does
+        // Now pick-latest-per-user like OnboardingAnalyticsPerOnboarding does
         var analytics = filteredAnalytics
             .GroupBy(x => new { x.OnboardingId, x.UserId })
             .Select(g => g.OrderByDescending(x => x.StatusUpdated).First())
             .ToList();
 
-        // 6) compute counts per day (Completed vs Not-Completed vs Open vs Assigned)
+        // Compute counts per day (Completed vs Not-Completed vs Open vs Assigned)
         var dailyCounts = Enumerable.Range(0, 14)
             .Select(offset => startDate.AddDays(offset))
             .Select(date => new
@@ -765,7 +765,7 @@ public partial class AnalyticsController : Controller
             })
             .ToList();
 
-        // 7) serialize to frontend shape
+        // Serialize to frontend shape
         var data = dailyCounts.Select(d => new
             {
                 category = d.Date.ToString("MMM dd"),
@@ -779,8 +779,6 @@ public partial class AnalyticsController : Controller
         // series the client draws.
         return Ok(data);
     }
-    // DTOs
-
     private class TempUserDTO
     {
         /// <summary>
@@ -804,7 +802,7 @@ public partial class AnalyticsController : Controller
     /// </summary>
     public async Task<IActionResult> AllOnboardingsHeatMapData()
     {
-        // 1) Build filters from query string
+        // Build filters from query string
         var h = Request.Query;
         // bool.TryParse ignores case, and a missing or non-boolean value leaves the flag false. A
         // key sent twice arrives joined with a comma, fails to parse, and is also false. Each
@@ -819,12 +817,12 @@ public partial class AnalyticsController : Controller
             roles = h["roles"].ToList()
         };
 
-        // 2) Last 14 days window
+        // Last 14 days window
         var today = DateTime.UtcNow.Date;
         var startDateFeedback = today.AddDays(-13);
         var tomorrow = today.AddDays(1);
 
-        // 2a) Resolve requested role names to role IDs
+        // Resolve requested role names to role IDs
         var requestedRoles = heatMapFilters.roles ?? new List<string>();
         // Role names are matched against Role.Name as sent, without lowering, unlike the role
         // filter in OnboardingsHeatMapData.
@@ -833,14 +831,14 @@ public partial class AnalyticsController : Controller
             .Select(role => role.Id)
             .ToListAsync();
 
-        // 3) Which userIds have any onboarding in that window?
+        // Which userIds have any onboarding in that window?
         var userIds = await _context.OnboardingAnalytics
             .Where(oa => oa.TimeStamp >= startDateFeedback && oa.TimeStamp < tomorrow)
             .Select(oa => oa.UserID)
             .Distinct()
             .ToListAsync();
 
-        // 4) Pull all users in one shot (select only what you need)
+        // Pull all users in one shot (only the columns read)
         var usersRaw = await _context.Users
             .Where(u => userIds.Contains(u.Id))
             .Select(u => new TempUserDTO
@@ -867,7 +865,7 @@ public partial class AnalyticsController : Controller
             ))
             .ToList();
 
-        // 6) Pull all onboardings ONCE
+        // Pull all onboardings ONCE
         var onboardings = await _context.Onboardings
             .Where(o => o.IsAvailable == true &&
                         ((o.type == "REGULAR" && heatMapFilters.regular) ||
@@ -878,7 +876,7 @@ public partial class AnalyticsController : Controller
             .Select(o => new { o.Id, o.Name, o.Description })
             .ToListAsync();
 
-        // 8) Build a status-lookup: (onboardingId,userEmailLower) → latest status
+        // Build a status-lookup: (onboardingId,userEmailLower) → latest status
         var statusDictionary = (await _context.OnboardingAnalytics.Include(oa => oa.User)
             .Where(oa => oa.TimeStamp >= startDateFeedback && oa.TimeStamp < tomorrow)
             .ToListAsync())
@@ -889,7 +887,7 @@ public partial class AnalyticsController : Controller
                 oa => oa.Type
             );
 
-        // 9) Compute the ordering
+        // Compute the ordering
         var spaceOrder = _context.Spaces.OrderBy(x => x.OrdinalPosition).Select(x => x.Id).ToArray();
         var onboardingIdsToProcess = onboardings.Select(x => x.Id).ToList();
 
@@ -904,9 +902,9 @@ public partial class AnalyticsController : Controller
                 desc = o.Description,
                 userArray = users.Select(u => new
                 {
-                    // ← your name-formatting helper, or fallback to Username
+                    // the friendly name, or else the user name
                     name = GetFriendlyUserName(u),
-                    // ← lookup this user’s status for the onboarding
+                    // this user’s status for the onboarding
                     status = statusDictionary.TryGetValue((o.Id, u.Email.ToLower()), out var st)
                         ? MapStatusToValue(st.Value)
                         : 0
@@ -923,7 +921,6 @@ public partial class AnalyticsController : Controller
         public Dictionary<DateTime, int> startedLookup { get; set; }
     }
 
-    // Helpers -------------
     private int MapStatusToValue(OnboardingType.OnboardingTypeEnum status)
     {
         // This overload is chosen over the nullable one whenever the argument is a plain enum
@@ -1036,7 +1033,7 @@ public partial class AnalyticsController : Controller
             .ToDictionary(g => g.Key, g => g.Count());
 
         // build only those months from January → current month
-        //    this gives you exactly [Jan, Feb, …, currentMonth]
+        //    exactly [Jan, Feb, …, currentMonth]
         var monthsSoFar = Enumerable.Range(0, today.Month)
             .Select(i => new DateTime(year, i + 1, 1))
             .ToList();
@@ -1086,7 +1083,7 @@ public partial class AnalyticsController : Controller
             .ToList();
 
 
-        // 12) assemble
+        // Assemble
         var payload = new
         {
             week = new
@@ -1200,8 +1197,8 @@ public partial class AnalyticsController : Controller
                             {
                                 reference = new
                                 {
-                                    o.Id, // ← here’s your SOP’s ID
-                                    Timestamp = a?.TimeStamp // ← DateTime or null
+                                    o.Id, // the SOP’s id
+                                    Timestamp = a?.TimeStamp // DateTime or null
                                 }
                             };
                         })

@@ -340,7 +340,7 @@ public partial class AnalyticsController : Controller
         var year = endDateTimestamp.Year;
         var startDateTimestamp = new DateTime(year, 1, 1);
 
-        var thingsGrouped = (await _context.OnboardingAnalytics.Include(x => x.Onboarding)
+        var completionsByOnboarding = (await _context.OnboardingAnalytics.Include(x => x.Onboarding)
             .Where(x => x.Type == OnboardingType.OnboardingTypeEnum.COMPLETED)
             .Where(x => x.TimeStamp >= startDateTimestamp && x.TimeStamp <= endDateTimestamp)
             .ToListAsync())
@@ -380,7 +380,7 @@ public partial class AnalyticsController : Controller
         // Each month group holds rows of a single onboarding, so grouping it again by OnboardingId
         // always yields exactly one Stats entry. Its count is the number of completed rows in that
         // month, and Stat is the onboarding's Type text.
-        var outputList = thingsGrouped.Select(perOnboarding => new
+        var outputList = completionsByOnboarding.Select(perOnboarding => new
         {
             perOnboarding.Id,
             perOnboarding.Name,
@@ -803,18 +803,18 @@ public partial class AnalyticsController : Controller
     public async Task<IActionResult> AllOnboardingsHeatMapData()
     {
         // Build filters from query string
-        var h = Request.Query;
+        var query = Request.Query;
         // bool.TryParse ignores case, and a missing or non-boolean value leaves the flag false. A
         // key sent twice arrives joined with a comma, fails to parse, and is also false. Each
         // repeated roles value becomes one list entry.
         var heatMapFilters = new HeatMapFilters
         {
-            regular = bool.TryParse(h["regular"], out var r) && r,
-            SOP = bool.TryParse(h["SOP"], out var s) && s,
-            Program = bool.TryParse(h["Program"], out var p) && p,
-            OPPm = bool.TryParse(h["OPPm"], out var o) && o,
-            INFm = bool.TryParse(h["INFm"], out var i) && i,
-            roles = h["roles"].ToList()
+            regular = bool.TryParse(query["regular"], out var r) && r,
+            SOP = bool.TryParse(query["SOP"], out var s) && s,
+            Program = bool.TryParse(query["Program"], out var p) && p,
+            OPPm = bool.TryParse(query["OPPm"], out var o) && o,
+            INFm = bool.TryParse(query["INFm"], out var i) && i,
+            roles = query["roles"].ToList()
         };
 
         // Last 14 days window

@@ -201,7 +201,7 @@ namespace TormeVan.Controllers
                 // Check Webhooks
                 try
                 {
-                    var onboardingEntity = _context.Onboardings.FirstOrDefault(Onboarding => Onboarding.Id == OnboardingId);
+                    var onboardingEntity = _context.Onboardings.FirstOrDefault(o => o.Id == OnboardingId);
                     var data = new { Step = step, Onboarding = new { onboardingEntity.Id, onboardingEntity.Name, step.Reason } };
 
                     if (Reason == null)
@@ -354,7 +354,7 @@ namespace TormeVan.Controllers
             var startDate = new DateTime(DateTime.Now.Year, SelectedMonth, 1);
             var endDate = startDate.AddMonths(1).AddDays(-1);
 
-            // Designated cluture
+            // Designated culture
             var culture = CultureInfo.CurrentCulture;
             var calendar = culture.Calendar;
 
@@ -397,7 +397,7 @@ namespace TormeVan.Controllers
             var startDate = new DateTime(DateTime.Now.Year, SelectedMonth , 1);
             var endDate = startDate.AddMonths(1).AddDays(-1);
 
-            // Designated cluture
+            // Designated culture
             var culture = CultureInfo.CurrentCulture;
             var calendar = culture.Calendar;
 
@@ -440,7 +440,7 @@ namespace TormeVan.Controllers
             var startDate = new DateTime(DateTime.Now.Year, SelectedMonth, 1);
             var endDate = startDate.AddMonths(1).AddDays(-1);
 
-            // Designated cluture
+            // Designated culture
             var culture = CultureInfo.CurrentCulture;
             var calendar = culture.Calendar;
 

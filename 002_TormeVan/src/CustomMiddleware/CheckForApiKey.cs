@@ -21,7 +21,7 @@ namespace TormeVan.CustomMiddleware
         public async Task InvokeAsync(
             HttpContext context,
             ApplicationDbContext dbContext,
-            Microsoft.Extensions.Caching.Memory.IMemoryCache cache
+            IMemoryCache cache
         )
         {
             StringValues apiKey;

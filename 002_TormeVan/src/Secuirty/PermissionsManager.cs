@@ -122,7 +122,7 @@ namespace TormeVan.Secuirty
                 .Select(sharedLink => new { Id = sharedLink.TargetObjectId, Type = sharedLink.ShareObjectType }).ToList();
                     }, TimeSpan.FromMinutes(5), TimeSpan.FromMinutes(2));
 
-                    //make dictinint and put into onboardings and spaces
+                    //make distinct and put into onboardings and spaces
                     var result = email_permissions.Concat(link_permissions).GroupBy(x => new { x.Id, x.Type }).Select(g => g.First()).ToList();
 
                     //split back into onboarding and spaces
@@ -256,7 +256,7 @@ namespace TormeVan.Secuirty
                 .Select(sharedLink => new { Id = sharedLink.TargetObjectId, Type = sharedLink.ShareObjectType }).ToList();
                     }, TimeSpan.FromMinutes(5), TimeSpan.FromMinutes(2));
 
-                    //make dictinint and put into onboardings and spaces
+                    //make distinct and put into onboardings and spaces
                     var result = email_permissions.Concat(link_permissions).GroupBy(x => new { x.Id, x.Type }).Select(g => g.First()).ToList();
 
                     //split back into onboarding and spaces
